@@ -1,0 +1,9 @@
+namespace Shared.Client.App;
+
+public enum AttentionLevelSetting
+{
+    Show,
+    Low,
+    Medium,
+    High
+}

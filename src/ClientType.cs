@@ -1,0 +1,11 @@
+namespace Shared.Client.DeviceClaims;
+
+public enum ClientType
+{
+    Full,
+    Lite,
+    Headless,
+    Sso,
+    Connector,
+    Web
+}

@@ -1,0 +1,7 @@
+namespace Shared.Cryptography.Interface.Certificate
+{
+    public interface IRemoveCertificate
+    {
+        void RemoveCertificate(string alias);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Shared.FIDO2
+{
+    public enum Fido2Status
+    {
+        Inactive,
+        WaitingForAuthenticator,
+        PinRequired,
+        Error,
+        Success
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Shared.Client.DeviceClaims.Implementations;
+
+public interface ITimeProvider
+{
+    DateTime UtcNow { get; }
+}

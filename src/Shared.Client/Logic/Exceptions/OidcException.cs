@@ -1,0 +1,11 @@
+using System;
+
+namespace Shared.Client.Logic.Exceptions
+{
+    public class OidcException : Exception
+    {
+        public OidcException(string message) : base(message)
+        {
+        }
+    }
+}

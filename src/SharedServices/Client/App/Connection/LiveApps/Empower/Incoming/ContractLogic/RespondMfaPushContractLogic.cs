@@ -1,0 +1,26 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class RespondMfaPushContractLogic : EmpowerUserActionContractLogic<UserActionContract, OtpAction>
+{
+    public RespondMfaPushContractLogic(UserActionContract contract) 
+        : base(contract)
+    {
+    }
+
+    protected override EmpowerJsonRpcResult Process(UserActionContract contract, ILoginAction loginAction, StatusProvider statusProvider, IActionCenterSession actionCenter)
+    {
+        actionCenter.DeactivateAction(contract.Id);
+        actionCenter.ActivateAction(contract.Id);
+        return base.Process(contract, loginAction, statusProvider, actionCenter);
+    }
+
+    protected override void SetActionData(UserActionContract contract, OtpAction action)
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class RespondUnsupportedShortcutContractLogic : EmpowerDefaultUserActionContractLogic
+{
+    public RespondUnsupportedShortcutContractLogic(RespondGenericContract contract)
+        : base(contract)
+    {
+    }
+}

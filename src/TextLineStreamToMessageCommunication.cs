@@ -1,0 +1,63 @@
+using Shared.Base.Stream.Interfaces;
+using System.Diagnostics;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace Shared.Base.Stream;
+
+public class TextLineStreamToMessageCommunication : ITextMessageCommunication
+{
+    [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+    private readonly ICommunication communication;
+    private string _textBuffer;
+
+    public TextLineStreamToMessageCommunication(ICommunication communication)
+    {
+        this.communication = communication;
+        _textBuffer = string.Empty;
+    }
+
+    public void SendMessage(string message)
+    {
+        byte[] bufferToSend = Encoding.UTF8.GetBytes(message);
+        communication.Send(bufferToSend);
+    }
+
+    public async Task SendMessageAsync(string message)
+    {
+        byte[] bufferToSend = Encoding.UTF8.GetBytes(message);
+        await communication.SendAsync(bufferToSend);
+    }
+
+    public string ReadMessage()
+    {
+        while (_textBuffer.IndexOf('\n') == -1)
+        {
+            var dataAsBuffer = communication.Read();
+            _textBuffer += Encoding.UTF8.GetString(dataAsBuffer, 0, dataAsBuffer.Length);
+        }
+
+        return CommandFromBuffer();
+    }
+
+    public async Task<string> ReadMessageAsync()
+    {
+        while (_textBuffer.IndexOf('\n') == -1)
+        {
+            var dataAsBuffer = await communication.ReadAsync();
+            _textBuffer += Encoding.UTF8.GetString(dataAsBuffer, 0, dataAsBuffer.Length);
+        }
+
+        return CommandFromBuffer();
+    }
+
+    private string CommandFromBuffer()
+    {
+        int newLineIndex = _textBuffer.IndexOf('\n');
+        string command = _textBuffer.Substring(0, newLineIndex);
+        _textBuffer = _textBuffer.Substring(newLineIndex + 1);
+        return command;
+    }
+
+    public void Dispose() => communication.Dispose();
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.Controller
+{
+    public interface IVpnCertificateFetcher
+    {
+        string SignVpnCertificate(string rsaPublicKey);
+    }
+}

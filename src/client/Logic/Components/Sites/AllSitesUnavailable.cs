@@ -1,0 +1,4 @@
+namespace Shared.Client.Logic.Components.Sites
+{
+    public delegate void AllSitesUnavailable();
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.VpnDriver
+{
+    public enum VpnDriverCommunicationStatus
+    {
+        Disconnected,
+        Connected
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.VpnDriver.Interfaces
+{
+    public delegate void NetworkIdleStatusDelegate(uint secondsIdle);
+
+    public delegate void SiteStatusChangedDelegate(Sites.Types.Sites sites, string ip4, string ip6);
+}

@@ -1,0 +1,6 @@
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.Provider.Interfaces
+{
+    public delegate void ClaimsTokenUpdated(AuthenticationData authenticationData);
+}

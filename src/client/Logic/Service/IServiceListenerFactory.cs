@@ -1,0 +1,7 @@
+namespace Shared.Client.Service
+{
+    public interface IServiceListenerFactory
+    {
+        IServiceListener CreateServiceListener();
+    }
+}

@@ -1,0 +1,20 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+public class AbortProfileSelectionContractLogic : EmpowerContractLogic<EmptyContract>
+{
+    public AbortProfileSelectionContractLogic(EmptyContract contract)
+        : base(contract)
+    {
+    }
+
+    protected override EmpowerJsonRpcResult Process(EmptyContract contract, ILoginAction loginAction, StatusProvider statusProvider, IActionCenterSession actionCenter)
+    {
+        statusProvider.AbortProfileSelection();
+        return EmpowerJsonRpcReturnCodes.GeneralSuccess;
+    }
+}

@@ -1,0 +1,16 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+public class LoginCertificateContractLogic : EmpowerLoginActionContractLogic<LoginCertificateContract, CertificateLoginAction>
+{
+    public LoginCertificateContractLogic(LoginCertificateContract contract)
+        : base(contract)
+    {
+    }
+
+    protected override void SetLoginActionData(CertificateLoginAction action, LoginCertificateContract contract)
+    {
+        action.SetCertificateThumbprint(contract.Thumbprint);
+    }
+}

@@ -1,0 +1,7 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+public class VerifyUserApprovalContract
+{
+}

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.NetworkInformation;
+
+namespace Shared.DeviceNetwork;
+
+public class DefaultNetworkInformationProvider : INetworkInformationProvider
+{
+    public DefaultNetworkInformationProvider(IAdapterFilter adapterFilter) => _adapterFilter = adapterFilter;
+
+    private readonly IAdapterFilter _adapterFilter;
+
+    public IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces()
+    {
+        return NetworkInterface.GetAllNetworkInterfaces().Where(adapter => !this._adapterFilter.Exclude(adapter.Description.ToLower()));
+    }
+
+    public IEnumerable<string> GetDnsSuffixes()
+    {
+        var networkAdapters = NetworkInterface.GetAllNetworkInterfaces().Where(NotOwnAdapter).ToList();
+        Debug.Log.Debug($"Found {networkAdapters.Count} adapters.");
+        foreach (var adapt in networkAdapters.Where(adapt => adapt.OperationalStatus is OperationalStatus.Up or OperationalStatus.Unknown && adapt.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+        {
+            var ipProperties = adapt.GetIPProperties();
+            Debug.Log.Debug(adapt.Name + ": " + ipProperties.DnsSuffix);
+            yield return ipProperties.DnsSuffix;
+        }
+    }
+
+    private bool NotOwnAdapter(NetworkInterface adapter)
+    {
+        return !this._adapterFilter.IsOwnAdapter(adapter.Description.ToLower());
+    }
+}

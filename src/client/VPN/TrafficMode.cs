@@ -1,0 +1,10 @@
+namespace Shared.Client.Vpn
+{
+    public enum TrafficMode
+    {
+        None,
+        Direct,
+        Relay,
+        DirectNatTraversal
+    }
+}

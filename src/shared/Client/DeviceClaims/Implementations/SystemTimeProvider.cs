@@ -1,0 +1,7 @@
+namespace Shared.Client.DeviceClaims.Implementations
+{
+    public class SystemTimeProvider : ITimeProvider
+    {
+        public DateTime UtcNow => DateTime.UtcNow;
+    }
+}

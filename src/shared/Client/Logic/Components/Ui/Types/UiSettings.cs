@@ -1,0 +1,22 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Ui.Types
+{
+    public class UiSettings
+    {
+        public UiSettings()
+        {
+        }
+    }
+
+    public class UiSettingsChanged
+    {
+        [JsonPropertyName("type")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+        public int Type;
+        
+        [JsonPropertyName("value")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+        public bool Value;
+    }
+}

@@ -1,0 +1,5 @@
+namespace Shared.Http;
+
+public class HttpAcceptHeader {
+    public string Accept { get; set; }
+}

@@ -1,0 +1,11 @@
+namespace Shared.Http;
+
+public class HttpHostname {
+    public HttpHostname(string hostname) => HostName = hostname;
+
+    public string HostName { get; }
+
+    public override string ToString() {
+        return "[Hostname: " + HostName + "]";
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Service.Exceptions;
+
+public class OnboardingProviderNotSupportedException : ProviderNotSupportedException
+{
+    public OnboardingProviderNotSupportedException(string message) : base(message) { }
+}

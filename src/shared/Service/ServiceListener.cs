@@ -1,0 +1,47 @@
+using System;
+using Shared.Base.Stream;
+using Shared.Base.Stream.Interfaces;
+using Shared.Communication.Rpc.Factory;
+using Shared.Debug;
+using Shared.Service.Interfaces;
+using StreamJsonRpc;
+
+namespace Shared.Service;
+
+public class ServiceListener : IDisposable
+{
+    private readonly IServiceServerCommunicationFactory _communicationFactory;
+    private readonly IJsonRpcServiceOnConnectionFactory _connectionFactory;
+    private readonly string _workingDirectory;
+    private ICommunicationServer _communicationServer;
+
+    public ServiceListener(
+        IServiceServerCommunicationFactory communicationServerFactory,
+        IJsonRpcServiceOnConnectionFactory serviceFactory, 
+        string workingDirectory = null)
+    {
+        _communicationFactory = communicationServerFactory;
+        _connectionFactory = serviceFactory;
+        _workingDirectory = workingDirectory;
+    }
+
+    public void Dispose()
+    {
+        _communicationServer?.Dispose();
+    }
+
+    public void Start()
+    {
+        _communicationServer = _communicationFactory.Create(_workingDirectory, quitOnConnectionLost:true);
+        _communicationServer.OnConnectionOpen += OnConnectionOpen;
+    }
+
+    private void OnConnectionOpen(ICommunication communication)
+    {
+        var messageCommunication = new TextLineStreamToMessageCommunication(communication);
+        
+        var messageHandler = JsonRpcFactory.CreateJsonRpc(messageCommunication, "HeadlessRpc", _connectionFactory.CreateService());
+        messageHandler.Disconnected += (sender, e) => messageHandler.Dispose();
+        messageHandler.StartListening();
+    }
+}
