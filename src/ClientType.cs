@@ -7,5 +7,10 @@ public enum ClientType
     Headless,
     Sso,
     Connector,
-    Web
+    Web,
+    MonitorApp,
+    MonitorService,
+    DaemonService,
+    WindowsLauncher,
+    LinuxLauncher
 }

@@ -71,7 +71,7 @@ public class CommunicationTextLineStream : System.IO.Stream, IDisposableObservab
             message = encoding.GetString(_readBuffer);
         }
 
-        return TransformMessage(buffer, count, message, encoding);
+        return TransformMessage(buffer, offset, count, message, encoding);
     }
 
     public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
@@ -88,26 +88,26 @@ public class CommunicationTextLineStream : System.IO.Stream, IDisposableObservab
             message = encoding.GetString(_readBuffer);
         }
 
-        return TransformMessage(buffer, count, message, encoding);
+        return TransformMessage(buffer, offset, count, message, encoding);
     }
 
-    private int TransformMessage(byte[] buffer, int count, string message, UTF8Encoding encoding)
+    private int TransformMessage(byte[] buffer, int offset, int count, string message, UTF8Encoding encoding)
     {
         Log.Trace(debugName + " received '" + message + "'");
-        int bufferSize = buffer.Length;
+        int bufferSize = count;
         if (encoding.GetMaxByteCount(message.Length) <= bufferSize || encoding.GetByteCount(message) <= bufferSize)
         {
             _readBuffer = Array.Empty<byte>();
-            return encoding.GetBytes(message, 0, message.Length, buffer, 0);
+            return encoding.GetBytes(message, 0, message.Length, buffer, offset);
         }
 
         byte[] bytes = encoding.GetBytes(message);
-        System.Buffer.BlockCopy(bytes, 0, buffer, 0, count);
+        System.Buffer.BlockCopy(bytes, 0, buffer, offset, count);
         int remainingSize = bytes.Length - count;
         byte[] remainingBuffer = new byte[remainingSize];
         System.Buffer.BlockCopy(bytes, count, remainingBuffer, 0, remainingSize);
         _readBuffer = remainingBuffer;
-        System.Buffer.BlockCopy(bytes, 0, buffer, 0, count);
+        System.Buffer.BlockCopy(bytes, 0, buffer, offset, count);
         return count;
     }
 

@@ -1,4 +1,6 @@
 using System.Runtime.Serialization;
+using System.Text.Json.Serialization;
+using Shared.Utility.Json;
 
 namespace Shared.Client.Logic
 {
@@ -8,11 +10,14 @@ namespace Shared.Client.Logic
 
 namespace Shared.Client.App
 {
+    [JsonConverter(typeof(JsonEnumMemberJsonConverter<ProfileSwitching>))]
     public enum ProfileSwitching
     {
         [EnumMember(Value = "SWITCHING")]
+        [JsonPropertyName("SWITCHING")]
         Switching,
         [EnumMember(Value = "DONE")]
+        [JsonPropertyName("DONE")]
         Done
     }
 }

@@ -6,6 +6,8 @@ namespace Shared.FIDO2
         WaitingForAuthenticator,
         PinRequired,
         Error,
-        Success
+        Success,
+        Initiate = Inactive,
+        Retry = WaitingForAuthenticator
     }
 }

@@ -1,5 +1,4 @@
 using Shared.Client.Logic.Components.ClientApps.Types;
-using Shared.Client.Logic.Logging.Interfaces;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;

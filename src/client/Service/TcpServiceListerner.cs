@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Factory;
-using Shared.Debug;
 using Shared.Ssl.Server;
 using Shared.Websocket.Server;
 

@@ -6,7 +6,6 @@ using System;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web;
 using Shared.Client.Resources;
 
 namespace Shared.FIDO2

@@ -46,8 +46,11 @@ public abstract class ConfiguratorJsonRpcService
         var profileLink = config.ProfileLink;
         if (profileLink != null)
             config.ProfileLink = profileLink[..(profileLink.Length / 4 )] + "...";
+        var (password, certificatePassword) = (config.Password, config.AuthenticationCertificatePassword);
+        (config.Password, config.AuthenticationCertificatePassword) = (password == null ? null : "***", certificatePassword == null ? null : "***");
         Log.Info($"Received requested configuration '{config.ToJson()}'");
         config.ProfileLink = profileLink;
+        (config.Password, config.AuthenticationCertificatePassword) = (password, certificatePassword);
         var results = _configureParser.ParseConfigureParams(config);
         ReloadService();
         var configurationParsed = results.Any(result => result.Success);
@@ -86,5 +89,5 @@ public abstract class ConfiguratorJsonRpcService
     }
 
     [JsonRpcMethod("logout")]
-    protected abstract void Logout();
+    public abstract void Logout();
 }

@@ -32,8 +32,9 @@ public class ServiceListener : IDisposable
 
     public void Start()
     {
-        _communicationServer = _communicationFactory.Create(_workingDirectory, quitOnConnectionLost:true);
+        _communicationServer = _communicationFactory.Create(_workingDirectory, quitOnConnectionLost:false);
         _communicationServer.OnConnectionOpen += OnConnectionOpen;
+        _communicationServer.Start();
     }
 
     private void OnConnectionOpen(ICommunication communication)

@@ -10,6 +10,7 @@ using Shared.Debug;
 using Shared.Client.App.Interfaces;
 using Shared.Extensions;
 using Shared.Service.Exceptions;
+using ProviderActions = Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Service;
 

@@ -3,7 +3,7 @@ using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Shared.Client.Logic.Components.Ui
 {
-    public abstract class Action : IAction
+    public abstract class ActionBase : IAction
     {
         private ActionState _state;
         public List<string> GroupIds { get; set; } = new List<string>();
@@ -35,7 +35,7 @@ namespace Shared.Client.Logic.Components.Ui
             }
         }
 
-        protected Action()
+        protected ActionBase()
         {
             _state = ActionState.WaitingForUserInput;
         }

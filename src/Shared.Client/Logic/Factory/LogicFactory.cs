@@ -81,7 +81,7 @@ namespace Shared.Client.Logic.Factory
 
             var controllerApiForProfileCreation = new ControllerApi(appConfig.SecureStorage,
                 appConfig.SystemInformationProvider, certificateProviderForProfileCreation, tokenProvider, setup,
-                createDeviceClaimsHandler(), OverrideSrcIpProvider, timeout: settingsManager.TimeoutSettings.ConnectionTimeout);
+                createDeviceClaimsHandler(), OverrideSrcIpProvider, connectionTimeout: settingsManager.TimeoutSettings.ConnectionTimeout);
 
             var logPackageHandler = new LogPackageHandler(settingsManager, systemInformationProvider);
 

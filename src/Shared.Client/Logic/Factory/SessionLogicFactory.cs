@@ -60,7 +60,7 @@ namespace Shared.Client.Logic.Factory
             var certificateProvider = new CertificateProvider(SecureStorage, tokenProvider);
             var deviceClaimsHandler = _deviceClaimsHandlerFactory();
             var controllerApi = new ControllerApi(_appConfig.SecureStorage, _appConfig.SystemInformationProvider,
-                certificateProvider, tokenProvider, _setup, deviceClaimsHandler, _overrideSrcIpProvider, timeout: TimeoutSettings.ConnectionTimeout);
+                certificateProvider, tokenProvider, _setup, deviceClaimsHandler, _overrideSrcIpProvider, connectionTimeout: TimeoutSettings.ConnectionTimeout);
             var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, SecureStorage,
                 tokenProvider, SettingsManager.ProtectionProfileMode);
             var loginHandlerFactory = new LoginHandlerFactory(_providerHandlerFactory, actionCenter,

@@ -34,9 +34,9 @@ public static class Log
         return level >= _threshold;
     }
 
-    public static bool IsDumpEnabled { get; private set; }
-    public static bool IsTraceEnabled { get; private set; }
-    public static bool IsDebugEnabled { get; private set; }
+    public static bool IsDumpEnabled { get; private set; } = WillLogLevel(LogLevel.Dump);
+    public static bool IsTraceEnabled { get; private set; } = WillLogLevel(LogLevel.Trace);
+    public static bool IsDebugEnabled { get; private set; } = WillLogLevel(LogLevel.Debug);
 
     private static void OutputLog(LogLevel level, string message, string sourceFile, string memberName, int lineNumber)
     {

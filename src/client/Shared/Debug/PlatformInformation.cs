@@ -13,7 +13,7 @@ public static class PlatformInformation
             return OperatingSystem.Windows;
         }
 
-        return System.OperatingSystem.IsMacOS() ? OperatingSystem.MacOs : OperatingSystem.Linux;
+        return System.OperatingSystem.IsMacOS() ? OperatingSystem.Osx : OperatingSystem.Linux;
     }
 
     public static string PrintOs()

@@ -765,7 +765,7 @@ public class VpnProxySite
                 fragmentPacket[2] = (byte)((fragmentSize + 6) / 256);
                 fragmentPacket[3] = (byte)((fragmentSize + 6) % 256);
                 fragmentPacket[4] = VpnSubTypeJsonRpc;
-                fragmentPacket[5] = ZlibCompression;
+                fragmentPacket[5] = tunnelPacket[4];
                 int bytesRemaining = payloadLength - pos - fragmentSize;
                 fragmentPacket[6] = (byte)((bytesRemaining >> 24) & 255);
                 fragmentPacket[7] = (byte)((bytesRemaining >> 16) & 255);

@@ -73,7 +73,7 @@ public class SocketCommunication(Socket socket, string debugName) : ICommunicati
             Log.Debug($"Connect [{_debugName}] Exception: {error.Message}");
         }
 
-        if (!success)
+        if (!success || !_socket.Connected)
         {
             Log.Debug($"Connect [{_debugName}]: Connection failed.");
             throw new System.IO.IOException("Connection failed.");

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.UIMessages.ToUi;
 using Shared.Debug;
 using Shared.Extensions;
 

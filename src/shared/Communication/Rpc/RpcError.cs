@@ -10,6 +10,10 @@ namespace Shared.Communication.Rpc;
 /// </summary>
 public class RpcException(RpcError error, string message) : Exception(message)
 {
+    public RpcException(RpcError error) : this(error, error.Message)
+    {
+    }
+
     public RpcError RpcError { get; private set; } = error;
 }
 

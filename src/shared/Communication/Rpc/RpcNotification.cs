@@ -1,4 +1,3 @@
-using Shared.Logic.Jobs;
 namespace Shared.Communication.Rpc;
 
 public class RpcNotification

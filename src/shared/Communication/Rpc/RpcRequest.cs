@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Shared.Debug;
-using Shared.Logic.Jobs;
 using Shared.Utility.Json;
 
 namespace Shared.Communication.Rpc;

@@ -9,10 +9,10 @@ public static class HttpResponseWriter {
     public static void WriteResponse(ICommunication stream, HttpResponse response) {
         if (response is null)
             return;
-        var responseText = $"HTTP/1.1 {response.Code.Code} {response.CodeText}\n";
+        var responseText = $"HTTP/1.1 {response.Code.Code} {response.CodeText}\r\n";
 
         var headers = new HttpHeaderDictionary(response.Headers);
-        var payloadLength = Encoding.UTF8.GetByteCount(response.Body);
+        var payloadLength = Encoding.UTF8.GetByteCount(response.Body ?? "");
         headers.Add("Content-Length", payloadLength);
         responseText += HttpHeaderDictionarySerializer.Serialize(headers);
 

@@ -2,12 +2,9 @@ using System;
 using System.Threading.Tasks;
 
 using Shared.Base.Stream.Interfaces;
-using Shared.Base.Stream.Server.Client;
 using Shared.Debug;
-using Shared.Http.Common;
 using Shared.Http.Header;
 using Shared.Http.Server.Interfaces;
-using Shared.Http.Types;
 using Shared.Ssl.Server;
 
 namespace Shared.Http.Server

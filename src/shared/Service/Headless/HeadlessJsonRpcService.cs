@@ -9,7 +9,7 @@ internal class HeadlessJsonRpcService : ConfiguratorJsonRpcService
         _serviceUiHandler = serviceUiHandler;
     }
     
-    protected override void Logout()
+    public override void Logout()
     {
         _serviceUiHandler.RequestLogout();
     }

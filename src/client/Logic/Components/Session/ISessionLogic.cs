@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Shared.Base.Extensions;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.Logic.Components.Profiles;

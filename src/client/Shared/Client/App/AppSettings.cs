@@ -34,6 +34,6 @@ public class AppSettings
 
 public class SwitchingProfileInformation
 {
-    public ProfileSwitching SwitchingStatus { get; set; } = null!;
+    public ProfileSwitching SwitchingStatus { get; set; }
     public DateTimeOffset Timestamp { get; set; }
 }

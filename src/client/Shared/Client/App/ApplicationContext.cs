@@ -61,7 +61,7 @@ public class ApplicationContext : IDisposable
 
     private static void SetShimLogging()
     {
-        if (Log.Level > LogLevel.Level2)
+        if (Log.Level > LogLevel.Debug)
             return;
 
         shim_set_log_callback(ShimLogCallback, ShimLogLevel.Level2);

@@ -1,4 +1,3 @@
-using Shared.Exc;
 
 namespace Shared.Client.App;
 

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using Shared.Base.Types;
 using Shared.Client.DeviceClaims.Interfaces;
-using Shared.Client.DeviceClaims.Interfaces.ProcessInfo;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Tokens;
 using Shared.Debug;

@@ -151,8 +151,8 @@ public class SessionCollection
             return SessionState.Active;
         }
 
-        return sessionLogic.ConnectionStatus == SessionStatus.Lost
-            ? SessionState.Disconnected
+        return sessionLogic.ConnectionStatus is Components.Ui.ConnectionStatus.Idle or Components.Ui.ConnectionStatus.Disconnecting
+            ? SessionState.Idle
             : SessionState.Suspended;
     }
 
@@ -361,7 +361,7 @@ public class SessionCollection
                 _queuedSessionRemovals.Enqueue(sessionLogic);
                 _queuedSessionAdditions[profile.ExtractedId] = (profile, DateTimeOffset.UtcNow);
 
-                if (CurrentSessionLogic.Profile.Equals(profile))
+                if (CurrentSessionLogic?.Profile.Equals(profile) == true)
                 {
                     _queuedSessionSelections[profile.ExtractedId] = (profile, DateTimeOffset.UtcNow);
                 }

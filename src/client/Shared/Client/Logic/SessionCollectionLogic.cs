@@ -32,7 +32,7 @@ namespace Shared.Client.Logic
             this.idleLogic = idleLogic;
         }
 
-        public event Action? OnSendCurrentState;
+        public event System.Action? OnSendCurrentState;
         public event FinishProfileSwitchDelegate? OnFinishProfileSwitch;
         public event Action<string>? OnProfileSelected;
 
@@ -245,7 +245,7 @@ namespace Shared.Client.Logic
 
         public void RemoveProfileConfigurationUserAction()
         {
-            CurrentSessionLogic.AbortPendingUserActions(typeof(ProfileConfigurationUpdateAction));
+            CurrentSessionLogic?.AbortPendingUserActions(typeof(ProfileConfigurationUpdateAction));
         }
 
         public void Dispose()

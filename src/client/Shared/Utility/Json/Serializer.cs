@@ -45,7 +45,7 @@ public static class Serializer
         return container.Deserialize<T>();
     }
 
-    public static List<T>? ToArray<T>(string jsonString)
+    public static List<T>? ToArray<T>(this string jsonString)
     {
         return JsonSerializer.Deserialize<List<T>>(jsonString);
     }

@@ -52,7 +52,7 @@ public class JsonRestConnectionFactory(Uri uri, int? connectionTimeout = null)
     {
         if (previousIP is not null)
         {
-            var index = Array.FindIndex(lookUpIPs, ip => ip == previousIP);
+            var index = Array.FindIndex(lookUpIPs, ip => ip.Equals(previousIP));
             if (index == -1 || lookUpIPs[0] == previousIP)
             {
                 return;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Sites;
-using Shared.Client.Logic.Components.Users.Interfaces;
 
 namespace Shared.Client.Logic.Components.Gateway.Interfaces
 {

@@ -6,6 +6,7 @@ namespace Shared.Client.Logic.Components.Sites.Types
     {
         Disconnected,
         Connected,
-        Up
+        Up,
+        Pending
     }
 }

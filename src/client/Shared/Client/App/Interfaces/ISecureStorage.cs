@@ -32,6 +32,7 @@ public interface ISecureStorage
     void StoreClientCertificate(string distinguishedName, string base64EncodedPkcs12);
     string? FetchClientCertificate(string distinguishedName);
     void RemoveClientCertificate(string distinguishedName);
+    List<SecureCertificate> FetchAuthenticationCertificates();
 
     List<string> FetchProfileIds();
     void StoreProfile(string id, string data);

@@ -29,7 +29,7 @@ using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Controller;
 
-public class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertificateFetcher, ICaCertificateFetcher
+public partial class ControllerApi : IControllerApi, IRemedyActionHandler, IVpnCertificateFetcher, ICaCertificateFetcher
 {
     private readonly ControllerCoreApi _coreApi;
     private List<OnDemandClaimContract>? _onDemandClaims;

@@ -12,6 +12,7 @@ namespace Shared.Client.Logic.Components.Controller
     using System;
     using System.IO;
     using Exceptions;
+    using Shared.Client.Logic.Exceptions;
     using IdentityProviders.Handler;
     using IdentityProviders;
     using Provider.Interfaces;

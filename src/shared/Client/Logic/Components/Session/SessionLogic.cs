@@ -135,9 +135,9 @@ namespace Shared.Client.Logic.Components.Session
         {
             get
             {
-                if (_vpnDriverLogic.Status == LogicStatus.Working) return LogicStatus.Working;
+                if (_vpnDriverLogic?.Status == LogicStatus.Working) return LogicStatus.Working;
 
-                return _sitesLogic.Status == ConnectedSitesStatus.None
+                return _sitesLogic?.Status != LogicStatus.Working
                     ? LogicStatus.Idle
                     : LogicStatus.Working;
             }
@@ -265,7 +265,7 @@ namespace Shared.Client.Logic.Components.Session
         public void Resume()
         {
             _internalState.ConnectionStatus = ConnectionStatus.Connecting;
-            _controllerLogic.ResetDeviceClaimUpdateTimer();
+            _controllerLogic?.ResetDeviceClaimUpdateTimer();
             SessionDetailsHandler.Resume();
 
             // SiteStatusProvider never created until we successfully login
@@ -443,7 +443,7 @@ namespace Shared.Client.Logic.Components.Session
 
         private void HandleDeviceClaimsNeedUpdate()
         {
-            _controllerLogic.ResetDeviceClaimUpdateTimer(); // Skip the wait beween contacting the controller
+            _controllerLogic?.ResetDeviceClaimUpdateTimer(); // Skip the wait beween contacting the controller
             _tokenProvider.EntitlementTokensValidity = TokenValidity.Expired;
         }
 
@@ -453,8 +453,8 @@ namespace Shared.Client.Logic.Components.Session
 
         private void HandleIpAddressChange()
         {
-            _controllerLogic.ResetRetryTimer();
-            _controllerLogic.ResetDeviceClaimUpdateTimer();
+            _controllerLogic?.ResetRetryTimer();
+            _controllerLogic?.ResetDeviceClaimUpdateTimer();
             _tokenProvider.EntitlementTokensValidity = TokenValidity.Expiring;
         }
 
@@ -483,7 +483,7 @@ namespace Shared.Client.Logic.Components.Session
             if (!succeeded)
             {
                 _userActionLifeCycleLogic
-                    .ConsumeAsync(new UnsupportedShortcutConsumable(source)).GetAwaiter().GetResult();
+                    ?.ConsumeAsync(new UnsupportedShortcutConsumable(source)).GetAwaiter().GetResult();
             }
         }
 
@@ -547,10 +547,10 @@ namespace Shared.Client.Logic.Components.Session
                     Log.Info("Keep me signed in is disabled by Policy. Deleting persisted credentials if there are any.");
                     _secureStorage.RemoveCredentials(_settingsManager.Profile);
                 }
-                if (_clientSettings.SamlAutoSignIn != Toggle.NotSet) {
+                if (_clientSettings.SamlAutoSignIn != Toggle.Show) {
                     _statusProvider.SetAutoSaml(_clientSettings.SamlAutoSignIn == Toggle.Enabled);
                 }
-                if (_clientSettings.AutoStart != Toggle.NotSet) {
+                if (_clientSettings.AutoStart != Toggle.Show) {
                     _statusProvider.SetAutoStart(_clientSettings.AutoStart == Toggle.Enabled);
                 }
             }
@@ -709,7 +709,7 @@ namespace Shared.Client.Logic.Components.Session
                 ClearLoginSettings();
                 _platformTools.ClearCookies();
                 _statusProvider.AppSettings.Setup.ClearRememberMe();
-                (Profile.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+                (Profile.IdentityProvider as IdentityProviders.CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
             }
 
             Logout();

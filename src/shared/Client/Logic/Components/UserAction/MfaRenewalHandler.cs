@@ -51,7 +51,7 @@ public class MfaRenewalHandler : OtpRemedyHandler
       _needNewCredentials = renewalMfa.NeedNewCredentials;
       _logoutOnInitializeFailed = renewalMfa.LogoutOnInitializeFailed;
       _triggerCollectiveFailover = renewalMfa.TriggerCollectiveFailover;
-      var otpAction = new OtpAction("mfa-renewal", renewalMfa.Message, new RemedyProperties(null, null, null))
+      var otpAction = new OtpAction("mfa-renewal", renewalMfa.Message, new RemedyProperties(null, null, null), null, isRenewal: true)
       {
         ShowFullscreen = true,
         Prioritized = true

@@ -12,9 +12,6 @@ using Shared.Utility.Version;
 
 namespace Shared.Client.Logic.Components.AutoUpdate;
 
-public delegate void FileDownloadCompleted(string filePath, bool forceUpdate, bool cachedFile);
-public delegate void FileDownloadErrored(Exception exception);
-
 public class FileDownloader
 {
     private readonly TimeSpan _timeout = TimeSpan.FromMinutes(15);

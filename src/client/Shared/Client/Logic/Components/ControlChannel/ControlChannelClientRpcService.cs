@@ -52,7 +52,7 @@ public class ControlChannelClientRpcService
 
                 case "reason":
                 {
-                    await us.HandleReasonAsync(new RemedyReason(action.Message, new RemedyProperties(action.ClaimSuffix, default, remedy.DisplayName), action.ActionIdentifier, remedy.GroupId))
+                    await us.HandleReasonAsync(new RemedyReason(action.Message, new RemedyProperties(action.ClaimSuffix, Guid.Empty, remedy.DisplayName), action.ActionIdentifier, remedy.GroupId))
                         .ConfigureAwait(false);
                     break;
                 }

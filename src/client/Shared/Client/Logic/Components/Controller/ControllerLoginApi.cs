@@ -568,7 +568,7 @@ public class ControllerLoginApi(
         }
     }
 
-    private static bool IsMobile => OperatingSystem.IsAndroid() || OperatingSystem.IsIOS();
+    private static bool IsMobile => System.OperatingSystem.IsAndroid() || System.OperatingSystem.IsIOS();
 
     private async Task<bool> HandleMobileIsDnsResponsive()
     {

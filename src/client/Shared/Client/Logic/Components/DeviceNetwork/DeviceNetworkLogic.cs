@@ -176,6 +176,15 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
             }
         }
 
+        public void ResetTimeout(int? addSeconds = null)
+        {
+            _checkDeviceNetworkRetryTimer.Reset();
+            if (addSeconds is { } seconds)
+            {
+                _checkDeviceNetworkRetryTimer.AddTimeoutBuffer(seconds);
+            }
+        }
+
         private void ResetTimer()
         {
             _checkDeviceNetworkRetryTimer.Reset();

@@ -4,14 +4,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Debug;
-using Debug.Utilities;
 using Exceptions;
 using Extensions;
 using IdentityProviders;
 using IdentityProviders.Interfaces;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Connections.Private.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
@@ -172,7 +170,7 @@ public class Setup {
     /// <summary>Stores profiles, certificates and device id.</summary>
     /// <exception cref="IOException"></exception>
     /// <exception cref="ErrorMessageException"></exception>
-    public void StoreProfile(Profile profile, string? newCertificate) {
+    public void StoreProfile(Profile profile, string? newCertificate = null) {
         if (profile.IdentityProvider is IRememberMe rememberMe)
             rememberMe.RememberMe = _settingsManager.DefaultRememberMe;
 

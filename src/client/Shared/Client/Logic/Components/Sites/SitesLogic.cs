@@ -50,7 +50,7 @@ public class SitesLogic : IClientAppSourcesProvider
 
         return connected == _siteLogics.Values.Count
             ? SessionLogic.ConnectedSitesStatus.All
-            : SessionLogic.ConnectedSitesStatus.Some;
+            : SessionLogic.ConnectedSitesStatus.Partially;
     }
 
     public List<Site> GetSites()

@@ -1,12 +1,10 @@
 using System.Runtime.InteropServices;
-using Shared.Client.Logic.Components.ClientApps.Dtos;
 using Shared.Client.Logic.Components.ClientApps.Interfaces;
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Debug;
 using Shared.Extensions;
-using Action = Shared.Client.Logic.Components.Ui.ProviderActions.Action;
 
 namespace Shared.Client.Logic.Components.Ui;
 

@@ -6,9 +6,7 @@ public static class ConnectionStatusExtensions
 {
     public static bool IsConnected(this ProviderConnectionStatus connectionStatus)
     {
-        return connectionStatus is ProviderConnectionStatus.Connected
-            or ProviderConnectionStatus.FullTunnelConnecting
-            or ProviderConnectionStatus.VpnAuthenticationPaused;
+        return connectionStatus is ProviderConnectionStatus.Connected;
     }
 
     public static bool IsLoggedIn(this ProviderConnectionStatus connectionStatus)

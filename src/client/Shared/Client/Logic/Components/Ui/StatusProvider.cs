@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Common.Cleanup;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -21,9 +20,8 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
-using Shared.Service.Connection;
+using Shared.Client.App.Connection.LiveApps.Empower.Types;
 using Shared.Utility.Json;
-using UserAction = Shared.Client.Logic.Components.UserAction.Types.UserAction;
 using AppShortcutStore = Shared.Client.Logic.Components.ClientApps.Types.AppShortcutStore;
 namespace Shared.Client.Logic.Components.Ui
 {
@@ -93,6 +91,26 @@ namespace Shared.Client.Logic.Components.Ui
 
         public bool Suspended => (CurrentSessionLogic?.IsSuspended ?? false);
 
+        /// <summary>
+        /// The view the UI shows: setup while no session exists, else the one matching the connection status
+        /// (login while idle).
+        /// </summary>
+        public ModelViewType GetView()
+        {
+            if (CurrentSessionLogic == null || !AppSettings.Setup.Created)
+                return ModelViewType.Setup;
+
+            return ConnectionStatus switch
+            {
+                ConnectionStatus.Connecting => ModelViewType.Connecting,
+                ConnectionStatus.Connected => ModelViewType.Connected,
+                ConnectionStatus.PartiallyConnected => ModelViewType.PartiallyConnected,
+                ConnectionStatus.NoneConnected => ModelViewType.NoneConnected,
+                ConnectionStatus.Disconnecting => ModelViewType.Disconnecting,
+                _ => ModelViewType.Login
+            };
+        }
+
         public string CurrentCollective => CurrentSessionLogic?.Profile.CaFingerprint;
 
         public IReadOnlyList<string> ProfilesControlledByAdminCollectives
@@ -146,7 +164,7 @@ namespace Shared.Client.Logic.Components.Ui
 
         private void HandleOnFinishProfileSwitch()
         {
-            if (AppSettings.LastProfileSwitch.SwitchingStatus == ProfileSwitching.Switching)
+            if (AppSettings.LastProfileSwitch?.SwitchingStatus == ProfileSwitching.Switching)
             {
                 AppSettings.LastProfileSwitch = new SwitchingProfileInformation()
                 {
@@ -201,7 +219,7 @@ namespace Shared.Client.Logic.Components.Ui
         public void Logout(bool clearCredentials)
         {
             Log.Debug("Logging out");
-            _sessionCollectionLogic.Logout(clearCredentials);
+            _sessionCollectionLogic.Logout(clearCredentials, null);
             if (_profilesNeedReload)
             {
                 _profilesNeedReload = false;

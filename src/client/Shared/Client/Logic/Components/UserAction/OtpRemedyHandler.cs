@@ -202,7 +202,7 @@ public class OtpRemedyHandler : UserActionLifeCycleHandler {
                     authOtpRequest.Message,
                     authOtpRequest.RemedyProperties,
                     authOtpRequest.GroupId,
-                    supportFido2: false
+                    isRenewal: false
                 )
                 ;
             RequestAction(otpAction, props);
@@ -220,7 +220,7 @@ public class OtpRemedyHandler : UserActionLifeCycleHandler {
                 action.NotSupported = true;
             }
 
-            Logic.RequestNewInput(action, dismissAll: false);
+            Logic.RequestNewInput(action);
 
             return true;
         }
@@ -245,7 +245,7 @@ public class OtpRemedyHandler : UserActionLifeCycleHandler {
         catch (ErrorMessageException e) {
             action.ErrorMessage = e.ErrorMessage;
             action.ExtraErrorMessage = e.ExtraErrorMessage;
-            Logic.RequestNewInput(action, dismissAll: false);
+            Logic.RequestNewInput(action);
         }
         catch (RadiusReinitializeException e) {
             action.ExtraErrorMessage = new ErrorMessage(e.ExtraMessage);
@@ -256,7 +256,7 @@ public class OtpRemedyHandler : UserActionLifeCycleHandler {
                 action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
             }
 
-            Logic.RequestNewInput(action, dismissAll: false);
+            Logic.RequestNewInput(action);
         }
     }
 

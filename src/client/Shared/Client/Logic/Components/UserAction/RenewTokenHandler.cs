@@ -1,5 +1,6 @@
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.IdentityProviders;

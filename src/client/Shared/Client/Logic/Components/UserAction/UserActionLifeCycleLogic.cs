@@ -241,7 +241,7 @@ namespace Shared.Client.Logic.Components.UserAction
             }
         }
 
-        public ProviderHandler CreateProviderHandler(IdentityProvider provider, bool isRemedy)
+        public ProviderHandler CreateProviderHandler(IdentityProvider provider, bool isRemedy = false)
         {
             return _providerHandlerFactory.CreateProviderHandler(provider, isRemedy);
         }

@@ -11,7 +11,6 @@ using Shared.Vpn;
 using Shared.Communication.Rpc;
 using log = Shared.Debug.Log;
 using Shared.Debug;
-using Shared.Service.Interfaces;
 
 namespace Shared.Client.Logic.Components.VpnDriver
 {
@@ -160,6 +159,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             catch (OperationCanceledException canceledException)
             {
                 log.Warn(_debugName.CreateCallerLog($"Synchronizing VPN failed. Reason '{canceledException.Message}'."));
+                _synchronizedSiteConfig = null;
             }
 
             OutOfSync = false;

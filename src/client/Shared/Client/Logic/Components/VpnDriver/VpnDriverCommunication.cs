@@ -11,7 +11,7 @@ using Shared.Communication.Rpc;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Ssl;
-using Shared.Utility;
+using Json = Shared.Utility.Json;
 using Shared.Vpn;
 using StreamJsonRpc;
 using log = Shared.Debug.Log;
@@ -172,7 +172,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             try
             {
-                _ = _rpc.Request(method, parameters, timeoutMilliseconds);
+                _rpc.Request(method, parameters, timeoutMilliseconds);
             }
             catch (AggregateException ex) when (ex.InnerException is RemoteInvocationException invocationException)
             {
@@ -198,7 +198,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             {
                 answer = _rpc.Request<T>(method, parameters);
             }
-            catch (RemoteInvocationException invocationException)
+            catch (AggregateException ex) when (ex.InnerException is RemoteInvocationException invocationException)
             {
                 HandleError((VpnErrorCode)invocationException.ErrorCode, invocationException.Message);
                 return default;

@@ -8,7 +8,7 @@ using Shared.Base.Stream.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Debug;
-using Shared.Utility;
+using Json = Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.VpnDriver;
 
@@ -145,6 +145,10 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
 
     public void Dispose()
     {
+        _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+        _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+        _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
+
         try
         {
             _cancellationTokenSource.Cancel();

@@ -3,8 +3,8 @@ using System.IO;
 using Shared.Communication;
 using Shared.Communication.Rpc;
 using Shared.Communication.Rpc.Factory;
-using Shared.Service.Interfaces;
 using StreamJsonRpc;
+using Microsoft.VisualStudio.Threading;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.VpnDriver;

@@ -4,9 +4,9 @@ namespace Shared.Client.Logic.Components.Gateway.Types;
 
 public class DisconnectedGateway
 {
-    [JsonPropertyName("id")] public readonly string ConfigId;
-    [JsonPropertyName("site-id")] public readonly string SiteId;
-    [JsonPropertyName("gw-id")] public readonly string GatewayId;
+    [JsonInclude] [JsonPropertyName("id")] public readonly string ConfigId;
+    [JsonInclude] [JsonPropertyName("site-id")] public readonly string SiteId;
+    [JsonInclude] [JsonPropertyName("gw-id")] public readonly string GatewayId;
 
     public DisconnectedGateway(string siteId, string gatewayId)
     {

@@ -1,9 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Shared.Client.App;
-using Shared.Client.Logic.Components.Controller.Interfaces;
-using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Components;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -137,15 +133,15 @@ namespace Shared.Client.Logic.Components.Login.Handler {
 
         protected virtual void CleanUp(T action) { }
 
-        protected void RequestNewInput(T action, bool authenticating = false) {
-            if (AutoLoginOngoing && !authenticating) {
+        protected void RequestNewInput(T action, bool allowAutoLogin = false) {
+            if (AutoLoginOngoing && !allowAutoLogin) {
                 Log.Debug("No action data requested because autostart is ongoing");
                 return;
             }
 
             Log.Debug($"Request new data for action '{action.PrintClassName()}'");
 
-            action.Authenticating = authenticating;
+            action.Authenticating = allowAutoLogin;
             ActionCenter.RequestNewInput(action);
         }
 

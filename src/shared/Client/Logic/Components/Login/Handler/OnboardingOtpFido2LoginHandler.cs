@@ -9,7 +9,6 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.FIDO2;
-using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Login.Handler
 {

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Security;
 using Shared.Client.Logic.Components.UserAction.Types;
-using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
-    using UserAction = Shared.Client.Logic.Components.UserAction.Types.UserAction;
-
     public abstract class AuthenticationLoginAction : LoginAction, IAuthenticationsAction
     {
         public bool RememberMe { get; set; }
@@ -87,6 +84,14 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
     public class EnterPasswordCertificateAction : UserAction
     {
+        public EnterPasswordCertificateAction(string id, string message, RemedyProperties remedyProperties,
+            string groupId, Func<Controller.Contracts.SignedData> createSignedDataFunction)
+            : base(id, message, remedyProperties.DisplayName, groupId)
+        {
+            RemedyProperties = remedyProperties;
+            CreateSignedDataFunction = createSignedDataFunction;
+        }
+
         public RemedyProperties RemedyProperties { get; }
         public Func<Controller.Contracts.SignedData> CreateSignedDataFunction { get; }
         public override string Type => "enterPasswordCertificate";
@@ -94,6 +99,14 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
     public class EnterPasswordCertificatePinAction : UserAction
     {
+        public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties,
+            string groupId, Func<string, Controller.Contracts.SignedData> createSignedDataFunction)
+            : base(id, message, remedyProperties.DisplayName, groupId)
+        {
+            RemedyProperties = remedyProperties;
+            CreateSignedDataFunction = createSignedDataFunction;
+        }
+
         public RemedyProperties RemedyProperties { get; }
         public Func<string, Controller.Contracts.SignedData> CreateSignedDataFunction { get; }
         public string Pin { get; set; }
@@ -102,6 +115,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
     public class EnterPasswordCredentialsAction : UserAction
     {
+        public EnterPasswordCredentialsAction(string id, string message, RemedyProperties remedyProperties,
+            string groupId)
+            : base(id, message, remedyProperties.DisplayName, groupId)
+        {
+            RemedyProperties = remedyProperties;
+        }
+
         public RemedyProperties RemedyProperties { get; }
 
         public string Password { get; set; }
@@ -116,6 +136,14 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
     public class EnterPasswordExternalAction : UserAction
     {
+        public EnterPasswordExternalAction(string id, string message, RemedyProperties remedyProperties,
+            string groupId, string name)
+            : base(id, message, remedyProperties.DisplayName, groupId)
+        {
+            RemedyProperties = remedyProperties;
+            Name = name;
+        }
+
         public RemedyProperties RemedyProperties { get; }
 
         public string Name { get; }
@@ -155,7 +183,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
         public virtual void ServiceResponse(App.Interfaces.IConfiguratorManager configurationManager)
         {
-            throw new Service.Exceptions.ProviderNotSupportedException("Identity provider is not supported");
+            throw new Shared.Service.Exceptions.ProviderNotSupportedException("Identity provider is not supported");
         }
     }
 
@@ -196,7 +224,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     {
         public override void ServiceResponse(App.Interfaces.IConfiguratorManager configurationManager)
         {
-            throw new Service.Exceptions.OnboardingProviderNotSupportedException("On-boarding with two-factor authentication is not supported");
+            throw new Shared.Service.Exceptions.OnboardingProviderNotSupportedException("On-boarding with two-factor authentication is not supported");
         }
     }
 

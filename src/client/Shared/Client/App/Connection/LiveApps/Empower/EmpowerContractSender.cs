@@ -10,9 +10,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 {
     public class EmpowerContractSender
     {
-        private readonly JsonRpc _jsonRpc;
+        private readonly StreamJsonRpc.JsonRpc _jsonRpc;
 
-        public EmpowerContractSender(JsonRpc jsonRpc) => _jsonRpc = jsonRpc;
+        public EmpowerContractSender(StreamJsonRpc.JsonRpc jsonRpc) => _jsonRpc = jsonRpc;
 
         public void SendSetModel(SetModelContract contract)
         {

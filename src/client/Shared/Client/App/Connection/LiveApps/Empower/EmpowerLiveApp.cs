@@ -14,7 +14,7 @@ using Microsoft.VisualStudio.Threading;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower
 {
-    public class NoStackTraceJsonRpc : JsonRpc
+    public class NoStackTraceJsonRpc : StreamJsonRpc.JsonRpc
     {
         public NoStackTraceJsonRpc(IJsonRpcMessageHandler messageHandler, object target) : base(messageHandler, target)
         {
@@ -30,7 +30,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 
     public class EmpowerLiveApp : IDisposable
     {
-        private readonly JsonRpc _jsonRpc;
+        private readonly StreamJsonRpc.JsonRpc _jsonRpc;
         private readonly EmpowerIncomingContractLogic _incomingContractLogic;
         private readonly EmpowerOutgoingContractLogic _outgoingContractLogic;
 

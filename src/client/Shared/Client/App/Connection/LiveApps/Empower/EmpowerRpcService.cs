@@ -251,10 +251,10 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
         _incomingContractLogic.Shutdown();
     }
     
-    public object respondMotd(string id)
+    public object respondMotd(string id, bool hideMessage = false)
     {
         Log.Debug("respondMotd with id: " + id);
-        return _incomingContractLogic.ContractResponse<MessageOfTheDayContract>(new RespondMotdContractLogic(new MessageOfTheDayContract { Id = id }));
+        return _incomingContractLogic.ContractResponse<MessageOfTheDayContract>(new RespondMotdContractLogic(new MessageOfTheDayContract { Id = id, HideMessage = hideMessage }));
     }
 
     public object respondUnsupportedShortcut(string id)
@@ -446,6 +446,6 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
         if (!_isWeb) return;
         Log.Warn("Web Client attempted an API that is not allowed.");
 
-        throw new RemoteInvocationException("Not allowed", -10, null);
+        throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
     }
 }

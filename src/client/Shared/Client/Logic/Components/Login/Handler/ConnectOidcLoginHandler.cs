@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -26,6 +25,21 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private bool _tryProviderLogin;
         private bool _switchUser;
         private bool _blockRetry;
+
+        public ConnectOidcLoginHandler(
+            IActionCenter actionCenter,
+            AppSettings appSettings,
+            IControllerLoginApi controllerLoginApi,
+            ISecureStorage secureStorage,
+            ProviderHandlerFactory providerHandlerFactory,
+            LoginData loginData,
+            OidcProvider provider)
+            : base(actionCenter, appSettings, controllerLoginApi, loginData)
+        {
+            this.secureStorage = secureStorage;
+            this.providerHandlerFactory = providerHandlerFactory;
+            this.provider = provider;
+        }
 
         protected override void HandleCancel(ExternalLoginAction action)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Shared.Client.App;
-using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -128,7 +127,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                 action.LoginInProgress = true;
 
-                _providerHandler = ProviderHandlerFactory.CreateProviderHandler(Provider, isSaml: false);
+                _providerHandler = ProviderHandlerFactory.CreateProviderHandler(Provider, isRemedy: false);
                 try
                 {
                     _providerHandler.RenewToken(() => HandleSamlHandlerInput(action), action.LiveAppInstance, isDeviceAuthorization: false, AutoLoginOngoing);

@@ -1,5 +1,4 @@
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Components.Ui.ProviderActions.Interfaces;
 using Shared.Extensions;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@ using Shared.Base.Types;
 using Shared.Client.Logic.Components.Login.Tasks;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction.Types;
-using Shared.Client.Logic.Task;
 using System;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -12,8 +11,8 @@ public class OtpAction : UserAction
     public OtpAction(string id,
         string message,
         RemedyProperties remedyProperties,
-        string groupId,
-        bool isRenewal)
+        string groupId = null,
+        bool isRenewal = false)
         : base(id, message, remedyProperties.DisplayName, groupId)
     {
         IsRenewal = isRenewal;

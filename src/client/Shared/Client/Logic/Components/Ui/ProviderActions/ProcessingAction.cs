@@ -1,8 +1,6 @@
-using Shared.Client.Logic.Components.Ui.Collectives;
-
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
-public abstract class ProcessingAction : Action, IProcessingAction
+public abstract class ProcessingAction : ActionBase, IProcessingAction
 {
     public event ProcessingDoneDelegate? OnProcessingDone;
     private bool _processing;
@@ -27,7 +25,7 @@ public abstract class ProcessingAction : Action, IProcessingAction
 
     private void HandleStateChanged(ActionState state)
     {
-        if (state is ActionState.Ended or ActionState.Rejected)
+        if (state is ActionState.Done or ActionState.Cancelled)
         {
             Processing = false;
         }

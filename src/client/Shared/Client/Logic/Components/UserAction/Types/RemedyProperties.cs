@@ -76,15 +76,15 @@ namespace Shared.Client.Logic.Components.UserAction.Types.Otp
 {
     public struct OtpRequestInformation
     {
-        public OtpRequestInformation(RemedyProperties remedyProperties, string otp, string state, int timeout,
-            bool push, bool fido2, bool sendPassword)
+        public OtpRequestInformation(RemedyProperties provider, string otpCode, string radiusState, int timeout,
+            bool usePush, bool useFido, bool sendPassword = false)
         {
-            RemedyProperties = remedyProperties;
-            Otp = otp;
-            State = state;
+            RemedyProperties = provider;
+            Otp = otpCode;
+            State = radiusState;
             Timeout = timeout;
-            Push = push;
-            FIDO2 = fido2;
+            Push = usePush;
+            FIDO2 = useFido;
             SendPassword = sendPassword;
         }
 

@@ -156,6 +156,6 @@ public class OnboardingOtpPushLoginHandler : ConnectLoginHandler<OnBoardingOtpAc
     private void GoBackToLogin(Ui.Types.ErrorMessage? error)
     {
         LoginApi.CleanUp();
-        Finish(new(LoginState.Login, error));
+        Finish(new LoginHandlerResult(LoginState.Login, error));
     }
 }

@@ -42,7 +42,7 @@ public class EmpowerIncomingContractLogic : IDisposable
     }
     public void Logout()
     {
-        _statusProvider.Logout(forceLogout: !AppSettings.KeepCredentials);
+        _statusProvider.Logout(!AppSettings.KeepCredentials);
     }
 
     public void Shutdown()

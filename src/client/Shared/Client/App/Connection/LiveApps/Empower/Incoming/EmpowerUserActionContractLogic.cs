@@ -32,7 +32,7 @@ public abstract class EmpowerUserActionContractLogic<TContract, TActionType> : E
     private static bool ValidateUserAction(string id, StatusProvider statusProvider, out TActionType validatedAction, out EmpowerJsonRpcResult jsonRpcResult)
     {
         validatedAction = default!;
-        EmpowerDefaultUserActionContractLogic.ValidateUserActionBase(id, statusProvider, out var action, out jsonRpcResult);
+        if (!EmpowerDefaultUserActionContractLogic.ValidateUserActionBase(id, statusProvider, out var action, out jsonRpcResult)) return false;
         if (action is not TActionType typedAction)
         {
             jsonRpcResult = EmpowerJsonRpcReturnCodes.GeneralError;

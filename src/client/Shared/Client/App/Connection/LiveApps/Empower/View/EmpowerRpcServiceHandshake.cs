@@ -28,7 +28,7 @@ public class EmpowerRpcServiceHandshake
         if (cpub.Length != 65 || cpub[0] != 0x04)
         {
             Log.Error("Invalid client ECDH public key");
-            throw new RemoteInvocationException("Invalid client ECDH public key", -10, null);
+            throw new LocalRpcException("Invalid client ECDH public key") { ErrorCode = -10 };
         }
 
         // ephemeral ECDH P-256 pair – start fresh to avoid reusing a stale object
@@ -65,12 +65,12 @@ public class EmpowerRpcServiceHandshake
     {
         if (_dhWrappingKey == null || _ecdh == null)
         {
-            throw new RemoteInvocationException("DH not initiated", -10, null);
+            throw new LocalRpcException("DH not initiated") { ErrorCode = -10 };
         }
 
         byte[] buf = Convert.FromBase64String(encrypted);
         if (buf.Length < 28) // nonce + tag
-            throw new RemoteInvocationException("Invalid payload", -10, null);
+            throw new LocalRpcException("Invalid payload") { ErrorCode = -10 };
 
         // | nonce 12 | cipher     | tag 16
         byte[] nonce      = buf[..12];
@@ -86,7 +86,7 @@ public class EmpowerRpcServiceHandshake
         }
         catch (CryptographicException)
         {
-            throw new RemoteInvocationException("DH finalize failed", -10, null);
+            throw new LocalRpcException("DH finalize failed") { ErrorCode = -10 };
         }
 
         StatusProvider.AppSettings.CryptoKey = Convert.ToBase64String(secret);

@@ -5,7 +5,6 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.FIDO2;
-using System.Diagnostics.CodeAnalysis;
 
 namespace Shared.Client.Logic.Components.Login.Handler.Factory;
 

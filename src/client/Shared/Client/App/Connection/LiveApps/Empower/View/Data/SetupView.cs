@@ -1,3 +1,4 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Setup;
 

@@ -1,0 +1,24 @@
+using System.Runtime.InteropServices;
+
+namespace Shared.FIDO2
+{
+    public static class Fido2Wrapper
+    {
+        private const string DLLNAME = "shim";
+
+        public enum Fido2ShimLogLevel : int
+        {
+            NoLog = -1,
+            Level1 = 1,
+            Level2 = 2
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void LogCallback(string output);
+
+        [DllImport(DLLNAME, EntryPoint = "shim_fido2_set_log_callback")]
+        public static extern void shim_fido2_set_log_callback(
+            [MarshalAs(UnmanagedType.FunctionPtr)]
+            LogCallback callbackPointer, Fido2ShimLogLevel logLevel);
+    }
+}

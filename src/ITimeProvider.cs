@@ -1,8 +1,0 @@
-using System;
-
-namespace Shared.Client.DeviceClaims.Implementations;
-
-public interface ITimeProvider
-{
-    DateTime UtcNow { get; }
-}

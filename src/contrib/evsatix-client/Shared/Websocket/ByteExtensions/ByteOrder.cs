@@ -1,0 +1,7 @@
+namespace Shared.Websocket.ByteExtensions;
+
+public enum ByteOrder
+{
+  BigEndian,
+  LittleEndian
+}

@@ -1,0 +1,8 @@
+namespace Shared.Websocket;
+
+public enum WebsocketStatus
+{
+  Connecting,
+  Open,
+  Closed
+}

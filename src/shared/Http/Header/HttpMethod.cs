@@ -1,0 +1,10 @@
+namespace Shared.Http.Header
+{
+    public enum HttpMethod
+    {
+        Get,
+        Put,
+        Delete,
+        Post
+    }
+}

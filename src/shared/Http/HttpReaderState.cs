@@ -1,0 +1,7 @@
+namespace Shared.Http;
+
+public enum HttpReaderState {
+    WaitingForHeader,
+    WaitingForPayload,
+    WaitingForChunkedSize
+}

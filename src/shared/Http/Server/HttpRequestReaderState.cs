@@ -1,0 +1,6 @@
+namespace Shared.Http.Server;
+
+public enum HttpRequestReaderState {
+    WaitingForHeader,
+    WaitingForPayload
+}
