@@ -6,7 +6,6 @@
  *
  * Each answers "not available" and never fakes success:
  *  - multi-user mode (MUM): shim_mum_* answer -2 (NO_DLL), which the callers take as "off";
- *  - DNS rewriter: create answers NULL, packets are left untouched;
  *  - FIDO2: only the log sink exists; there is no key to talk to;
  *  - local HTTP proxy (sdp_proxy_*): sdp_proxy_new answers NULL, which ProxyVpnDevice checks
  *    before running it; the others accept NULL and do nothing; add_gateway answers -1 (no id).
@@ -29,29 +28,6 @@ SHIM_EXPORT int shim_mum_add_mapping(const char *ip)
 SHIM_EXPORT int shim_mum_remove_mapping(void)
 {
     return SHIM_MUM_NO_DLL;
-}
-
-SHIM_EXPORT void *shim_dns_rewrite_create(const char *dns_servers, const char *search_domains)
-{
-    (void)dns_servers;
-    (void)search_domains;
-    shim_log(1, "DNS rewriter is not available in this shim stand-in");
-    return NULL;
-}
-
-SHIM_EXPORT void shim_dns_rewrite_request(void *ctx, uint8_t *pkt, int pktlen)
-{
-    (void)ctx, (void)pkt, (void)pktlen;
-}
-
-SHIM_EXPORT void shim_dns_rewrite_reply(void *ctx, uint8_t *pkt, int pktlen)
-{
-    (void)ctx, (void)pkt, (void)pktlen;
-}
-
-SHIM_EXPORT void shim_dns_rewrite_destroy(void *ctx)
-{
-    (void)ctx;
 }
 
 static shim_log_cb fido2_log_cb;

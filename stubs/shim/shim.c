@@ -1,7 +1,6 @@
 /*
  * shim.c - stand-in for the product's native library "shim" (libshim.so): logging, the
- * OpenSSL version, TLS client connections (shim_connect/read/write/disconnect/get_last_error)
- * and two crypto helpers.
+ * OpenSSL version and TLS client connections (shim_connect/read/write/disconnect/get_last_error).
  *
  * Written from its C# callers (SslWrapper.cs, SslSocket.cs, VpnProxySite.cs,
  * ApplicationContext.cs) and the project spec (gateway.md 3.1 and 8(c)); not the vendor's code.
@@ -161,19 +160,6 @@ static STACK_OF(X509) *parse_certs(const char *text)
     }
     ERR_clear_error();
     return certs;
-}
-
-static char *bio_to_string(BIO *b)
-{
-    char *data, *s;
-    long n = BIO_get_mem_data(b, &data);
-
-    s = malloc(n + 1);
-    if (s) {
-        memcpy(s, data, n);
-        s[n] = 0;
-    }
-    return s;
 }
 
 /* ---- connections ---- */
@@ -588,76 +574,4 @@ SHIM_EXPORT int shim_read(uint32_t h, uint8_t *buf, int len, int timeout_s)
 SHIM_EXPORT int shim_write(uint32_t h, const uint8_t *buf, int len, int timeout_s)
 {
     return ssl_io(h, NULL, buf, len, timeout_s);
-}
-
-/* Plain read from a file descriptor: bytes, 0 at end of file or timeout, -1 on error. */
-SHIM_EXPORT int shim_fd_read(int fd, uint8_t *buf, int len, int timeout_s)
-{
-    int w = wait_fd(fd, POLLIN, deadline_of(timeout_s));
-
-    if (w <= 0)
-        return w;
-    return (int)read(fd, buf, len);
-}
-
-/* ---- crypto helpers (no callers yet; SslProvider does this in .NET) ---- */
-
-/* RSA private key of `bits` bits, PKCS#8 PEM; NULL on failure. */
-SHIM_EXPORT char *shim_rsa_keygen(int bits)
-{
-    EVP_PKEY *key = bits > 0 ? EVP_RSA_gen((unsigned int)bits) : NULL;
-    BIO *b = BIO_new(BIO_s_mem());
-    char *s = NULL;
-
-    if (key && b && PEM_write_bio_PrivateKey(b, key, NULL, NULL, 0, NULL, NULL))
-        s = bio_to_string(b);
-    ERR_clear_error();
-    BIO_free(b);
-    EVP_PKEY_free(key);
-    return s;
-}
-
-/* Certificate (PEM, or base64 DER; further certificates go into the chain) and PEM private key
- * -> base64 PKCS#12 without password; NULL on failure. */
-SHIM_EXPORT char *shim_pkcs12_create(const char *cert, const char *key_pem)
-{
-    STACK_OF(X509) *certs = cert ? parse_certs(cert) : NULL;
-    BIO *kb = key_pem ? BIO_new_mem_buf(key_pem, -1) : NULL;
-    EVP_PKEY *key = kb ? PEM_read_bio_PrivateKey(kb, NULL, NULL, NULL) : NULL;
-    X509 *leaf = sk_X509_num(certs) > 0 ? sk_X509_shift(certs) : NULL;
-    PKCS12 *p12 = NULL;
-    unsigned char *der = NULL;
-    char *s = NULL;
-    int len;
-
-    if (leaf && key && X509_check_private_key(leaf, key) == 1)
-        p12 = PKCS12_create(NULL, NULL, key, leaf, certs, 0, 0, 0, 0, 0);
-    if (p12 && (len = i2d_PKCS12(p12, &der)) > 0 && (s = malloc(4 * ((len + 2) / 3) + 1)))
-        EVP_EncodeBlock((unsigned char *)s, der, len);
-    ERR_clear_error();
-    OPENSSL_free(der);
-    PKCS12_free(p12);
-    X509_free(leaf);
-    sk_X509_pop_free(certs, X509_free);
-    EVP_PKEY_free(key);
-    BIO_free(kb);
-    return s;
-}
-
-/* ---- a tunnel packet reader would need the gateway's framing, which is not known here ---- */
-
-SHIM_EXPORT int shim_read_packet(uint32_t h, uint8_t *buf, int len, int timeout_s)
-{
-    conn *c = conn_get(h);
-
-    (void)buf;
-    (void)len;
-    (void)timeout_s;
-    if (c) {
-        pthread_mutex_lock(&c->mu);
-        set_err(&c->err, VPN_ERR_UNKNOWN, 0, "shim_read_packet is not available in this shim stand-in");
-        pthread_mutex_unlock(&c->mu);
-        conn_put(c);
-    }
-    return -1;
 }

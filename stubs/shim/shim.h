@@ -71,7 +71,7 @@ enum { SHIM_MUM_OK = 0, SHIM_MUM_NO_SYSTEM_DIR = -1, SHIM_MUM_NO_DLL = -2, SHIM_
 
 typedef void (*shim_log_cb)(const char *text);
 
-/* shim.c: log, version, TLS connections, crypto helpers */
+/* shim.c: log, version, TLS connections */
 SHIM_EXPORT void shim_set_log_callback(shim_log_cb cb, int level);
 SHIM_EXPORT void shim_log_device(const char *msg);
 SHIM_EXPORT char *shim_get_ssl_version(void);
@@ -80,23 +80,15 @@ SHIM_EXPORT int shim_read(uint32_t h, uint8_t *buf, int len, int timeout_s);
 SHIM_EXPORT int shim_write(uint32_t h, const uint8_t *buf, int len, int timeout_s);
 SHIM_EXPORT void shim_disconnect(uint32_t h);
 SHIM_EXPORT void shim_get_last_error(uint32_t h, VpnDriverError *err);
-SHIM_EXPORT int shim_fd_read(int fd, uint8_t *buf, int len, int timeout_s);
-SHIM_EXPORT char *shim_rsa_keygen(int bits);
-SHIM_EXPORT char *shim_pkcs12_create(const char *cert, const char *key_pem);
 
 /* pack.c: zlib */
 SHIM_EXPORT int shim_pack(uint8_t alg, const uint8_t *in, int inlen, uint8_t *out, int outpos, int outlen);
 SHIM_EXPORT int shim_unpack(uint8_t alg, const uint8_t *in, int inpos, int inlen, uint8_t *out, int outlen);
 
-/* absent.c: what cannot be had here (MUM, DNS rewriter, FIDO2 key, local proxy) */
+/* absent.c: what cannot be had here (MUM, FIDO2 key, local proxy) */
 SHIM_EXPORT int shim_mum_enable(void);
 SHIM_EXPORT int shim_mum_add_mapping(const char *ip);
 SHIM_EXPORT int shim_mum_remove_mapping(void);
-SHIM_EXPORT int shim_read_packet(uint32_t h, uint8_t *buf, int len, int timeout_s);
-SHIM_EXPORT void *shim_dns_rewrite_create(const char *dns_servers, const char *search_domains);
-SHIM_EXPORT void shim_dns_rewrite_request(void *ctx, uint8_t *pkt, int pktlen);
-SHIM_EXPORT void shim_dns_rewrite_reply(void *ctx, uint8_t *pkt, int pktlen);
-SHIM_EXPORT void shim_dns_rewrite_destroy(void *ctx);
 SHIM_EXPORT void shim_fido2_set_log_callback(shim_log_cb cb, int level);
 
 typedef void (*sdp_proxy_log_cb)(const char *msg, int level);

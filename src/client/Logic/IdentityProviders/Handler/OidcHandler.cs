@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Client.Resources;
@@ -86,12 +85,6 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
         public override RenewUserAction CreateRenewAction()
         {
             return new RenewOidcTokenAction(Provider.Name);
-        }
-
-        public override UserAction CreateEnterPasswordAction(string actionIdentifier, string message,
-            RemedyProperties remedyProperties, string groupId)
-        {
-            return new EnterPasswordExternalAction(actionIdentifier, message, remedyProperties, groupId, Provider.Name);
         }
 
         public override void CleanUp()

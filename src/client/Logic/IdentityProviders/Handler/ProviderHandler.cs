@@ -59,9 +59,14 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
             return new RenewCredentialsAction((Provider as CredentialProvider)?.Credentials?.Username);
         }
 
-        public virtual UserAction CreateEnterPasswordAction(string actionIdentifier, string message,
+        public UserAction CreateEnterPasswordAction(string actionIdentifier, string message,
             RemedyProperties remedyProperties, string groupId)
         {
+            if (Provider is SamlProvider or OidcProvider)
+            {
+                return new EnterPasswordExternalAction(actionIdentifier, message, remedyProperties, groupId, Provider.Name);
+            }
+
             if (Provider is not CertificateProvider certificateProvider)
             {
                 return new EnterPasswordCredentialsAction(actionIdentifier, message, remedyProperties, groupId);

@@ -4,7 +4,6 @@ using System.Text;
 using System.Xml;
 using Shared.Client.App;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders.Interfaces;
 using Shared.Client.Resources;
@@ -62,12 +61,6 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
         public override RenewUserAction CreateRenewAction()
         {
             return new RenewSamlTokenAction(Provider.Name);
-        }
-
-        public override UserAction CreateEnterPasswordAction(string actionIdentifier, string message,
-            RemedyProperties remedyProperties, string groupId)
-        {
-            return new EnterPasswordExternalAction(actionIdentifier, message, remedyProperties, groupId, Provider.Name);
         }
 
         public override void CleanUp()

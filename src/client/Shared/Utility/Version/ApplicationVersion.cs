@@ -39,9 +39,4 @@ public class ApplicationVersion
         _current = new ApplicationVersion(version);
         return _current;
     }
-
-    public override string ToString()
-    {
-        return Version;
-    }
 }

@@ -24,7 +24,6 @@ namespace Shared.Client.Logic.Provider
         private readonly TokenProvider _tokenProvider;
         private readonly ICertificateProvider _certificateProvider;
         private readonly object _lock = new();
-        private readonly List<DisconnectedGateway> _disconnectedSites = new();
 
         private Components.Sites.Types.Sites _sites = new();
         private bool _sitesChanged;
@@ -145,15 +144,10 @@ namespace Shared.Client.Logic.Provider
             NotifyDisconnected(disconnectedSiteIds);
         }
 
-        public List<DisconnectedGateway> PopDisconnectedSites()
-        {
-            lock (_lock)
-            {
-                var disconnectedSites = _disconnectedSites.ToList();
-                _disconnectedSites.Clear();
-                return disconnectedSites;
-            }
-        }
+        /// <summary>
+        /// Gateways the driver should drop. Nothing in the client asks for that, so the list is always empty.
+        /// </summary>
+        public List<DisconnectedGateway> PopDisconnectedSites() => new();
 
         public bool ArePrerequisitesFulfilled()
         {

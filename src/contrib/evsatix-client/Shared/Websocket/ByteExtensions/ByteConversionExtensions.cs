@@ -2,6 +2,9 @@ using System.Buffers.Binary;
 
 namespace Shared.Websocket.ByteExtensions;
 
+/// <summary>
+/// Conversions in network byte order (the only <see cref="ByteOrder"/> the websocket code uses).
+/// </summary>
 public static class ByteConversionExtensions
 {
   public static int ToBit(this bool value)
@@ -12,44 +15,24 @@ public static class ByteConversionExtensions
   public static byte[] ToByteArray(this ushort value, ByteOrder order)
   {
     var bytes = new byte[2];
-    if (order == ByteOrder.BigEndian)
-    {
-      BinaryPrimitives.WriteUInt16BigEndian(bytes, value);
-    }
-    else
-    {
-      BinaryPrimitives.WriteUInt16LittleEndian(bytes, value);
-    }
-
+    BinaryPrimitives.WriteUInt16BigEndian(bytes, value);
     return bytes;
   }
 
   public static byte[] ToByteArray(this long value, ByteOrder order)
   {
     var bytes = new byte[8];
-    if (order == ByteOrder.BigEndian)
-    {
-      BinaryPrimitives.WriteInt64BigEndian(bytes, value);
-    }
-    else
-    {
-      BinaryPrimitives.WriteInt64LittleEndian(bytes, value);
-    }
-
+    BinaryPrimitives.WriteInt64BigEndian(bytes, value);
     return bytes;
   }
 
   public static ushort ToUInt16(this byte[] bytes, ByteOrder order)
   {
-    return order == ByteOrder.BigEndian
-      ? BinaryPrimitives.ReadUInt16BigEndian(bytes)
-      : BinaryPrimitives.ReadUInt16LittleEndian(bytes);
+    return BinaryPrimitives.ReadUInt16BigEndian(bytes);
   }
 
   public static ulong ToUInt64(this byte[] bytes, ByteOrder order)
   {
-    return order == ByteOrder.BigEndian
-      ? BinaryPrimitives.ReadUInt64BigEndian(bytes)
-      : BinaryPrimitives.ReadUInt64LittleEndian(bytes);
+    return BinaryPrimitives.ReadUInt64BigEndian(bytes);
   }
 }

@@ -2,6 +2,5 @@ namespace Shared.Websocket.ByteExtensions;
 
 public enum ByteOrder
 {
-  BigEndian,
-  LittleEndian
+  BigEndian
 }

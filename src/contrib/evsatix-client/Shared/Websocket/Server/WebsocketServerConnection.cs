@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Web;
 using Shared.Base.Stream.Interfaces;
 using Shared.Debug;
 using Shared.Http.Header;
@@ -24,7 +25,7 @@ public class WebsocketServerConnection : WebsocketConnection
 
   /// <summary>
   /// Reads the upgrade request and answers it (blocking).
-  /// When <paramref name="authToken"/> is set, the client must send it as query "token=" or as "Authorization: Bearer".
+  /// When <paramref name="authToken"/> is set, the client must send it as query "token=".
   /// </summary>
   /// <returns>true when the websocket is open; false when the request was refused.</returns>
   public bool Start(string? authToken)
@@ -91,30 +92,9 @@ public class WebsocketServerConnection : WebsocketConnection
 
   private static bool HasToken(HttpRequest request, string authToken)
   {
-    var authorization = request.Headers.GetString("Authorization");
-    if (authorization != null && authorization == "Bearer " + authToken)
-    {
-      return true;
-    }
-
     var path = request.Path.Uri;
     var queryStart = path.IndexOf('?');
-    if (queryStart == -1)
-    {
-      return false;
-    }
-
-    foreach (var parameter in path[(queryStart + 1)..].Split('&'))
-    {
-      var separator = parameter.IndexOf('=');
-      if (separator != -1 && parameter[..separator] == "token" &&
-          Uri.UnescapeDataString(parameter[(separator + 1)..]) == authToken)
-      {
-        return true;
-      }
-    }
-
-    return false;
+    return queryStart != -1 && HttpUtility.ParseQueryString(path[(queryStart + 1)..])["token"] == authToken;
   }
 
   private bool Refuse(string response)

@@ -26,7 +26,7 @@ public class ControllerCoreApi
     /// <summary>
     /// Version of the controller API the client speaks (Accept: application/vnd.evsatix.peer-v&lt;N&gt;+json).
     /// </summary>
-    public const int DefaultApiVersion = 1;
+    private const int DefaultApiVersion = 1;
 
     private readonly object _lock = new();
     private readonly OverrideSrcIpProvider _overrideSrcIpProvider;

@@ -246,6 +246,12 @@ public class ControllerFetcher(IRestFetcher restFetcher) : IControllerFetcher
                 request.AccessToken = oidcProvider.AccessToken;
                 break;
             case CertificateProvider certificateProvider:
+                // The login handler signs before the login; a renewal signs here, with the PIN given for it.
+                if (certificateProvider.SignedData == null)
+                {
+                    certificateProvider.CreateSignedData(certificateProvider.RenewalPin);
+                }
+
                 request.SignedData = certificateProvider.SignedData;
                 break;
         }

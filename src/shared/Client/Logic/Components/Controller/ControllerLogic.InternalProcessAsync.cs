@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
@@ -13,11 +14,6 @@ namespace Shared.Client.Logic.Components.Controller
 {
     public partial class ControllerLogic
     {
-        /// <summary>
-        /// How long before its expiration the claims token is renewed, if no gateway asked for it before.
-        /// </summary>
-        private static readonly TimeSpan ClaimsTokenRenewalMargin = TimeSpan.FromMinutes(5);
-
         /// <summary>
         /// One pass of the state machine: connects, keeps the tokens and certificates fresh, uploads logs and
         /// updates the device claims, as far as each step is due.
@@ -103,10 +99,11 @@ namespace Shared.Client.Logic.Components.Controller
                     return;
             }
 
+            // The gateways announce the expiry in time; this catches a token that expired without them.
             var claimsTokenExpiration = _tokenProvider.ClaimsToken?.Info.ExpirationTime;
-            if (claimsTokenExpiration - ClaimsTokenRenewalMargin < DateTime.Now)
+            if (claimsTokenExpiration < DateTime.Now)
             {
-                Shared.Debug.Log.Info($"Claims token expires at {claimsTokenExpiration}. Renewing it.");
+                Shared.Debug.Log.Info($"Claims token expired at {claimsTokenExpiration}. Renewing it.");
                 UpdateOrRenewClaimsToken();
                 return;
             }
@@ -151,9 +148,9 @@ namespace Shared.Client.Logic.Components.Controller
 
                 await HandleLoginMfaAsync(error);
             }
-            catch (HttpUnauthorizedException)
+            catch (Exception e) when (e is HttpUnauthorizedException or CryptographicException)
             {
-                Shared.Debug.Log.Warn($"Authentication at '{_controllerUrl}' failed while updating the claims token.");
+                Shared.Debug.Log.Warn($"Authentication at '{_controllerUrl}' failed while updating the claims token: {e.Message}");
                 if (_identityProvider.RequireUiAction)
                 {
                     _tokenUpdateStatus = TokenUpdateStatus.TokenRenewalOngoing;

@@ -11,8 +11,8 @@ public class OtpAction : UserAction
     public OtpAction(string id,
         string message,
         RemedyProperties remedyProperties,
-        string groupId = null,
-        bool isRenewal = false)
+        string groupId,
+        bool isRenewal)
         : base(id, message, remedyProperties.DisplayName, groupId)
     {
         IsRenewal = isRenewal;

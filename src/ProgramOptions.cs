@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using Shared.Debug;
+
+namespace Shared.Client.App;
+
+/// <summary>
+/// The command line of the client. Folders default to <c>~/.evsatix/…</c>.
+/// </summary>
+public class ProgramOptions
+{
+    public const string Usage = """
+        Usage: Security [--headless] [--settings-dir DIR] [--secure-dir DIR] [--log-dir DIR] [--working-dir DIR]
+                        [--ui-port PORT] [--vpnd-address IP:PORT] [--log-level Dump|Trace|Debug|Info|Warn|Error|Fatal]
+          --headless       run as the headless service, configured through <working dir>/service.sock
+          --settings-dir   settings.json and headless.json        (default ~/.evsatix/settings)
+          --secure-dir     secure storage, one file per entry     (default ~/.evsatix/secure)
+          --log-dir        client.log or service.log              (default ~/.evsatix/logs)
+          --working-dir    folder of service.sock                 (default ~/.evsatix/run)
+          --ui-port        loopback port the UI connects to       (default 29000)
+          --vpnd-address   loopback TCP address of the VPN driver (default 127.0.0.1:29002)
+          --log-level      default Info
+        """;
+
+    public bool Headless { get; private set; }
+    public string SettingsDirectory { get; private set; }
+    public string SecureStorageDirectory { get; private set; }
+    public string LogDirectory { get; private set; }
+    public string WorkingDirectory { get; private set; }
+    public int UiPort { get; private set; } = 29000;
+    public IPEndPoint VpnDriverAddress { get; private set; } = new(IPAddress.Loopback, 29002);
+    public LogLevel LogLevel { get; private set; } = LogLevel.Info;
+
+    private ProgramOptions(string home)
+    {
+        SettingsDirectory = Path.Combine(home, "settings");
+        SecureStorageDirectory = Path.Combine(home, "secure");
+        LogDirectory = Path.Combine(home, "logs");
+        WorkingDirectory = Path.Combine(home, "run");
+    }
+
+    /// <exception cref="ArgumentException">An unknown option, or a missing or wrong value.</exception>
+    public static ProgramOptions Parse(IReadOnlyList<string> args)
+    {
+        var options = new ProgramOptions(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".evsatix"));
+        for (var i = 0; i < args.Count; i++)
+        {
+            var option = args[i];
+            string Value() => ++i < args.Count ? args[i] : throw new ArgumentException($"Option '{option}' needs a value.");
+            try
+            {
+                switch (option)
+                {
+                    case "--headless": options.Headless = true; break;
+                    case "--settings-dir": options.SettingsDirectory = Path.GetFullPath(Value()); break;
+                    case "--secure-dir": options.SecureStorageDirectory = Path.GetFullPath(Value()); break;
+                    case "--log-dir": options.LogDirectory = Path.GetFullPath(Value()); break;
+                    case "--working-dir": options.WorkingDirectory = Path.GetFullPath(Value()); break;
+                    case "--ui-port": options.UiPort = ushort.Parse(Value()); break;
+                    case "--vpnd-address": options.VpnDriverAddress = IPEndPoint.Parse(Value()); break;
+                    case "--log-level": options.LogLevel = Enum.Parse<LogLevel>(Value(), true); break;
+                    default: throw new ArgumentException($"Unknown option '{option}'.");
+                }
+            }
+            catch (Exception e) when (e is FormatException or OverflowException)
+            {
+                throw new ArgumentException($"Option '{option}': {e.Message}");
+            }
+        }
+
+        return options;
+    }
+}

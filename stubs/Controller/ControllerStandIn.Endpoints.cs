@@ -1,0 +1,444 @@
+// Stand-in for the product's controller, written from the client's callers: the REST endpoints that
+// ControllerFetcher calls (controller.md §8.3), the claims and entitlement tokens (§8.4) and the sessions.
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+
+namespace Stubs.Controller;
+
+public sealed partial class ControllerStandIn
+{
+    private const int ClockSkewSeconds = 300;
+
+    /// <summary>Session id → session. A claims token names its session ("sid"); logout forgets it.</summary>
+    private readonly ConcurrentDictionary<string, Session> _sessions = new();
+
+    /// <summary>On-boarding cookie → (lower-case username, device id).</summary>
+    private readonly ConcurrentDictionary<string, (string User, string DeviceId)> _onBoardingCookies = new();
+
+    /// <summary>Lower-case username → TOTP secret given at an OTP initialization.</summary>
+    private readonly ConcurrentDictionary<string, string> _otpSecrets = new();
+
+    private sealed class Session(string id, UserConfig user, IdentityProviderConfig provider, string deviceId)
+    {
+        public string Id { get; } = id;
+        public UserConfig User { get; } = user;
+        public IdentityProviderConfig Provider { get; } = provider;
+        public string DeviceId { get; } = deviceId;
+        public List<string> ClaimSuffixes { get; } = new();
+    }
+
+    // ---- certificates ----------------------------------------------------------------------------------------
+
+    private Reply GetCa() => Reply.Json(new JsonObject { ["certificate"] = _ca.Base64Der });
+
+    private Reply GetNextCa(HttpContext context)
+    {
+        RequireSession(context);
+        return _nextCa == null
+            ? Error(404, "no-next-ca", "No next CA is configured.")
+            : Reply.Json(new JsonObject { ["certificate"] = _nextCa.Base64Der });
+    }
+
+    private async Task<Reply> SignCertificateAsync(HttpContext context)
+    {
+        var session = RequireSession(context);
+        var publicKey = Str(await ReadJsonAsync(context), "publicKey");
+        if (string.IsNullOrEmpty(publicKey))
+        {
+            return Error(422, "invalid-public-key", "publicKey is missing.");
+        }
+
+        try
+        {
+            var certificate = _ca.SignPublicKey(publicKey, DistinguishedName(session), Config.CertificateLifetimeDays);
+            return Reply.Json(new JsonObject { ["certificate"] = certificate });
+        }
+        catch (Exception e) when (e is CryptographicException or ArgumentException or FormatException)
+        {
+            return Error(422, "invalid-public-key", $"publicKey is not a PEM SubjectPublicKeyInfo: {e.Message}");
+        }
+    }
+
+    // ---- identity providers and authentication ---------------------------------------------------------------
+
+    private Reply GetIdentityProviders()
+    {
+        var data = new JsonArray();
+        foreach (var provider in Config.IdentityProviders)
+        {
+            var item = new JsonObject
+            {
+                ["id"] = ProviderId(provider),
+                ["name"] = provider.Name,
+                ["displayName"] = provider.DisplayName ?? provider.Name,
+                ["type"] = provider.Type.ToString()
+            };
+            var idpBase = $"{BaseUrl.ToString().TrimEnd('/')}/idp/{Uri.EscapeDataString(provider.Name)}";
+            switch (provider.Type)
+            {
+                case ProviderType.Saml:
+                    item["redirectUrl"] = idpBase + "/saml";
+                    break;
+                case ProviderType.Oidc:
+                    item["authUrl"] = idpBase + "/oidc/authorize";
+                    item["tokenUrl"] = idpBase + "/oidc/token";
+                    item["clientId"] = provider.ClientId;
+                    item["scope"] = provider.Scope;
+                    break;
+                case ProviderType.Certificate:
+                    item["certificatePriorities"] = provider.CertificatePriorities?.DeepClone() ?? new JsonArray();
+                    break;
+            }
+
+            data.Add(item);
+        }
+
+        return Reply.Json(new JsonObject { ["data"] = data });
+    }
+
+    private async Task<Reply> AuthenticateAsync(HttpContext context)
+    {
+        var request = await ReadJsonAsync(context);
+        var (provider, user) = Login(request);
+        var deviceId = Str(request, "deviceId") ?? "";
+        var cookie = Str(request, "onBoardingCookie");
+        if (provider.OnBoardingOtp && !(cookie != null && _onBoardingCookies.TryGetValue(cookie, out var owner) &&
+                                        owner == (user.Username.ToLowerInvariant(), deviceId)))
+        {
+            throw Fail(412, "otp-required", "This device must be on-boarded with a one-time password.", new JsonObject
+            {
+                ["otpRequired"] = true,
+                ["otpMessage"] = "Enter the code of your authenticator app.",
+                ["username"] = user.Username
+            });
+        }
+
+        return Reply.Json(StartSession(user, provider, deviceId, null));
+    }
+
+    private async Task<Reply> InitializeOnBoardingOtpAsync(HttpContext context)
+    {
+        var (_, user) = Login(await ReadJsonAsync(context));
+        return Reply.Json(InitializeOtp(user));
+    }
+
+    private async Task<Reply> OnBoardWithOtpAsync(HttpContext context)
+    {
+        var request = await ReadJsonAsync(context);
+        var (provider, user) = Login(request);
+        CheckOtp(user, Str(request, "otp"));
+
+        var deviceId = Str(request, "deviceId") ?? "";
+        var cookie = System.Buffers.Text.Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+        _onBoardingCookies[cookie] = (user.Username.ToLowerInvariant(), deviceId);
+        return Reply.Json(StartSession(user, provider, deviceId, cookie));
+    }
+
+    private Reply Refresh(HttpContext context)
+    {
+        var session = RequireSession(context);
+        return Reply.Json(new JsonObject { ["claimsToken"] = CreateClaimsToken(session) });
+    }
+
+    private JsonObject StartSession(UserConfig user, IdentityProviderConfig provider, string deviceId, string? cookie)
+    {
+        var session = new Session(Guid.NewGuid().ToString(), user, provider, deviceId);
+        _sessions[session.Id] = session;
+
+        var response = new JsonObject
+        {
+            ["claimsToken"] = CreateClaimsToken(session),
+            ["onBoardingCookie"] = cookie,
+            ["passwordWarning"] = user.PasswordWarning?.DeepClone(),
+            ["onDemandClaims"] = Config.OnDemandClaims?.DeepClone() ?? new JsonArray(),
+            ["deviceScripts"] = new JsonArray(DeviceScripts().Select(file => (JsonNode)new JsonObject
+            {
+                ["name"] = Path.GetFileNameWithoutExtension(file),
+                ["filename"] = Path.GetFileName(file),
+                ["checksumSha256"] = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(file)))
+            }).ToArray()),
+            ["inactivityTimeoutMinutes"] = Config.InactivityTimeoutMinutes,
+            ["networkInactivityTimeoutEnabled"] = Config.NetworkInactivityTimeoutEnabled
+        };
+        return response;
+    }
+
+    // ---- OTP (on-boarding and remedies) ----------------------------------------------------------------------
+
+    private JsonObject InitializeOtp(UserConfig user)
+    {
+        if (GetOtpSecret(user.Username) != null)
+        {
+            return new JsonObject { ["type"] = "AlreadySeeded", ["inputType"] = "Numeric" };
+        }
+
+        var secret = _otpSecrets.GetOrAdd(user.Username.ToLowerInvariant(), _ => Totp.NewSecret());
+        return new JsonObject
+        {
+            ["type"] = "Secret",
+            ["secret"] = secret,
+            ["barcode"] = null,
+            ["otpAuthUrl"] = $"otpauth://totp/{Uri.EscapeDataString(Config.ProfileName)}:{Uri.EscapeDataString(user.Username)}" +
+                             $"?secret={secret}&issuer={Uri.EscapeDataString(Config.ProfileName)}",
+            ["inputType"] = "Numeric"
+        };
+    }
+
+    private void CheckOtp(UserConfig user, string? otp)
+    {
+        var secret = GetOtpSecret(user.Username)
+                     ?? throw Fail(401, "otp-not-initialized", "No OTP secret for this user; initialize the OTP first.");
+        if (!Totp.Check(secret, otp))
+        {
+            throw Fail(401, "invalid-otp", "Invalid one-time password.");
+        }
+    }
+
+    private async Task<Reply> InitializeRemedyOtpAsync(HttpContext context)
+    {
+        var session = RequireSession(context);
+        await ReadJsonAsync(context);
+        return Reply.Json(InitializeOtp(session.User));
+    }
+
+    private async Task<Reply> RemedyOtpAsync(HttpContext context)
+    {
+        var session = RequireSession(context);
+        var request = await ReadJsonAsync(context);
+        CheckOtp(session.User, Str(request, "otp"));
+        return AddClaimSuffix(session, Str(request, "claimSuffix"));
+    }
+
+    private async Task<Reply> RemedyPasswordAsync(HttpContext context)
+    {
+        var session = RequireSession(context);
+        var request = await ReadJsonAsync(context);
+        UserConfig user;
+        try
+        {
+            user = VerifyLogin(session.Provider, request, session.User.Username);
+        }
+        catch (ErrorReply)
+        {
+            throw Fail(401, "invalid-password", "The password (or sign-in) was not accepted.");
+        }
+
+        if (!ReferenceEquals(user, session.User))
+        {
+            throw Fail(401, "invalid-password", "Signed in as another user.");
+        }
+
+        return AddClaimSuffix(session, Str(request, "claimSuffix"));
+    }
+
+    /// <summary>The remedy is done: the session's claims tokens carry the suffix from now on.</summary>
+    private Reply AddClaimSuffix(Session session, string? claimSuffix)
+    {
+        if (!string.IsNullOrEmpty(claimSuffix))
+        {
+            lock (session.ClaimSuffixes)
+            {
+                if (!session.ClaimSuffixes.Contains(claimSuffix))
+                {
+                    session.ClaimSuffixes.Add(claimSuffix);
+                }
+            }
+        }
+
+        return Reply.Json(new JsonObject { ["claimsToken"] = CreateClaimsToken(session) });
+    }
+
+    // ---- authorization ---------------------------------------------------------------------------------------
+
+    private async Task<Reply> AuthorizeAsync(HttpContext context)
+    {
+        var session = RequireSession(context);
+        var request = await ReadJsonAsync(context);
+        if (Str(request, "untrustedClaimsToken") is { } deviceClaims)
+        {
+            LastDeviceClaims = Jwt.ReadUnverified(deviceClaims);
+        }
+
+        var userIndex = Config.Users.IndexOf(session.User);
+        var tokens = new JsonArray();
+        foreach (var site in Config.Sites.Where(site => session.User.Sites == null ||
+                                                        session.User.Sites.Contains(site.Name, StringComparer.OrdinalIgnoreCase)))
+        {
+            tokens.Add(CreateEntitlementToken(session, site, userIndex));
+        }
+
+        var response = new JsonObject
+        {
+            ["entitlementTokens"] = tokens,
+            ["claimsToken"] = null,
+            ["messageOfTheDay"] = Config.MessageOfTheDay,
+            ["ringfenceRules"] = new JsonArray()
+        };
+        foreach (var (key, value) in Config.AuthorizationExtras ?? new JsonObject())
+        {
+            response[key] = value?.DeepClone();
+        }
+
+        return Reply.Json(response);
+    }
+
+    // ---- device scripts, logs, logout ------------------------------------------------------------------------
+
+    private IEnumerable<string> DeviceScripts() =>
+        Config.DeviceScriptsFolder != null && Directory.Exists(Config.DeviceScriptsFolder)
+            ? Directory.GetFiles(Config.DeviceScriptsFolder).Order()
+            : [];
+
+    private async Task<Reply> DownloadScriptsAsync(HttpContext context)
+    {
+        RequireSession(context);
+        var names = ((await ReadJsonAsync(context))["names"] as JsonArray)?.Select(name => name?.ToString()).ToHashSet()
+                    ?? new HashSet<string?>();
+        var files = new JsonArray();
+        foreach (var file in DeviceScripts().Where(file => names.Contains(Path.GetFileNameWithoutExtension(file))))
+        {
+            files.Add(new JsonObject
+            {
+                ["name"] = Path.GetFileNameWithoutExtension(file),
+                ["filename"] = Path.GetFileName(file),
+                ["file"] = Convert.ToBase64String(File.ReadAllBytes(file))
+            });
+        }
+
+        return Reply.Json(files);
+    }
+
+    private async Task<Reply> UploadLogsAsync(HttpContext context)
+    {
+        var session = RequireSession(context);
+        if (!context.Request.HasFormContentType)
+        {
+            return Error(400, "bad-request", "Expected multipart/form-data with a part 'file'.");
+        }
+
+        var form = await context.Request.ReadFormAsync();
+        var file = form.Files["file"] ?? throw Fail(400, "bad-request", "The part 'file' is missing.");
+        Directory.CreateDirectory(LogsFolder);
+        var name = string.Join("_", new[]
+        {
+            DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff"), session.User.Username,
+            context.Request.Query["id"].ToString(), context.Request.Query["hostname"].ToString(), file.FileName
+        }.Select(part => string.Concat(part.Select(c => char.IsLetterOrDigit(c) || c is '.' or '-' ? c : '-'))));
+        await using (var output = File.Create(Path.Combine(LogsFolder, name)))
+        {
+            await file.CopyToAsync(output);
+        }
+
+        _log?.Invoke($"logs saved to {Path.Combine(LogsFolder, name)}");
+        return Reply.Empty();
+    }
+
+    private Reply Logout(HttpContext context)
+    {
+        _sessions.TryRemove(RequireSession(context).Id, out _);
+        return Reply.Empty();
+    }
+
+    // ---- tokens ----------------------------------------------------------------------------------------------
+
+    /// <summary>The session of the request's "Authorization: Bearer &lt;claims token&gt;"; else 401.</summary>
+    private Session RequireSession(HttpContext context)
+    {
+        var header = context.Request.Headers.Authorization.ToString();
+        if (!header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+        {
+            throw Fail(401, "claims-token-missing", "No claims token (Authorization: Bearer) was given.");
+        }
+
+        var payload = Jwt.Verify(header["Bearer ".Length..].Trim(), _tokenKey)
+                      ?? throw Fail(401, "claims-token-invalid", "The claims token is invalid or expired.");
+        return Str(payload, "sid") is { } sid && _sessions.TryGetValue(sid, out var session)
+            ? session
+            : throw Fail(401, "claims-token-unknown", "The claims token belongs to no session (logged out?).");
+    }
+
+    private static string DistinguishedName(Session session) =>
+        session.User.DistinguishedName ?? $"CN={session.User.Username},OU={session.Provider.Name}";
+
+    private string CreateClaimsToken(Session session)
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        JsonArray suffixes;
+        lock (session.ClaimSuffixes)
+        {
+            suffixes = new JsonArray(session.ClaimSuffixes.Select(suffix => (JsonNode)suffix).ToArray());
+        }
+
+        return Jwt.Sign(new JsonObject
+        {
+            ["jti"] = Guid.NewGuid().ToString(),
+            ["iss"] = BaseUrl.ToString(),
+            ["iat"] = now,
+            ["exp"] = now + Config.TokenLifetimeSeconds,
+            ["sid"] = session.Id,
+            ["username"] = session.User.Username,
+            ["distinguishedName"] = DistinguishedName(session),
+            ["providerName"] = session.Provider.Name,
+            ["providerType"] = session.Provider.Type.ToString(),
+            ["deviceId"] = session.DeviceId,
+            ["claimSuffixes"] = suffixes,
+            ["claims"] = session.User.Claims?.DeepClone() ?? new JsonObject()
+        }, _tokenKey);
+    }
+
+    private string CreateEntitlementToken(Session session, SiteConfig site, int userIndex)
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var lifetime = Config.EntitlementTokenLifetimeSeconds > 0 ? Config.EntitlementTokenLifetimeSeconds : Config.TokenLifetimeSeconds;
+        var siteId = site.Id ?? NameGuid("site:" + site.Name).ToString();
+        var siteInfo = new JsonObject
+        {
+            ["id"] = siteId,
+            ["name"] = site.Name,
+            ["description"] = site.Description,
+            ["spaKey"] = site.SpaKey,
+            ["spaKeyName"] = site.SpaKeyName,
+            ["routes"] = site.Routes == null ? null : new JsonArray(site.Routes.Select(r => (JsonNode)r).ToArray()),
+            ["excludedRoutes"] = site.ExcludedRoutes == null ? null : new JsonArray(site.ExcludedRoutes.Select(r => (JsonNode)r).ToArray()),
+            ["gateways"] = new JsonArray(site.Gateways.Select(gateway => (JsonNode)new JsonObject
+            {
+                ["name"] = gateway.Name,
+                ["host"] = gateway.Host,
+                ["vpnProtocol"] = (int)gateway.VpnProtocol,
+                ["weight"] = gateway.Weight
+            }).ToArray()),
+            ["connectionBrokers"] = site.ConnectionBrokers?.DeepClone() ?? new JsonArray(),
+            ["entitlementBasedRouting"] = site.EntitlementBasedRouting,
+            ["apiVersion"] = site.ApiVersion
+        };
+        var entitlements = site.Entitlements?.DeepClone() ?? new JsonArray(new JsonObject
+        {
+            ["id"] = NameGuid("entitlement:" + site.Name).ToString(),
+            ["name"] = $"{site.Name} access",
+            ["primarySite"] = site.Name,
+            ["policyNames"] = new JsonArray("Stand-in policy"),
+            ["appShortcuts"] = new JsonArray()
+        });
+
+        return Jwt.Sign(new JsonObject
+        {
+            ["jti"] = Guid.NewGuid().ToString(),
+            ["iss"] = BaseUrl.ToString(),
+            ["iat"] = now,
+            ["exp"] = now + lifetime,
+            ["sid"] = session.Id,
+            ["username"] = session.User.Username,
+            ["distinguishedName"] = DistinguishedName(session),
+            ["allocatedIpv4"] = session.User.AllocatedIpv4 ?? site.Ipv4Prefix + (userIndex + 10),
+            ["allocatedIpv6"] = session.User.AllocatedIpv6,
+            ["site"] = siteInfo,
+            ["entitlements"] = entitlements
+        }, _tokenKey, Config.CompressEntitlementTokens);
+    }
+
+    private static Guid ProviderId(IdentityProviderConfig provider) => provider.Id ?? NameGuid("idp:" + provider.Name);
+
+    /// <summary>A GUID that stays the same for the same name across runs.</summary>
+    private static Guid NameGuid(string name) => new(MD5.HashData(System.Text.Encoding.UTF8.GetBytes(name)));
+}

@@ -1,0 +1,296 @@
+// Stand-in for the product's controller, written from the client's callers (ControllerFetcher's endpoint table,
+// TokenParser, UrlFormatter, SslProvider, the identity providers). Plain HTTP/1.1 on 127.0.0.1, JSON bodies with
+// Content-Length, in-memory state only. Start it in-process with ControllerStandIn.Start(port, config) or as a
+// program (Program.cs). This file: start/stop, the public API for tests, request dispatch and replies.
+using System.Collections.Concurrent;
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+
+namespace Stubs.Controller;
+
+public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
+{
+    private readonly WebApplication _app;
+    private readonly Action<string>? _log;
+    private readonly byte[] _tokenKey = RandomNumberGenerator.GetBytes(32);
+    private readonly List<X509Certificate2> _trustedCas = new();
+    private readonly ConcurrentQueue<string> _requests = new();
+    private CertificateAuthority _ca;
+    private CertificateAuthority? _nextCa;
+
+    private ControllerStandIn(int port, StandInConfig config, Action<string>? log)
+    {
+        Config = config.WithDefaults();
+        _log = log;
+        _ca = CertificateAuthority.Create("Stand-in Controller CA");
+        _nextCa = Config.NextCa ? CertificateAuthority.Create("Stand-in Controller Next CA") : null;
+        _trustedCas.AddRange(Config.TrustedCaFiles.Select(file => X509Certificate2.CreateFromPem(File.ReadAllText(file))));
+        LogsFolder = Config.LogsFolder ?? Path.Combine(Path.GetTempPath(), "controller-stand-in-logs");
+
+        var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions
+        {
+            ApplicationName = typeof(ControllerStandIn).Assembly.GetName().Name,
+            ContentRootPath = AppContext.BaseDirectory
+        });
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(options =>
+        {
+            options.Listen(IPAddress.Loopback, port, listen => listen.Protocols = HttpProtocols.Http1);
+            options.Limits.MaxRequestBodySize = null;
+        });
+        _app = builder.Build();
+        _app.Run(DispatchAsync);
+    }
+
+    /// <summary>The configuration in use, defaults filled in.</summary>
+    public StandInConfig Config { get; }
+
+    /// <summary>The bound port (the one asked for, or the one the system chose for port 0).</summary>
+    public int Port { get; private set; }
+
+    /// <summary>http://127.0.0.1:&lt;port&gt; — the controller URL the client derives from the profile link.</summary>
+    public Uri BaseUrl { get; private set; } = null!;
+
+    /// <summary>The profile link for the first identity provider of the configuration.</summary>
+    public string ProfileLink => GetProfileLink();
+
+    /// <summary>The CA served by GET /certificate/ca, with its private key.</summary>
+    public X509Certificate2 CaCertificate => _ca.Certificate;
+
+    /// <summary>Lower-case hex SHA-256 of the CA's DER, as the profile link carries it.</summary>
+    public string CaFingerprint => _ca.Fingerprint;
+
+    /// <summary>The CA served by GET /certificate/ca/next; null when none (then that answers 404).</summary>
+    public X509Certificate2? NextCaCertificate => _nextCa?.Certificate;
+
+    /// <summary>HMAC-SHA256 key of every token the stand-in signs (claims, entitlement, OIDC id tokens).</summary>
+    public byte[] TokenKey => _tokenKey;
+
+    /// <summary>Where POST /logs saves the uploads.</summary>
+    public string LogsFolder { get; }
+
+    /// <summary>Every request served so far, as "METHOD /path STATUS".</summary>
+    public IReadOnlyList<string> Requests => _requests.ToArray();
+
+    /// <summary>Sessions (claims tokens) not logged out.</summary>
+    public int SessionCount => _sessions.Count;
+
+    /// <summary>The payload of the last device claims token the client sent with /authorization.</summary>
+    public JsonObject? LastDeviceClaims { get; private set; }
+
+    /// <summary>Starts serving on 127.0.0.1:<paramref name="port"/> (0: a free port); <paramref name="log"/> gets one line per request.</summary>
+    public static ControllerStandIn Start(int port = 0, StandInConfig? config = null, Action<string>? log = null)
+    {
+        var standIn = new ControllerStandIn(port, config ?? new StandInConfig(), log);
+        standIn._app.StartAsync().GetAwaiter().GetResult();
+        var address = standIn._app.Services.GetRequiredService<IServer>().Features
+            .Get<IServerAddressesFeature>()!.Addresses.First();
+        standIn.Port = new Uri(address).Port;
+        standIn.BaseUrl = new Uri($"http://127.0.0.1:{standIn.Port}");
+        return standIn;
+    }
+
+    /// <summary>As <see cref="Start(int, StandInConfig?, Action{string}?)"/> with the configuration of a JSON file (null: built-in defaults).</summary>
+    public static ControllerStandIn StartFromFile(int port, string? configPath, Action<string>? log = null) =>
+        Start(port, configPath == null ? null : StandInConfig.Load(configPath), log);
+
+    /// <summary>
+    /// <c>http://127.0.0.1:&lt;port&gt;/&lt;base64url JSON&gt;</c> with profileName, identityProviderName,
+    /// caFingerprint (and nextCaFingerprint when there is a next CA), as UrlFormatter reads it.
+    /// </summary>
+    public string GetProfileLink(string? identityProviderName = null, string? profileName = null)
+    {
+        var json = new JsonObject
+        {
+            ["profileName"] = profileName ?? Config.ProfileName,
+            ["identityProviderName"] = identityProviderName ?? Config.IdentityProviders[0].Name,
+            ["caFingerprint"] = CaFingerprint
+        };
+        if (_nextCa != null)
+        {
+            json["nextCaFingerprint"] = _nextCa.Fingerprint;
+        }
+
+        return $"{BaseUrl.ToString().TrimEnd('/')}/{System.Buffers.Text.Base64Url.EncodeToString(Encoding.UTF8.GetBytes(json.ToJsonString()))}";
+    }
+
+    /// <summary>The TOTP secret (Base32) of a user: from the configuration or given at the OTP initialization.</summary>
+    public string? GetOtpSecret(string username) => _otpSecrets.GetValueOrDefault(username.ToLowerInvariant())
+                                                     ?? FindUser(username)?.OtpSecret;
+
+    /// <summary>The next CA becomes the CA (the client then finds its pinned CA replaced).</summary>
+    public void RotateCa()
+    {
+        _ca = _nextCa ?? throw new InvalidOperationException("There is no next CA to rotate to.");
+        _nextCa = null;
+    }
+
+    public void Dispose() => DisposeAsync().AsTask().GetAwaiter().GetResult();
+
+    public async ValueTask DisposeAsync()
+    {
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+    }
+
+    // ---- dispatch --------------------------------------------------------------------------------------------
+
+    private async Task DispatchAsync(HttpContext context)
+    {
+        var request = context.Request;
+        var path = request.Path.Value ?? "/";
+        Reply reply;
+        try
+        {
+            reply = CheckApiVersion(request, path) ?? await RouteAsync(context, request.Method, path);
+        }
+        catch (ErrorReply error)
+        {
+            reply = error.Reply;
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _log?.Invoke($"{request.Method} {path} failed: {e}");
+            reply = Error(500, "internal-error", $"The stand-in failed: {e.Message}");
+        }
+
+        _requests.Enqueue($"{request.Method} {path} {reply.Status}");
+        _log?.Invoke($"{request.Method} {path} -> {reply.Status}");
+
+        var response = context.Response;
+        response.StatusCode = reply.Status;
+        if (reply.ContentType != null)
+        {
+            response.ContentType = reply.ContentType;
+        }
+
+        if (reply.Location != null)
+        {
+            response.Headers.Location = reply.Location;
+        }
+
+        response.ContentLength = reply.Body.Length;
+        await response.Body.WriteAsync(reply.Body);
+    }
+
+    private Task<Reply> RouteAsync(HttpContext context, string method, string path)
+    {
+        switch (method, path)
+        {
+            case ("GET", "/certificate/ca"): return Done(GetCa());
+            case ("GET", "/certificate/ca/next"): return Done(GetNextCa(context));
+            case ("POST", "/certificate/sign"): return SignCertificateAsync(context);
+            case ("GET", "/identity-providers/names"): return Done(GetIdentityProviders());
+            case ("POST", "/authentication"): return AuthenticateAsync(context);
+            case ("POST", "/authentication/otp/initialize"): return InitializeOnBoardingOtpAsync(context);
+            case ("POST", "/authentication/otp"): return OnBoardWithOtpAsync(context);
+            case ("POST", "/authentication/refresh"): return Done(Refresh(context));
+            case ("POST", "/authorization"): return AuthorizeAsync(context);
+            case ("POST", "/claims-token/otp/initialize"): return InitializeRemedyOtpAsync(context);
+            case ("POST", "/claims-token/otp"): return RemedyOtpAsync(context);
+            case ("POST", "/claims-token/password"): return RemedyPasswordAsync(context);
+            case ("POST", "/device-scripts/download"): return DownloadScriptsAsync(context);
+            case ("POST", "/logs"): return UploadLogsAsync(context);
+            case ("POST", "/logout"): return Done(Logout(context));
+        }
+
+        var segments = path.Trim('/').Split('/');
+        if (segments is ["idp", var name, ..])
+        {
+            var provider = Config.IdentityProviders.Find(p => p.Name.Equals(Uri.UnescapeDataString(name), StringComparison.OrdinalIgnoreCase));
+            switch (method, provider?.Type, segments.Length > 2 ? string.Join('/', segments[2..]) : "")
+            {
+                case ("GET", ProviderType.Saml, "saml"): return Done(SamlLoginPage(context, provider!));
+                case ("GET", ProviderType.Oidc, "oidc/authorize"): return Done(OidcAuthorize(context, provider!));
+                case ("POST", ProviderType.Oidc, "oidc/token"): return OidcTokenAsync(context, provider!);
+            }
+        }
+
+        return Done(Error(404, "not-found", $"The stand-in controller does not serve {method} {path}."));
+    }
+
+    private Reply? CheckApiVersion(HttpRequest request, string path)
+    {
+        var match = Regex.Match(request.Headers.Accept.ToString(), @"peer-v(\d+)\+json");
+        if (!match.Success || path.StartsWith("/idp/", StringComparison.Ordinal) ||
+            int.Parse(match.Groups[1].Value) is var version && version >= Config.MinApiVersion && version <= Config.MaxApiVersion)
+        {
+            return null;
+        }
+
+        return Reply.Json(new JsonObject
+        {
+            ["id"] = "api-version-incompatible",
+            ["message"] = $"API version {match.Groups[1].Value} is not supported.",
+            ["minSupportedVersion"] = Config.MinApiVersion,
+            ["maxSupportedVersion"] = Config.MaxApiVersion
+        }, 406);
+    }
+
+    private static Task<Reply> Done(Reply reply) => Task.FromResult(reply);
+
+    /// <summary>The error body the client reads (RestErrorContract, OnBoardingRestErrorContract).</summary>
+    private static Reply Error(int status, string id, string message, JsonObject? extra = null)
+    {
+        var body = new JsonObject { ["id"] = id, ["message"] = message };
+        foreach (var (key, value) in extra ?? new JsonObject())
+        {
+            body[key] = value?.DeepClone();
+        }
+
+        return Reply.Json(body, status);
+    }
+
+    private static ErrorReply Fail(int status, string id, string message, JsonObject? extra = null) =>
+        new(Error(status, id, message, extra));
+
+    private static async Task<JsonObject> ReadJsonAsync(HttpContext context)
+    {
+        using var reader = new StreamReader(context.Request.Body, Encoding.UTF8);
+        var text = await reader.ReadToEndAsync();
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            return new JsonObject();
+        }
+
+        try
+        {
+            return JsonNode.Parse(text) as JsonObject ?? throw Fail(400, "bad-request", "Expected a JSON object.");
+        }
+        catch (System.Text.Json.JsonException e)
+        {
+            throw Fail(400, "bad-request", $"Invalid JSON: {e.Message}");
+        }
+    }
+
+    private static string? Str(JsonNode? node, string name) =>
+        node is JsonObject obj && obj[name] is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
+
+    private sealed record Reply(int Status, byte[] Body, string? ContentType, string? Location = null)
+    {
+        public static Reply Json(JsonNode? body, int status = 200) =>
+            new(status, Encoding.UTF8.GetBytes(body?.ToJsonString(RelaxedJson) ?? "null"), "application/json; charset=utf-8");
+
+        private static readonly System.Text.Json.JsonSerializerOptions RelaxedJson =
+            new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+        public static Reply Empty(int status = 200) => new(status, [], null);
+
+        public static Reply Html(string html, int status = 200) =>
+            new(status, Encoding.UTF8.GetBytes(html), "text/html; charset=utf-8");
+
+        public static Reply Redirect(string location) => new(302, [], null, location);
+    }
+
+    private sealed class ErrorReply(Reply reply) : Exception($"HTTP {reply.Status}")
+    {
+        public Reply Reply { get; } = reply;
+    }
+}

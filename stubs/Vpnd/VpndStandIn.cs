@@ -1,0 +1,514 @@
+// Stand-in for the VPN driver service ("vpnd") and the gateways' control channel, written from the client's callers
+// (VpnDriverCommunication, VpnRpc, VpnDriverRpcService, VpnDriverControlChannel, ControlChannelClient) and
+// gateway.md §8(a), §8(b), §8(d): newline-delimited JSON-RPC 2.0 on a loopback TCP port, one client at a time (a new
+// connection replaces the old one; a closed connection drops every deployed site).
+//
+// THE TUNNEL ITSELF IS A DEVICE AND IS NOT BUILT HERE. "Connecting" a site only picks its highest-weight gateway that
+// has not been dropped by a "disconnect" and reports the site "pending", then "up" (nat-mode "direct"); no packet is
+// carried, no gateway is contacted. The gateway's control channel is played here: the client's JSON-RPC requests
+// arrive inside "send-to" and are answered inside "send-to" (login / update-tokens / unreachable-sites).
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Vpnd;
+
+public sealed class VpndStandIn : IDisposable
+{
+    public const int DefaultPort = 29002;
+
+    private const string ConfigId = "staticid";
+    private const int ConnectionClosed = 12; // VpnErrorCode.ConnectionClosed: a site with no gateway left
+
+    private readonly TcpListener _listener;
+    private readonly Action<string> _log;
+    private readonly CancellationTokenSource _stop = new();
+    private readonly object _lock = new();
+    private readonly Dictionary<string, SiteEntry> _sites = new();
+    private TcpClient? _client;
+    private StreamWriter? _writer;
+    private int _nextRequestId;
+
+    private VpndStandIn(TcpListener listener, Action<string>? log)
+    {
+        _listener = listener;
+        _log = log ?? (_ => { });
+    }
+
+    /// <summary>Listens on 127.0.0.1:<paramref name="port"/> (0: any free port, see <see cref="Port"/>).</summary>
+    /// <param name="log">Receives one line per message in ("&lt;-") and out ("-&gt;") and per connection change.</param>
+    public static VpndStandIn Start(int port = DefaultPort, Action<string>? log = null)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        var vpnd = new VpndStandIn(listener, log);
+        _ = Task.Run(vpnd.AcceptLoopAsync);
+        return vpnd;
+    }
+
+    /// <summary>The bound port.</summary>
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    public bool ClientConnected
+    {
+        get { lock (_lock) return _writer != null; }
+    }
+
+    /// <summary>The deployed sites of the current connection, by site name.</summary>
+    public IReadOnlyDictionary<string, VpndSite> Sites
+    {
+        get { lock (_lock) return _sites.Values.ToDictionary(s => s.Name, s => s.Snapshot()); }
+    }
+
+    /// <summary>Raised (site, gateway) when the client's "login" on a site's gateway is answered true.</summary>
+    public event Action<string, string>? LoginSucceeded;
+
+    /// <summary>Raised (site, method, code) when "login" or "update-tokens" is answered with an error.</summary>
+    public event Action<string, string, GatewayErrorCode>? TokensRejected;
+
+    /// <summary>Completes true once the site's gateway login has succeeded, false after the timeout.</summary>
+    public async Task<bool> WaitForLoginAsync(string site, TimeSpan timeout)
+    {
+        var end = DateTime.UtcNow + timeout;
+        while (!(Sites.TryGetValue(site, out var s) && s.LoggedIn))
+        {
+            if (DateTime.UtcNow >= end)
+            {
+                return false;
+            }
+            await Task.Delay(50);
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Sends a gateway → client JSON-RPC request (e.g. "display-message" {message, actionIdentifier},
+    /// "token-revocation" {id, reason, timeLeft}, "session-removed" {reason}) inside "send-to" for a deployed site.
+    /// The client's response comes back inside "send-to" and is only logged. False when there is no such site or client.
+    /// </summary>
+    public bool SendGatewayRequest(string site, string method, object? parameters)
+    {
+        lock (_lock)
+        {
+            if (!_sites.ContainsKey(site))
+            {
+                return false;
+            }
+        }
+
+        var request = new JsonObject
+        {
+            ["jsonrpc"] = "2.0",
+            ["id"] = $"gw-{Interlocked.Increment(ref _nextRequestId)}",
+            ["method"] = method,
+            ["params"] = JsonSerializer.SerializeToNode(parameters)
+        };
+        return Notify("send-to", new JsonObject { ["id"] = ConfigId, ["site-id"] = site, ["message"] = request });
+    }
+
+    public void Dispose()
+    {
+        _stop.Cancel();
+        _listener.Stop();
+        lock (_lock)
+        {
+            _client?.Dispose();
+            _client = null;
+            _writer = null;
+            _sites.Clear();
+        }
+    }
+
+    private async Task AcceptLoopAsync()
+    {
+        while (!_stop.IsCancellationRequested)
+        {
+            TcpClient client;
+            try
+            {
+                client = await _listener.AcceptTcpClientAsync(_stop.Token);
+            }
+            catch (Exception e) when (e is OperationCanceledException or SocketException or ObjectDisposedException)
+            {
+                return;
+            }
+
+            lock (_lock)
+            {
+                _client?.Dispose(); // one client at a time: the newest wins
+                _client = client;
+                _writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+                _sites.Clear();
+            }
+            _log("client connected");
+            _ = Task.Run(() => ServeAsync(client));
+        }
+    }
+
+    private async Task ServeAsync(TcpClient client)
+    {
+        try
+        {
+            using var reader = new StreamReader(client.GetStream(), new UTF8Encoding(false));
+            while (await reader.ReadLineAsync(_stop.Token) is { } line)
+            {
+                if (line.Trim().Length == 0)
+                {
+                    continue;
+                }
+
+                _log("<- " + line);
+                try
+                {
+                    Handle(JsonNode.Parse(line) as JsonObject ?? throw new JsonException("not an object"));
+                }
+                catch (Exception e) when (e is JsonException or InvalidOperationException or FormatException)
+                {
+                    _log($"bad message: {e.Message}");
+                }
+            }
+        }
+        catch (Exception e) when (e is IOException or OperationCanceledException or ObjectDisposedException)
+        {
+        }
+        finally
+        {
+            lock (_lock)
+            {
+                if (_client == client)
+                {
+                    _client = null;
+                    _writer = null;
+                    _sites.Clear();
+                }
+            }
+            client.Dispose();
+            _log("client disconnected");
+        }
+    }
+
+    private void Handle(JsonObject message)
+    {
+        var id = message["id"]?.DeepClone();
+        var parameters = message["params"];
+        switch (GatewayTokenCheck.Text(message["method"]))
+        {
+            case "hello":
+                PushStatus();
+                break;
+            case "setloglevel":
+                Reply(id, 0);
+                break;
+            case "deploy":
+                Deploy(id, parameters as JsonObject);
+                break;
+            case "undeploy":
+                lock (_lock) _sites.Clear();
+                PushStatus();
+                break;
+            case "disconnect":
+                Disconnect(GatewayTokenCheck.Text(parameters?["site-id"]), GatewayTokenCheck.Text(parameters?["gw-id"]));
+                break;
+            case "send-to":
+                ControlChannel(GatewayTokenCheck.Text(parameters?["site-id"]), parameters?["message"] as JsonObject);
+                break;
+            case "log-extra-info":
+                Reply(id, true);
+                break;
+            case null:
+                break; // a response to something sent here
+            case var other:
+                ReplyError(id, -32601, $"Method not found: {other}");
+                break;
+        }
+    }
+
+    private void Deploy(JsonNode? id, JsonObject? config)
+    {
+        if (config?["sites"] is not JsonArray siteArray)
+        {
+            ReplyError(id, -32602, "deploy: a SiteConfig with \"sites\" is expected");
+            return;
+        }
+
+        List<SiteEntry> entries;
+        try
+        {
+            entries = siteArray.OfType<JsonObject>().Select(site => new SiteEntry(site)).ToList();
+        }
+        catch (FormatException e)
+        {
+            ReplyError(id, -32602, $"deploy: {e.Message}");
+            return;
+        }
+
+        var connecting = new List<SiteEntry>();
+        lock (_lock)
+        {
+            var old = new Dictionary<string, SiteEntry>(_sites);
+            _sites.Clear();
+            foreach (var entry in entries)
+            {
+                // A site whose gateway is still offered keeps its "tunnel" (and its gateway login).
+                if (old.TryGetValue(entry.Name, out var previous) && previous.Gateway is { } gateway &&
+                    previous.Status != "disconnected" && entry.Gateways.Any(g => g.Id == gateway))
+                {
+                    entry.ContinueFrom(previous);
+                }
+                else
+                {
+                    entry.Connect();
+                    connecting.Add(entry);
+                }
+                _sites[entry.Name] = entry;
+            }
+        }
+
+        Reply(id, true);
+        PushStatus();
+        if (connecting.Count > 0)
+        {
+            lock (_lock) connecting.Where(s => s.Status == "pending").ToList().ForEach(s => s.Status = "up");
+            PushStatus();
+        }
+    }
+
+    /// <summary>Drops the site's tunnel to that gateway and moves it to the best gateway left, if any.</summary>
+    private void Disconnect(string? site, string? gateway)
+    {
+        SiteEntry? entry;
+        lock (_lock)
+        {
+            if (site == null || !_sites.TryGetValue(site, out entry))
+            {
+                return;
+            }
+            if (gateway != null)
+            {
+                entry.Dropped.Add(gateway);
+            }
+            if (entry.Gateway != gateway && entry.Status != "disconnected")
+            {
+                return; // the site is already on another gateway
+            }
+            entry.Connect();
+        }
+
+        PushStatus();
+        if (entry.Status == "pending")
+        {
+            lock (_lock) entry.Status = "up";
+            PushStatus();
+        }
+    }
+
+    /// <summary>Plays the site's gateway: answers the client's control channel requests inside "send-to".</summary>
+    private void ControlChannel(string? site, JsonObject? request)
+    {
+        if (site == null || request == null)
+        {
+            return;
+        }
+
+        string? gateway;
+        lock (_lock)
+        {
+            gateway = _sites.TryGetValue(site, out var entry) && entry.Status != "disconnected" ? entry.Gateway : null;
+        }
+        if (gateway == null)
+        {
+            Notify("send-to-error", new JsonObject { ["id"] = ConfigId, ["siteId"] = site });
+            return;
+        }
+
+        var method = GatewayTokenCheck.Text(request["method"]);
+        var id = request["id"]?.DeepClone();
+        if (method == null || id == null)
+        {
+            return; // the client's response to a gateway request, or a notification: nothing to answer
+        }
+
+        GatewayErrorCode? error = null;
+        switch (method)
+        {
+            case "login":
+                error = GatewayTokenCheck.Check(request["params"], site, login: true);
+                break;
+            case "update-tokens":
+                error = LoggedIn(site, gateway)
+                    ? GatewayTokenCheck.Check(request["params"], site, login: false)
+                    : GatewayErrorCode.NoSession;
+                break;
+            case "unreachable-sites":
+                break;
+            default:
+                SendToSite(site, new JsonObject
+                {
+                    ["jsonrpc"] = "2.0", ["id"] = id,
+                    ["error"] = new JsonObject { ["code"] = -32601, ["message"] = $"Method not found: {method}" }
+                });
+                return;
+        }
+
+        if (method == "login" && error == null)
+        {
+            lock (_lock)
+            {
+                if (_sites.TryGetValue(site, out var entry) && entry.Gateway == gateway)
+                {
+                    entry.LoggedIn = true;
+                }
+            }
+        }
+
+        SendToSite(site, error is { } code
+            ? new JsonObject
+            {
+                ["jsonrpc"] = "2.0", ["id"] = id,
+                ["error"] = new JsonObject { ["code"] = (int)code, ["message"] = code.ToString() }
+            }
+            : new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["result"] = true });
+
+        if (error is { } rejected)
+        {
+            TokensRejected?.Invoke(site, method, rejected);
+        }
+        else if (method == "login")
+        {
+            LoginSucceeded?.Invoke(site, gateway);
+        }
+    }
+
+    private bool LoggedIn(string site, string gateway)
+    {
+        lock (_lock) return _sites.TryGetValue(site, out var entry) && entry.Gateway == gateway && entry.LoggedIn;
+    }
+
+    private void SendToSite(string site, JsonObject message) =>
+        Notify("send-to", new JsonObject { ["id"] = ConfigId, ["site-id"] = site, ["message"] = message });
+
+    private void PushStatus()
+    {
+        JsonObject parameters;
+        lock (_lock)
+        {
+            var sites = new JsonObject();
+            foreach (var site in _sites.Values)
+            {
+                sites[site.Name] = new JsonObject
+                {
+                    ["status"] = site.Status,
+                    ["gw-id"] = site.Gateway,
+                    ["host"] = site.Host,
+                    ["error"] = site.Status == "disconnected" && site.Gateway != null ? ConnectionClosed : 0,
+                    ["nat-mode"] = site.Status == "disconnected" ? null : "direct"
+                };
+            }
+
+            var first = _sites.Values.FirstOrDefault(s => s.Status != "disconnected");
+            parameters = new JsonObject
+            {
+                ["id"] = ConfigId, ["sites"] = sites, ["ip4"] = first?.Ip4, ["ip6"] = first?.Ip6
+            };
+        }
+        Notify("status", parameters);
+    }
+
+    private void Reply(JsonNode? id, JsonNode? result)
+    {
+        if (id != null)
+        {
+            Send(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["result"] = result });
+        }
+    }
+
+    private void ReplyError(JsonNode? id, int code, string message)
+    {
+        if (id != null)
+        {
+            Send(new JsonObject
+            {
+                ["jsonrpc"] = "2.0", ["id"] = id, ["error"] = new JsonObject { ["code"] = code, ["message"] = message }
+            });
+        }
+    }
+
+    /// <summary>
+    /// Sends any vpnd → client notification, e.g. "error" {code, message} (VpnErrorCode 5 BadClientCertificate makes
+    /// the client renew its VPN certificate), "pause", "resume", "network-idle-status" {idle}, "send-to-error"
+    /// {id, siteId}. False when no client is connected.
+    /// </summary>
+    public bool Notify(string method, JsonObject? parameters = null) =>
+        Send(parameters == null
+            ? new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method }
+            : new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters });
+
+    private bool Send(JsonObject message)
+    {
+        var line = message.ToJsonString();
+        lock (_lock)
+        {
+            if (_writer == null)
+            {
+                return false;
+            }
+            try
+            {
+                _writer.WriteLine(line);
+            }
+            catch (Exception e) when (e is IOException or ObjectDisposedException)
+            {
+                return false;
+            }
+        }
+        _log("-> " + line);
+        return true;
+    }
+
+    private sealed class SiteEntry
+    {
+        public SiteEntry(JsonObject site)
+        {
+            Name = GatewayTokenCheck.Text(site["name"]) ?? throw new FormatException("a site without \"name\"");
+            Ip4 = GatewayTokenCheck.Text(site["allocated-ipv4"]);
+            Ip6 = GatewayTokenCheck.Text(site["allocated-ipv6"]);
+            Gateways = (site["gateways"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
+                .Select(g => (Id: GatewayTokenCheck.Text(g["id"]) ?? "", Address: GatewayTokenCheck.Text(g["address"]),
+                    Weight: g["weight"] is JsonValue w && w.TryGetValue<int>(out var weight) ? weight : 0))
+                .ToList();
+        }
+
+        public string Name { get; }
+        public string? Ip4 { get; }
+        public string? Ip6 { get; }
+        public List<(string Id, string? Address, int Weight)> Gateways { get; }
+        public HashSet<string> Dropped { get; private set; } = new();
+        public string Status { get; set; } = "disconnected";
+        public string? Gateway { get; private set; }
+        public string? Host { get; private set; }
+        public bool LoggedIn { get; set; }
+
+        /// <summary>Picks the highest-weight gateway not dropped: "pending" on it, or "disconnected" if none is left.</summary>
+        public void Connect()
+        {
+            LoggedIn = false;
+            var candidates = Gateways.Where(g => !Dropped.Contains(g.Id)).OrderByDescending(g => g.Weight).ToList();
+            if (candidates.Count == 0)
+            {
+                Status = "disconnected";
+                return;
+            }
+            (Gateway, Host, Status) = (candidates[0].Id, candidates[0].Address, "pending");
+        }
+
+        public void ContinueFrom(SiteEntry previous)
+        {
+            (Gateway, Status, LoggedIn, Dropped) = (previous.Gateway, previous.Status, previous.LoggedIn, previous.Dropped);
+            Host = Gateways.First(g => g.Id == Gateway).Address;
+        }
+
+        public VpndSite Snapshot() => new(Name, Status, Gateway, Ip4, LoggedIn);
+    }
+}

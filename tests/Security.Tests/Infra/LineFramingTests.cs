@@ -1,0 +1,50 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Shared.Base.Stream;
+using Shared.Communication.Rpc.Factory;
+using Shared.Ssl;
+using Xunit;
+
+namespace Security.Tests.Infra;
+
+public class LineFramingTests
+{
+    [Fact]
+    public void MessagesSplitAndJoinedOverTcpComeOutOnePerLine()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var sender = new SocketCommunication(client, 5, "sender");
+        using var reader = new TextLineStreamToMessageCommunication(new SocketCommunication(listener.AcceptSocket(), 5, "reader"));
+
+        sender.Send(Encoding.UTF8.GetBytes("{\"a\":1}\n{\"b\""));
+        Assert.Equal("{\"a\":1}", reader.ReadMessage());
+        sender.Send(Encoding.UTF8.GetBytes(":2}\n"));
+        Assert.Equal("{\"b\":2}", reader.ReadMessage());
+    }
+
+    public class Calculator
+    {
+        public int Add(int a, int b) => a + b;
+    }
+
+    [Fact]
+    public async Task JsonRpcRequestAndResultTravelAsLinesOverTcp()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var service = JsonRpcFactory.CreateJsonRpc(
+            new TextLineStreamToMessageCommunication(new SocketCommunication(listener.AcceptSocket(), 5, "service")), "service", new Calculator());
+        using var caller = JsonRpcFactory.CreateJsonRpc(
+            new TextLineStreamToMessageCommunication(new SocketCommunication(client, 5, "caller")), "caller");
+        service.StartListening();
+        caller.StartListening();
+
+        Assert.Equal(5, await caller.InvokeAsync<int>("Add", 2, 3).WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+}
