@@ -62,9 +62,10 @@ public class FileSettingsManager : ISettingsManager
         set => Set(nameof(HasPendingVersionUpdate), value);
     }
 
+    // The headless service has no user to ask: its administrator configures it.
     public bool HasUserApproval
     {
-        get => Get<bool>(nameof(HasUserApproval));
+        get => IsService || Get<bool>(nameof(HasUserApproval));
         set => Set(nameof(HasUserApproval), value);
     }
 
