@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Shared.Base.Stream;
 using Shared.Client.Logic.Components.Sites.Types;
@@ -14,22 +13,24 @@ using Xunit;
 namespace Security.Tests.Gateway;
 
 /// <summary>
-/// The client's VPN driver connection (VpnRpc over TcpTextCommunicationFactory) against a fake driver that reads
-/// and writes JSON lines.
+/// The client's VPN driver connection (VpnDriverCommunication over TcpTextCommunicationFactory) against a fake
+/// driver that reads and writes JSON lines.
 /// </summary>
 public class VpnDriverWireTests
 {
-    private static (VpnRpc Rpc, TextLineStreamToMessageCommunication Vpnd) Connect(VpnDriverCommunication? communication)
+    /// <summary>Connects the client's driver connection to a fake driver and reads the "hello" it sends first.</summary>
+    private static (VpnDriverCommunication Communication, TextLineStreamToMessageCommunication Vpnd) Connect()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var rpc = new VpnRpc(new VpnDriverRpcService(communication!),
-            new TcpTextCommunicationFactory((IPEndPoint)listener.LocalEndpoint));
-        rpc.Connect();
+        var communication = new VpnDriverCommunication(new TcpTextCommunicationFactory((IPEndPoint)listener.LocalEndpoint));
+        communication.Connect();
         var socket = listener.AcceptSocket();
         listener.Stop();
         socket.ReceiveTimeout = 2000;
-        return (rpc, new TextLineStreamToMessageCommunication(new SocketCommunication(socket, 2, "vpnd")));
+        var vpnd = new TextLineStreamToMessageCommunication(new SocketCommunication(socket, 2, "vpnd"));
+        Assert.Equal("hello", JsonDocument.Parse(vpnd.ReadMessage()).RootElement.GetProperty("method").GetString());
+        return (communication, vpnd);
     }
 
     [Fact]
@@ -40,13 +41,13 @@ public class VpnDriverWireTests
         certificates.CaCertificate = "CA";
         tokens.AuthorizationData = new AuthorizationData
             { Tokens = { SiteConfigTests.Token("s1", spaKey: "secret"), SiteConfigTests.Token("s2") } };
-        var (rpc, vpnd) = Connect(null);
+        var (communication, vpnd) = Connect();
 
-        var deploy = Task.Run(() => rpc.Request("deploy", provider.SiteConfig, 2000));
+        var deploy = Task.Run(() => communication.Deploy(provider.SiteConfig));
         var request = JsonDocument.Parse(vpnd.ReadMessage()).RootElement;
         vpnd.SendMessage($"{{\"jsonrpc\":\"2.0\",\"id\":{request.GetProperty("id")},\"result\":true}}\n");
         await deploy.WaitAsync(TimeSpan.FromSeconds(2));
-        rpc.Close();
+        communication.Close();
 
         Assert.Equal("deploy", request.GetProperty("method").GetString());
         var config = request.GetProperty("params");
@@ -73,18 +74,16 @@ public class VpnDriverWireTests
     [Fact]
     public async Task StatusFromTheDriverBecomesSiteStates()
     {
-        // Its constructor loads the native library; the status path does not need it.
-        var communication = (VpnDriverCommunication)RuntimeHelpers.GetUninitializedObject(typeof(VpnDriverCommunication));
+        var (communication, vpnd) = Connect();
         var received = new TaskCompletionSource<(Sites Sites, string Ip4)>();
         communication.OnSiteStatusChanged += (sites, ip4, _) => received.TrySetResult((sites, ip4));
-        var (rpc, vpnd) = Connect(communication);
 
         vpnd.SendMessage("{\"jsonrpc\":\"2.0\",\"method\":\"status\",\"params\":{\"id\":\"staticid\",\"sites\":{" +
                          "\"a\":{\"status\":\"up\",\"gw-id\":\"gw1\",\"nat-mode\":\"relay\"}," +
                          "\"b\":{\"status\":\"pending\",\"gw-id\":\"gw2\"}," +
                          "\"c\":{\"status\":\"disconnected\",\"gw-id\":\"gw3\",\"error\":5}},\"ip4\":\"10.0.0.2\"}}\n");
         var (sites, ip4) = await received.Task.WaitAsync(TimeSpan.FromSeconds(2));
-        rpc.Close();
+        communication.Close();
 
         Assert.Equal("10.0.0.2", ip4);
         Assert.Equal([SiteState.Up, SiteState.Pending, SiteState.Disconnected],

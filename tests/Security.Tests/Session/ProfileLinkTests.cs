@@ -1,9 +1,6 @@
-using Shared.Client;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
-using Shared.Client.DeviceClaims.Implementations;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Resources;
 using Shared.Client.Url;
 using StreamJsonRpc;
@@ -40,9 +37,7 @@ public class ProfileLinkTests
     {
         using var env = new TempSetup(approved: true);
         env.Setup.StoreProfile(TempSetup.Profile("Office", collective: "ab12"));
-        var statusProvider = new StatusProvider(env.NewSetupLogic(),
-            new LogPackageHandler(env.Settings, new NullSystemInformationProvider()), env.Settings, env.Storage,
-            new NullSystemInformationProvider(), null!, env.Sessions);
+        var statusProvider = env.NewStatusProvider();
         var url = link.StartsWith('{') ? TempSetup.Link(link) : link;
 
         string answer;

@@ -1,40 +1,47 @@
-using System.Reflection;
-using Shared.Client.Logic;
+using System.Net;
+using Shared.Base.Types;
+using Shared.Client;
+using Shared.Client.App.Configuration;
+using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Implementations;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Profiles.Types;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Factory;
+using Shared.Client.Logic.Provider;
 using Xunit;
 
 namespace Security.Tests.Session;
 
 public class SessionStateTests
 {
-    private static SessionLogicState State(string name) => name switch
+    // A session starts logging in (it asks for credentials); a logout while logging in is left to the login: the
+    // session keeps logging in rather than disconnecting, whose clean-up is for a logged-in session.
+    [Fact]
+    public async Task LogoutWhileLoggingInIsLeftToTheLogin()
     {
-        "idle" => new IdleState(null!),
-        "loggingIn" => new LoggingInState(null!),
-        "loggedIn" => new LoggedInState(null!, 30),
-        _ => new DisconnectingState(null!)
-    };
+        using var env = new TempSetup(approved: true);
+        var appConfig = new AppConfiguration(env.Settings, env.Storage);
+        var sessions = new SessionLogicFactory(appConfig, env.NewStatusProvider(), env.Setup,
+            () => new VpnDriver(new TcpTextCommunicationFactory(new IPEndPoint(IPAddress.Loopback, 9)), appConfig.PlatformTools),
+            appConfig.ExternalAuthenticationHandler, new NullVersionUpdateLogic(),
+            () => new DeviceClaimsHandler(env.Setup, appConfig, ClientType.Full), ClientType.Full,
+            new LogPackageHandler(env.Settings, new NullSystemInformationProvider()), new OverrideSrcIpProvider());
+        var profile = TempSetup.Profile("Office");
+        env.Setup.StoreProfile(profile);
+        env.Setup.SetProfile(profile);
+        var session = await sessions.CreateAsync(profile);
 
-    // A session goes LoggingIn → LoggedIn → Disconnecting → LoggingIn; a logout while logging in is left to the login.
-    [Theory]
-    [InlineData("idle", "loggingIn", true)]
-    [InlineData("loggingIn", "loggedIn", true)]
-    [InlineData("loggedIn", "disconnecting", true)]
-    [InlineData("disconnecting", "loggingIn", true)]
-    [InlineData("loggingIn", "disconnecting", false)]
-    [InlineData("loggedIn", "loggingIn", false)]
-    [InlineData("disconnecting", "loggedIn", false)]
-    public async Task OnlyTheSessionCycleIsAllowed(string from, string to, bool allowed)
-    {
-        var isValidTransition = typeof(InternalState<SessionLogic>)
-            .GetMethod("IsValidTransition", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        await session.ProcessAsync(Time.GetTimeInSecondsSinceStart());
+        session.Logout(removeCredentials: false);
+        await session.ProcessAsync(Time.GetTimeInSecondsSinceStart());
 
-        Assert.Equal(allowed, isValidTransition.Invoke(State(from), [State(to)]));
-        if (!allowed)
-        {
-            Assert.False(await State(from).DoTransitionAsync(State(to)));
-        }
+        Assert.Equal(ConnectionStatus.Idle, session.ConnectionStatus);
+        Assert.Single(session.ActionCenter.GetPendingConsumerActions().OfType<CredentialsLoginAction>());
+        session.Dispose();
     }
 
     // Weighted profiles first (reachable, or unknown because the local network fails), then the fallback (weight 0);

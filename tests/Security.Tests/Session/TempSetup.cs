@@ -1,10 +1,14 @@
 using System.Buffers.Text;
 using System.Text;
+using Shared.Client;
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.IdentityProviders;
 
 namespace Security.Tests.Session;
@@ -26,6 +30,9 @@ public sealed class TempSetup : IDisposable
     }
 
     public SetupLogic NewSetupLogic() => new(Setup, Settings, () => throw new InvalidOperationException("no controller"));
+
+    public StatusProvider NewStatusProvider() => new(NewSetupLogic(), new LogPackageHandler(Settings, new NullSystemInformationProvider()),
+        Settings, Storage, new NullSystemInformationProvider(), new AppSettings(Setup), Sessions);
 
     public static Profile Profile(string name, string? collective = null) =>
         new(name, new ControllerUrl(new Uri("https://vpn.example.com:8443"), null), collective,

@@ -1,10 +1,5 @@
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using Security.Tests.Session;
-using Shared.Client;
-using Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Empower.Types;
-using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic.Components.Ui;
 using Xunit;
 
@@ -23,13 +18,7 @@ public class ViewTests
     public void GetViewFollowsSetupAndSession(bool hasSession, bool approved, ConnectionStatus status, ModelViewType view)
     {
         using var env = new TempSetup(approved);
-        // AppSettings' constructor asks the native library; the view only reads its setup.
-        var appSettings = (AppSettings)RuntimeHelpers.GetUninitializedObject(typeof(AppSettings));
-        typeof(AppSettings).GetField("<Setup>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .SetValue(appSettings, env.Setup);
-        var statusProvider = new StatusProvider(env.NewSetupLogic(),
-            new LogPackageHandler(env.Settings, new NullSystemInformationProvider()), env.Settings, env.Storage,
-            new NullSystemInformationProvider(), appSettings, env.Sessions);
+        var statusProvider = env.NewStatusProvider();
         if (hasSession)
         {
             var session = FakeSession.Create(s => (s.Profile, s.Status) = (TempSetup.Profile("Office"), status));

@@ -1,0 +1,89 @@
+using System.Net;
+using System.Net.Sockets;
+using Shared.Client.App;
+using Stubs.Controller;
+using Vpnd;
+using Xunit;
+
+namespace Security.Tests.EndToEnd;
+
+/// <summary>
+/// The program (Main's composition, Program.RunAsync) in temporary folders on a free UI port, with the controller and
+/// VPN driver stand-ins in-process on free ports. Everything a test waits for is bounded by <see cref="Timeout"/>.
+/// </summary>
+public sealed class Running : IAsyncDisposable
+{
+    public const string Site = "Default Site";
+    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(15);
+    private readonly CancellationTokenSource _timeout = new(Limit), _stop = new();
+    private readonly Task _program;
+
+    private Running(bool headless)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        UiPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var options = ProgramOptions.Parse([
+            ..headless ? ["--headless"] : Array.Empty<string>(), "--ui-port", UiPort.ToString(),
+            "--vpnd-address", $"127.0.0.1:{Vpnd.Port}", "--settings-dir", Path.Combine(Folder, "settings"),
+            "--secure-dir", Path.Combine(Folder, "secure"), "--log-dir", Path.Combine(Folder, "logs"),
+            "--working-dir", Path.Combine(Folder, "run")
+        ]);
+        _program = Task.Run(() => Program.RunAsync(options, _stop.Token));
+    }
+
+    public ControllerStandIn Controller { get; } = ControllerStandIn.Start();
+    public VpndStandIn Vpnd { get; } = VpndStandIn.Start(0);
+    public string Folder { get; } = Directory.CreateTempSubdirectory("security-e2e-").FullName;
+    public int UiPort { get; }
+    public CancellationToken Timeout => _timeout.Token;
+
+    public static Running Desktop() => new(false);
+    public static Running Headless() => new(true);
+
+    /// <summary>Connects anew until the program listens.</summary>
+    public async Task<T> RetryAsync<T>(Func<Task<T>> connect)
+    {
+        while (true)
+        {
+            try
+            {
+                return await connect();
+            }
+            catch (Exception e) when (e is System.Net.WebSockets.WebSocketException or SocketException && !Timeout.IsCancellationRequested)
+            {
+                await Task.Delay(50, Timeout);
+            }
+        }
+    }
+
+    /// <summary>Waits until the condition holds.</summary>
+    public async Task UntilAsync(Func<bool> condition)
+    {
+        while (!condition())
+        {
+            await Task.Delay(50, Timeout);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _stop.Cancel();
+        try
+        {
+            await _program.WaitAsync(Limit);
+        }
+        finally
+        {
+            Vpnd.Dispose();
+            await Controller.DisposeAsync();
+            Directory.Delete(Folder, true);
+            _timeout.Dispose();
+        }
+    }
+}
+
+/// <summary>Programs in one process share the static Log and the native library, so these tests run one at a time.</summary>
+[CollectionDefinition("EndToEnd", DisableParallelization = true)]
+public class EndToEndCollection;
