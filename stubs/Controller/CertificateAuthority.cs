@@ -7,7 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace Stubs.Controller;
 
-public sealed class CertificateAuthority : IDisposable
+internal sealed class CertificateAuthority
 {
     private CertificateAuthority(X509Certificate2 certificate)
     {
@@ -35,10 +35,10 @@ public sealed class CertificateAuthority : IDisposable
         return new CertificateAuthority(request.CreateSelfSigned(now.AddDays(-1), now.AddYears(5)));
     }
 
-    /// <summary>Signs a client public key (PEM "PUBLIC KEY", RSA or EC) for a client certificate.</summary>
+    /// <summary>Signs a client public key (PEM "PUBLIC KEY", RSA or EC) for a 30-day client certificate.</summary>
     /// <exception cref="CryptographicException">The key is not a PEM SubjectPublicKeyInfo.</exception>
     /// <exception cref="ArgumentException">The key is not a PEM SubjectPublicKeyInfo.</exception>
-    public string SignPublicKey(string publicKeyPem, string distinguishedName, int lifetimeDays)
+    public string SignPublicKey(string publicKeyPem, string distinguishedName)
     {
         var fields = PemEncoding.Find(publicKeyPem);
         if (publicKeyPem[fields.Label] != "PUBLIC KEY")
@@ -57,7 +57,7 @@ public sealed class CertificateAuthority : IDisposable
         request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(Certificate, true, false));
 
         var now = DateTimeOffset.UtcNow;
-        var notAfter = now.AddDays(lifetimeDays);
+        var notAfter = now.AddDays(30);
         using var caKey = Certificate.GetRSAPrivateKey()!;
         using var certificate = request.Create(Certificate.SubjectName,
             X509SignatureGenerator.CreateForRSA(caKey, RSASignaturePadding.Pkcs1), now.AddMinutes(-5),
@@ -74,6 +74,4 @@ public sealed class CertificateAuthority : IDisposable
         chain.ChainPolicy.CustomTrustStore.AddRange(roots.ToArray());
         return chain.Build(certificate);
     }
-
-    public void Dispose() => Certificate.Dispose();
 }

@@ -8,23 +8,20 @@ namespace Stubs.Controller;
 
 public sealed partial class ControllerStandIn
 {
-    private const int ClockSkewSeconds = 300;
-
     /// <summary>Session id → session. A claims token names its session ("sid"); logout forgets it.</summary>
     private readonly ConcurrentDictionary<string, Session> _sessions = new();
 
     /// <summary>On-boarding cookie → (lower-case username, device id).</summary>
     private readonly ConcurrentDictionary<string, (string User, string DeviceId)> _onBoardingCookies = new();
 
-    /// <summary>Lower-case username → TOTP secret given at an OTP initialization.</summary>
-    private readonly ConcurrentDictionary<string, string> _otpSecrets = new();
+    /// <summary>Lower-case username → TOTP key given at the user's first OTP initialization.</summary>
+    private readonly ConcurrentDictionary<string, byte[]> _otpKeys = new();
 
-    private sealed class Session(string id, UserConfig user, IdentityProviderConfig provider, string deviceId)
+    private sealed class Session(UserConfig user, IdentityProviderConfig provider)
     {
-        public string Id { get; } = id;
+        public string Id { get; } = Guid.NewGuid().ToString();
         public UserConfig User { get; } = user;
         public IdentityProviderConfig Provider { get; } = provider;
-        public string DeviceId { get; } = deviceId;
         public List<string> ClaimSuffixes { get; } = new();
     }
 
@@ -51,7 +48,7 @@ public sealed partial class ControllerStandIn
 
         try
         {
-            var certificate = _ca.SignPublicKey(publicKey, DistinguishedName(session), Config.CertificateLifetimeDays);
+            var certificate = _ca.SignPublicKey(publicKey, DistinguishedName(session));
             return Reply.Json(new JsonObject { ["certificate"] = certificate });
         }
         catch (Exception e) when (e is CryptographicException or ArgumentException or FormatException)
@@ -69,25 +66,24 @@ public sealed partial class ControllerStandIn
         {
             var item = new JsonObject
             {
-                ["id"] = ProviderId(provider),
+                ["id"] = NameGuid("idp:" + provider.Name),
                 ["name"] = provider.Name,
-                ["displayName"] = provider.DisplayName ?? provider.Name,
+                ["displayName"] = provider.Name,
                 ["type"] = provider.Type.ToString()
             };
-            var idpBase = $"{BaseUrl.ToString().TrimEnd('/')}/idp/{Uri.EscapeDataString(provider.Name)}";
             switch (provider.Type)
             {
                 case ProviderType.Saml:
-                    item["redirectUrl"] = idpBase + "/saml";
+                    item["redirectUrl"] = IdpUrl(provider) + "/saml";
                     break;
                 case ProviderType.Oidc:
-                    item["authUrl"] = idpBase + "/oidc/authorize";
-                    item["tokenUrl"] = idpBase + "/oidc/token";
-                    item["clientId"] = provider.ClientId;
-                    item["scope"] = provider.Scope;
+                    item["authUrl"] = IdpUrl(provider) + "/oidc/authorize";
+                    item["tokenUrl"] = IdpUrl(provider) + "/oidc/token";
+                    item["clientId"] = OidcClientId;
+                    item["scope"] = "openid profile";
                     break;
                 case ProviderType.Certificate:
-                    item["certificatePriorities"] = provider.CertificatePriorities?.DeepClone() ?? new JsonArray();
+                    item["certificatePriorities"] = new JsonArray();
                     break;
             }
 
@@ -114,7 +110,7 @@ public sealed partial class ControllerStandIn
             });
         }
 
-        return Reply.Json(StartSession(user, provider, deviceId, null));
+        return Reply.Json(StartSession(user, provider, null));
     }
 
     private async Task<Reply> InitializeOnBoardingOtpAsync(HttpContext context)
@@ -128,11 +124,9 @@ public sealed partial class ControllerStandIn
         var request = await ReadJsonAsync(context);
         var (provider, user) = Login(request);
         CheckOtp(user, Str(request, "otp"));
-
-        var deviceId = Str(request, "deviceId") ?? "";
-        var cookie = System.Buffers.Text.Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
-        _onBoardingCookies[cookie] = (user.Username.ToLowerInvariant(), deviceId);
-        return Reply.Json(StartSession(user, provider, deviceId, cookie));
+        var cookie = RandomToken(32);
+        _onBoardingCookies[cookie] = (user.Username.ToLowerInvariant(), Str(request, "deviceId") ?? "");
+        return Reply.Json(StartSession(user, provider, cookie));
     }
 
     private Reply Refresh(HttpContext context)
@@ -141,12 +135,11 @@ public sealed partial class ControllerStandIn
         return Reply.Json(new JsonObject { ["claimsToken"] = CreateClaimsToken(session) });
     }
 
-    private JsonObject StartSession(UserConfig user, IdentityProviderConfig provider, string deviceId, string? cookie)
+    private JsonObject StartSession(UserConfig user, IdentityProviderConfig provider, string? cookie)
     {
-        var session = new Session(Guid.NewGuid().ToString(), user, provider, deviceId);
+        var session = new Session(user, provider);
         _sessions[session.Id] = session;
-
-        var response = new JsonObject
+        return new JsonObject
         {
             ["claimsToken"] = CreateClaimsToken(session),
             ["onBoardingCookie"] = cookie,
@@ -161,19 +154,19 @@ public sealed partial class ControllerStandIn
             ["inactivityTimeoutMinutes"] = Config.InactivityTimeoutMinutes,
             ["networkInactivityTimeoutEnabled"] = Config.NetworkInactivityTimeoutEnabled
         };
-        return response;
     }
 
     // ---- OTP (on-boarding and remedies) ----------------------------------------------------------------------
 
     private JsonObject InitializeOtp(UserConfig user)
     {
-        if (GetOtpSecret(user.Username) != null)
+        var key = RandomNumberGenerator.GetBytes(20);
+        if (!_otpKeys.TryAdd(user.Username.ToLowerInvariant(), key))
         {
             return new JsonObject { ["type"] = "AlreadySeeded", ["inputType"] = "Numeric" };
         }
 
-        var secret = _otpSecrets.GetOrAdd(user.Username.ToLowerInvariant(), _ => Totp.NewSecret());
+        var secret = Totp.ToBase32(key);
         return new JsonObject
         {
             ["type"] = "Secret",
@@ -187,19 +180,12 @@ public sealed partial class ControllerStandIn
 
     private void CheckOtp(UserConfig user, string? otp)
     {
-        var secret = GetOtpSecret(user.Username)
-                     ?? throw Fail(401, "otp-not-initialized", "No OTP secret for this user; initialize the OTP first.");
-        if (!Totp.Check(secret, otp))
+        var key = _otpKeys.GetValueOrDefault(user.Username.ToLowerInvariant())
+                  ?? throw Fail(401, "otp-not-initialized", "No OTP secret for this user; initialize the OTP first.");
+        if (!Totp.Check(key, otp))
         {
             throw Fail(401, "invalid-otp", "Invalid one-time password.");
         }
-    }
-
-    private async Task<Reply> InitializeRemedyOtpAsync(HttpContext context)
-    {
-        var session = RequireSession(context);
-        await ReadJsonAsync(context);
-        return Reply.Json(InitializeOtp(session.User));
     }
 
     private async Task<Reply> RemedyOtpAsync(HttpContext context)
@@ -251,36 +237,16 @@ public sealed partial class ControllerStandIn
 
     // ---- authorization ---------------------------------------------------------------------------------------
 
-    private async Task<Reply> AuthorizeAsync(HttpContext context)
+    private Reply Authorize(HttpContext context)
     {
         var session = RequireSession(context);
-        var request = await ReadJsonAsync(context);
-        if (Str(request, "untrustedClaimsToken") is { } deviceClaims)
+        return Reply.Json(Merge(new JsonObject
         {
-            LastDeviceClaims = Jwt.ReadUnverified(deviceClaims);
-        }
-
-        var userIndex = Config.Users.IndexOf(session.User);
-        var tokens = new JsonArray();
-        foreach (var site in Config.Sites.Where(site => session.User.Sites == null ||
-                                                        session.User.Sites.Contains(site.Name, StringComparer.OrdinalIgnoreCase)))
-        {
-            tokens.Add(CreateEntitlementToken(session, site, userIndex));
-        }
-
-        var response = new JsonObject
-        {
-            ["entitlementTokens"] = tokens,
+            ["entitlementTokens"] = new JsonArray(Config.Sites.Select(site => (JsonNode)CreateEntitlementToken(session, site)).ToArray()),
             ["claimsToken"] = null,
             ["messageOfTheDay"] = Config.MessageOfTheDay,
             ["ringfenceRules"] = new JsonArray()
-        };
-        foreach (var (key, value) in Config.AuthorizationExtras ?? new JsonObject())
-        {
-            response[key] = value?.DeepClone();
-        }
-
-        return Reply.Json(response);
+        }, Config.AuthorizationExtras));
     }
 
     // ---- device scripts, logs, logout ------------------------------------------------------------------------
@@ -358,19 +324,50 @@ public sealed partial class ControllerStandIn
             : throw Fail(401, "claims-token-unknown", "The claims token belongs to no session (logged out?).");
     }
 
-    private static string DistinguishedName(Session session) =>
-        session.User.DistinguishedName ?? $"CN={session.User.Username},OU={session.Provider.Name}";
+    private static string DistinguishedName(Session session) => $"CN={session.User.Username},OU={session.Provider.Name}";
 
     private string CreateClaimsToken(Session session)
     {
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        JsonArray suffixes;
         lock (session.ClaimSuffixes)
         {
-            suffixes = new JsonArray(session.ClaimSuffixes.Select(suffix => (JsonNode)suffix).ToArray());
+            return SignToken(session, new JsonObject
+            {
+                ["claimSuffixes"] = new JsonArray(session.ClaimSuffixes.Select(suffix => (JsonNode)suffix).ToArray())
+            });
         }
+    }
 
-        return Jwt.Sign(new JsonObject
+    private string CreateEntitlementToken(Session session, SiteConfig site) => SignToken(session, new JsonObject
+    {
+        ["allocatedIpv4"] = $"100.64.0.{Config.Users.IndexOf(session.User) + 10}",
+        ["site"] = new JsonObject
+        {
+            ["id"] = NameGuid("site:" + site.Name).ToString(),
+            ["name"] = site.Name,
+            ["routes"] = new JsonArray("10.99.0.0/16"),
+            ["gateways"] = new JsonArray(site.Gateways.Select(gateway => (JsonNode)new JsonObject
+            {
+                ["name"] = gateway.Name,
+                ["host"] = gateway.Host,
+                ["weight"] = 100
+            }).ToArray()),
+            ["apiVersion"] = 1
+        },
+        ["entitlements"] = site.Entitlements?.DeepClone() ?? new JsonArray(new JsonObject
+        {
+            ["id"] = NameGuid("entitlement:" + site.Name).ToString(),
+            ["name"] = $"{site.Name} access",
+            ["primarySite"] = site.Name,
+            ["policyNames"] = new JsonArray("Stand-in policy"),
+            ["appShortcuts"] = new JsonArray()
+        })
+    });
+
+    /// <summary>A token of the session, valid for TokenLifetimeSeconds, with <paramref name="fields"/> added.</summary>
+    private string SignToken(Session session, JsonObject fields)
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        return Jwt.Sign(Merge(new JsonObject
         {
             ["jti"] = Guid.NewGuid().ToString(),
             ["iss"] = BaseUrl.ToString(),
@@ -378,66 +375,9 @@ public sealed partial class ControllerStandIn
             ["exp"] = now + Config.TokenLifetimeSeconds,
             ["sid"] = session.Id,
             ["username"] = session.User.Username,
-            ["distinguishedName"] = DistinguishedName(session),
-            ["providerName"] = session.Provider.Name,
-            ["providerType"] = session.Provider.Type.ToString(),
-            ["deviceId"] = session.DeviceId,
-            ["claimSuffixes"] = suffixes,
-            ["claims"] = session.User.Claims?.DeepClone() ?? new JsonObject()
-        }, _tokenKey);
+            ["distinguishedName"] = DistinguishedName(session)
+        }, fields), _tokenKey);
     }
-
-    private string CreateEntitlementToken(Session session, SiteConfig site, int userIndex)
-    {
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var lifetime = Config.EntitlementTokenLifetimeSeconds > 0 ? Config.EntitlementTokenLifetimeSeconds : Config.TokenLifetimeSeconds;
-        var siteId = site.Id ?? NameGuid("site:" + site.Name).ToString();
-        var siteInfo = new JsonObject
-        {
-            ["id"] = siteId,
-            ["name"] = site.Name,
-            ["description"] = site.Description,
-            ["spaKey"] = site.SpaKey,
-            ["spaKeyName"] = site.SpaKeyName,
-            ["routes"] = site.Routes == null ? null : new JsonArray(site.Routes.Select(r => (JsonNode)r).ToArray()),
-            ["excludedRoutes"] = site.ExcludedRoutes == null ? null : new JsonArray(site.ExcludedRoutes.Select(r => (JsonNode)r).ToArray()),
-            ["gateways"] = new JsonArray(site.Gateways.Select(gateway => (JsonNode)new JsonObject
-            {
-                ["name"] = gateway.Name,
-                ["host"] = gateway.Host,
-                ["vpnProtocol"] = (int)gateway.VpnProtocol,
-                ["weight"] = gateway.Weight
-            }).ToArray()),
-            ["connectionBrokers"] = site.ConnectionBrokers?.DeepClone() ?? new JsonArray(),
-            ["entitlementBasedRouting"] = site.EntitlementBasedRouting,
-            ["apiVersion"] = site.ApiVersion
-        };
-        var entitlements = site.Entitlements?.DeepClone() ?? new JsonArray(new JsonObject
-        {
-            ["id"] = NameGuid("entitlement:" + site.Name).ToString(),
-            ["name"] = $"{site.Name} access",
-            ["primarySite"] = site.Name,
-            ["policyNames"] = new JsonArray("Stand-in policy"),
-            ["appShortcuts"] = new JsonArray()
-        });
-
-        return Jwt.Sign(new JsonObject
-        {
-            ["jti"] = Guid.NewGuid().ToString(),
-            ["iss"] = BaseUrl.ToString(),
-            ["iat"] = now,
-            ["exp"] = now + lifetime,
-            ["sid"] = session.Id,
-            ["username"] = session.User.Username,
-            ["distinguishedName"] = DistinguishedName(session),
-            ["allocatedIpv4"] = session.User.AllocatedIpv4 ?? site.Ipv4Prefix + (userIndex + 10),
-            ["allocatedIpv6"] = session.User.AllocatedIpv6,
-            ["site"] = siteInfo,
-            ["entitlements"] = entitlements
-        }, _tokenKey, Config.CompressEntitlementTokens);
-    }
-
-    private static Guid ProviderId(IdentityProviderConfig provider) => provider.Id ?? NameGuid("idp:" + provider.Name);
 
     /// <summary>A GUID that stays the same for the same name across runs.</summary>
     private static Guid NameGuid(string name) => new(MD5.HashData(System.Text.Encoding.UTF8.GetBytes(name)));

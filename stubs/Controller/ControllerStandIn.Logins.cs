@@ -4,6 +4,7 @@
 // SHA-256) from a certificate issued by the stand-in's CA or a configured CA, CN = username. Saml and Oidc: the
 // stand-in plays the identity provider too (a sign-in page with the configured users), issuing SAML responses it
 // remembers and OIDC id tokens it signs.
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
@@ -18,6 +19,12 @@ namespace Stubs.Controller;
 
 public sealed partial class ControllerStandIn
 {
+    private const int ClockSkewSeconds = 300;
+    private const string OidcClientId = "evsatix-client";
+
+    /// <summary>Where the browser posts the SAMLResponse: the client listens there.</summary>
+    private const string SamlCallbackUrl = "http://localhost:29001/saml";
+
     private static readonly TimeSpan ExternalLoginLifetime = TimeSpan.FromMinutes(10);
 
     /// <summary>SAML response ID → login (valid until expiry; reusable, since on-boarding sends it again).</summary>
@@ -118,10 +125,10 @@ public sealed partial class ControllerStandIn
         }
 
         var id = "_" + Guid.NewGuid().ToString("N");
-        var issuer = SecurityElement.Escape($"{BaseUrl.ToString().TrimEnd('/')}/idp/{provider.Name}");
+        var issuer = SecurityElement.Escape(IdpUrl(provider));
         var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         var xml =
-            $"""<samlp:Response xmlns:samlp="urn:oasis:names:tc:SAML:2.0:protocol" xmlns:saml="urn:oasis:names:tc:SAML:2.0:assertion" ID="{id}" Version="2.0" IssueInstant="{now}" Destination="{SecurityElement.Escape(provider.SamlCallbackUrl)}">""" +
+            $"""<samlp:Response xmlns:samlp="urn:oasis:names:tc:SAML:2.0:protocol" xmlns:saml="urn:oasis:names:tc:SAML:2.0:assertion" ID="{id}" Version="2.0" IssueInstant="{now}" Destination="{SamlCallbackUrl}">""" +
             $"""<saml:Issuer>{issuer}</saml:Issuer><samlp:Status><samlp:StatusCode Value="urn:oasis:names:tc:SAML:2.0:status:Success"/></samlp:Status>""" +
             $"""<saml:Assertion ID="_a{id[1..]}" Version="2.0" IssueInstant="{now}"><saml:Issuer>{issuer}</saml:Issuer>""" +
             $"""<saml:Subject><saml:NameID>{SecurityElement.Escape(user!.Username)}</saml:NameID></saml:Subject></saml:Assertion></samlp:Response>""";
@@ -129,7 +136,7 @@ public sealed partial class ControllerStandIn
 
         var samlResponse = Convert.ToBase64String(Encoding.UTF8.GetBytes(xml));
         return Reply.Html(
-            $"""<!DOCTYPE html><html><body onload="document.forms[0].submit()"><form method="post" action="{WebUtility.HtmlEncode(provider.SamlCallbackUrl)}">""" +
+            $"""<!DOCTYPE html><html><body onload="document.forms[0].submit()"><form method="post" action="{SamlCallbackUrl}">""" +
             $"""<input type="hidden" name="SAMLResponse" value="{samlResponse}"><noscript><button>Continue</button></noscript></form></body></html>""");
     }
 
@@ -163,7 +170,7 @@ public sealed partial class ControllerStandIn
     {
         var query = context.Request.Query;
         var redirectUri = query["redirect_uri"].ToString();
-        if (query["response_type"] != "code" || query["client_id"] != provider.ClientId || redirectUri.Length == 0)
+        if (query["response_type"] != "code" || query["client_id"] != OidcClientId || redirectUri.Length == 0)
         {
             return Reply.Html("<p>Bad authorization request: response_type=code, client_id and redirect_uri are needed.</p>", 400);
         }
@@ -173,7 +180,7 @@ public sealed partial class ControllerStandIn
             return page;
         }
 
-        var code = System.Buffers.Text.Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(24));
+        var code = RandomToken(24);
         _oidcCodes[code] = new ExternalLogin(user!, provider, DateTimeOffset.UtcNow + ExternalLoginLifetime, redirectUri,
             query["code_challenge"].ToString(), query["nonce"].ToString());
         var separator = redirectUri.Contains('?') ? '&' : '?';
@@ -189,7 +196,7 @@ public sealed partial class ControllerStandIn
         }
 
         var form = await context.Request.ReadFormAsync();
-        if (form["client_id"] != provider.ClientId)
+        if (form["client_id"] != OidcClientId)
         {
             return OidcError("invalid_client", "Unknown client_id.");
         }
@@ -204,7 +211,7 @@ public sealed partial class ControllerStandIn
                     return OidcError("invalid_grant", "Unknown or expired code, or another redirect_uri.");
                 }
 
-                var challenge = System.Buffers.Text.Base64Url.EncodeToString(
+                var challenge = Base64Url.EncodeToString(
                     SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString())));
                 if (!string.IsNullOrEmpty(login.CodeChallenge) && challenge != login.CodeChallenge)
                 {
@@ -226,8 +233,8 @@ public sealed partial class ControllerStandIn
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var idToken = new JsonObject
         {
-            ["iss"] = OidcIssuer(provider),
-            ["aud"] = provider.ClientId,
+            ["iss"] = IdpUrl(provider),
+            ["aud"] = OidcClientId,
             ["sub"] = login.User.Username,
             ["preferred_username"] = login.User.Username,
             ["iat"] = now,
@@ -238,11 +245,11 @@ public sealed partial class ControllerStandIn
             idToken["nonce"] = login.Nonce;
         }
 
-        var refreshToken = System.Buffers.Text.Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+        var refreshToken = RandomToken(32);
         _oidcRefreshTokens[refreshToken] = login;
         return Reply.Json(new JsonObject
         {
-            ["access_token"] = System.Buffers.Text.Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32)),
+            ["access_token"] = RandomToken(32),
             ["token_type"] = "Bearer",
             ["expires_in"] = (long)ExternalLoginLifetime.TotalSeconds,
             ["id_token"] = Jwt.Sign(idToken, _tokenKey),
@@ -253,13 +260,13 @@ public sealed partial class ControllerStandIn
     private static Reply OidcError(string error, string description) =>
         Reply.Json(new JsonObject { ["error"] = error, ["error_description"] = description }, 400);
 
-    private string OidcIssuer(IdentityProviderConfig provider) =>
-        $"{BaseUrl.ToString().TrimEnd('/')}/idp/{Uri.EscapeDataString(provider.Name)}";
+    /// <summary>The base of the identity provider's own pages (SAML, OIDC) and its issuer name.</summary>
+    private string IdpUrl(IdentityProviderConfig provider) => $"{Origin}/idp/{Uri.EscapeDataString(provider.Name)}";
 
     private UserConfig VerifyIdToken(IdentityProviderConfig provider, string? idToken)
     {
         var payload = Jwt.Verify(idToken, _tokenKey);
-        if (payload == null || Str(payload, "iss") != OidcIssuer(provider) || Str(payload, "aud") != provider.ClientId)
+        if (payload == null || Str(payload, "iss") != IdpUrl(provider) || Str(payload, "aud") != OidcClientId)
         {
             throw LoginFailed("The id token was not issued by this identity provider, or has expired.");
         }
@@ -286,7 +293,7 @@ public sealed partial class ControllerStandIn
             $"""<input type="hidden" name="{WebUtility.HtmlEncode(pair.Key)}" value="{WebUtility.HtmlEncode(pair.Value.ToString())}">"""));
         var error = query.ContainsKey("username") ? "<p>Invalid username or password.</p>" : "";
         return Reply.Html(
-            $"""<!DOCTYPE html><html><head><meta charset="utf-8"><title>Sign in</title></head><body><h1>Sign in to {WebUtility.HtmlEncode(provider.DisplayName ?? provider.Name)}</h1>{error}""" +
+            $"""<!DOCTYPE html><html><head><meta charset="utf-8"><title>Sign in</title></head><body><h1>Sign in to {WebUtility.HtmlEncode(provider.Name)}</h1>{error}""" +
             $"""<form method="get" action="{WebUtility.HtmlEncode(context.Request.Path.Value)}">{hidden}<input name="username" placeholder="username"> """ +
             """<input name="password" type="password" placeholder="password"> <button>Sign in</button></form></body></html>""",
             error.Length == 0 ? 200 : 401);

@@ -2,13 +2,13 @@
 // TokenParser, UrlFormatter, SslProvider, the identity providers). Plain HTTP/1.1 on 127.0.0.1, JSON bodies with
 // Content-Length, in-memory state only. Start it in-process with ControllerStandIn.Start(port, config) or as a
 // program (Program.cs). This file: start/stop, the public API for tests, request dispatch and replies.
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
@@ -20,19 +20,17 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
     private readonly WebApplication _app;
     private readonly Action<string>? _log;
     private readonly byte[] _tokenKey = RandomNumberGenerator.GetBytes(32);
-    private readonly List<X509Certificate2> _trustedCas = new();
+    private readonly List<X509Certificate2> _trustedCas;
     private readonly ConcurrentQueue<string> _requests = new();
-    private CertificateAuthority _ca;
-    private CertificateAuthority? _nextCa;
+    private readonly CertificateAuthority _ca = CertificateAuthority.Create("Stand-in Controller CA");
+    private readonly CertificateAuthority? _nextCa;
 
     private ControllerStandIn(int port, StandInConfig config, Action<string>? log)
     {
         Config = config.WithDefaults();
         _log = log;
-        _ca = CertificateAuthority.Create("Stand-in Controller CA");
         _nextCa = Config.NextCa ? CertificateAuthority.Create("Stand-in Controller Next CA") : null;
-        _trustedCas.AddRange(Config.TrustedCaFiles.Select(file => X509Certificate2.CreateFromPem(File.ReadAllText(file))));
-        LogsFolder = Config.LogsFolder ?? Path.Combine(Path.GetTempPath(), "controller-stand-in-logs");
+        _trustedCas = Config.TrustedCaFiles.Select(file => X509Certificate2.CreateFromPem(File.ReadAllText(file))).ToList();
 
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions
         {
@@ -52,38 +50,20 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
     /// <summary>The configuration in use, defaults filled in.</summary>
     public StandInConfig Config { get; }
 
-    /// <summary>The bound port (the one asked for, or the one the system chose for port 0).</summary>
-    public int Port { get; private set; }
-
     /// <summary>http://127.0.0.1:&lt;port&gt; — the controller URL the client derives from the profile link.</summary>
     public Uri BaseUrl { get; private set; } = null!;
 
     /// <summary>The profile link for the first identity provider of the configuration.</summary>
-    public string ProfileLink => GetProfileLink();
-
-    /// <summary>The CA served by GET /certificate/ca, with its private key.</summary>
-    public X509Certificate2 CaCertificate => _ca.Certificate;
+    public string ProfileLink => GetProfileLink(Config.IdentityProviders[0].Name);
 
     /// <summary>Lower-case hex SHA-256 of the CA's DER, as the profile link carries it.</summary>
     public string CaFingerprint => _ca.Fingerprint;
 
-    /// <summary>The CA served by GET /certificate/ca/next; null when none (then that answers 404).</summary>
-    public X509Certificate2? NextCaCertificate => _nextCa?.Certificate;
-
-    /// <summary>HMAC-SHA256 key of every token the stand-in signs (claims, entitlement, OIDC id tokens).</summary>
-    public byte[] TokenKey => _tokenKey;
-
     /// <summary>Where POST /logs saves the uploads.</summary>
-    public string LogsFolder { get; }
+    public string LogsFolder { get; } = Path.Combine(Path.GetTempPath(), "controller-stand-in-logs");
 
     /// <summary>Every request served so far, as "METHOD /path STATUS".</summary>
     public IReadOnlyList<string> Requests => _requests.ToArray();
-
-    /// <summary>Sessions (claims tokens) not logged out.</summary>
-    public int SessionCount => _sessions.Count;
-
-    /// <summary>The payload of the last device claims token the client sent with /authorization.</summary>
-    public JsonObject? LastDeviceClaims { get; private set; }
 
     /// <summary>Starts serving on 127.0.0.1:<paramref name="port"/> (0: a free port); <paramref name="log"/> gets one line per request.</summary>
     public static ControllerStandIn Start(int port = 0, StandInConfig? config = null, Action<string>? log = null)
@@ -92,25 +72,20 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
         standIn._app.StartAsync().GetAwaiter().GetResult();
         var address = standIn._app.Services.GetRequiredService<IServer>().Features
             .Get<IServerAddressesFeature>()!.Addresses.First();
-        standIn.Port = new Uri(address).Port;
-        standIn.BaseUrl = new Uri($"http://127.0.0.1:{standIn.Port}");
+        standIn.BaseUrl = new Uri($"http://127.0.0.1:{new Uri(address).Port}");
         return standIn;
     }
-
-    /// <summary>As <see cref="Start(int, StandInConfig?, Action{string}?)"/> with the configuration of a JSON file (null: built-in defaults).</summary>
-    public static ControllerStandIn StartFromFile(int port, string? configPath, Action<string>? log = null) =>
-        Start(port, configPath == null ? null : StandInConfig.Load(configPath), log);
 
     /// <summary>
     /// <c>http://127.0.0.1:&lt;port&gt;/&lt;base64url JSON&gt;</c> with profileName, identityProviderName,
     /// caFingerprint (and nextCaFingerprint when there is a next CA), as UrlFormatter reads it.
     /// </summary>
-    public string GetProfileLink(string? identityProviderName = null, string? profileName = null)
+    public string GetProfileLink(string identityProviderName)
     {
         var json = new JsonObject
         {
-            ["profileName"] = profileName ?? Config.ProfileName,
-            ["identityProviderName"] = identityProviderName ?? Config.IdentityProviders[0].Name,
+            ["profileName"] = Config.ProfileName,
+            ["identityProviderName"] = identityProviderName,
             ["caFingerprint"] = CaFingerprint
         };
         if (_nextCa != null)
@@ -118,18 +93,7 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
             json["nextCaFingerprint"] = _nextCa.Fingerprint;
         }
 
-        return $"{BaseUrl.ToString().TrimEnd('/')}/{System.Buffers.Text.Base64Url.EncodeToString(Encoding.UTF8.GetBytes(json.ToJsonString()))}";
-    }
-
-    /// <summary>The TOTP secret (Base32) of a user: from the configuration or given at the OTP initialization.</summary>
-    public string? GetOtpSecret(string username) => _otpSecrets.GetValueOrDefault(username.ToLowerInvariant())
-                                                     ?? FindUser(username)?.OtpSecret;
-
-    /// <summary>The next CA becomes the CA (the client then finds its pinned CA replaced).</summary>
-    public void RotateCa()
-    {
-        _ca = _nextCa ?? throw new InvalidOperationException("There is no next CA to rotate to.");
-        _nextCa = null;
+        return $"{Origin}/{Base64Url.EncodeToString(Encoding.UTF8.GetBytes(json.ToJsonString()))}";
     }
 
     public void Dispose() => DisposeAsync().AsTask().GetAwaiter().GetResult();
@@ -149,7 +113,7 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
         Reply reply;
         try
         {
-            reply = CheckApiVersion(request, path) ?? await RouteAsync(context, request.Method, path);
+            reply = await RouteAsync(context, request.Method, path);
         }
         catch (ErrorReply error)
         {
@@ -192,8 +156,8 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
             case ("POST", "/authentication/otp/initialize"): return InitializeOnBoardingOtpAsync(context);
             case ("POST", "/authentication/otp"): return OnBoardWithOtpAsync(context);
             case ("POST", "/authentication/refresh"): return Done(Refresh(context));
-            case ("POST", "/authorization"): return AuthorizeAsync(context);
-            case ("POST", "/claims-token/otp/initialize"): return InitializeRemedyOtpAsync(context);
+            case ("POST", "/authorization"): return Done(Authorize(context));
+            case ("POST", "/claims-token/otp/initialize"): return Done(Reply.Json(InitializeOtp(RequireSession(context).User)));
             case ("POST", "/claims-token/otp"): return RemedyOtpAsync(context);
             case ("POST", "/claims-token/password"): return RemedyPasswordAsync(context);
             case ("POST", "/device-scripts/download"): return DownloadScriptsAsync(context);
@@ -216,36 +180,26 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
         return Done(Error(404, "not-found", $"The stand-in controller does not serve {method} {path}."));
     }
 
-    private Reply? CheckApiVersion(HttpRequest request, string path)
-    {
-        var match = Regex.Match(request.Headers.Accept.ToString(), @"peer-v(\d+)\+json");
-        if (!match.Success || path.StartsWith("/idp/", StringComparison.Ordinal) ||
-            int.Parse(match.Groups[1].Value) is var version && version >= Config.MinApiVersion && version <= Config.MaxApiVersion)
-        {
-            return null;
-        }
-
-        return Reply.Json(new JsonObject
-        {
-            ["id"] = "api-version-incompatible",
-            ["message"] = $"API version {match.Groups[1].Value} is not supported.",
-            ["minSupportedVersion"] = Config.MinApiVersion,
-            ["maxSupportedVersion"] = Config.MaxApiVersion
-        }, 406);
-    }
-
     private static Task<Reply> Done(Reply reply) => Task.FromResult(reply);
 
+    /// <summary>The base URL without its trailing slash.</summary>
+    private string Origin => BaseUrl.ToString().TrimEnd('/');
+
+    private static string RandomToken(int bytes) => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(bytes));
+
     /// <summary>The error body the client reads (RestErrorContract, OnBoardingRestErrorContract).</summary>
-    private static Reply Error(int status, string id, string message, JsonObject? extra = null)
+    private static Reply Error(int status, string id, string message, JsonObject? extra = null) =>
+        Reply.Json(Merge(new JsonObject { ["id"] = id, ["message"] = message }, extra), status);
+
+    /// <summary><paramref name="target"/> with copies of the fields of <paramref name="extra"/> set on it.</summary>
+    private static JsonObject Merge(JsonObject target, JsonObject? extra)
     {
-        var body = new JsonObject { ["id"] = id, ["message"] = message };
         foreach (var (key, value) in extra ?? new JsonObject())
         {
-            body[key] = value?.DeepClone();
+            target[key] = value?.DeepClone();
         }
 
-        return Reply.Json(body, status);
+        return target;
     }
 
     private static ErrorReply Fail(int status, string id, string message, JsonObject? extra = null) =>
@@ -255,19 +209,9 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
     {
         using var reader = new StreamReader(context.Request.Body, Encoding.UTF8);
         var text = await reader.ReadToEndAsync();
-        if (string.IsNullOrWhiteSpace(text))
-        {
-            return new JsonObject();
-        }
-
-        try
-        {
-            return JsonNode.Parse(text) as JsonObject ?? throw Fail(400, "bad-request", "Expected a JSON object.");
-        }
-        catch (System.Text.Json.JsonException e)
-        {
-            throw Fail(400, "bad-request", $"Invalid JSON: {e.Message}");
-        }
+        return string.IsNullOrWhiteSpace(text)
+            ? new JsonObject()
+            : JsonNode.Parse(text) as JsonObject ?? throw Fail(400, "bad-request", "Expected a JSON object.");
     }
 
     private static string? Str(JsonNode? node, string name) =>
@@ -281,7 +225,7 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
         private static readonly System.Text.Json.JsonSerializerOptions RelaxedJson =
             new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-        public static Reply Empty(int status = 200) => new(status, [], null);
+        public static Reply Empty() => new(200, [], null);
 
         public static Reply Html(string html, int status = 200) =>
             new(status, Encoding.UTF8.GetBytes(html), "text/html; charset=utf-8");

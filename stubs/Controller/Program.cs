@@ -1,5 +1,5 @@
 // Stand-in for the product's controller, written from the client's callers: the program.
-// Usage: dotnet run --project stubs/Controller -- [--port 8443] [--config controller.json] [--quiet]
+// Usage: dotnet run --project stubs/Controller -- [--port 8443] [--config controller.json]
 // Prints the profile link of each identity provider, then serves until Ctrl+C or SIGTERM.
 using System.Runtime.InteropServices;
 
@@ -12,7 +12,7 @@ internal static class Program
         string? Option(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
 
         var port = int.Parse(Option("--port") ?? "8443");
-        using var standIn = ControllerStandIn.StartFromFile(port, Option("--config"), args.Contains("--quiet") ? null : Console.WriteLine);
+        using var standIn = ControllerStandIn.Start(port, Option("--config") is { } path ? StandInConfig.Load(path) : null, Console.WriteLine);
 
         Console.WriteLine($"Controller stand-in on {standIn.BaseUrl} — CA fingerprint {standIn.CaFingerprint}");
         foreach (var provider in standIn.Config.IdentityProviders)

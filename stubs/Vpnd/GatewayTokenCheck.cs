@@ -2,14 +2,13 @@
 // (ControlChannelClient, AuthTokenContract, TokenParser): the checks a gateway can make of the tokens of "login" and
 // "update-tokens" without the controller's keys. Signatures are NOT verified; revocation is not known here.
 using System.Buffers.Text;
-using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Vpnd;
 
 /// <summary>JSON-RPC error codes of the gateway, as ControlChannelClient maps them (implicit enum values).</summary>
-public enum GatewayErrorCode
+internal enum GatewayErrorCode
 {
     NoSession,
     ServerError,
@@ -23,13 +22,13 @@ public enum GatewayErrorCode
     UntrustedClaimsTokenInvalid
 }
 
-public static class GatewayTokenCheck
+internal static class GatewayTokenCheck
 {
     /// <summary>
     /// Checks the params of "login" (all of claimsToken and entitlementToken required) or "update-tokens" (only the
-    /// tokens given): each a JWT in compact form (payload optionally DEFLATE as the header's "zip" says) with an
-    /// "exp" in the future; the entitlement token's "site" (name or id) is this site; the untrusted (device) claims
-    /// token, when given, parses. Returns null when the tokens pass, else the error code to answer.
+    /// tokens given): each a JWT in compact form with an "exp" in the future; the entitlement token's "site" (name or
+    /// id) is this site; the untrusted (device) claims token, when given, parses. Returns null when the tokens pass,
+    /// else the error code to answer.
     /// </summary>
     public static GatewayErrorCode? Check(JsonNode? parameters, string siteId, bool login)
     {
@@ -39,85 +38,57 @@ public static class GatewayTokenCheck
         }
 
         var claims = Text(tokens["claimsToken"]);
-        if (login || claims != null)
+        if ((login || claims != null) &&
+            CheckToken(claims, GatewayErrorCode.ClaimsTokenInvalid, GatewayErrorCode.ClaimsTokenExpired, out _) is { } claimsError)
         {
-            var payload = Payload(claims);
-            if (payload == null || Exp(payload) is not { } exp)
-            {
-                return GatewayErrorCode.ClaimsTokenInvalid;
-            }
-            if (exp <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
-            {
-                return GatewayErrorCode.ClaimsTokenExpired;
-            }
+            return claimsError;
         }
 
         var entitlement = Text(tokens["entitlementToken"]);
         if (login || entitlement != null)
         {
-            var payload = Payload(entitlement);
-            if (payload == null || Exp(payload) is not { } exp)
+            if (CheckToken(entitlement, GatewayErrorCode.EntitlementTokenInvalid, GatewayErrorCode.EntitlementTokenExpired,
+                    out var payload) is { } entitlementError)
             {
-                return GatewayErrorCode.EntitlementTokenInvalid;
+                return entitlementError;
             }
-            if (exp <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
-            {
-                return GatewayErrorCode.EntitlementTokenExpired;
-            }
-            if (payload["site"] is not JsonObject site || (Text(site["name"]) != siteId && Text(site["id"]) != siteId))
+            if (payload!["site"] is not JsonObject site || (Text(site["name"]) != siteId && Text(site["id"]) != siteId))
             {
                 return GatewayErrorCode.EntitlementTokenInvalid;
             }
         }
 
         var untrusted = Text(tokens["untrustedClaimsToken"]);
-        if (untrusted != null && Payload(untrusted) == null)
+        return untrusted != null && Payload(untrusted) == null ? GatewayErrorCode.UntrustedClaimsTokenInvalid : null;
+    }
+
+    /// <summary>Null when the token is a JWT whose "exp" is in the future (its payload out), else the code to answer.</summary>
+    private static GatewayErrorCode? CheckToken(string? token, GatewayErrorCode invalid, GatewayErrorCode expired, out JsonObject? payload)
+    {
+        payload = Payload(token);
+        if (payload?["exp"] is not JsonValue value || !value.TryGetValue<long>(out var exp))
         {
-            return GatewayErrorCode.UntrustedClaimsTokenInvalid;
+            return invalid;
         }
 
-        return null;
+        return exp <= DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? expired : null;
     }
 
     /// <summary>The payload of a compact JWT, or null when it is not one.</summary>
-    public static JsonObject? Payload(string? token)
+    private static JsonObject? Payload(string? token)
     {
         var parts = token?.Split('.');
-        if (parts is not { Length: 3 })
-        {
-            return null;
-        }
-
         try
         {
-            var header = JsonNode.Parse(Base64Url.DecodeFromChars(parts[0])) as JsonObject;
-            var payload = Base64Url.DecodeFromChars(parts[1]);
-            switch (Text(header?["zip"]))
-            {
-                case null:
-                    break;
-                case "DEF":
-                    using (var deflate = new DeflateStream(new MemoryStream(payload), CompressionMode.Decompress))
-                    using (var inflated = new MemoryStream())
-                    {
-                        deflate.CopyTo(inflated);
-                        payload = inflated.ToArray();
-                    }
-                    break;
-                default:
-                    return null;
-            }
-
-            return header == null ? null : JsonNode.Parse(payload) as JsonObject;
+            return parts is { Length: 3 } && JsonNode.Parse(Base64Url.DecodeFromChars(parts[0])) is JsonObject
+                ? JsonNode.Parse(Base64Url.DecodeFromChars(parts[1])) as JsonObject
+                : null;
         }
-        catch (Exception e) when (e is FormatException or JsonException or InvalidDataException)
+        catch (Exception e) when (e is FormatException or JsonException)
         {
             return null;
         }
     }
-
-    private static long? Exp(JsonObject payload) =>
-        payload["exp"] is JsonValue value && value.TryGetValue<long>(out var exp) ? exp : null;
 
     internal static string? Text(JsonNode? node) =>
         node is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;

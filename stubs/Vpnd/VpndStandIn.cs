@@ -2,11 +2,9 @@
 // (VpnDriverCommunication, VpnRpc, VpnDriverRpcService, VpnDriverControlChannel, ControlChannelClient) and
 // gateway.md §8(a), §8(b), §8(d): newline-delimited JSON-RPC 2.0 on a loopback TCP port, one client at a time (a new
 // connection replaces the old one; a closed connection drops every deployed site).
-//
-// THE TUNNEL ITSELF IS A DEVICE AND IS NOT BUILT HERE. "Connecting" a site only picks its highest-weight gateway that
-// has not been dropped by a "disconnect" and reports the site "pending", then "up" (nat-mode "direct"); no packet is
-// carried, no gateway is contacted. The gateway's control channel is played here: the client's JSON-RPC requests
-// arrive inside "send-to" and are answered inside "send-to" (login / update-tokens / unreachable-sites).
+// No tunnel is built: "connecting" a site picks its highest-weight gateway not dropped by a "disconnect" and reports
+// the site "pending", then "up". The gateways' control channel is played here: the client's requests inside
+// "send-to" (login / update-tokens / unreachable-sites) are answered inside "send-to".
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -51,28 +49,17 @@ public sealed class VpndStandIn : IDisposable
     /// <summary>The bound port.</summary>
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-    public bool ClientConnected
+    /// <summary>The names of the sites deployed on the current connection.</summary>
+    public IReadOnlyList<string> Sites
     {
-        get { lock (_lock) return _writer != null; }
+        get { lock (_lock) return _sites.Keys.ToList(); }
     }
-
-    /// <summary>The deployed sites of the current connection, by site name.</summary>
-    public IReadOnlyDictionary<string, VpndSite> Sites
-    {
-        get { lock (_lock) return _sites.Values.ToDictionary(s => s.Name, s => s.Snapshot()); }
-    }
-
-    /// <summary>Raised (site, gateway) when the client's "login" on a site's gateway is answered true.</summary>
-    public event Action<string, string>? LoginSucceeded;
-
-    /// <summary>Raised (site, method, code) when "login" or "update-tokens" is answered with an error.</summary>
-    public event Action<string, string, GatewayErrorCode>? TokensRejected;
 
     /// <summary>Completes true once the site's gateway login has succeeded, false after the timeout.</summary>
     public async Task<bool> WaitForLoginAsync(string site, TimeSpan timeout)
     {
         var end = DateTime.UtcNow + timeout;
-        while (!(Sites.TryGetValue(site, out var s) && s.LoggedIn))
+        while (!LoggedIn(site))
         {
             if (DateTime.UtcNow >= end)
             {
@@ -98,14 +85,13 @@ public sealed class VpndStandIn : IDisposable
             }
         }
 
-        var request = new JsonObject
+        return SendToSite(site, new JsonObject
         {
             ["jsonrpc"] = "2.0",
             ["id"] = $"gw-{Interlocked.Increment(ref _nextRequestId)}",
             ["method"] = method,
             ["params"] = JsonSerializer.SerializeToNode(parameters)
-        };
-        return Notify("send-to", new JsonObject { ["id"] = ConfigId, ["site-id"] = site, ["message"] = request });
+        });
     }
 
     public void Dispose()
@@ -115,8 +101,7 @@ public sealed class VpndStandIn : IDisposable
         lock (_lock)
         {
             _client?.Dispose();
-            _client = null;
-            _writer = null;
+            (_client, _writer) = (null, null);
             _sites.Clear();
         }
     }
@@ -179,8 +164,7 @@ public sealed class VpndStandIn : IDisposable
             {
                 if (_client == client)
                 {
-                    _client = null;
-                    _writer = null;
+                    (_client, _writer) = (null, null);
                     _sites.Clear();
                 }
             }
@@ -220,30 +204,14 @@ public sealed class VpndStandIn : IDisposable
             case null:
                 break; // a response to something sent here
             case var other:
-                ReplyError(id, -32601, $"Method not found: {other}");
+                Reply(id, error: (-32601, $"Method not found: {other}"));
                 break;
         }
     }
 
     private void Deploy(JsonNode? id, JsonObject? config)
     {
-        if (config?["sites"] is not JsonArray siteArray)
-        {
-            ReplyError(id, -32602, "deploy: a SiteConfig with \"sites\" is expected");
-            return;
-        }
-
-        List<SiteEntry> entries;
-        try
-        {
-            entries = siteArray.OfType<JsonObject>().Select(site => new SiteEntry(site)).ToList();
-        }
-        catch (FormatException e)
-        {
-            ReplyError(id, -32602, $"deploy: {e.Message}");
-            return;
-        }
-
+        var entries = (config?["sites"] as JsonArray ?? []).OfType<JsonObject>().Select(site => new SiteEntry(site)).ToList();
         var connecting = new List<SiteEntry>();
         lock (_lock)
         {
@@ -267,12 +235,7 @@ public sealed class VpndStandIn : IDisposable
         }
 
         Reply(id, true);
-        PushStatus();
-        if (connecting.Count > 0)
-        {
-            lock (_lock) connecting.Where(s => s.Status == "pending").ToList().ForEach(s => s.Status = "up");
-            PushStatus();
-        }
+        BringUp(connecting);
     }
 
     /// <summary>Drops the site's tunnel to that gateway and moves it to the best gateway left, if any.</summary>
@@ -296,10 +259,21 @@ public sealed class VpndStandIn : IDisposable
             entry.Connect();
         }
 
+        BringUp([entry]);
+    }
+
+    /// <summary>Reports the sites as they are ("pending" on their new gateway), then the pending ones "up".</summary>
+    private void BringUp(List<SiteEntry> connecting)
+    {
         PushStatus();
-        if (entry.Status == "pending")
+        lock (_lock)
         {
-            lock (_lock) entry.Status = "up";
+            connecting = connecting.Where(s => s.Status == "pending").ToList();
+            connecting.ForEach(s => s.Status = "up");
+        }
+
+        if (connecting.Count > 0)
+        {
             PushStatus();
         }
     }
@@ -335,58 +309,36 @@ public sealed class VpndStandIn : IDisposable
         {
             case "login":
                 error = GatewayTokenCheck.Check(request["params"], site, login: true);
+                lock (_lock)
+                {
+                    if (error == null && _sites.TryGetValue(site, out var entry) && entry.Gateway == gateway)
+                    {
+                        entry.LoggedIn = true;
+                    }
+                }
                 break;
             case "update-tokens":
-                error = LoggedIn(site, gateway)
+                error = LoggedIn(site)
                     ? GatewayTokenCheck.Check(request["params"], site, login: false)
                     : GatewayErrorCode.NoSession;
                 break;
             case "unreachable-sites":
                 break;
             default:
-                SendToSite(site, new JsonObject
-                {
-                    ["jsonrpc"] = "2.0", ["id"] = id,
-                    ["error"] = new JsonObject { ["code"] = -32601, ["message"] = $"Method not found: {method}" }
-                });
+                SendToSite(site, Response(id, error: (-32601, $"Method not found: {method}")));
                 return;
         }
 
-        if (method == "login" && error == null)
-        {
-            lock (_lock)
-            {
-                if (_sites.TryGetValue(site, out var entry) && entry.Gateway == gateway)
-                {
-                    entry.LoggedIn = true;
-                }
-            }
-        }
-
-        SendToSite(site, error is { } code
-            ? new JsonObject
-            {
-                ["jsonrpc"] = "2.0", ["id"] = id,
-                ["error"] = new JsonObject { ["code"] = (int)code, ["message"] = code.ToString() }
-            }
-            : new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["result"] = true });
-
-        if (error is { } rejected)
-        {
-            TokensRejected?.Invoke(site, method, rejected);
-        }
-        else if (method == "login")
-        {
-            LoginSucceeded?.Invoke(site, gateway);
-        }
+        SendToSite(site, error is { } code ? Response(id, error: ((int)code, code.ToString())) : Response(id, true));
     }
 
-    private bool LoggedIn(string site, string gateway)
+    /// <summary>True when the client's login on the site's current gateway succeeded.</summary>
+    private bool LoggedIn(string site)
     {
-        lock (_lock) return _sites.TryGetValue(site, out var entry) && entry.Gateway == gateway && entry.LoggedIn;
+        lock (_lock) return _sites.TryGetValue(site, out var entry) && entry.LoggedIn;
     }
 
-    private void SendToSite(string site, JsonObject message) =>
+    private bool SendToSite(string site, JsonObject message) =>
         Notify("send-to", new JsonObject { ["id"] = ConfigId, ["site-id"] = site, ["message"] = message });
 
     private void PushStatus()
@@ -416,34 +368,23 @@ public sealed class VpndStandIn : IDisposable
         Notify("status", parameters);
     }
 
-    private void Reply(JsonNode? id, JsonNode? result)
+    /// <summary>A JSON-RPC response: the result, or the error (code, message) when given.</summary>
+    private static JsonObject Response(JsonNode? id, JsonNode? result = null, (int Code, string Message)? error = null) =>
+        error is { } e
+            ? new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["error"] = new JsonObject { ["code"] = e.Code, ["message"] = e.Message } }
+            : new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["result"] = result };
+
+    /// <summary>Answers a client request; nothing for a notification (no id).</summary>
+    private void Reply(JsonNode? id, JsonNode? result = null, (int Code, string Message)? error = null)
     {
         if (id != null)
         {
-            Send(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["result"] = result });
+            Send(Response(id, result, error));
         }
     }
 
-    private void ReplyError(JsonNode? id, int code, string message)
-    {
-        if (id != null)
-        {
-            Send(new JsonObject
-            {
-                ["jsonrpc"] = "2.0", ["id"] = id, ["error"] = new JsonObject { ["code"] = code, ["message"] = message }
-            });
-        }
-    }
-
-    /// <summary>
-    /// Sends any vpnd → client notification, e.g. "error" {code, message} (VpnErrorCode 5 BadClientCertificate makes
-    /// the client renew its VPN certificate), "pause", "resume", "network-idle-status" {idle}, "send-to-error"
-    /// {id, siteId}. False when no client is connected.
-    /// </summary>
-    public bool Notify(string method, JsonObject? parameters = null) =>
-        Send(parameters == null
-            ? new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method }
-            : new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters });
+    private bool Notify(string method, JsonObject parameters) =>
+        Send(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters });
 
     private bool Send(JsonObject message)
     {
@@ -471,7 +412,7 @@ public sealed class VpndStandIn : IDisposable
     {
         public SiteEntry(JsonObject site)
         {
-            Name = GatewayTokenCheck.Text(site["name"]) ?? throw new FormatException("a site without \"name\"");
+            Name = GatewayTokenCheck.Text(site["name"]) ?? "";
             Ip4 = GatewayTokenCheck.Text(site["allocated-ipv4"]);
             Ip6 = GatewayTokenCheck.Text(site["allocated-ipv6"]);
             Gateways = (site["gateways"] as JsonArray ?? new JsonArray()).OfType<JsonObject>()
@@ -508,7 +449,5 @@ public sealed class VpndStandIn : IDisposable
             (Gateway, Status, LoggedIn, Dropped) = (previous.Gateway, previous.Status, previous.LoggedIn, previous.Dropped);
             Host = Gateways.First(g => g.Id == Gateway).Address;
         }
-
-        public VpndSite Snapshot() => new(Name, Status, Gateway, Ip4, LoggedIn);
     }
 }
