@@ -65,20 +65,26 @@ public static class Program
     /// </summary>
     public static async Task RunAsync(ProgramOptions options, CancellationToken stop)
     {
-        var settingsManager = new FileSettingsManager(options.SettingsDirectory) { IsService = options.Headless };
+        var settingsManager = new FileSettingsManager(options.SettingsDirectory) { IsService = options.Headless, IsWeb = options.Web };
         var secureStorage = new FileSecureStorage(options.SecureStorageDirectory);
-        var appConfig = new AppConfiguration(settingsManager, secureStorage)
+        var webStorage = new WebSecureStorage();
+        var appConfig = new AppConfiguration(settingsManager, options.Web ? webStorage : secureStorage)
         {
-            SystemInformationProvider = new LinuxSystemInformationProvider(options.LogDirectory),
+            SystemInformationProvider = options.Web
+                ? new WebSystemInformationProvider(options.LogDirectory)
+                : new LinuxSystemInformationProvider(options.LogDirectory),
             PlatformTools = options.Headless ? new AlwaysOnHeadlessPlatformTools() : new NullPlatformTools()
         };
         if (!options.Headless)
         {
-            appConfig.ShortcutHandler = new BasicShortcutHandler();
+            appConfig.ShortcutHandler = options.Web ? new WebShortcutHandler() : new BasicShortcutHandler();
         }
 
-        var logicFactory = new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress),
-            new NullVersionUpdateLogic(), options.Headless ? ClientType.Headless : ClientType.Full);
+        var logicFactory = options.Web
+            ? LogicFactory.Web(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress))
+            : new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress),
+                new NullVersionUpdateLogic(), options.Headless ? ClientType.Headless : ClientType.Full);
+        webStorage.OnChanged += logicFactory.StatusProvider.SendStoredSettings;
 
         if (options.Headless)
         {

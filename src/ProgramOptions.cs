@@ -12,9 +12,10 @@ namespace Shared.Client.App;
 public class ProgramOptions
 {
     public const string Usage = """
-        Usage: Security [--headless] [--settings-dir DIR] [--secure-dir DIR] [--log-dir DIR] [--working-dir DIR]
+        Usage: Security [--headless | --web] [--settings-dir DIR] [--secure-dir DIR] [--log-dir DIR] [--working-dir DIR]
                         [--ui-port PORT] [--vpnd-address IP:PORT] [--log-level Dump|Trace|Debug|Info|Warn|Error|Fatal]
           --headless       run as the headless service, configured through <working dir>/service.sock
+          --web            run as the web client: the UI (the browser) keeps the secure storage
           --settings-dir   settings.json and headless.json        (default ~/.evsatix/settings)
           --secure-dir     secure storage, one file per entry     (default ~/.evsatix/secure)
           --log-dir        client.log or service.log              (default ~/.evsatix/logs)
@@ -25,6 +26,7 @@ public class ProgramOptions
         """;
 
     public bool Headless { get; private set; }
+    public bool Web { get; private set; }
     public string SettingsDirectory { get; private set; }
     public string SecureStorageDirectory { get; private set; }
     public string LogDirectory { get; private set; }
@@ -54,6 +56,7 @@ public class ProgramOptions
                 switch (option)
                 {
                     case "--headless": options.Headless = true; break;
+                    case "--web": options.Web = true; break;
                     case "--settings-dir": options.SettingsDirectory = Path.GetFullPath(Value()); break;
                     case "--secure-dir": options.SecureStorageDirectory = Path.GetFullPath(Value()); break;
                     case "--log-dir": options.LogDirectory = Path.GetFullPath(Value()); break;

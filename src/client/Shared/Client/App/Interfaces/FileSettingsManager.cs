@@ -28,6 +28,8 @@ public class FileSettingsManager : ISettingsManager
 
     public bool IsService { get; init; }
 
+    public bool IsWeb { get; init; }
+
     public string? ScriptsPath => Path.Combine(_directory, "scripts");
 
     public TimeoutSettings TimeoutSettings => Get<TimeoutSettings>(nameof(TimeoutSettings)) ?? new TimeoutSettings();
