@@ -15,6 +15,9 @@ public sealed class Ui(ClientWebSocket socket, CancellationToken timeout) : IDis
     /// <summary>The params of the latest setModel.</summary>
     public JsonNode? Model { get; private set; }
 
+    /// <summary>The blob of the latest storedSettings.</summary>
+    public string? StoredSettings { get; private set; }
+
     public static async Task<Ui> ConnectAsync(Running run)
     {
         var ui = new Ui(await run.RetryAsync(async () =>
@@ -61,6 +64,10 @@ public sealed class Ui(ClientWebSocket socket, CancellationToken timeout) : IDis
                 if ((string?)message["method"] == "setModel")
                 {
                     Model = message["params"];
+                }
+                if ((string?)message["method"] == "storedSettings")
+                {
+                    StoredSettings = (string?)message["params"]?["secureStorage"];
                 }
                 if (match(message))
                 {

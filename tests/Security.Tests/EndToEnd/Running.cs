@@ -1,5 +1,7 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Shared.Client.App;
 using Stubs.Controller;
 using Vpnd;
@@ -18,14 +20,22 @@ public sealed class Running : IAsyncDisposable
     private readonly CancellationTokenSource _timeout = new(Limit), _stop = new();
     private readonly Task _program;
 
-    private Running(bool headless)
+    private Running(string? mode)
     {
+        Vpnd = VpndStandIn.Start(0, VpndMessages.Enqueue);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         UiPort = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        if (mode == "--web")
+        {
+            // The web client's profile link comes from the settings of its host: the UI may not add one.
+            Directory.CreateDirectory(Path.Combine(Folder, "settings"));
+            File.WriteAllText(Path.Combine(Folder, "settings", "settings.json"),
+                new JsonObject { ["DefaultProfiles"] = new JsonArray(Controller.ProfileLink) }.ToJsonString());
+        }
         var options = ProgramOptions.Parse([
-            ..headless ? ["--headless"] : Array.Empty<string>(), "--ui-port", UiPort.ToString(),
+            ..mode != null ? [mode] : Array.Empty<string>(), "--ui-port", UiPort.ToString(),
             "--vpnd-address", $"127.0.0.1:{Vpnd.Port}", "--settings-dir", Path.Combine(Folder, "settings"),
             "--secure-dir", Path.Combine(Folder, "secure"), "--log-dir", Path.Combine(Folder, "logs"),
             "--working-dir", Path.Combine(Folder, "run")
@@ -34,13 +44,15 @@ public sealed class Running : IAsyncDisposable
     }
 
     public ControllerStandIn Controller { get; } = ControllerStandIn.Start();
-    public VpndStandIn Vpnd { get; } = VpndStandIn.Start(0);
+    public ConcurrentQueue<string> VpndMessages { get; } = new();
+    public VpndStandIn Vpnd { get; }
     public string Folder { get; } = Directory.CreateTempSubdirectory("security-e2e-").FullName;
     public int UiPort { get; }
     public CancellationToken Timeout => _timeout.Token;
 
-    public static Running Desktop() => new(false);
-    public static Running Headless() => new(true);
+    public static Running Desktop() => new(null);
+    public static Running Headless() => new("--headless");
+    public static Running Web() => new("--web");
 
     /// <summary>Connects anew until the program listens.</summary>
     public async Task<T> RetryAsync<T>(Func<Task<T>> connect)
