@@ -85,11 +85,13 @@ SHIM_EXPORT void shim_get_last_error(uint32_t h, VpnDriverError *err);
 SHIM_EXPORT int shim_pack(uint8_t alg, const uint8_t *in, int inlen, uint8_t *out, int outpos, int outlen);
 SHIM_EXPORT int shim_unpack(uint8_t alg, const uint8_t *in, int inpos, int inlen, uint8_t *out, int outlen);
 
-/* absent.c: what cannot be had here (MUM, FIDO2 key, local proxy) */
+/* absent.c: what cannot be had here (MUM, FIDO2 key) */
 SHIM_EXPORT int shim_mum_enable(void);
 SHIM_EXPORT int shim_mum_add_mapping(const char *ip);
 SHIM_EXPORT int shim_mum_remove_mapping(void);
 SHIM_EXPORT void shim_fido2_set_log_callback(shim_log_cb cb, int level);
+
+/* proxy.c: the local HTTP proxy and PAC server over the gateways' tunnels */
 
 typedef void (*sdp_proxy_log_cb)(const char *msg, int level);
 typedef void (*sdp_proxy_error_cb)(const char *msg, void *param);
