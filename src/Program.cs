@@ -13,6 +13,7 @@ using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
 using Shared.Debug;
+using Shared.Proxy;
 using Shared.Service;
 using Shared.Utility;
 
@@ -77,8 +78,12 @@ public static class Program
             appConfig.ShortcutHandler = new BasicShortcutHandler();
         }
 
-        var logicFactory = new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress),
-            new NullVersionUpdateLogic(), options.Headless ? ClientType.Headless : ClientType.Full);
+        // The Lite client's sessions share one proxy device: its native proxy listens as long as the program runs.
+        var proxyDevice = options.Lite ? new ProxyVpnDevice(listenPort: options.ProxyPort, listenPacScriptPort: options.PacPort) : null;
+        var logicFactory = proxyDevice != null
+            ? LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(proxyDevice), new NullVersionUpdateLogic())
+            : new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress),
+                new NullVersionUpdateLogic(), options.Headless ? ClientType.Headless : ClientType.Full);
 
         if (options.Headless)
         {

@@ -12,9 +12,12 @@ namespace Shared.Client.App;
 public class ProgramOptions
 {
     public const string Usage = """
-        Usage: Security [--headless] [--settings-dir DIR] [--secure-dir DIR] [--log-dir DIR] [--working-dir DIR]
+        Usage: Security [--headless | --lite] [--proxy-port PORT] [--pac-port PORT] [--settings-dir DIR] [--secure-dir DIR] [--log-dir DIR] [--working-dir DIR]
                         [--ui-port PORT] [--vpnd-address IP:PORT] [--log-level Dump|Trace|Debug|Info|Warn|Error|Fatal]
           --headless       run as the headless service, configured through <working dir>/service.sock
+          --lite           run as the Lite client: a local HTTP proxy through the gateways' tunnels, no VPN driver
+          --proxy-port     first port the Lite client's HTTP proxy tries (default 3128, then the next 9)
+          --pac-port       first port the Lite client's PAC server tries (default 3198, then the next 9)
           --settings-dir   settings.json and headless.json        (default ~/.evsatix/settings)
           --secure-dir     secure storage, one file per entry     (default ~/.evsatix/secure)
           --log-dir        client.log or service.log              (default ~/.evsatix/logs)
@@ -25,6 +28,9 @@ public class ProgramOptions
         """;
 
     public bool Headless { get; private set; }
+    public bool Lite { get; private set; }
+    public ushort ProxyPort { get; private set; } = 3128;
+    public ushort PacPort { get; private set; } = 3198;
     public string SettingsDirectory { get; private set; }
     public string SecureStorageDirectory { get; private set; }
     public string LogDirectory { get; private set; }
@@ -54,6 +60,9 @@ public class ProgramOptions
                 switch (option)
                 {
                     case "--headless": options.Headless = true; break;
+                    case "--lite": options.Lite = true; break;
+                    case "--proxy-port": options.ProxyPort = ushort.Parse(Value()); break;
+                    case "--pac-port": options.PacPort = ushort.Parse(Value()); break;
                     case "--settings-dir": options.SettingsDirectory = Path.GetFullPath(Value()); break;
                     case "--secure-dir": options.SecureStorageDirectory = Path.GetFullPath(Value()); break;
                     case "--log-dir": options.LogDirectory = Path.GetFullPath(Value()); break;
@@ -68,6 +77,11 @@ public class ProgramOptions
             {
                 throw new ArgumentException($"Option '{option}': {e.Message}");
             }
+        }
+
+        if (options.Headless && options.Lite)
+        {
+            throw new ArgumentException("The Lite client is a desktop client: '--lite' and '--headless' exclude each other.");
         }
 
         return options;

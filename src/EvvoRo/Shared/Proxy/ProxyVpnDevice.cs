@@ -306,11 +306,13 @@ namespace Shared.Proxy
                     "\"$1\":\"*\"");
             var success = false;
             // Get a lock on sites to prepare to send message to correct site
-            lock (_vpnDeployment.Sites)
+            lock (_vpnDeployment?.Sites ?? new List<VpnSite>())
             {
-                var vpnProxySite = _vpnProxySites[contract.SiteId];
-                Log.Debug("SendToServer / " + vpnProxySite.Name + " : " + jsonMessageCensored);
-                success = vpnProxySite.SendTo(contract.Message.ToJson());
+                if (_vpnProxySites.TryGetValue(contract.SiteId, out var vpnProxySite))
+                {
+                    Log.Debug("SendToServer / " + vpnProxySite.Name + " : " + jsonMessageCensored);
+                    success = vpnProxySite.SendTo(contract.Message.ToJson());
+                }
             }
 
             if (!success)
