@@ -667,7 +667,7 @@ static void origin_head(FILE *out, const char *method, const char *path, const c
 static void serve_proxy(proxy *p, int fd, char *buf, int head, int got)
 {
     static const char established[] = "HTTP/1.1 200 Connection established\r\n\r\n";
-    char method[16], target[2048], version[16], host[512], port[8], *upstream = NULL, *out = NULL;
+    char method[16], target[2048], version[16], host[512], port[8], site[128] = "", *upstream = NULL, *out = NULL;
     struct addrinfo hints = { .ai_socktype = SOCK_STREAM }, *ai = NULL;
     const char *path = target;
     int connect_ = 0, server = -1, rc, ok = 0;
@@ -696,8 +696,12 @@ static void serve_proxy(proxy *p, int fd, char *buf, int head, int got)
 
     rc = getaddrinfo(host, port, &hints, &ai);
     pthread_mutex_lock(&p->mu);
-    if (rc == 0)
-        gw = routed(p, ai->ai_addr);
+    if (rc == 0 && (gw = routed(p, ai->ai_addr))) {
+        gateway *g;
+        for (g = p->gateways; g && g->id != gw; g = g->next)
+            ;
+        snprintf(site, sizeof site, "%s", g ? g->name : "");
+    }
     for (n = p->noproxies; n && regexec(&n->re, host, 0, NULL, 0); n = n->next)
         ;
     if (!gw && p->default_proxy && !n)
@@ -708,8 +712,8 @@ static void serve_proxy(proxy *p, int fd, char *buf, int head, int got)
         freeaddrinfo(ai);
 
     if (gw)
-        plog(p, L_INFO, "%s %s: network of gateway %lld, sent straight to the destination (no tunnel data format)",
-             method, target, (long long)gw);
+        plog(p, L_INFO, "%s %s: network of '%s' (gateway %lld), sent straight to the destination (no tunnel data format)",
+             method, target, site, (long long)gw);
     else
         plog(p, L_INFO, "%s %s: not routed, sent %s", method, target, upstream ? upstream : "straight to the destination");
     if (upstream) {

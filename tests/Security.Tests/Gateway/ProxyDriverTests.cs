@@ -1,0 +1,229 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Shared.Client.Logic.Components.Gateway.Types;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Client.Spa;
+using Shared.Proxy;
+using Shared.Vpn;
+using Xunit;
+
+namespace Security.Tests.Gateway;
+
+/// <summary>
+/// The Lite client's driver (ProxyVpnDriver) over the proxy device and the shim stand-in's native proxy, with gateways
+/// that open TLS tunnels. The device keeps its proxy settings in static fields, so these tests run one at a time.
+/// </summary>
+[Collection("EndToEnd")]
+public class ProxyDriverTests
+{
+    private sealed class RecordingProxyAutoConfig : IProxyAutoConfig
+    {
+        public string PacUrl = "";
+        public OsProxyConfig GetOsProxyConfig() => new();
+        public void SetOsProxyConfig(OsProxyConfig osProxyConfig) => PacUrl = osProxyConfig.AutoConfigUrl is { Length: > 0 } url ? url : PacUrl;
+    }
+
+    private sealed class Recorder
+    {
+        public readonly List<(string Site, SiteStatus Status)> Statuses = new();
+        public readonly List<bool> Connections = new();
+        public readonly List<(VpnErrorCode Code, string Message)> Errors = new();
+        public readonly List<string> ControlChannelErrors = new();
+        public readonly List<JsonNode> Messages = new();
+
+        public Recorder(ProxyVpnDriver driver)
+        {
+            driver.OnSiteStatusChanged += (sites, _, _) => { lock (this) Statuses.AddRange(sites.Statuses.Select(pair => (pair.Key, pair.Value))); };
+            driver.OnConnectionChanged += connected => { lock (this) Connections.Add(connected); };
+            driver.OnError += (code, message) => { lock (this) Errors.Add((code, message)); };
+            driver.OnControlChannelErrorReceived += site => { lock (this) ControlChannelErrors.Add(site); };
+            driver.OnControlChannelMessageReceived += (_, message) => { lock (this) Messages.Add((JsonNode)message); };
+        }
+
+        public bool Has(string site, string status, VpnErrorCode error = VpnErrorCode.None)
+        {
+            lock (this) return Statuses.Any(s => s.Site == site && s.Status.Status == status && s.Status.VpnErrorCode == error);
+        }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static ProxyVpnDevice Device(IProxyAutoConfig? proxyAutoConfig = null, int? pacPort = null) =>
+        new(proxyAutoConfig, "localhost", (ushort)FreePort(), (ushort)(pacPort ?? FreePort()));
+
+    private static Site Site(string name, FakeTunnelGateway gateway, params List<string> routes) =>
+        new(name, "100.64.0.10", null!, [new Shared.Client.Logic.Components.Gateway.Types.Gateway($"gw-{name}", $"127.0.0.1:{gateway.Port}", "tls", 1)],
+            new List<ConnectionBroker>(), false, routes, [], new SpaConfigWithMode(null!, "none"));
+
+    private static SiteConfig Config(string caPem, params Site[] sites) => new(sites.ToList(), "", caPem, null!, false);
+
+    private static VpnDriverControlChannelMessageContract Login(string site) => new()
+        { Id = "staticid", SiteId = site, Message = JsonDocument.Parse("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"login\",\"params\":{}}") };
+
+    private static bool WaitFor(Func<bool> condition)
+    {
+        for (var i = 0; i < 500 && !condition(); i++) Thread.Sleep(20);
+        return condition();
+    }
+
+    [Fact]
+    public void DeployedSiteComesUpCarriesItsControlChannelAndCloseEndsTheTunnel()
+    {
+        using var gateway = new FakeTunnelGateway();
+        using var driver = new ProxyVpnDriver(Device());
+        var recorder = new Recorder(driver);
+        var config = Config(gateway.CaPem, Site("s1", gateway));
+
+        driver.Connect();
+        driver.SynchronizeSiteConfig(config);
+        Assert.True(WaitFor(() => recorder.Has("s1", "up")));
+        Assert.Equal("gw-s1", recorder.Statuses.Last(s => s.Status.Status == "up").Status.GatewayName);
+        driver.SendControlChannelMessage(Login("s1"));
+        Assert.True(WaitFor(() => recorder.Messages.Count == 1));
+        Assert.True((bool?)recorder.Messages[0]["result"]);
+        driver.SynchronizeSiteConfig(config);
+        Assert.True(WaitFor(() => !driver.OutOfSync));
+        Assert.Equal(1, gateway.Opened); // the same configuration is not deployed again
+
+        driver.Close();
+        Assert.Equal([true, false], recorder.Connections);
+        Assert.True(WaitFor(() => gateway.Ended == 1));
+        Assert.Equal("disconnected", recorder.Statuses[^1].Status.Status);
+        Assert.True(recorder.Has("s1", "up")); // the statuses handed on do not change afterwards
+        Assert.Contains("s1", recorder.ControlChannelErrors);
+    }
+
+    [Fact]
+    public void ControlMessageForASiteWithoutTunnelGivesTheControlChannelError()
+    {
+        using var gateway = new FakeTunnelGateway();
+        using var driver = new ProxyVpnDriver(Device());
+        var recorder = new Recorder(driver);
+
+        driver.SendControlChannelMessage(Login("s1")); // nothing deployed yet
+        Assert.Equal(["s1"], recorder.ControlChannelErrors);
+        driver.Connect();
+        driver.SynchronizeSiteConfig(Config(gateway.CaPem, Site("s1", gateway)));
+        Assert.True(WaitFor(() => recorder.Has("s1", "up")));
+        driver.SendControlChannelMessage(Login("s2")); // not in the deployment
+        Assert.Equal("s2", recorder.ControlChannelErrors[^1]);
+        driver.Close();
+        var errors = recorder.ControlChannelErrors.Count;
+        driver.SendControlChannelMessage(Login("s1")); // logged out
+        Assert.Equal(errors + 1, recorder.ControlChannelErrors.Count);
+        Assert.Empty(recorder.Messages);
+    }
+
+    [Fact]
+    public void SiteWhoseGatewayIsNotTrustedIsReportedOnceAsDriverError()
+    {
+        using var gateway = new FakeTunnelGateway();
+        using var untrusted = new FakeTunnelGateway();
+        using var driver = new ProxyVpnDriver(Device());
+        var recorder = new Recorder(driver);
+
+        driver.Connect();
+        driver.SynchronizeSiteConfig(Config(gateway.CaPem, Site("s1", gateway), Site("s2", untrusted)));
+        Assert.True(WaitFor(() => recorder.Has("s1", "up") && recorder.Has("s2", "disconnected", VpnErrorCode.BadServerCertificate)));
+        Assert.True(WaitFor(() => !driver.OutOfSync)); // the device reconnects closed tunnels once deployed
+        gateway.CloseTunnels(); // s1 reconnects: more statuses, with s2's error still in them
+        Assert.True(WaitFor(() => gateway.Opened == 2 && recorder.Statuses.Count(s => s.Site == "s1" && s.Status.Status == "up") == 2));
+        driver.Close();
+
+        Assert.Equal([VpnErrorCode.BadServerCertificate], recorder.Errors.Select(error => error.Code));
+        Assert.Contains("s2", recorder.Errors[0].Message);
+    }
+
+    [Theory]
+    [InlineData("gw.example", "gw.example", 443)]
+    [InlineData("127.0.0.1:8444", "127.0.0.1", 8444)]
+    [InlineData("[::1]:8444", "::1", 8444)]
+    public void GatewayAddressBecomesTheDeploymentsHostAndPort(string address, string host, int port)
+    {
+        var site = new Site("s1", "100.64.0.10", null!, [new Shared.Client.Logic.Components.Gateway.Types.Gateway("gw1", address, "tls", 1)],
+            new List<ConnectionBroker>(), false, ["10.0.0.0/8"], [], new SpaConfigWithMode(null!, "none"));
+
+        var deployment = JsonNode.Parse(SiteConfigToDeploy.ToDeploymentJson(new SiteConfig([site], "p12", "ca", null!, false)))!;
+
+        var gateway = deployment["sites"]![0]!["gateways"]![0]!;
+        Assert.Equal((host, port, "gw1"), ((string?)gateway["hostname"], (int?)gateway["port"], (string?)gateway["id"]));
+        Assert.Equal("10.0.0.0/8", (string?)deployment["sites"]![0]!["routes"]![0]);
+    }
+
+    [Fact]
+    public async Task NativeProxyForwardsRequestsForTheRoutedNetworkAndServesThePacScript()
+    {
+        using var gateway = new FakeTunnelGateway();
+        var proxySettings = new RecordingProxyAutoConfig();
+        var pacPort = FreePort();
+        using var driver = new ProxyVpnDriver(Device(proxySettings, pacPort));
+        var recorder = new Recorder(driver);
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var serverPort = ((IPEndPoint)server.LocalEndpoint).Port;
+        _ = EchoRequestLinesAsync(server);
+
+        driver.Connect();
+        driver.SynchronizeSiteConfig(Config(gateway.CaPem, Site("s1", gateway, "127.0.0.1/32")));
+        Assert.True(WaitFor(() => recorder.Has("s1", "up") && proxySettings.PacUrl.Contains($":{pacPort}/")));
+        using var http = new System.Net.Http.HttpClient();
+        var pac = await http.GetStringAsync(proxySettings.PacUrl);
+        var proxyPort = int.Parse(pac.Split("\"PROXY localhost:")[1].Split('"')[0]);
+
+        Assert.Contains($"isInNet(ip, \"127.0.0.1\", \"255.255.255.255\")) return \"PROXY localhost:{proxyPort}\"", pac);
+        Assert.Contains("return \"DIRECT\"", pac);
+        Assert.Equal("GET /plain HTTP/1.1", await ThroughProxyAsync(proxyPort, $"GET http://127.0.0.1:{serverPort}/plain HTTP/1.1\r\nHost: x\r\n\r\n"));
+        Assert.Equal("GET /tunnelled HTTP/1.1", await ThroughProxyAsync(proxyPort,
+            $"CONNECT 127.0.0.1:{serverPort} HTTP/1.1\r\n\r\n", "GET /tunnelled HTTP/1.1\r\nHost: x\r\n\r\n"));
+        driver.Close();
+        server.Stop();
+    }
+
+    /// <summary>Sends the request (and after the proxy's answer to a CONNECT, the second one); returns the last body.</summary>
+    private static async Task<string> ThroughProxyAsync(int proxyPort, string request, string? tunnelled = null)
+    {
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, proxyPort);
+        var stream = client.GetStream();
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(request));
+        if (tunnelled != null)
+        {
+            var established = new byte[39];
+            await stream.ReadExactlyAsync(established);
+            Assert.StartsWith("HTTP/1.1 200", Encoding.ASCII.GetString(established));
+            await stream.WriteAsync(Encoding.ASCII.GetBytes(tunnelled));
+        }
+
+        var response = await new StreamReader(stream).ReadToEndAsync();
+        Assert.StartsWith("HTTP/1.1 200", response);
+        return response[(response.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4)..];
+    }
+
+    /// <summary>Answers each request with its request line as it arrived.</summary>
+    private static async Task EchoRequestLinesAsync(TcpListener server)
+    {
+        while (true)
+        {
+            using var client = await server.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var reader = new StreamReader(stream);
+            var line = await reader.ReadLineAsync();
+            while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
+            {
+            }
+
+            await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {line!.Length}\r\nConnection: close\r\n\r\n{line}"));
+        }
+    }
+}
