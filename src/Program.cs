@@ -13,6 +13,7 @@ using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
 using Shared.Debug;
+using Shared.Proxy;
 using Shared.Service;
 using Shared.Utility;
 
@@ -80,10 +81,14 @@ public static class Program
             appConfig.ShortcutHandler = options.Web ? new WebShortcutHandler() : new BasicShortcutHandler();
         }
 
-        var logicFactory = options.Web
-            ? LogicFactory.Web(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress))
-            : new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress),
-                new NullVersionUpdateLogic(), options.Headless ? ClientType.Headless : ClientType.Full);
+        // The Lite client's sessions share one proxy device: its native proxy listens as long as the program runs.
+        var proxyDevice = options.Lite ? new ProxyVpnDevice(listenPort: options.ProxyPort, listenPacScriptPort: options.PacPort) : null;
+        var logicFactory = proxyDevice != null
+            ? LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(proxyDevice), new NullVersionUpdateLogic())
+            : options.Web
+                ? LogicFactory.Web(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress))
+                : new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress),
+                    new NullVersionUpdateLogic(), options.Headless ? ClientType.Headless : ClientType.Full);
         webStorage.OnChanged += logicFactory.StatusProvider.SendStoredSettings;
 
         if (options.Headless)
