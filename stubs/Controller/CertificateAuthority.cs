@@ -1,7 +1,8 @@
 // Stand-in for the product's controller, written from the client's callers: its CA. GET /certificate/ca gives
 // the CA as base64 DER (the profile link carries the lower-case hex SHA-256 of that DER); POST
 // /certificate/sign gets the PEM SubjectPublicKeyInfo that SslProvider makes and returns a PEM certificate whose
-// subject is the claims token's distinguished name.
+// subject is the claims token's distinguished name. It also issues the TLS server certificate that the stand-in presents.
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -63,6 +64,26 @@ internal sealed class CertificateAuthority
             X509SignatureGenerator.CreateForRSA(caKey, RSASignaturePadding.Pkcs1), now.AddMinutes(-5),
             notAfter < Certificate.NotAfter ? notAfter : Certificate.NotAfter, RandomNumberGenerator.GetBytes(16));
         return certificate.ExportCertificatePem();
+    }
+
+    /// <summary>A TLS server certificate for 127.0.0.1 and localhost issued by this CA, with its private key.</summary>
+    public X509Certificate2 IssueServerCertificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
+            new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false)); // server authentication
+        request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(Certificate, true, false));
+
+        using var certificate = request.Create(Certificate, DateTimeOffset.UtcNow.AddMinutes(-5), Certificate.NotAfter,
+            RandomNumberGenerator.GetBytes(16));
+        using var withKey = certificate.CopyWithPrivateKey(key);
+        return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
     }
 
     /// <summary>True when <paramref name="certificate"/> chains up to one of <paramref name="roots"/>.</summary>

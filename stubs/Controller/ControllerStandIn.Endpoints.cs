@@ -96,6 +96,12 @@ public sealed partial class ControllerStandIn
     private async Task<Reply> AuthenticateAsync(HttpContext context)
     {
         var request = await ReadJsonAsync(context);
+        if (Str(request, "samlResponse") == null && Config.IdentityProviders.Find(p => p.Type == ProviderType.Saml &&
+                p.Name.Equals(Str(request, "providerName"), StringComparison.OrdinalIgnoreCase)) is { } saml)
+        {
+            return new Reply(303, [], null, IdpUrl(saml) + "/saml"); // no SAML response yet: to the identity provider
+        }
+
         var (provider, user) = Login(request);
         var deviceId = Str(request, "deviceId") ?? "";
         var cookie = Str(request, "onBoardingCookie");
@@ -105,7 +111,12 @@ public sealed partial class ControllerStandIn
             throw Fail(412, "otp-required", "This device must be on-boarded with a one-time password.", new JsonObject
             {
                 ["otpRequired"] = true,
-                ["otpMessage"] = "Enter the code of your authenticator app.",
+                ["otpMessage"] = provider.OnBoardingKind switch
+                {
+                    OnBoardingKind.RadiusChallenge => "%RADIUS_MESSAGE%", // the client puts the challenge's message there
+                    OnBoardingKind.Push => "Approve the sign-in on your device.",
+                    _ => "Enter the code of your authenticator app."
+                },
                 ["username"] = user.Username
             });
         }
@@ -115,15 +126,35 @@ public sealed partial class ControllerStandIn
 
     private async Task<Reply> InitializeOnBoardingOtpAsync(HttpContext context)
     {
-        var (_, user) = Login(await ReadJsonAsync(context));
-        return Reply.Json(InitializeOtp(user));
+        var (provider, user) = Login(await ReadJsonAsync(context));
+        return Reply.Json(provider.OnBoardingKind switch
+        {
+            OnBoardingKind.RadiusChallenge => CreateRadiusChallenge(provider, user),
+            OnBoardingKind.Push => new JsonObject
+            {
+                ["type"] = "Push", ["sendPassword"] = false, ["timeout"] = provider.OnBoardingTimeoutSeconds
+            },
+            _ => InitializeOtp(user)
+        });
     }
 
     private async Task<Reply> OnBoardWithOtpAsync(HttpContext context)
     {
         var request = await ReadJsonAsync(context);
         var (provider, user) = Login(request);
-        CheckOtp(user, Str(request, "otp"));
+        switch (provider.OnBoardingKind)
+        {
+            case OnBoardingKind.RadiusChallenge:
+                CheckRadiusAnswer(provider, user, Str(request, "state"), Str(request, "otp"));
+                break;
+            case OnBoardingKind.Push:
+                await WaitForPushAsync(provider, user, context.RequestAborted);
+                break;
+            default:
+                CheckOtp(user, Str(request, "otp"));
+                break;
+        }
+
         var cookie = RandomToken(32);
         _onBoardingCookies[cookie] = (user.Username.ToLowerInvariant(), Str(request, "deviceId") ?? "");
         return Reply.Json(StartSession(user, provider, cookie));

@@ -1,6 +1,6 @@
 // Stand-in for the product's controller, written from the client's callers (ControllerFetcher's endpoint table,
-// TokenParser, UrlFormatter, SslProvider, the identity providers). Plain HTTP/1.1 on 127.0.0.1, JSON bodies with
-// Content-Length, in-memory state only. Start it in-process with ControllerStandIn.Start(port, config) or as a
+// TokenParser, UrlFormatter, SslProvider, the identity providers). HTTPS (HTTP/1.1 over TLS) on 127.0.0.1 with a server
+// certificate issued by its CA for 127.0.0.1 and localhost, JSON bodies with Content-Length, in-memory state only. Start it in-process with ControllerStandIn.Start(port, config) or as a
 // program (Program.cs). This file: start/stop, the public API for tests, request dispatch and replies.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
@@ -9,9 +9,11 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Connections;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
 
 namespace Stubs.Controller;
 
@@ -22,8 +24,10 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
     private readonly byte[] _tokenKey = RandomNumberGenerator.GetBytes(32);
     private readonly List<X509Certificate2> _trustedCas;
     private readonly ConcurrentQueue<string> _requests = new();
-    private readonly CertificateAuthority _ca = CertificateAuthority.Create("Stand-in Controller CA");
-    private readonly CertificateAuthority? _nextCa;
+    private readonly ConcurrentDictionary<string, ConnectionContext> _connections = new();
+    private CertificateAuthority _ca = CertificateAuthority.Create("Stand-in Controller CA");
+    private CertificateAuthority? _nextCa;
+    private X509Certificate2 _serverCertificate;
 
     private ControllerStandIn(int port, StandInConfig config, Action<string>? log)
     {
@@ -31,6 +35,7 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
         _log = log;
         _nextCa = Config.NextCa ? CertificateAuthority.Create("Stand-in Controller Next CA") : null;
         _trustedCas = Config.TrustedCaFiles.Select(file => X509Certificate2.CreateFromPem(File.ReadAllText(file))).ToList();
+        _serverCertificate = _ca.IssueServerCertificate();
 
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions
         {
@@ -40,7 +45,23 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(options =>
         {
-            options.Listen(IPAddress.Loopback, port, listen => listen.Protocols = HttpProtocols.Http1);
+            options.Listen(IPAddress.Loopback, port, listen =>
+            {
+                listen.Protocols = HttpProtocols.Http1;
+                listen.Use(next => async connection =>
+                {
+                    _connections[connection.ConnectionId] = connection;
+                    try
+                    {
+                        await next(connection);
+                    }
+                    finally
+                    {
+                        _connections.TryRemove(connection.ConnectionId, out _);
+                    }
+                });
+                listen.UseHttps(new HttpsConnectionAdapterOptions { ServerCertificateSelector = (_, _) => _serverCertificate });
+            });
             options.Limits.MaxRequestBodySize = null;
         });
         _app = builder.Build();
@@ -50,7 +71,7 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
     /// <summary>The configuration in use, defaults filled in.</summary>
     public StandInConfig Config { get; }
 
-    /// <summary>http://127.0.0.1:&lt;port&gt; — the controller URL the client derives from the profile link.</summary>
+    /// <summary>https://127.0.0.1:&lt;port&gt; — the controller URL the client derives from the profile link.</summary>
     public Uri BaseUrl { get; private set; } = null!;
 
     /// <summary>The profile link for the first identity provider of the configuration.</summary>
@@ -72,12 +93,29 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
         standIn._app.StartAsync().GetAwaiter().GetResult();
         var address = standIn._app.Services.GetRequiredService<IServer>().Features
             .Get<IServerAddressesFeature>()!.Addresses.First();
-        standIn.BaseUrl = new Uri($"http://127.0.0.1:{new Uri(address).Port}");
+        standIn.BaseUrl = new Uri($"https://127.0.0.1:{new Uri(address).Port}");
         return standIn;
     }
 
     /// <summary>
-    /// <c>http://127.0.0.1:&lt;port&gt;/&lt;base64url JSON&gt;</c> with profileName, identityProviderName,
+    /// The next CA becomes the CA: GET /certificate/ca serves it, GET /certificate/ca/next answers 404, and the server
+    /// certificate is issued by it. Open connections are closed, as by a controller restarted with its new certificate,
+    /// so that the client's next call meets the new certificate. Certificates of the old CA still sign in.
+    /// </summary>
+    /// <exception cref="InvalidOperationException">No next CA (nextCa is false, or it is already the CA).</exception>
+    public void RotateCa()
+    {
+        var next = _nextCa ?? throw new InvalidOperationException("No next CA: set \"nextCa\": true in the configuration (once per start).");
+        _trustedCas.Add(_ca.Certificate);
+        (_ca, _nextCa, _serverCertificate) = (next, null, next.IssueServerCertificate());
+        foreach (var connection in _connections.Values)
+        {
+            connection.Abort();
+        }
+    }
+
+    /// <summary>
+    /// <c>https://127.0.0.1:&lt;port&gt;/&lt;base64url JSON&gt;</c> with profileName, identityProviderName,
     /// caFingerprint (and nextCaFingerprint when there is a next CA), as UrlFormatter reads it.
     /// </summary>
     public string GetProfileLink(string identityProviderName)

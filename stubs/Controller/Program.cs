@@ -1,12 +1,16 @@
 // Stand-in for the product's controller, written from the client's callers: the program.
 // Usage: dotnet run --project stubs/Controller -- [--port 8443] [--config controller.json]
-// Prints the profile link of each identity provider, then serves until Ctrl+C or SIGTERM.
+// Prints the profile link of each identity provider, then serves until Ctrl+C or SIGTERM. Console commands:
+// `rotate-ca` (with "nextCa": true: the next CA becomes the CA and issues the server certificate), `approve <user>` and
+// `deny <user>` (answer the user's waiting on-boarding push).
 using System.Runtime.InteropServices;
 
 namespace Stubs.Controller;
 
 internal static class Program
 {
+    private const string Usage = "commands: rotate-ca | approve <user> | deny <user>";
+
     private static int Main(string[] args)
     {
         string? Option(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
@@ -21,11 +25,44 @@ internal static class Program
         }
 
         Console.WriteLine($"Users: {string.Join(", ", standIn.Config.Users.Select(user => user.Username))}; logs go to {standIn.LogsFolder}");
+        Console.WriteLine(Usage);
 
         var stop = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
         using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stop.Set(); });
+        new Thread(() => ReadCommands(standIn)) { IsBackground = true }.Start();
         stop.Wait();
         return 0;
+    }
+
+    /// <summary>Runs each console line as a command until standard input ends.</summary>
+    private static void ReadCommands(ControllerStandIn standIn)
+    {
+        while (Console.ReadLine() is { } line)
+        {
+            switch (line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            {
+                case []:
+                    break;
+                case ["rotate-ca"]:
+                    try
+                    {
+                        standIn.RotateCa();
+                        Console.WriteLine($"The next CA is the CA now: fingerprint {standIn.CaFingerprint}; open connections closed.");
+                    }
+                    catch (InvalidOperationException e)
+                    {
+                        Console.WriteLine(e.Message);
+                    }
+
+                    break;
+                case [var answer and ("approve" or "deny"), var user]:
+                    Console.WriteLine(standIn.AnswerPush(user, answer == "approve") ? $"push of '{user}': {answer}" : $"no push waits for '{user}'");
+                    break;
+                default:
+                    Console.WriteLine(Usage);
+                    break;
+            }
+        }
     }
 }

@@ -16,7 +16,7 @@ public sealed class StandInConfig
     /// <summary>Lifetime of claims and entitlement tokens (the client renews 5 minutes before expiry).</summary>
     public int TokenLifetimeSeconds { get; set; } = 3600;
 
-    /// <summary>Create a second CA served by GET /certificate/ca/next (else that answers 404).</summary>
+    /// <summary>Create a second CA served by GET /certificate/ca/next (else that answers 404); `rotate-ca` makes it the CA.</summary>
     public bool NextCa { get; set; }
 
     /// <summary>Folder whose files are the device scripts (name = file name without extension); none if null.</summary>
@@ -90,8 +90,29 @@ public sealed class IdentityProviderConfig
 
     public ProviderType Type { get; set; } = ProviderType.Credentials;
 
-    /// <summary>New devices must be on-boarded with a TOTP (RFC 6238) before the login succeeds.</summary>
+    /// <summary>New devices must be on-boarded (the kind: OnBoardingKind) before the login succeeds.</summary>
     public bool OnBoardingOtp { get; set; }
+
+    /// <summary>What POST /authentication/otp/initialize offers to on-board a device.</summary>
+    public OnBoardingKind OnBoardingKind { get; set; } = OnBoardingKind.Secret;
+
+    /// <summary>The answer that a RadiusChallenge expects.</summary>
+    public string RadiusAnswer { get; set; } = "123456";
+
+    /// <summary>Seconds a RADIUS challenge stays valid and a push waits for `approve` or `deny`.</summary>
+    public int OnBoardingTimeoutSeconds { get; set; } = 60;
+}
+
+public enum OnBoardingKind
+{
+    /// <summary>A TOTP (RFC 6238) key at the user's first initialization, then the codes of that key.</summary>
+    Secret,
+
+    /// <summary>A RADIUS challenge (new state each time) answered with RadiusAnswer; a wrong answer ends the state.</summary>
+    RadiusChallenge,
+
+    /// <summary>The login waits until the console (or AnswerPush) approves or denies it, or the timeout passes.</summary>
+    Push
 }
 
 public sealed class UserConfig

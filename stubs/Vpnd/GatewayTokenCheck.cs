@@ -75,7 +75,7 @@ internal static class GatewayTokenCheck
     }
 
     /// <summary>The payload of a compact JWT, or null when it is not one.</summary>
-    private static JsonObject? Payload(string? token)
+    internal static JsonObject? Payload(string? token)
     {
         var parts = token?.Split('.');
         try

@@ -1,23 +1,52 @@
 // Stand-in for the VPN driver service ("vpnd") and the gateways' control channel, written from the client's callers.
 // Usage: dotnet run --project stubs/Vpnd -- [--port 29002]
-// Type `display-message <site> <text>` to push a gateway's display-message to the client.
+// Console commands: `send <site> <method> <json>` (a gateway request to the client, see GatewayCommand),
+// `notify <method> [<json>]` (a notification of the driver itself) and `down <site> [<gateway>]` (the gateway goes down:
+// the site moves to its next gateway).
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Vpnd;
 
+const string usage = "commands: " + GatewayCommand.Usage + " | notify <method> [<json>] | down <site> [<gateway>]";
 var portIndex = Array.IndexOf(args, "--port");
 var port = portIndex >= 0 && portIndex + 1 < args.Length ? int.Parse(args[portIndex + 1]) : VpndStandIn.DefaultPort;
 using var vpnd = VpndStandIn.Start(port, Console.WriteLine);
 Console.WriteLine($"vpnd stand-in listening on 127.0.0.1:{vpnd.Port}");
+Console.WriteLine(usage);
 
 while (Console.ReadLine() is { } line)
 {
-    if (line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries) is ["display-message", var site, var text])
+    var parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+    try
     {
-        var sent = vpnd.SendGatewayRequest(site, "display-message", new { message = text, actionIdentifier = Guid.NewGuid().ToString() });
-        Console.WriteLine(sent ? "sent" : $"no client connected or no site '{site}'");
+        switch (parts)
+        {
+            case []:
+                break;
+            case ["send", _]:
+                var command = GatewayCommand.Parse(line)!;
+                Console.WriteLine(vpnd.SendGatewayRequest(command.Site, command.Method, command.Parameters)
+                    ? "sent" : $"no client connected or no site '{command.Site}'");
+                break;
+            case ["notify", var rest]:
+                var notification = rest.Split(' ', 2);
+                Console.WriteLine(vpnd.SendDriverNotification(notification[0], notification.Length > 1 ? JsonNode.Parse(notification[1]) : null)
+                    ? "sent" : "no client connected");
+                break;
+            case ["down", var rest]:
+                // The longest deployed site name that the rest starts with; a gateway name may follow.
+                var site = vpnd.Sites.Where(name => rest == name || rest.StartsWith(name + " ")).MaxBy(name => name.Length);
+                var gateway = site == null || rest.Length == site.Length ? null : rest[(site.Length + 1)..].Trim();
+                Console.WriteLine(site != null && vpnd.TakeDown(site, gateway) is { } state ? $"{site}: {state}" : $"no site '{rest}' deployed");
+                break;
+            default:
+                Console.WriteLine(usage);
+                break;
+        }
     }
-    else if (line.Trim().Length > 0)
+    catch (Exception e) when (e is FormatException or JsonException)
     {
-        Console.WriteLine("usage: display-message <site> <text>");
+        Console.WriteLine(e.Message);
     }
 }
 

@@ -2,9 +2,11 @@
 // (VpnDriverCommunication, VpnRpc, VpnDriverRpcService, VpnDriverControlChannel, ControlChannelClient) and
 // gateway.md §8(a), §8(b), §8(d): newline-delimited JSON-RPC 2.0 on a loopback TCP port, one client at a time (a new
 // connection replaces the old one; a closed connection drops every deployed site).
-// No tunnel is built: "connecting" a site picks its highest-weight gateway not dropped by a "disconnect" and reports
-// the site "pending", then "up". The gateways' control channel is played here: the client's requests inside
-// "send-to" (login / update-tokens / unreachable-sites) are answered inside "send-to".
+// No tunnel is built: "connecting" a site picks its highest-weight gateway not dropped by a "disconnect" (or TakeDown) and
+// reports the site "pending" there, then "up" once the client's gateway login on it has succeeded, as a real driver does.
+// The gateways' control channel is played here: the client's requests inside "send-to" (login / update-tokens /
+// unreachable-sites) are answered inside "send-to", and like a gateway it sends token-renewal-notification 5 minutes
+// before the exp of each token it was given.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -19,6 +21,7 @@ public sealed class VpndStandIn : IDisposable
 
     private const string ConfigId = "staticid";
     private const int ConnectionClosed = 12; // VpnErrorCode.ConnectionClosed: a site with no gateway left
+    private static readonly TimeSpan RenewalLead = TimeSpan.FromMinutes(5);
 
     private readonly TcpListener _listener;
     private readonly Action<string> _log;
@@ -85,13 +88,41 @@ public sealed class VpndStandIn : IDisposable
             }
         }
 
-        return SendToSite(site, new JsonObject
+        return SendToSite(site, new GatewayCommand(site, method, JsonSerializer.SerializeToNode(parameters))
+            .ToRequest($"gw-{Interlocked.Increment(ref _nextRequestId)}"));
+    }
+
+    /// <summary>
+    /// Sends a notification of the driver itself, as VpnDriverRpcService reads it: "network-idle-status" {idle},
+    /// "pause", "resume", "error" {code, message}, ... (no params when null). False when no client is connected.
+    /// </summary>
+    public bool SendDriverNotification(string method, JsonNode? parameters)
+    {
+        var message = new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method };
+        if (parameters != null)
         {
-            ["jsonrpc"] = "2.0",
-            ["id"] = $"gw-{Interlocked.Increment(ref _nextRequestId)}",
-            ["method"] = method,
-            ["params"] = JsonSerializer.SerializeToNode(parameters)
-        });
+            message["params"] = parameters.DeepClone();
+        }
+        return Send(message);
+    }
+
+    /// <summary>
+    /// The site's gateway (its current one when null) goes down: the site moves to its next gateway, "pending" there
+    /// until the client's login on it, or "disconnected" when none is left. The new "status gateway", null without such a site.
+    /// </summary>
+    public string? TakeDown(string site, string? gateway)
+    {
+        lock (_lock)
+        {
+            if (!_sites.TryGetValue(site, out var entry))
+            {
+                return null;
+            }
+            gateway ??= entry.Gateway;
+        }
+
+        Disconnect(site, gateway);
+        lock (_lock) return _sites.TryGetValue(site, out var entry) ? $"{entry.Status} {entry.Gateway}" : null;
     }
 
     public void Dispose()
@@ -212,7 +243,6 @@ public sealed class VpndStandIn : IDisposable
     private void Deploy(JsonNode? id, JsonObject? config)
     {
         var entries = (config?["sites"] as JsonArray ?? []).OfType<JsonObject>().Select(site => new SiteEntry(site)).ToList();
-        var connecting = new List<SiteEntry>();
         lock (_lock)
         {
             var old = new Dictionary<string, SiteEntry>(_sites);
@@ -228,14 +258,13 @@ public sealed class VpndStandIn : IDisposable
                 else
                 {
                     entry.Connect();
-                    connecting.Add(entry);
                 }
                 _sites[entry.Name] = entry;
             }
         }
 
         Reply(id, true);
-        BringUp(connecting);
+        PushStatus();
     }
 
     /// <summary>Drops the site's tunnel to that gateway and moves it to the best gateway left, if any.</summary>
@@ -259,23 +288,7 @@ public sealed class VpndStandIn : IDisposable
             entry.Connect();
         }
 
-        BringUp([entry]);
-    }
-
-    /// <summary>Reports the sites as they are ("pending" on their new gateway), then the pending ones "up".</summary>
-    private void BringUp(List<SiteEntry> connecting)
-    {
         PushStatus();
-        lock (_lock)
-        {
-            connecting = connecting.Where(s => s.Status == "pending").ToList();
-            connecting.ForEach(s => s.Status = "up");
-        }
-
-        if (connecting.Count > 0)
-        {
-            PushStatus();
-        }
     }
 
     /// <summary>Plays the site's gateway: answers the client's control channel requests inside "send-to".</summary>
@@ -305,6 +318,7 @@ public sealed class VpndStandIn : IDisposable
         }
 
         GatewayErrorCode? error = null;
+        var cameUp = false;
         switch (method)
         {
             case "login":
@@ -314,6 +328,8 @@ public sealed class VpndStandIn : IDisposable
                     if (error == null && _sites.TryGetValue(site, out var entry) && entry.Gateway == gateway)
                     {
                         entry.LoggedIn = true;
+                        cameUp = entry.Status == "pending";
+                        entry.Status = "up";
                     }
                 }
                 break;
@@ -330,6 +346,56 @@ public sealed class VpndStandIn : IDisposable
         }
 
         SendToSite(site, error is { } code ? Response(id, error: ((int)code, code.ToString())) : Response(id, true));
+        if (error == null && method != "unreachable-sites")
+        {
+            ScheduleRenewals(site, request["params"]);
+        }
+        if (cameUp)
+        {
+            PushStatus();
+        }
+    }
+
+    /// <summary>
+    /// Like a gateway: sends token-renewal-notification {id, timeLeft} for each token of a login or update-tokens
+    /// 5 minutes before its exp (at once when less is left), unless a newer token of that kind or a new gateway came first.
+    /// </summary>
+    private void ScheduleRenewals(string site, JsonNode? tokens)
+    {
+        foreach (var kind in new[] { "claimsToken", "entitlementToken" })
+        {
+            if (GatewayTokenCheck.Payload(GatewayTokenCheck.Text(tokens?[kind])) is not { } payload ||
+                GatewayTokenCheck.Text(payload["jti"]) is not { } tokenId ||
+                payload["exp"] is not JsonValue exp || !exp.TryGetValue<long>(out var seconds))
+            {
+                continue;
+            }
+
+            var renewal = new object();
+            lock (_lock)
+            {
+                if (!_sites.TryGetValue(site, out var entry))
+                {
+                    return;
+                }
+                entry.Renewals[kind] = renewal;
+            }
+
+            var expiry = DateTimeOffset.FromUnixTimeSeconds(seconds);
+            var due = expiry - RenewalLead - DateTimeOffset.UtcNow;
+            _ = Task.Delay(due > TimeSpan.Zero ? due : TimeSpan.Zero, _stop.Token).ContinueWith(_ =>
+            {
+                lock (_lock)
+                {
+                    if (!_sites.TryGetValue(site, out var entry) || entry.Renewals.GetValueOrDefault(kind) != renewal)
+                    {
+                        return;
+                    }
+                }
+                var timeLeft = (int)Math.Max(0, (expiry - DateTimeOffset.UtcNow).TotalSeconds);
+                SendGatewayRequest(site, "token-renewal-notification", new { id = tokenId, timeLeft });
+            }, CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
+        }
     }
 
     /// <summary>True when the client's login on the site's current gateway succeeded.</summary>
@@ -431,10 +497,14 @@ public sealed class VpndStandIn : IDisposable
         public string? Host { get; private set; }
         public bool LoggedIn { get; set; }
 
+        /// <summary>Token kind → the renewal notification due for its latest token (see ScheduleRenewals).</summary>
+        public Dictionary<string, object> Renewals { get; private set; } = new();
+
         /// <summary>Picks the highest-weight gateway not dropped: "pending" on it, or "disconnected" if none is left.</summary>
         public void Connect()
         {
             LoggedIn = false;
+            Renewals.Clear();
             var candidates = Gateways.Where(g => !Dropped.Contains(g.Id)).OrderByDescending(g => g.Weight).ToList();
             if (candidates.Count == 0)
             {
@@ -446,7 +516,8 @@ public sealed class VpndStandIn : IDisposable
 
         public void ContinueFrom(SiteEntry previous)
         {
-            (Gateway, Status, LoggedIn, Dropped) = (previous.Gateway, previous.Status, previous.LoggedIn, previous.Dropped);
+            (Gateway, Status, LoggedIn, Dropped, Renewals) =
+                (previous.Gateway, previous.Status, previous.LoggedIn, previous.Dropped, previous.Renewals);
             Host = Gateways.First(g => g.Id == Gateway).Address;
         }
     }

@@ -45,7 +45,7 @@ public sealed class Ui(ClientWebSocket socket, CancellationToken timeout) : IDis
         : (await ReceiveAsync(message => (string?)message["method"] == "setModel" && match(message["params"]!)))["params"]!;
 
     /// <summary>The next message that matches; the client's messages end in '\n' and may span websocket messages.</summary>
-    private async Task<JsonNode> ReceiveAsync(Func<JsonNode, bool> match)
+    public async Task<JsonNode> ReceiveAsync(Func<JsonNode, bool> match)
     {
         var buffer = new byte[65536];
         while (true)

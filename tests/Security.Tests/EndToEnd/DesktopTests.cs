@@ -1,4 +1,7 @@
+using System.Net.Http;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Stubs.Controller;
 using Xunit;
 
 namespace Security.Tests.EndToEnd;
@@ -93,4 +96,101 @@ public class DesktopTests
         Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication 200"));
         Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
     }
+
+    [Fact]
+    public async Task ControllerCaRotationMovesTheClientToTheNextCa()
+    {
+        await using var run = Running.Desktop(new StandInConfig { NextCa = true });
+        using var ui = await Ui.ConnectedAsync(run);
+        await run.UntilAsync(() => run.Controller.Requests.Contains("GET /certificate/ca/next 200"));
+
+        run.Controller.RotateCa();
+        Assert.True(run.Vpnd.SendGatewayRequest(Running.Site, "session-removed", new { reason = "revoked" }));
+        var renew = await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: > 0 });
+        await ui.CallAsync("respondRenewCredentials", (string?)renew["viewData"]!["userActions"]![0]!["id"], "password");
+        await ui.ModelAsync(model => Ui.Connected(model) && model["viewData"]?["userActions"] is JsonArray { Count: 0 });
+        Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication 200"));
+        Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /certificate/sign 200"));
+    }
+
+    [Fact]
+    public async Task GatewayAsksForRenewalFiveMinutesBeforeTheTokensExpire()
+    {
+        await using var run = Running.Desktop(new StandInConfig { TokenLifetimeSeconds = 303 });
+        using var ui = await Ui.ConnectedAsync(run);
+
+        var renew = await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: > 0 });
+        var action = renew["viewData"]!["userActions"]![0]!;
+        Assert.Equal("renewCredentials", (string?)action["type"]);
+        await ui.CallAsync("respondRenewCredentials", (string?)action["id"], "password");
+        await run.UntilAsync(() => run.Controller.Requests.Count(request => request == "POST /authentication 200") == 2);
+    }
+
+    [Fact]
+    public async Task SamlLoginOpensTheIdentityProvidersPageAndItsResponseConnects()
+    {
+        var saml = new IdentityProviderConfig { Name = "saml", Type = ProviderType.Saml };
+        await using var run = Running.Desktop(new StandInConfig { IdentityProviders = { saml } });
+        using var ui = await Ui.LoginViewAsync(run);
+        await ui.CallAsync("loginSaml");
+        var link = (string?)(await ui.ReceiveAsync(message => (string?)message["method"] == "samlLink"))["params"]?["url"];
+        Assert.Contains("POST /authentication 303", run.Controller.Requests);
+
+        using var browser = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        var page = await browser.GetStringAsync(link + "?username=user&password=password", run.Timeout);
+        var response = Regex.Match(page, "name=\"SAMLResponse\" value=\"([^\"]+)\"").Groups[1].Value;
+        await browser.PostAsync("http://localhost:29001/saml", new FormUrlEncodedContent([new("SAMLResponse", response)]), run.Timeout);
+        await ui.ModelAsync(Ui.Connected);
+    }
+
+    [Fact]
+    public async Task RadiusOnBoardingAsksAgainAfterAWrongAnswerAndConnects()
+    {
+        await using var run = Running.Desktop(OnBoarding(OnBoardingKind.RadiusChallenge));
+        using var ui = await Ui.LoginViewAsync(run);
+        await ui.CallAsync("loginCredentials", "user", "password", false, false);
+        var challenge = await ui.ModelAsync(model => (string?)model["viewData"]?["loginView"]?["type"] == "mfaCode");
+        Assert.Contains("RADIUS challenge", (string?)challenge["viewData"]!["mfa"]!["otpMessage"]);
+
+        await ui.CallAsync("loginMfaCode", "000000");
+        await ui.ModelAsync(model => model["viewData"]?["loginView"]?["externalError"] is JsonObject);
+        Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication/otp/initialize 200"));
+        await ui.CallAsync("loginMfaCode", "123456");
+        await ui.ModelAsync(Ui.Connected);
+    }
+
+    [Fact]
+    public async Task PushOnBoardingWaitsForTheApprovalAndADenialCanBeRetried()
+    {
+        await using var run = Running.Desktop(OnBoarding(OnBoardingKind.Push));
+        using var ui = await Ui.LoginViewAsync(run);
+        await ui.CallAsync("loginCredentials", "user", "password", false, false);
+        await ui.ModelAsync(model => (string?)model["viewData"]?["loginView"]?["type"] == "mfaPush");
+
+        await run.UntilAsync(() => run.Controller.AnswerPush("user", false));
+        await ui.ModelAsync(model => model["viewData"]?["loginView"]?["externalError"] is JsonObject);
+        await ui.CallAsync("loginMfaPush");
+        await run.UntilAsync(() => run.Controller.AnswerPush("user", true));
+        await ui.ModelAsync(Ui.Connected);
+    }
+
+    [Fact]
+    public async Task GatewayDownMovesTheSiteToTheNextGatewayAndWithoutOneDisconnectsIt()
+    {
+        var site = new SiteConfig();
+        site.Gateways.Add(new GatewayConfig { Name = "gateway-2", Host = "127.0.0.1:8445" });
+        await using var run = Running.Desktop(new StandInConfig { Sites = { site } });
+        using var ui = await Ui.ConnectedAsync(run);
+
+        run.Vpnd.TakeDown(Running.Site, null);
+        await ui.ModelAsync(model => Ui.Connected(model) && (string?)model["viewData"]?["sites"]?[0]?["gateway"] == "gateway-2");
+        Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
+        run.Vpnd.TakeDown(Running.Site, null);
+        await ui.ModelAsync(model => (bool?)model["viewData"]?["sites"]?[0]?["connected"] == false);
+    }
+
+    private static StandInConfig OnBoarding(OnBoardingKind kind) => new()
+    {
+        IdentityProviders = { new IdentityProviderConfig { OnBoardingOtp = true, OnBoardingKind = kind } }
+    };
 }

@@ -18,8 +18,9 @@ public sealed class Running : IAsyncDisposable
     private readonly CancellationTokenSource _timeout = new(Limit), _stop = new();
     private readonly Task _program;
 
-    private Running(bool headless)
+    private Running(bool headless, StandInConfig? config)
     {
+        Controller = ControllerStandIn.Start(0, config);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         UiPort = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -33,14 +34,14 @@ public sealed class Running : IAsyncDisposable
         _program = Task.Run(() => Program.RunAsync(options, _stop.Token));
     }
 
-    public ControllerStandIn Controller { get; } = ControllerStandIn.Start();
+    public ControllerStandIn Controller { get; }
     public VpndStandIn Vpnd { get; } = VpndStandIn.Start(0);
     public string Folder { get; } = Directory.CreateTempSubdirectory("security-e2e-").FullName;
     public int UiPort { get; }
     public CancellationToken Timeout => _timeout.Token;
 
-    public static Running Desktop() => new(false);
-    public static Running Headless() => new(true);
+    public static Running Desktop(StandInConfig? config = null) => new(false, config);
+    public static Running Headless() => new(true, null);
 
     /// <summary>Connects anew until the program listens.</summary>
     public async Task<T> RetryAsync<T>(Func<Task<T>> connect)
