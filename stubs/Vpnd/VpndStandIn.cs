@@ -357,7 +357,7 @@ public sealed class VpndStandIn : IDisposable
     }
 
     /// <summary>
-    /// Like a gateway: sends token-renewal-notification {id, timeLeft} for each token of a login or update-tokens
+    /// Like a gateway: sends token-renewal-notification {id, timeLeft} once for each token of a login or update-tokens
     /// 5 minutes before its exp (at once when less is left), unless a newer token of that kind or a new gateway came first.
     /// </summary>
     private void ScheduleRenewals(string site, JsonNode? tokens)
@@ -371,14 +371,15 @@ public sealed class VpndStandIn : IDisposable
                 continue;
             }
 
-            var renewal = new object();
+            Dictionary<string, string> renewals;
             lock (_lock)
             {
-                if (!_sites.TryGetValue(site, out var entry))
+                if (!_sites.TryGetValue(site, out var entry) || entry.Renewals.GetValueOrDefault(kind) == tokenId)
                 {
-                    return;
+                    continue; // no such site, or this token's notification is already due or sent
                 }
-                entry.Renewals[kind] = renewal;
+                renewals = entry.Renewals;
+                renewals[kind] = tokenId;
             }
 
             var expiry = DateTimeOffset.FromUnixTimeSeconds(seconds);
@@ -387,7 +388,7 @@ public sealed class VpndStandIn : IDisposable
             {
                 lock (_lock)
                 {
-                    if (!_sites.TryGetValue(site, out var entry) || entry.Renewals.GetValueOrDefault(kind) != renewal)
+                    if (!_sites.TryGetValue(site, out var entry) || entry.Renewals != renewals || renewals[kind] != tokenId)
                     {
                         return;
                     }
@@ -497,14 +498,14 @@ public sealed class VpndStandIn : IDisposable
         public string? Host { get; private set; }
         public bool LoggedIn { get; set; }
 
-        /// <summary>Token kind → the renewal notification due for its latest token (see ScheduleRenewals).</summary>
-        public Dictionary<string, object> Renewals { get; private set; } = new();
+        /// <summary>Token kind → id of its latest token on this gateway, whose renewal notification is due or sent.</summary>
+        public Dictionary<string, string> Renewals { get; private set; } = new();
 
         /// <summary>Picks the highest-weight gateway not dropped: "pending" on it, or "disconnected" if none is left.</summary>
         public void Connect()
         {
             LoggedIn = false;
-            Renewals.Clear();
+            Renewals = new();
             var candidates = Gateways.Where(g => !Dropped.Contains(g.Id)).OrderByDescending(g => g.Weight).ToList();
             if (candidates.Count == 0)
             {
