@@ -20,8 +20,9 @@ public sealed class Running : IAsyncDisposable
     private readonly CancellationTokenSource _timeout = new(Limit), _stop = new();
     private readonly Task _program;
 
-    private Running(string? mode)
+    private Running(string? mode, StandInConfig? config)
     {
+        Controller = ControllerStandIn.Start(0, config);
         Vpnd = VpndStandIn.Start(0, VpndMessages.Enqueue);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -43,16 +44,16 @@ public sealed class Running : IAsyncDisposable
         _program = Task.Run(() => Program.RunAsync(options, _stop.Token));
     }
 
-    public ControllerStandIn Controller { get; } = ControllerStandIn.Start();
+    public ControllerStandIn Controller { get; }
     public ConcurrentQueue<string> VpndMessages { get; } = new();
     public VpndStandIn Vpnd { get; }
     public string Folder { get; } = Directory.CreateTempSubdirectory("security-e2e-").FullName;
     public int UiPort { get; }
     public CancellationToken Timeout => _timeout.Token;
 
-    public static Running Desktop() => new(null);
-    public static Running Headless() => new("--headless");
-    public static Running Web() => new("--web");
+    public static Running Desktop(StandInConfig? config = null) => new(null, config);
+    public static Running Headless() => new("--headless", null);
+    public static Running Web() => new("--web", null);
 
     /// <summary>Connects anew until the program listens.</summary>
     public async Task<T> RetryAsync<T>(Func<Task<T>> connect)
