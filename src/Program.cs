@@ -70,6 +70,7 @@ public static class Program
         var appConfig = new AppConfiguration(settingsManager, secureStorage)
         {
             SystemInformationProvider = new LinuxSystemInformationProvider(options.LogDirectory),
+            DeviceScriptHandler = new DeviceScriptHandler(settingsManager, [new ShellScriptExtensionHandler()]),
             PlatformTools = options.Headless ? new AlwaysOnHeadlessPlatformTools() : new NullPlatformTools()
         };
         if (!options.Headless)
@@ -78,7 +79,8 @@ public static class Program
         }
 
         var logicFactory = new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress),
-            new NullVersionUpdateLogic(), options.Headless ? ClientType.Headless : ClientType.Full);
+            options.Headless ? new NullVersionUpdateLogic() : new LinuxVersionUpdateLogic(settingsManager, Path.Combine(options.WorkingDirectory, "update")),
+            options.Headless ? ClientType.Headless : ClientType.Full);
 
         if (options.Headless)
         {

@@ -1,4 +1,8 @@
+using System.Buffers.Text;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Security.Tests.EndToEnd;
@@ -92,5 +96,85 @@ public class DesktopTests
         await ui.ModelAsync(model => Ui.Connected(model) && model["viewData"]?["userActions"] is JsonArray { Count: 0 });
         Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication 200"));
         Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
+    }
+
+    // The authorization's clientUpdateUrl is downloaded and offered to the UI; respondClientUpdate hands the package to
+    // the desktop's opener (xdg-open, played here by a script on the PATH), and an opener that fails shows the start error.
+    [Theory]
+    [InlineData(0, null)]
+    [InlineData(4, "The Client update could not be started.")]
+    public async Task ClientUpdateIsDownloadedAndRespondClientUpdateOpensThePackage(int openerExit, string? error)
+    {
+        await using var run = Running.Desktop();
+        var package = "update package"u8.ToArray();
+        var port = FreePort();
+        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(package);
+                context.Response.Close();
+            }
+        });
+        run.Controller.Config.AuthorizationExtras = new JsonObject { ["clientUpdateUrl"] = $"http://127.0.0.1:{port}/client-2.0.deb" };
+        var bin = Directory.CreateDirectory(Path.Combine(run.Folder, "bin")).FullName;
+        var opened = Path.Combine(run.Folder, "opened");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\ncp \"$1\" '{opened}.part' && mv '{opened}.part' '{opened}'\nexit {openerExit}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            using var ui = await Ui.ConnectedAsync(run);
+            await ui.ModelAsync(model => (bool?)UpdateAction(model)?["isInformed"] == true);
+            await ui.CallAsync("respondClientUpdate", "new-client-update");
+            await run.UntilAsync(() => File.Exists(opened));
+            Assert.Equal(package, File.ReadAllBytes(opened));
+            var answered = await ui.ModelAsync(model => UpdateAction(model) is { } action &&
+                                                         (error == null ? (bool?)action["isInformed"] == false : action["error"] is JsonObject));
+            Assert.Equal(error, (string?)UpdateAction(answered)!["error"]?["message"]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            server.Stop();
+        }
+    }
+
+    // A runScript claim: the controller's script is downloaded and run with the claim's arguments, and its output is the
+    // claim's value sent on. A client running as root refuses device scripts (it is elevated), so there is no value.
+    [Fact]
+    public async Task DeviceScriptOutputIsSentAsTheClaimValue()
+    {
+        await using var run = Running.Desktop();
+        var scripts = Directory.CreateDirectory(Path.Combine(run.Folder, "controller-scripts")).FullName;
+        File.WriteAllText(Path.Combine(scripts, "greet.sh"), "echo \"hello $1\"\n");
+        run.Controller.Config.DeviceScriptsFolder = scripts;
+        run.Controller.Config.OnDemandClaims = new JsonArray(new JsonObject
+        {
+            ["claimName"] = "greeting", ["command"] = "runScript", ["parameters"] = new JsonObject { ["name"] = "greet", ["args"] = "world" }
+        });
+
+        using var ui = await Ui.ConnectedAsync(run);
+        Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
+        var token = run.VpndLog.Select(line => Regex.Match(line, "\"untrustedClaimsToken\":\"([^\"]+)\"")).Last(match => match.Success).Groups[1].Value;
+        var claims = JsonNode.Parse(Base64Url.DecodeFromChars(token.Split('.')[1]))!;
+        Assert.Equal(Environment.IsPrivilegedProcess ? null : "hello world", (string?)claims["greeting"]);
+        Assert.Equal(!Environment.IsPrivilegedProcess, run.Controller.Requests.Contains("POST /device-scripts/download 200"));
+    }
+
+    private static JsonNode? UpdateAction(JsonNode model) =>
+        (model["viewData"]?["userActions"] as JsonArray)?.FirstOrDefault(action => (string?)action?["type"] == "clientNewUpdate");
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 }

@@ -29,8 +29,9 @@ public class UtilityTests
 
     [Theory]
     [InlineData("echo", "hello", 2000, "hello")]
-    [InlineData("sleep", "10", 300, "")]
-    public void ScriptOutputIsReturnedAndAHangingScriptIsKilled(string file, string args, int timeoutMs, string expected)
+    [InlineData("sleep", "10", 300, null)]
+    [InlineData("sh", "-c \"echo partial; exit 3\"", 2000, null)]
+    public void ScriptOutputIsReturnedAndAHangingOrFailingScriptGivesNone(string file, string args, int timeoutMs, string? expected)
     {
         var watch = Stopwatch.StartNew();
         Assert.Equal(expected, ProcessExecution.RunProcessAndGetOutput(file, args, null, timeoutMs, false));

@@ -136,6 +136,10 @@ public class DeviceScriptHandler : IDeviceScriptHandler
 
     protected virtual void SetFilePermissions(string filePath)
     {
+        if (!System.OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(filePath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
     }
 
     public Task<string> RunDeviceScriptAsync(Task<string> scriptDownloadTask, string args, int timeout, CancellationToken cancellationToken)

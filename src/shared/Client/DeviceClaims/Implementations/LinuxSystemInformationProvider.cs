@@ -9,7 +9,7 @@ using Shared.Utility.Version;
 namespace Shared.Client.DeviceClaims.Implementations;
 
 /// <summary>
-/// The Linux host: device id from the machine id, OS from os-release, the network interfaces and the log folder.
+/// The Linux host: device id from the machine id, OS from os-release, the network interfaces, the log folder and the X idle time.
 /// </summary>
 public class LinuxSystemInformationProvider : ISystemInformationProvider
 {
@@ -50,6 +50,12 @@ public class LinuxSystemInformationProvider : ISystemInformationProvider
             .Select(nic => nic.GetIPProperties().DnsSuffix).Distinct();
 
     public bool IsAdmin() => Environment.IsPrivilegedProcess;
+
+    /// <summary>Root (effective uid 0): device scripts are not run.</summary>
+    public bool IsElevated() => Environment.IsPrivilegedProcess;
+
+    /// <summary>Seconds since the user's last input on the X display; 0 without one.</summary>
+    public int SystemIdleTime => X11IdleTime.Seconds();
 
     public string GetClientVersion() => ApplicationVersion.Current()?.Version ?? typeof(LinuxSystemInformationProvider).Assembly.GetName().Version!.ToString();
 

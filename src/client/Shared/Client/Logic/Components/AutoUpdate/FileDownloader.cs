@@ -28,6 +28,10 @@ public class FileDownloader
     public FileDownloader(string downloadDestinationPath)
     {
         _downloadDestinationPath = downloadDestinationPath;
+        if (Client.DefaultRequestHeaders.UserAgent.Count > 0)
+        {
+            return; // the shared client is set up once: it refuses changes after its first request
+        }
         Client.MaxResponseContentBufferSize = 450 * 1000 * 1000;
         Client.Timeout = _timeout;
         var nonAsciiAppVersion = ApplicationVersion.Current() == null
