@@ -8,11 +8,11 @@ namespace Security.Tests.Session;
 public class UserIdleTests
 {
     // The idle sign-out reads the X server's idle time (Xvfb here): it grows without input, input (xdotool) resets it,
-    // and without a display it stays 0.
+    // and without a display it stays 0. (-noreset: a bare Xvfb starts anew, idle 0, each time its last client leaves.)
     [Fact]
     public async Task IdleTimeOfTheXDisplayReachesTheSessionsAndInputResetsIt()
     {
-        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { RedirectStandardOutput = true })!;
+        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -noreset") { RedirectStandardOutput = true })!;
         var display = ":" + xvfb.StandardOutput.ReadLine();
         var previous = Environment.GetEnvironmentVariable("DISPLAY");
         Environment.SetEnvironmentVariable("DISPLAY", display);
