@@ -74,6 +74,7 @@ public static class Program
             SystemInformationProvider = options.Web
                 ? new WebSystemInformationProvider(options.LogDirectory)
                 : new LinuxSystemInformationProvider(options.LogDirectory),
+            DeviceScriptHandler = new DeviceScriptHandler(settingsManager, [new ShellScriptExtensionHandler()]),
             PlatformTools = options.Headless ? new AlwaysOnHeadlessPlatformTools() : new NullPlatformTools()
         };
         if (!options.Headless)
@@ -88,7 +89,8 @@ public static class Program
             : options.Web
                 ? LogicFactory.Web(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress))
                 : new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress),
-                    new NullVersionUpdateLogic(), options.Headless ? ClientType.Headless : ClientType.Full);
+                    options.Headless ? new NullVersionUpdateLogic() : new LinuxVersionUpdateLogic(settingsManager, Path.Combine(options.WorkingDirectory, "update")),
+                    options.Headless ? ClientType.Headless : ClientType.Full);
         webStorage.OnChanged += logicFactory.StatusProvider.SendStoredSettings;
 
         if (options.Headless)

@@ -23,7 +23,7 @@ public sealed class Running : IAsyncDisposable
     private Running(string? mode, StandInConfig? config)
     {
         Controller = ControllerStandIn.Start(0, config);
-        Vpnd = VpndStandIn.Start(0, VpndMessages.Enqueue);
+        Vpnd = VpndStandIn.Start(0, VpndLog.Enqueue);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         UiPort = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -45,8 +45,9 @@ public sealed class Running : IAsyncDisposable
     }
 
     public ControllerStandIn Controller { get; }
-    public ConcurrentQueue<string> VpndMessages { get; } = new();
     public VpndStandIn Vpnd { get; }
+    /// <summary>The VPN driver stand-in's lines: every message in ("&lt;- ") and out ("-&gt; ").</summary>
+    public ConcurrentQueue<string> VpndLog { get; } = new();
     public string Folder { get; } = Directory.CreateTempSubdirectory("security-e2e-").FullName;
     public int UiPort { get; }
     public CancellationToken Timeout => _timeout.Token;

@@ -34,7 +34,7 @@ public class WebTests
     /// <summary>The OS name in the device claims of the latest gateway login.</summary>
     private static string? DeviceOs(Running run)
     {
-        var login = JsonNode.Parse(run.VpndMessages.Last(line => line.StartsWith("<- ") && line.Contains("\"untrustedClaimsToken\""))[3..]);
+        var login = JsonNode.Parse(run.VpndLog.Last(line => line.StartsWith("<- ") && line.Contains("\"untrustedClaimsToken\""))[3..]);
         var claims = ((string)login!["params"]!["message"]!["params"]!["untrustedClaimsToken"]!).Split('.')[1];
         return (string?)JsonNode.Parse(Base64Url.DecodeFromChars(claims))?["os"]?["name"];
     }
