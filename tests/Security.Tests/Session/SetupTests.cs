@@ -79,4 +79,31 @@ public class SetupTests
         Assert.Equal((5, "ab12"), (profiles["Office"].Priority, profiles["Office"].ConfiguringCollective));
         Assert.Equal(["ab12"], env.Settings.ProfilesControlledByAdminCollectives);
     }
+
+    // The collective names the user's own profile (same controller and identity provider) "Corp": it takes that profile over.
+    [Fact]
+    public void CollectiveConfigurationOfTheUsersProfileUnderAnotherNameReplacesIt()
+    {
+        using var env = new TempSetup(approved: true);
+        var own = TempSetup.Profile("Office");
+        env.Setup.StoreProfile(own);
+        env.Storage.StoreCredentials(new Credentials("alice", "pw"), own.ExtractedId);
+        env.Setup.StoreProfile(new Profile("Home", new(new Uri("https://home.example.org"), null), "ef56",
+            new CredentialProvider { Name = "corp" }));
+        var setupLogic = env.NewSetupLogic();
+        setupLogic.Process(Time.GetTimeInSecondsSinceStart());
+        var settings = new ProfileSettingsContract
+        {
+            ControlledByAdmin = true,
+            Profiles = [new ProfileContract { Name = "Corp", Url = TempSetup.Link("""{"identityProviderName":"corp"}""") }]
+        };
+
+        setupLogic.HandleProfileConfiguration(settings, new ConfiguringCollectiveIdentifier("ab12", "vpn.example.com"), true);
+        setupLogic.Process(Time.GetTimeInSecondsSinceStart());
+
+        var profiles = env.Setup.FetchAllProfiles().ToDictionary(profile => profile.Name);
+        Assert.Equal(["Corp", "Home"], profiles.Keys.Order());
+        Assert.Equal((own.ExtractedId, "ab12"), (profiles["Corp"].ExtractedId, profiles["Corp"].ConfiguringCollective));
+        Assert.NotNull(env.Storage.FetchCredentials(own.ExtractedId));
+    }
 }

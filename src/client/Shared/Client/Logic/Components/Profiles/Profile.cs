@@ -72,7 +72,7 @@ public class Profile
         Grouping = grouping;
     }
 
-    private static string CreateId(Uri controllerUrl, string identityProviderName)
+    internal static string CreateId(Uri controllerUrl, string identityProviderName)
     {
         var hash = SHA256.HashData(
             Encoding.UTF8.GetBytes($"{controllerUrl.Host.ToLowerInvariant()}:{controllerUrl.Port}|{identityProviderName}"));

@@ -22,12 +22,10 @@ public class ProfileConfiguration
     public ProfileGrouping? Grouping { get; init; }
 
     /// <summary>
-    /// Same controller and same profile name; the identity provider may differ.
+    /// The profile this configuration would be stored as: same id (controller and identity provider); the name may differ.
     /// </summary>
     public bool IsSameProfileAs(Profile profile) =>
-        ControllerUrl.Url.Host.Equals(profile.ControllerUrl.Url.Host, StringComparison.OrdinalIgnoreCase)
-        && ControllerUrl.Url.Port == profile.ControllerUrl.Url.Port
-        && Name.Equals(profile.Name, StringComparison.InvariantCultureIgnoreCase);
+        Profile.CreateId(ControllerUrl.Url, IdentityProviderName) == profile.ExtractedId;
 
     public string ToLogString() =>
         $"profile configuration '{Name}' ({ControllerUrl.Url.Host}, identity provider '{IdentityProviderName}')";
