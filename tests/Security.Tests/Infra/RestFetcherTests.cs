@@ -75,4 +75,20 @@ public class RestFetcherTests
 
         Assert.Equal("abc", fetcher.Fetch<Reply, object?>("get:/status", null, null).Name);
     }
+
+    [Fact]
+    public async Task ControllerThatAcceptsAndNeverAnswersFailsWithinTheTimeout()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var accepted = listener.AcceptSocketAsync();
+        var url = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+        using var fetcher = new MultiFetcherEndpoint(1).GetFetcher(new ControllerUrl(url, null), null!, null!);
+
+        var call = Task.Run(() => fetcher.Fetch<Reply, object?>("get:/status", null, null));
+
+        await Assert.ThrowsAsync<IOException>(() => call.WaitAsync(TimeSpan.FromSeconds(10)));
+        (await accepted).Dispose();
+        listener.Stop();
+    }
 }

@@ -176,7 +176,8 @@ public class SocketCommunication(Socket socket, string debugName) : ICommunicati
         var bufferSegment = new ArraySegment<byte>(new byte[BufferSize]);
         try
         {
-            var octetsRead = _socket!.Receive(bufferSegment);
+            _socket!.ReceiveTimeout = _timeout + extraTimeout * 1000;
+            var octetsRead = _socket.Receive(bufferSegment);
             if (octetsRead == 0)
             {
                 throw ConnectionLost($"octetsRead '{octetsRead}' is 0.");

@@ -8,9 +8,9 @@ public class TimeoutSettings
     [JsonPropertyName("LogicTimeout")]
     public int LogicTimeout { get; set; } = 100;
 
-    /// <summary>Timeout of a controller connection, in milliseconds.</summary>
+    /// <summary>Timeout of a controller connection (connect, then each read), in seconds.</summary>
     [JsonPropertyName("ConnectionTimeout")]
-    public int ConnectionTimeout { get; set; } = 15000;
+    public int ConnectionTimeout { get; set; } = 15;
 
     /// <summary>Time a logged in session shows 'connecting' before the site status is shown, in seconds.</summary>
     [JsonPropertyName("ConnectingStatusTimeout")]
