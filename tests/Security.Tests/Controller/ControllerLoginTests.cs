@@ -6,6 +6,9 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Login.Handler;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
@@ -28,13 +31,18 @@ public class ControllerLoginTests : IDisposable
 
     public ControllerLoginTests() : this("POST /authentication", 0, "") { }
 
-    private ControllerLoginTests(string failingRequest, int status, string body)
+    // Unless told to fail, the controller wants an OTP from a device without on-boarding cookie.
+    private ControllerLoginTests(string failingRequest, int status, string body) : this((request, requestBody) =>
+        request != failingRequest ? Answer(request, requestBody)
+        : status != 0 ? (status, body)
+        : requestBody.Contains("\"onBoardingCookie\":\"cookie-1\"") ? Answer(request, requestBody)
+        : (412, "{\"otpRequired\":true,\"otpMessage\":\"Enter the code\",\"username\":\"alice\"}"))
     {
-        // Unless told to fail, the controller wants an OTP from a device without on-boarding cookie.
-        _controller = new FakeController((request, requestBody) => request != failingRequest ? Answer(request, requestBody)
-            : status != 0 ? (status, body)
-            : requestBody.Contains("\"onBoardingCookie\":\"cookie-1\"") ? Answer(request, requestBody)
-            : (412, "{\"otpRequired\":true,\"otpMessage\":\"Enter the code\",\"username\":\"alice\"}"));
+    }
+
+    private ControllerLoginTests(Func<string, string, (int, string)> answer)
+    {
+        _controller = new FakeController(answer);
         var certificates = new Shared.Client.Logic.Provider.CertificateProvider(_storage, _tokens);
         var api = new ControllerApi(_storage, Fake.Of<ISystemInformationProvider>(), certificates, _tokens, null!,
             Fake.Of<IDeviceClaimsHandler>(), new OverrideSrcIpProvider(), 5);
@@ -93,6 +101,38 @@ public class ControllerLoginTests : IDisposable
         // The cookie the OTP login stored is found again: the controller answers 412 without it.
         ((CredentialProvider)_loginData.IdentityProvider).Credentials = new Credentials("alice", "secret");
         await _login.LoginAsync(_loginData, new AuthenticationDisplayMessages());
+    }
+
+    [Fact]
+    public async Task CancellingAPendingPushReturnsToTheLoginAtOnce()
+    {
+        using var pushed = new ManualResetEventSlim();
+        using var test = new ControllerLoginTests((request, body) => request switch
+        {
+            "POST /authentication" => (412, "{\"otpRequired\":true}"),
+            "POST /authentication/otp/initialize" => (200, "{\"type\":\"Push\",\"timeout\":30}"),
+            "POST /authentication/otp" => Slowly(pushed, Answer(request, body)),
+            _ => Answer(request, body)
+        });
+        await Assert.ThrowsAsync<OnBoardingOtpException>(() => test._login.LoginAsync(test._loginData, new AuthenticationDisplayMessages()));
+        test._loginData.OnBoardingOtpSeed = test._login.InitializeOnBoardingOtpSeed();
+        var actions = Fake.Of<IActionCenter>();
+        var login = new OnboardingOtpPushLoginHandler(actions, null!, test._login, test._loginData).StartAsync();
+        Assert.True(pushed.Wait(TimeSpan.FromSeconds(5)));
+
+        var action = (OnBoardingOtpAction)((Fake)(object)actions).Calls.Last(call => call.Name == "RequestNewInput").Args[0]!;
+        await Task.Run(action.Cancel).WaitAsync(TimeSpan.FromSeconds(3));
+
+        Assert.Equal(LoginState.Login, (await login).LoginState);
+        Assert.False(test._login.IsControllerInitialized());
+    }
+
+    /// <summary>The answer once the client waited 10 s for it, as a push that the user does not confirm.</summary>
+    private static (int, string) Slowly(ManualResetEventSlim asked, (int, string) answer)
+    {
+        asked.Set();
+        Thread.Sleep(10000);
+        return answer;
     }
 
     private static (int, string) Answer(string request, string body)

@@ -8,11 +8,14 @@ public class Fake : DispatchProxy
 {
     public Dictionary<string, object?> Stored { get; } = new();
 
+    public List<(string Name, object?[] Args)> Calls { get; } = new();
+
     public static T Of<T>() where T : class => Create<T, Fake>();
 
     protected override object? Invoke(MethodInfo? method, object?[]? args)
     {
         var (name, type) = (method!.Name, method.ReturnType);
+        Calls.Add((name, args ?? []));
         if (name.StartsWith("Store")) return Stored[name[5..] + ":" + args![0]] = args[1];
         if (name.StartsWith("Fetch") && args!.Length > 0) return Stored.GetValueOrDefault(name[5..] + ":" + args[0]);
         if (type == typeof(Task)) return Task.CompletedTask;

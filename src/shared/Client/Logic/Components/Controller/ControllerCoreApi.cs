@@ -84,6 +84,7 @@ public class ControllerCoreApi
 
     public void CleanUp()
     {
+        ResetConnection(); // ends a request in flight (a pending push), so that the lock comes free at once
         lock (_lock)
         {
             _overrideSrcIpProvider.OnOverrideSrcUpdated -= HandleOverrideSrcUpdated;

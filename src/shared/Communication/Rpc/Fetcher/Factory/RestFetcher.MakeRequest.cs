@@ -9,7 +9,7 @@ public partial class RestFetcher
 {
     /// <summary>
     /// Runs the request on the kept-alive connection, connecting first if needed.
-    /// When the connection is lost, reconnects and retries once; HTTP errors propagate unchanged.
+    /// When the connection is lost, reconnects and retries once, unless it was reset meanwhile; HTTP errors propagate unchanged.
     /// </summary>
     private T MakeRequest<T>(Func<RestBase, T> request)
     {
@@ -22,7 +22,7 @@ public partial class RestFetcher
         {
             return request(_restConnection);
         }
-        catch (IOException e)
+        catch (IOException e) when (!_resetting)
         {
             Log.Debug($"Request failed: '{e.Message}'. Reconnecting and trying again.");
             _restConnection?.Dispose();

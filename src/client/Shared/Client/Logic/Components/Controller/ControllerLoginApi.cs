@@ -388,7 +388,7 @@ public class ControllerLoginApi(
             OnCollectiveFailoverTriggered?.Invoke();
             throw new ErrorMessageException(e.Message);
         }
-        catch (IOException e)
+        catch (IOException e) when (!isCanceled())
         {
             Log.Error("Connection to controller during on-boarding OTP authentication has failed. " +
                       $"Reason: {e.Message}");

@@ -40,7 +40,6 @@ public class OnboardingOtpPushLoginHandler : ConnectLoginHandler<OnBoardingOtpAc
     protected override void HandleCancel(OnBoardingOtpAction action)
     {
         Log.Info("Cancelling on-boarding with Push.");
-        LoginApi.CleanUp();
         if(_pushTask != null)
         {
             _pushTask.Canceled = true;
@@ -49,6 +48,7 @@ public class OnboardingOtpPushLoginHandler : ConnectLoginHandler<OnBoardingOtpAc
 
             RequestNewInput(action);
         }
+        LoginApi.CleanUp();
         Finish(LoginState.Login);
     }
 
