@@ -77,20 +77,15 @@ public class DesktopTests
     }
 
     [Fact]
-    public async Task SessionRemovedByTheGatewayAsksForThePasswordAndConnectsAgain()
+    public async Task SessionRemovedByTheGatewayRenewsTheClaimsTokenWithTheHeldPasswordAndConnectsAgain()
     {
         await using var run = Running.Desktop();
         using var ui = await Ui.ConnectedAsync(run);
         await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait);
 
         Assert.True(run.Vpnd.SendGatewayRequest(Running.Site, "session-removed", new { reason = "revoked" }));
-        var renew = await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: > 0 });
-        var action = renew["viewData"]!["userActions"]![0]!;
-        Assert.Equal("renewCredentials", (string?)action["type"]);
-
-        await ui.CallAsync("respondRenewCredentials", (string?)action["id"], "password");
+        await run.UntilAsync(() => run.Controller.Requests.Count(request => request == "POST /authentication 200") == 2);
         await ui.ModelAsync(model => Ui.Connected(model) && model["viewData"]?["userActions"] is JsonArray { Count: 0 });
-        Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication 200"));
         Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
     }
 }

@@ -50,6 +50,13 @@ namespace Shared.Client.Logic.IdentityProviders
         [JsonIgnore]
         public SecureString? RenewalPin { get; set; }
 
+        /// <summary>
+        /// Without a selected certificate, or with a PIN that is not given for the renewal, the user has to act.
+        /// </summary>
+        [JsonIgnore]
+        public override bool RequireUiAction =>
+            SecureCertificate?.Certificate == null || GetSmartCardProperties().PinRequired && RenewalPin == null;
+
         /// <exception cref="CryptographicException">No certificate is selected.</exception>
         public SmartCardProperties GetSmartCardProperties()
         {

@@ -33,6 +33,9 @@ namespace Shared.Client.Logic.IdentityProviders
         [JsonIgnore]
         public override string? Username => Credentials?.Username;
 
+        [JsonIgnore]
+        public override bool RequireUiAction => Credentials == null;
+
         public override void DiscardToken(bool all = true)
         {
             if (all)

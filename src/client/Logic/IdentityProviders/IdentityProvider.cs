@@ -35,10 +35,11 @@ namespace Shared.Client.Logic.IdentityProviders
         public abstract string Type { get; }
 
         /// <summary>
-        /// Renewing the claims token needs the user (password, certificate confirmation or the browser).
+        /// Renewing the claims token needs the user (password, certificate PIN or the browser): the provider holds
+        /// nothing to sign in again with. SAML and OIDC need the browser.
         /// </summary>
         [JsonIgnore]
-        public bool RequireUiAction => true;
+        public virtual bool RequireUiAction => true;
 
         /// <summary>
         /// The user name known before the login; it keys the on-boarding cookie.
