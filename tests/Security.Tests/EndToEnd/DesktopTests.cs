@@ -88,4 +88,20 @@ public class DesktopTests
         await ui.ModelAsync(model => Ui.Connected(model) && model["viewData"]?["userActions"] is JsonArray { Count: 0 });
         Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
     }
+
+    [Fact]
+    public async Task ReasonGivenForTheGatewayReachesItWithTheDeviceClaims()
+    {
+        await using var run = Running.Desktop();
+        using var ui = await Ui.ConnectedAsync(run);
+        await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait);
+
+        Assert.True(run.Vpnd.SendGatewayRequest(Running.Site, "reason", new { message = "Why?", actionIdentifier = "reason-1", claimSuffix = "why" }));
+        var asked = await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: > 0 });
+        var action = asked["viewData"]!["userActions"]![0]!;
+        Assert.Equal("reason", (string?)action["type"]);
+
+        await ui.CallAsync("respondReason", (string?)action["id"], "maintenance");
+        await run.UntilAsync(() => run.VpndLog.Any(line => line.StartsWith("<-") && line.Contains("update-tokens")));
+    }
 }

@@ -20,6 +20,7 @@ public sealed class Running : IAsyncDisposable
 
     private Running(bool headless)
     {
+        Vpnd = VpndStandIn.Start(0, VpndLog.Enqueue);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         UiPort = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -34,7 +35,10 @@ public sealed class Running : IAsyncDisposable
     }
 
     public ControllerStandIn Controller { get; } = ControllerStandIn.Start();
-    public VpndStandIn Vpnd { get; } = VpndStandIn.Start(0);
+    public VpndStandIn Vpnd { get; }
+
+    /// <summary>The VPN driver stand-in's lines: one per message in ("&lt;-") and out ("-&gt;").</summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> VpndLog { get; } = new();
     public string Folder { get; } = Directory.CreateTempSubdirectory("security-e2e-").FullName;
     public int UiPort { get; }
     public CancellationToken Timeout => _timeout.Token;

@@ -131,10 +131,10 @@ public class GatewayLogic : IGatewayLogic
 
     private void HandleDeviceClaimsTokenUpdated(DeviceClaimsToken deviceClaimsToken)
     {
-        if (deviceClaimsToken == null || _tokenProvider.EntitlementTokensValidity is TokenValidity.Valid or TokenValidity.Expired)
+        if (deviceClaimsToken == null || _tokenProvider.EntitlementTokensValidity is not TokenValidity.Valid)
         {
-            _debugName.CreateCallerLog(
-                "Not updating device claims because tokens are not valid yet.");
+            Log.Debug(_debugName.CreateCallerLog(
+                "Not updating device claims because tokens are not valid yet."));
             return;
         }
 
