@@ -56,6 +56,13 @@ namespace Shared.Client.Tokens
         [JsonIgnore]
         public X509Certificate2? Certificate { get; set; }
 
+        /// <summary>
+        /// The password-protected PKCS#12 of a <see cref="SecureCertificatePurpose.SmartCardReader"/> certificate:
+        /// the PIN opens it.
+        /// </summary>
+        [JsonIgnore]
+        public byte[]? Pkcs12 { get; set; }
+
         public SecureString? FetchCertificatePin()
         {
             return Id != null && CachedPins.TryGetValue(Id, out var pin) ? pin.Copy() : null;

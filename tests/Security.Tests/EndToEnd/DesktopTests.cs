@@ -1,4 +1,10 @@
+using System.Buffers.Text;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.Json.Nodes;
+using Stubs.Controller;
 using Xunit;
 
 namespace Security.Tests.EndToEnd;
@@ -104,4 +110,85 @@ public class DesktopTests
         await ui.CallAsync("respondReason", (string?)action["id"], "maintenance");
         await run.UntilAsync(() => run.VpndLog.Any(line => line.StartsWith("<-") && line.Contains("update-tokens")));
     }
+
+    [Fact]
+    public async Task CertificateInAPasswordProtectedPkcs12AsksForThePasswordAsItsPin()
+    {
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(2));
+        using var key = RSA.Create(2048);
+        using var user = new CertificateRequest("CN=user", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), [1, 2, 3]);
+        var caFile = Path.GetTempFileName();
+        File.WriteAllText(caFile, ca.ExportCertificatePem());
+        await using var run = Running.Desktop(new StandInConfig
+        {
+            IdentityProviders = [new IdentityProviderConfig { Name = "cert", Type = ProviderType.Certificate }], TrustedCaFiles = [caFile]
+        });
+        var store = Directory.CreateDirectory(Path.Combine(run.Folder, "secure", "authcert")).FullName;
+        var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 1000);
+        File.WriteAllText(Path.Combine(store, Base64Url.EncodeToString(Encoding.UTF8.GetBytes(user.Thumbprint))),
+            Convert.ToBase64String(LockedPkcs12(user, key.ExportEncryptedPkcs8PrivateKey("1234", pbe))));
+        using var ui = await Ui.LoginViewAsync(run);
+
+        await ui.CallAsync("loginCertificate", user.Thumbprint);
+        await ui.ModelAsync(model => (bool?)model["viewData"]?["loginView"]?["certificateLogin"]?["requirePin"] == true);
+        await ui.CallAsync("loginCertificatePin", "0000");
+        var wrong = await ui.ModelAsync(model => model["viewData"]?["loginView"]?["externalError"] is JsonObject);
+        Assert.Equal("The PIN is not valid.", (string?)wrong["viewData"]!["loginView"]!["externalError"]!["message"]);
+        await ui.CallAsync("loginCertificatePin", "1234");
+        await ui.ModelAsync(Ui.Connected);
+        File.Delete(caFile);
+    }
+
+    /// <summary>A PKCS#12 as a card holds it: the certificate readable, the key encrypted with the PIN (no MAC).</summary>
+    private static byte[] LockedPkcs12(X509Certificate2 certificate, byte[] encryptedKey)
+    {
+        var bags = new AsnWriter(AsnEncodingRules.DER);
+        using (bags.PushSequence())
+        {
+            Bag(bags, "1.2.840.113549.1.12.10.1.3", writer =>
+            {
+                using var certificateBag = writer.PushSequence();
+                writer.WriteObjectIdentifier("1.2.840.113549.1.9.22.1");
+                using var value = writer.PushSequence(Explicit0);
+                writer.WriteOctetString(certificate.RawData);
+            });
+            Bag(bags, "1.2.840.113549.1.12.10.1.2", writer => writer.WriteEncodedValue(encryptedKey));
+        }
+        var authenticatedSafe = new AsnWriter(AsnEncodingRules.DER);
+        using (authenticatedSafe.PushSequence()) Data(authenticatedSafe, bags.Encode());
+        var pfx = new AsnWriter(AsnEncodingRules.DER);
+        using (pfx.PushSequence())
+        {
+            pfx.WriteInteger(3);
+            Data(pfx, authenticatedSafe.Encode());
+        }
+        return pfx.Encode();
+
+        // A SafeBag with the localKeyId that pairs the certificate with the key.
+        static void Bag(AsnWriter writer, string type, Action<AsnWriter> value)
+        {
+            using var bag = writer.PushSequence();
+            writer.WriteObjectIdentifier(type);
+            using (writer.PushSequence(Explicit0)) value(writer);
+            using var attributes = writer.PushSetOf();
+            using var localKeyId = writer.PushSequence();
+            writer.WriteObjectIdentifier("1.2.840.113549.1.9.21");
+            using var values = writer.PushSetOf();
+            writer.WriteOctetString([1]);
+        }
+
+        static void Data(AsnWriter writer, byte[] content)
+        {
+            using var contentInfo = writer.PushSequence();
+            writer.WriteObjectIdentifier("1.2.840.113549.1.7.1");
+            using var value = writer.PushSequence(Explicit0);
+            writer.WriteOctetString(content);
+        }
+    }
+
+    private static readonly Asn1Tag Explicit0 = new(TagClass.ContextSpecific, 0);
 }

@@ -18,8 +18,9 @@ public sealed class Running : IAsyncDisposable
     private readonly CancellationTokenSource _timeout = new(Limit), _stop = new();
     private readonly Task _program;
 
-    private Running(bool headless)
+    private Running(bool headless, StandInConfig? config = null)
     {
+        Controller = ControllerStandIn.Start(0, config);
         Vpnd = VpndStandIn.Start(0, VpndLog.Enqueue);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -34,7 +35,7 @@ public sealed class Running : IAsyncDisposable
         _program = Task.Run(() => Program.RunAsync(options, _stop.Token));
     }
 
-    public ControllerStandIn Controller { get; } = ControllerStandIn.Start();
+    public ControllerStandIn Controller { get; }
     public VpndStandIn Vpnd { get; }
 
     /// <summary>The VPN driver stand-in's lines: one per message in ("&lt;-") and out ("-&gt;").</summary>
@@ -43,7 +44,7 @@ public sealed class Running : IAsyncDisposable
     public int UiPort { get; }
     public CancellationToken Timeout => _timeout.Token;
 
-    public static Running Desktop() => new(false);
+    public static Running Desktop(StandInConfig? controller = null) => new(false, controller);
     public static Running Headless() => new(true);
 
     /// <summary>Connects anew until the program listens.</summary>

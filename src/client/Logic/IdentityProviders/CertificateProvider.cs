@@ -16,6 +16,7 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
+using Shared.Extensions;
 
 namespace Shared.Client.Logic.IdentityProviders
 {
@@ -84,7 +85,8 @@ namespace Shared.Client.Logic.IdentityProviders
                 return;
             }
 
-            var certificate = SecureCertificate!.Certificate!;
+            using var unlocked = SecureCertificate!.Pkcs12 is { } pkcs12 ? Unlock(pkcs12, pin) : null;
+            var certificate = unlocked ?? SecureCertificate.Certificate!;
             var data = Encoding.UTF8.GetBytes(DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
 
             byte[] signature;
@@ -111,6 +113,19 @@ namespace Shared.Client.Logic.IdentityProviders
                 Signature = Convert.ToBase64String(signature),
                 Certificate = Convert.ToBase64String(certificate.RawData)
             };
+        }
+
+        /// <exception cref="CryptographicException">The PIN does not open the PKCS#12.</exception>
+        private static X509Certificate2 Unlock(byte[] pkcs12, SecureString? pin)
+        {
+            try
+            {
+                return X509CertificateLoader.LoadPkcs12(pkcs12, pin.ToSystemString());
+            }
+            catch (CryptographicException e)
+            {
+                throw new CryptographicException(DisplayMessages.CertificatePinNotValid, e);
+            }
         }
 
         public override void DiscardToken(bool all = true)

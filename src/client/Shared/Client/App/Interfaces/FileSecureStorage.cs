@@ -1,6 +1,7 @@
 using System;
 using System.Buffers.Text;
 using System.Collections.Generic;
+using System.Formats.Asn1;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -28,6 +29,9 @@ public class FileSecureStorage : ISecureStorage
     private const string AuthenticationCertificateKind = "authcert";
     private const string ProfileKind = "profiles";
     private const string ProfileConfigurationKind = "profileconfig";
+    private const string DataOid = "1.2.840.113549.1.7.1";
+    private const string CertificateBagOid = "1.2.840.113549.1.12.10.1.3";
+    private static readonly Asn1Tag Explicit0 = new(TagClass.ContextSpecific, 0);
 
     private readonly string _directory;
     private readonly object _lock = new();
@@ -115,7 +119,16 @@ public class FileSecureStorage : ISecureStorage
             try
             {
                 var pkcs12 = Convert.FromBase64String(Read(AuthenticationCertificateKind, thumbprint) ?? string.Empty);
-                certificates.Add(new SecureCertificate(X509CertificateLoader.LoadPkcs12(pkcs12, null)));
+                SecureCertificate certificate;
+                try
+                {
+                    certificate = new SecureCertificate(X509CertificateLoader.LoadPkcs12(pkcs12, null));
+                }
+                catch (CryptographicException) when (ReadLockedCertificate(pkcs12, thumbprint) is { } locked)
+                {
+                    certificate = new SecureCertificate(locked, SecureCertificatePurpose.SmartCardReader) { Pkcs12 = pkcs12 };
+                }
+                certificates.Add(certificate);
             }
             catch (Exception e) when (e is CryptographicException or FormatException)
             {
@@ -125,6 +138,40 @@ public class FileSecureStorage : ISecureStorage
 
         return certificates;
     }
+
+    /// <summary>
+    /// The certificate of a PKCS#12 whose private key is protected by a password while its certificates are not
+    /// (openssl pkcs12 -export -certpbe NONE): it plays a smart card whose PIN is that password.
+    /// </summary>
+    /// <returns>The certificate named by the key (or the first), null when all are encrypted.</returns>
+    private static X509Certificate2? ReadLockedCertificate(byte[] pkcs12, string key)
+    {
+        var pfx = new AsnReader(pkcs12, AsnEncodingRules.BER).ReadSequence();
+        pfx.ReadInteger();
+        var authenticatedSafe = Data(pfx.ReadSequence());
+        var certificates = new List<X509Certificate2>();
+        while (authenticatedSafe?.HasData == true)
+        {
+            var bags = Data(authenticatedSafe.ReadSequence());
+            while (bags?.HasData == true)
+            {
+                var bag = bags.ReadSequence();
+                if (bag.ReadObjectIdentifier() == CertificateBagOid)
+                {
+                    var certificateBag = bag.ReadSequence(Explicit0).ReadSequence();
+                    certificateBag.ReadObjectIdentifier();
+                    certificates.Add(X509CertificateLoader.LoadCertificate(certificateBag.ReadSequence(Explicit0).ReadOctetString()));
+                }
+            }
+        }
+
+        return certificates.Find(certificate => certificate.Thumbprint == key) ?? certificates.FirstOrDefault();
+    }
+
+    /// <returns>The SEQUENCE inside a ContentInfo of type data; null for other types (encrypted).</returns>
+    private static AsnReader? Data(AsnReader contentInfo) => contentInfo.ReadObjectIdentifier() == DataOid
+        ? new AsnReader(contentInfo.ReadSequence(Explicit0).ReadOctetString(), AsnEncodingRules.BER).ReadSequence()
+        : null;
 
     public List<string> FetchProfileIds() => Keys(ProfileKind).ToList();
 
