@@ -89,6 +89,7 @@ public class ServiceUiHandler : ServiceConfigHandler, IDisposable
 
     private void HandleInitializeSetupResult(string errorMessage)
     {
+        _configurationManager.ReloadConfiguration(); // hands the configuration on to the profile just set up
         _lastError = errorMessage;
         _newConfigReceived = false;
     }

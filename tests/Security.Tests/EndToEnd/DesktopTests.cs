@@ -114,13 +114,7 @@ public class DesktopTests
     [Fact]
     public async Task CertificateInAPasswordProtectedPkcs12AsksForThePasswordAsItsPin()
     {
-        using var caKey = RSA.Create(2048);
-        var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(2));
-        using var key = RSA.Create(2048);
-        using var user = new CertificateRequest("CN=user", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), [1, 2, 3]);
+        var (ca, user) = CaAndUser();
         var caFile = Path.GetTempFileName();
         File.WriteAllText(caFile, ca.ExportCertificatePem());
         await using var run = Running.Desktop(new StandInConfig
@@ -130,7 +124,7 @@ public class DesktopTests
         var store = Directory.CreateDirectory(Path.Combine(run.Folder, "secure", "authcert")).FullName;
         var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 1000);
         File.WriteAllText(Path.Combine(store, Base64Url.EncodeToString(Encoding.UTF8.GetBytes(user.Thumbprint))),
-            Convert.ToBase64String(LockedPkcs12(user, key.ExportEncryptedPkcs8PrivateKey("1234", pbe))));
+            Convert.ToBase64String(LockedPkcs12(user, user.GetRSAPrivateKey()!.ExportEncryptedPkcs8PrivateKey("1234", pbe))));
         using var ui = await Ui.LoginViewAsync(run);
 
         await ui.CallAsync("loginCertificate", user.Thumbprint);
@@ -141,6 +135,19 @@ public class DesktopTests
         await ui.CallAsync("loginCertificatePin", "1234");
         await ui.ModelAsync(Ui.Connected);
         File.Delete(caFile);
+    }
+
+    /// <summary>A CA the controller stand-in is told to trust, and its certificate (with key) of the stand-in's user.</summary>
+    internal static (X509Certificate2 Ca, X509Certificate2 User) CaAndUser()
+    {
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(2));
+        using var key = RSA.Create(2048);
+        using var user = new CertificateRequest("CN=user", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), [1, 2, 3]);
+        return (ca, user.CopyWithPrivateKey(key));
     }
 
     /// <summary>A PKCS#12 as a card holds it: the certificate readable, the key encrypted with the PIN (no MAC).</summary>

@@ -1,3 +1,6 @@
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
+using Stubs.Controller;
 using Xunit;
 
 namespace Security.Tests.EndToEnd;
@@ -37,5 +40,52 @@ public class HeadlessTests
         await run.UntilAsync(() => run.Controller.Requests.Count(request => request == "POST /authentication 200") == 2);
         Assert.Contains("POST /logout 200", run.Controller.Requests);
         await configurator.StatusAsync("Connected");
+    }
+
+    [Fact]
+    public async Task ConfiguredCredentialsSignInAtTheFirstAttemptAlsoAfterALogout()
+    {
+        await using var run = Running.Headless();
+        using var configurator = await Configurator.ConnectAsync(run);
+        await configurator.CallAsync("send-config", new { profileLink = run.Controller.ProfileLink, username = "user", password = "password" });
+        await ConnectedWithoutFailureAsync();
+
+        await configurator.CallAsync("logout");
+        await run.UntilAsync(() => run.Controller.Requests.Contains("POST /logout 200"));
+        await ConnectedWithoutFailureAsync();
+
+        async Task ConnectedWithoutFailureAsync()
+        {
+            JsonNode? status;
+            do
+            {
+                await Task.Delay(100, run.Timeout);
+                status = await configurator.CallAsync("get-status");
+                Assert.DoesNotContain("Authentication failed", status?["errors"]?.ToJsonString() ?? "");
+            } while ((string?)status?["status"] != "Connected");
+        }
+    }
+
+    [Fact]
+    public async Task ConfiguredCertificateSignsIn()
+    {
+        var (ca, user) = DesktopTests.CaAndUser();
+        var caFile = Path.GetTempFileName();
+        File.WriteAllText(caFile, ca.ExportCertificatePem());
+        await using var run = Running.Headless(new StandInConfig
+        {
+            IdentityProviders = [new IdentityProviderConfig { Name = "cert", Type = ProviderType.Certificate }], TrustedCaFiles = [caFile]
+        });
+        var pkcs12 = Path.Combine(run.Folder, "user.p12");
+        File.WriteAllBytes(pkcs12, user.Export(X509ContentType.Pkcs12, "secret"));
+        using var configurator = await Configurator.ConnectAsync(run);
+
+        await configurator.CallAsync("send-config", new
+        {
+            profileLink = run.Controller.ProfileLink, authenticationCertificatePath = pkcs12, authenticationCertificatePassword = "secret"
+        });
+
+        await configurator.StatusAsync("Connected");
+        File.Delete(caFile);
     }
 }

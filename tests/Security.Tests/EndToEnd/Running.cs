@@ -45,7 +45,7 @@ public sealed class Running : IAsyncDisposable
     public CancellationToken Timeout => _timeout.Token;
 
     public static Running Desktop(StandInConfig? controller = null) => new(false, controller);
-    public static Running Headless() => new(true);
+    public static Running Headless(StandInConfig? controller = null) => new(true, controller);
 
     /// <summary>Connects anew until the program listens.</summary>
     public async Task<T> RetryAsync<T>(Func<Task<T>> connect)

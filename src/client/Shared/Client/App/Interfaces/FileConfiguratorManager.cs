@@ -11,8 +11,9 @@ namespace Shared.Client.App.Interfaces;
 
 /// <summary>
 /// What the configurator tool hands to the headless client, in <c>headless.json</c> (0600); credentials and the
-/// authentication certificate go to the secure storage. The profile link is handed on to the settings, where the
-/// setup looks for it.
+/// authentication certificate go to the secure storage. The profile link and the certificate name are handed on to the
+/// settings, where the setup and the certificate login look for them, the credentials to those of the selected profile,
+/// where its login looks for them.
 /// </summary>
 public class FileConfiguratorManager : IConfiguratorManager
 {
@@ -23,12 +24,12 @@ public class FileConfiguratorManager : IConfiguratorManager
 
     private readonly string _directory;
     private readonly string _path;
-    private readonly ISettingsManager _settingsManager;
+    private readonly FileSettingsManager _settingsManager;
     private readonly FileSecureStorage _secureStorage;
     private readonly object _lock = new();
     private JsonObject _values = new();
 
-    public FileConfiguratorManager(string directory, ISettingsManager settingsManager, FileSecureStorage secureStorage)
+    public FileConfiguratorManager(string directory, FileSettingsManager settingsManager, FileSecureStorage secureStorage)
     {
         _directory = directory;
         _path = Path.Combine(directory, "headless.json");
@@ -70,6 +71,12 @@ public class FileConfiguratorManager : IConfiguratorManager
             }
         }
         _settingsManager.ControllerUrl = ControllerUrl;
+        _settingsManager.PreferredAuthenticationCertificateName =
+            PreferredAuthenticationCertificateName ?? GetAuthenticationCert()?.Name;
+        if (_settingsManager.Profile is { } profile && GetCredentials() is { } credentials)
+        {
+            _secureStorage.StoreCredentials(credentials, profile);
+        }
     }
 
     public void RemoveControllerUrl() => ControllerUrl = null;

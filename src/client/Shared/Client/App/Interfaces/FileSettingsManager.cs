@@ -93,6 +93,13 @@ public class FileSettingsManager : ISettingsManager
         set => Set(nameof(Profile), value);
     }
 
+    /// <summary>The certificate a headless certificate login uses; the configurator hands it on.</summary>
+    public string? PreferredAuthenticationCertificateName
+    {
+        get => Get<string>(nameof(PreferredAuthenticationCertificateName));
+        set => Set(nameof(PreferredAuthenticationCertificateName), value);
+    }
+
     public IReadOnlyList<string> ProfilesControlledByAdminCollectives
     {
         get => Get<List<string>>(nameof(ProfilesControlledByAdminCollectives)) ?? [];
