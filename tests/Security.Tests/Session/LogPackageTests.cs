@@ -43,4 +43,17 @@ public class LogPackageTests
             File.Delete(zipPath);
         }
     }
+
+    [Fact]
+    public void TwoPackagesInOneSecondGetTwoNames()
+    {
+        using var env = new TempSetup();
+        var handler = new LogPackageHandler(env.Settings, new LogFolder(env.Dir.CreateSubdirectory("logs").FullName));
+
+        var (first, second) = (handler.SaveLogs(), handler.SaveLogs());
+
+        File.Delete(first);
+        File.Delete(second);
+        Assert.NotEqual(first, second);
+    }
 }

@@ -35,7 +35,7 @@ public class LogPackageHandler
     public string SaveLogs()
     {
         var timestamp = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss");
-        var packageDir = Path.Combine(Path.GetTempPath(), $"evsatix-logs-{timestamp}");
+        var packageDir = Path.Combine(Path.GetTempPath(), $"evsatix-logs-{timestamp}-{Guid.NewGuid().ToString("N")[..8]}");
         var zipPath = packageDir + ".zip";
         Log.Info($"Saving logs to '{zipPath}'.");
 
