@@ -1,9 +1,15 @@
+using System.Net;
 using Shared.Base.Types;
+using Shared.Client.App.Configuration;
 using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims;
 using Shared.Client.Logic;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Tokens;
 using Xunit;
@@ -105,5 +111,18 @@ public class SetupTests
         Assert.Equal(["Corp", "Home"], profiles.Keys.Order());
         Assert.Equal((own.ExtractedId, "ab12"), (profiles["Corp"].ExtractedId, profiles["Corp"].ConfiguringCollective));
         Assert.NotNull(env.Storage.FetchCredentials(own.ExtractedId));
+    }
+
+    [Fact]
+    public void NoIntroMessageIsLoadedAtStartSoThatTheNextSettingKeepsIt()
+    {
+        using var env = new TempSetup();
+        env.Settings.NoIntroMessage = true;
+        var logic = new LogicFactory(new AppConfiguration(env.Settings, env.Storage),
+            new TcpTextCommunicationFactory(new IPEndPoint(IPAddress.Loopback, 9)), new NullVersionUpdateLogic(), ClientType.Full);
+
+        logic.StatusProvider.SetAutoSaml(true);
+
+        Assert.True(new FileSettingsManager(env.Dir.FullName).NoIntroMessage);
     }
 }

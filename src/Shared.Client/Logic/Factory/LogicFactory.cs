@@ -97,6 +97,7 @@ namespace Shared.Client.Logic.Factory
                     AutoSaml = settingsManager.AutoSaml,
                     KeepCredentials = settingsManager.KeepCredentials,
                     PinCaching = settingsManager.PinCaching,
+                    NoIntroMessage = settingsManager.NoIntroMessage,
                     ClientType = clientType
                 }, sessionCollection);
 
