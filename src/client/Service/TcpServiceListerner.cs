@@ -18,7 +18,8 @@ public class TcpServiceListener : IServiceListener
     public TcpServiceListener(EmpowerLiveAppFactory empowerLiveAppFactory, int port, bool quitOnConnectionLost, string uiAuthToken = null)
     {
         _liveAppHandler = new LiveAppHandler(empowerLiveAppFactory, quitOnConnectionLost, () => OnShutdown?.Invoke());
-        _tcpListener = new TcpSocketListener(port, "Service", quitOnConnectionLost);
+        // Keeps accepting: the live app handler turns away a second UI and keeps the client for one that reconnects.
+        _tcpListener = new TcpSocketListener(port, "Service", false);
 
         _tcpListener.OnConnectionOpen += Listener_OnConnectionOpen;
         _uiAuthToken = uiAuthToken;

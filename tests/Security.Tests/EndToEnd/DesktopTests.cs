@@ -1,5 +1,8 @@
 using System.Buffers.Text;
 using System.Formats.Asn1;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -35,6 +38,40 @@ public class DesktopTests
 
         await ui.CallAsync("logout");
         await ui.ModelAsync(model => (string?)model["view"] == "login");
+    }
+
+    [Fact]
+    public async Task UiConnectingAgainAfterAStrayRequestIsServed()
+    {
+        await using var run = Running.Desktop();
+        using (var stray = await run.RetryAsync(async () =>
+               {
+                   var client = new TcpClient();
+                   await client.ConnectAsync(IPAddress.Loopback, run.UiPort, run.Timeout);
+                   return client;
+               }))
+        {
+            await stray.GetStream().WriteAsync("GET / HTTP/1.1\r\n\r\n"u8.ToArray(), run.Timeout);
+        }
+        using (var first = await Ui.ConnectAsync(run))
+        {
+            await first.ModelAsync(_ => true);
+        }
+
+        // Until the client has seen the first UI go, it turns the next away.
+        while (true)
+        {
+            try
+            {
+                using var again = await Ui.ConnectAsync(run);
+                Assert.Equal("setup", (string?)(await again.ModelAsync(_ => true))["view"]);
+                return;
+            }
+            catch (Exception e) when (e is EndOfStreamException or WebSocketException)
+            {
+                await Task.Delay(100, run.Timeout);
+            }
+        }
     }
 
     [Fact]
