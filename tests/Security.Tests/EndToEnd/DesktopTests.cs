@@ -1,7 +1,12 @@
 using System.Buffers.Text;
+using System.Formats.Asn1;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Stubs.Controller;
@@ -35,6 +40,40 @@ public class DesktopTests
 
         await ui.CallAsync("logout");
         await ui.ModelAsync(model => (string?)model["view"] == "login");
+    }
+
+    [Fact]
+    public async Task UiConnectingAgainAfterAStrayRequestIsServed()
+    {
+        await using var run = Running.Desktop();
+        using (var stray = await run.RetryAsync(async () =>
+               {
+                   var client = new TcpClient();
+                   await client.ConnectAsync(IPAddress.Loopback, run.UiPort, run.Timeout);
+                   return client;
+               }))
+        {
+            await stray.GetStream().WriteAsync("GET / HTTP/1.1\r\n\r\n"u8.ToArray(), run.Timeout);
+        }
+        using (var first = await Ui.ConnectAsync(run))
+        {
+            await first.ModelAsync(_ => true);
+        }
+
+        // Until the client has seen the first UI go, it turns the next away.
+        while (true)
+        {
+            try
+            {
+                using var again = await Ui.ConnectAsync(run);
+                Assert.Equal("setup", (string?)(await again.ModelAsync(_ => true))["view"]);
+                return;
+            }
+            catch (Exception e) when (e is EndOfStreamException or WebSocketException)
+            {
+                await Task.Delay(100, run.Timeout);
+            }
+        }
     }
 
     [Fact]
@@ -83,20 +122,15 @@ public class DesktopTests
     }
 
     [Fact]
-    public async Task SessionRemovedByTheGatewayAsksForThePasswordAndConnectsAgain()
+    public async Task SessionRemovedByTheGatewayRenewsTheClaimsTokenWithTheHeldPasswordAndConnectsAgain()
     {
         await using var run = Running.Desktop();
         using var ui = await Ui.ConnectedAsync(run);
         await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait);
 
         Assert.True(run.Vpnd.SendGatewayRequest(Running.Site, "session-removed", new { reason = "revoked" }));
-        var renew = await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: > 0 });
-        var action = renew["viewData"]!["userActions"]![0]!;
-        Assert.Equal("renewCredentials", (string?)action["type"]);
-
-        await ui.CallAsync("respondRenewCredentials", (string?)action["id"], "password");
+        await run.UntilAsync(() => run.Controller.Requests.Count(request => request == "POST /authentication 200") == 2);
         await ui.ModelAsync(model => Ui.Connected(model) && model["viewData"]?["userActions"] is JsonArray { Count: 0 });
-        Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication 200"));
         Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
     }
 
@@ -109,11 +143,9 @@ public class DesktopTests
 
         run.Controller.RotateCa();
         Assert.True(run.Vpnd.SendGatewayRequest(Running.Site, "session-removed", new { reason = "revoked" }));
-        var renew = await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: > 0 });
-        await ui.CallAsync("respondRenewCredentials", (string?)renew["viewData"]!["userActions"]![0]!["id"], "password");
-        await ui.ModelAsync(model => Ui.Connected(model) && model["viewData"]?["userActions"] is JsonArray { Count: 0 });
+        await run.UntilAsync(() => run.Controller.Requests.Count(request => request == "POST /certificate/sign 200") == 2);
+        await ui.ModelAsync(Ui.Connected);
         Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication 200"));
-        Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /certificate/sign 200"));
     }
 
     [Fact]
@@ -122,11 +154,8 @@ public class DesktopTests
         await using var run = Running.Desktop(new StandInConfig { TokenLifetimeSeconds = 303 });
         using var ui = await Ui.ConnectedAsync(run);
 
-        var renew = await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: > 0 });
-        var action = renew["viewData"]!["userActions"]![0]!;
-        Assert.Equal("renewCredentials", (string?)action["type"]);
-        await ui.CallAsync("respondRenewCredentials", (string?)action["id"], "password");
         await run.UntilAsync(() => run.Controller.Requests.Count(request => request == "POST /authentication 200") == 2);
+        await run.UntilAsync(() => run.Controller.Requests.Count(request => request == "POST /authorization 200") == 2);
     }
 
     [Fact]
@@ -276,4 +305,108 @@ public class DesktopTests
         listener.Stop();
         return port;
     }
+
+    [Fact]
+    public async Task ReasonGivenForTheGatewayReachesItWithTheDeviceClaims()
+    {
+        await using var run = Running.Desktop();
+        using var ui = await Ui.ConnectedAsync(run);
+        await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait);
+
+        Assert.True(run.Vpnd.SendGatewayRequest(Running.Site, "reason", new { message = "Why?", actionIdentifier = "reason-1", claimSuffix = "why" }));
+        var asked = await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: > 0 });
+        var action = asked["viewData"]!["userActions"]![0]!;
+        Assert.Equal("reason", (string?)action["type"]);
+
+        await ui.CallAsync("respondReason", (string?)action["id"], "maintenance");
+        await run.UntilAsync(() => run.VpndLog.Any(line => line.StartsWith("<-") && line.Contains("update-tokens")));
+    }
+
+    [Fact]
+    public async Task CertificateInAPasswordProtectedPkcs12AsksForThePasswordAsItsPin()
+    {
+        var (ca, user) = CaAndUser();
+        var caFile = Path.GetTempFileName();
+        File.WriteAllText(caFile, ca.ExportCertificatePem());
+        await using var run = Running.Desktop(new StandInConfig
+        {
+            IdentityProviders = [new IdentityProviderConfig { Name = "cert", Type = ProviderType.Certificate }], TrustedCaFiles = [caFile]
+        });
+        var store = Directory.CreateDirectory(Path.Combine(run.Folder, "secure", "authcert")).FullName;
+        var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 1000);
+        File.WriteAllText(Path.Combine(store, Base64Url.EncodeToString(Encoding.UTF8.GetBytes(user.Thumbprint))),
+            Convert.ToBase64String(LockedPkcs12(user, user.GetRSAPrivateKey()!.ExportEncryptedPkcs8PrivateKey("1234", pbe))));
+        using var ui = await Ui.LoginViewAsync(run);
+
+        await ui.CallAsync("loginCertificate", user.Thumbprint);
+        await ui.ModelAsync(model => (bool?)model["viewData"]?["loginView"]?["certificateLogin"]?["requirePin"] == true);
+        await ui.CallAsync("loginCertificatePin", "0000");
+        var wrong = await ui.ModelAsync(model => model["viewData"]?["loginView"]?["externalError"] is JsonObject);
+        Assert.Equal("The PIN is not valid.", (string?)wrong["viewData"]!["loginView"]!["externalError"]!["message"]);
+        await ui.CallAsync("loginCertificatePin", "1234");
+        await ui.ModelAsync(Ui.Connected);
+        File.Delete(caFile);
+    }
+
+    /// <summary>A CA the controller stand-in is told to trust, and its certificate (with key) of the stand-in's user.</summary>
+    internal static (X509Certificate2 Ca, X509Certificate2 User) CaAndUser()
+    {
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(2));
+        using var key = RSA.Create(2048);
+        using var user = new CertificateRequest("CN=user", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), [1, 2, 3]);
+        return (ca, user.CopyWithPrivateKey(key));
+    }
+
+    /// <summary>A PKCS#12 as a card holds it: the certificate readable, the key encrypted with the PIN (no MAC).</summary>
+    private static byte[] LockedPkcs12(X509Certificate2 certificate, byte[] encryptedKey)
+    {
+        var bags = new AsnWriter(AsnEncodingRules.DER);
+        using (bags.PushSequence())
+        {
+            Bag(bags, "1.2.840.113549.1.12.10.1.3", writer =>
+            {
+                using var certificateBag = writer.PushSequence();
+                writer.WriteObjectIdentifier("1.2.840.113549.1.9.22.1");
+                using var value = writer.PushSequence(Explicit0);
+                writer.WriteOctetString(certificate.RawData);
+            });
+            Bag(bags, "1.2.840.113549.1.12.10.1.2", writer => writer.WriteEncodedValue(encryptedKey));
+        }
+        var authenticatedSafe = new AsnWriter(AsnEncodingRules.DER);
+        using (authenticatedSafe.PushSequence()) Data(authenticatedSafe, bags.Encode());
+        var pfx = new AsnWriter(AsnEncodingRules.DER);
+        using (pfx.PushSequence())
+        {
+            pfx.WriteInteger(3);
+            Data(pfx, authenticatedSafe.Encode());
+        }
+        return pfx.Encode();
+
+        // A SafeBag with the localKeyId that pairs the certificate with the key.
+        static void Bag(AsnWriter writer, string type, Action<AsnWriter> value)
+        {
+            using var bag = writer.PushSequence();
+            writer.WriteObjectIdentifier(type);
+            using (writer.PushSequence(Explicit0)) value(writer);
+            using var attributes = writer.PushSetOf();
+            using var localKeyId = writer.PushSequence();
+            writer.WriteObjectIdentifier("1.2.840.113549.1.9.21");
+            using var values = writer.PushSetOf();
+            writer.WriteOctetString([1]);
+        }
+
+        static void Data(AsnWriter writer, byte[] content)
+        {
+            using var contentInfo = writer.PushSequence();
+            writer.WriteObjectIdentifier("1.2.840.113549.1.7.1");
+            using var value = writer.PushSequence(Explicit0);
+            writer.WriteOctetString(content);
+        }
+    }
+
+    private static readonly Asn1Tag Explicit0 = new(TagClass.ContextSpecific, 0);
 }

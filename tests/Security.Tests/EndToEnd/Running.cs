@@ -53,7 +53,7 @@ public sealed class Running : IAsyncDisposable
     public CancellationToken Timeout => _timeout.Token;
 
     public static Running Desktop(StandInConfig? config = null) => new(null, config);
-    public static Running Headless() => new("--headless", null);
+    public static Running Headless(StandInConfig? config = null) => new("--headless", config);
     public static Running Web() => new("--web", null);
 
     /// <summary>Connects anew until the program listens.</summary>
