@@ -13,6 +13,7 @@ using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
 using Shared.Debug;
+using Shared.FIDO2;
 using Shared.Proxy;
 using Shared.Service;
 using Shared.Utility;
@@ -79,6 +80,7 @@ public static class Program
         if (!options.Headless)
         {
             appConfig.ShortcutHandler = options.Web ? new WebShortcutHandler() : new BasicShortcutHandler();
+            appConfig.Fido2Handler = new Fido2Handler(options.Web ? new Fido2NullCommunication() : new Fido2ShimCommunication());
         }
 
         // The Lite client's sessions share one proxy device: its native proxy listens as long as the program runs.

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Shared.FIDO2.Data;
 
 namespace Shared.FIDO2
 {
@@ -20,5 +21,12 @@ namespace Shared.FIDO2
         public static extern void shim_fido2_set_log_callback(
             [MarshalAs(UnmanagedType.FunctionPtr)]
             LogCallback callbackPointer, Fido2ShimLogLevel logLevel);
+
+        /* The key's answer (JSON) to the request (the controller's challenge JSON, with "pin"), or null and the error */
+        [DllImport(DLLNAME, EntryPoint = "shim_fido2_register")]
+        public static extern string? shim_fido2_register(string requestJson, out Fido2Error error);
+
+        [DllImport(DLLNAME, EntryPoint = "shim_fido2_authenticate")]
+        public static extern string? shim_fido2_authenticate(string requestJson, out Fido2Error error);
     }
 }

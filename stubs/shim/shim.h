@@ -2,7 +2,7 @@
  * shim.h - stand-in for the product's native library "shim" (libshim.so).
  *
  * Written from its C# callers (src/client/Shared/Ssl/SslWrapper.cs, SslSocket.cs,
- * Shared/Proxy/VpnProxySite.cs, EvvoRo/Shared/Proxy/ProxyVpnDevice.cs, ApplicationContext.cs)
+ * Shared/Proxy/VpnProxySite.cs, EvvoRo/Shared/Proxy/ProxyVpnDevice.cs, ApplicationContext.cs, Fido2Wrapper.cs)
  * and the project spec (gateway.md 8(c), login.md 8.4). Not the vendor's code.
  *
  * Marshalling rules the C# side relies on: cdecl, strings are UTF-8 char*, C# bool fields
@@ -85,11 +85,21 @@ SHIM_EXPORT void shim_get_last_error(uint32_t h, VpnDriverError *err);
 SHIM_EXPORT int shim_pack(uint8_t alg, const uint8_t *in, int inlen, uint8_t *out, int outpos, int outlen);
 SHIM_EXPORT int shim_unpack(uint8_t alg, const uint8_t *in, int inpos, int inlen, uint8_t *out, int outlen);
 
-/* absent.c: what cannot be had here (MUM, FIDO2 key) */
+/* absent.c: what cannot be had here (MUM) */
 SHIM_EXPORT int shim_mum_enable(void);
 SHIM_EXPORT int shim_mum_add_mapping(const char *ip);
 SHIM_EXPORT int shim_mum_remove_mapping(void);
+
+/* fido2.c: the security key, a software authenticator. Shared.FIDO2.Data.Fido2Error
+ * { Fido2ErrorCode error_code; string error_text; }: error_text is malloc'ed (the runtime frees it) or NULL. */
+typedef struct {
+    int32_t error_code;
+    char *error_text;
+} Fido2Error;
+
 SHIM_EXPORT void shim_fido2_set_log_callback(shim_log_cb cb, int level);
+SHIM_EXPORT char *shim_fido2_register(const char *request, Fido2Error *err);
+SHIM_EXPORT char *shim_fido2_authenticate(const char *request, Fido2Error *err);
 
 /* proxy.c: the local HTTP proxy and PAC server over the gateways' tunnels */
 
