@@ -115,6 +115,7 @@ public sealed partial class ControllerStandIn
                 {
                     OnBoardingKind.RadiusChallenge => "%RADIUS_MESSAGE%", // the client puts the challenge's message there
                     OnBoardingKind.Push => "Approve the sign-in on your device.",
+                    OnBoardingKind.Fido2 => "Use your security key.",
                     _ => "Enter the code of your authenticator app."
                 },
                 ["username"] = user.Username
@@ -134,6 +135,7 @@ public sealed partial class ControllerStandIn
             {
                 ["type"] = "Push", ["sendPassword"] = false, ["timeout"] = provider.OnBoardingTimeoutSeconds
             },
+            OnBoardingKind.Fido2 => CreateFido2Challenge(context, user),
             _ => InitializeOtp(user)
         });
     }
@@ -149,6 +151,9 @@ public sealed partial class ControllerStandIn
                 break;
             case OnBoardingKind.Push:
                 await WaitForPushAsync(provider, user, context.RequestAborted);
+                break;
+            case OnBoardingKind.Fido2:
+                CheckFido2(user, Str(request, "otp"));
                 break;
             default:
                 CheckOtp(user, Str(request, "otp"));
@@ -219,11 +224,26 @@ public sealed partial class ControllerStandIn
         }
     }
 
+    private Reply InitializeRemedyOtp(HttpContext context)
+    {
+        var session = RequireSession(context);
+        return Reply.Json(session.Provider.OnBoardingKind == OnBoardingKind.Fido2
+            ? CreateFido2Challenge(context, session.User)
+            : InitializeOtp(session.User));
+    }
+
     private async Task<Reply> RemedyOtpAsync(HttpContext context)
     {
         var session = RequireSession(context);
         var request = await ReadJsonAsync(context);
-        CheckOtp(session.User, Str(request, "otp"));
+        if (session.Provider.OnBoardingKind == OnBoardingKind.Fido2)
+        {
+            CheckFido2(session.User, Str(request, "otp"));
+        }
+        else
+        {
+            CheckOtp(session.User, Str(request, "otp"));
+        }
         return AddClaimSuffix(session, Str(request, "claimSuffix"));
     }
 

@@ -3,7 +3,13 @@
 // kinds besides a TOTP secret. RadiusChallenge: a challenge with a new state at each initialization, answered with the
 // provider's RadiusAnswer; any answer ends the state, so a wrong one (401) needs a new challenge. Push: POST
 // /authentication/otp waits until the console says `approve <user>` or `deny <user>` (AnswerPush), or the timeout passes.
+// Fido2 (also the OTP remedy of such a provider): the seed's "challenge" is the JSON {rpId, challenge, credentialId} that
+// the client hands to the security key; the OTP is the key's answer {credentialId, publicKey (registration), signature},
+// an ECDSA P-256 SHA-256 signature over the challenge. Registration keeps the user's public key; a wrong signature → 401.
 using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Stubs.Controller;
@@ -15,6 +21,12 @@ public sealed partial class ControllerStandIn
 
     /// <summary>Lower-case username → the on-boarding push that waits for an answer.</summary>
     private readonly ConcurrentDictionary<string, TaskCompletionSource<bool>> _pushes = new();
+
+    /// <summary>Lower-case username → the FIDO2 challenge not answered yet.</summary>
+    private readonly ConcurrentDictionary<string, string> _fido2Challenges = new();
+
+    /// <summary>Lower-case username → the credential id and public key (DER SubjectPublicKeyInfo) of the registered key.</summary>
+    private readonly ConcurrentDictionary<string, (string CredentialId, byte[] PublicKey)> _fido2Keys = new();
 
     /// <summary>Approves or denies the push that waits for the user; false when none waits.</summary>
     public bool AnswerPush(string username, bool approve) =>
@@ -73,6 +85,53 @@ public sealed partial class ControllerStandIn
         finally
         {
             _pushes.TryRemove(new KeyValuePair<string, TaskCompletionSource<bool>>(key, push));
+        }
+    }
+
+    private JsonObject CreateFido2Challenge(HttpContext context, UserConfig user)
+    {
+        var name = user.Username.ToLowerInvariant();
+        var challenge = _fido2Challenges[name] = RandomToken(32);
+        var registered = _fido2Keys.TryGetValue(name, out var key);
+        return new JsonObject
+        {
+            ["type"] = "Fido2",
+            ["isRegistrationFlow"] = !registered,
+            ["challenge"] = new JsonObject
+            {
+                ["rpId"] = context.Request.Host.Host, ["challenge"] = challenge, ["credentialId"] = registered ? key.CredentialId : null
+            }.ToJsonString()
+        };
+    }
+
+    private void CheckFido2(UserConfig user, string? answer)
+    {
+        var name = user.Username.ToLowerInvariant();
+        if (!_fido2Challenges.TryRemove(name, out var challenge))
+        {
+            throw Fail(401, "fido2-challenge-invalid", "No FIDO2 challenge for this user; initialize the OTP first.");
+        }
+
+        try
+        {
+            var result = JsonNode.Parse(answer ?? "");
+            var credentialId = Str(result, "credentialId") ?? "";
+            (string CredentialId, byte[] PublicKey) key = _fido2Keys.TryGetValue(name, out var registered)
+                ? registered
+                : (credentialId, Convert.FromBase64String(Str(result, "publicKey") ?? ""));
+            using var ecdsa = ECDsa.Create();
+            ecdsa.ImportSubjectPublicKeyInfo(key.PublicKey, out _);
+            if (credentialId.Length == 0 || credentialId != key.CredentialId || !ecdsa.VerifyData(Encoding.UTF8.GetBytes(challenge),
+                    Convert.FromBase64String(Str(result, "signature") ?? ""), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
+            {
+                throw Fail(401, "invalid-otp", "The security key's signature is not valid.");
+            }
+
+            _fido2Keys.TryAdd(name, key);
+        }
+        catch (Exception e) when (e is JsonException or FormatException or CryptographicException)
+        {
+            throw Fail(401, "invalid-otp", $"The security key's answer is not valid: {e.Message}");
         }
     }
 }

@@ -195,7 +195,7 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
             case ("POST", "/authentication/otp"): return OnBoardWithOtpAsync(context);
             case ("POST", "/authentication/refresh"): return Done(Refresh(context));
             case ("POST", "/authorization"): return Done(Authorize(context));
-            case ("POST", "/claims-token/otp/initialize"): return Done(Reply.Json(InitializeOtp(RequireSession(context).User)));
+            case ("POST", "/claims-token/otp/initialize"): return Done(InitializeRemedyOtp(context));
             case ("POST", "/claims-token/otp"): return RemedyOtpAsync(context);
             case ("POST", "/claims-token/password"): return RemedyPasswordAsync(context);
             case ("POST", "/device-scripts/download"): return DownloadScriptsAsync(context);

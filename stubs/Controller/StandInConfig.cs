@@ -112,7 +112,10 @@ public enum OnBoardingKind
     RadiusChallenge,
 
     /// <summary>The login waits until the console (or AnswerPush) approves or denies it, or the timeout passes.</summary>
-    Push
+    Push,
+
+    /// <summary>A FIDO2 security key: registered (its public key kept) at the user's first on-boarding, then its signature.</summary>
+    Fido2
 }
 
 public sealed class UserConfig
