@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Stubs.Controller;
@@ -175,6 +176,55 @@ public class DesktopTests
     }
 
     [Fact]
+    public async Task Fido2OnBoardingRegistersTheKeyAfterAWrongPinAndTheNextLoginSignsWithIt()
+    {
+        await using var run = Running.Desktop(OnBoarding(OnBoardingKind.Fido2));
+        PlugInKey(run);
+        using var ui = await Ui.LoginViewAsync(run);
+        for (var login = 0; login < 2; login++)
+        {
+            await ui.CallAsync("loginCredentials", "user", "password", false, false);
+            await ui.ModelAsync(model => (string?)model["viewData"]?["loginView"]?["type"] == "mfaFido2");
+            await ui.CallAsync("loginMfaFido2");
+            await ui.ModelAsync(model => (string?)model["viewData"]?["loginView"]?["type"] == "mfaFido2Pin");
+            if (login == 0)
+            {
+                await ui.CallAsync("loginMfaFido2Pin", "0000");
+                await ui.ModelAsync(model => (string?)model["viewData"]?["loginView"]?["externalError"]?["message"] ==
+                                             Security.Tests.Controller.ControllerLoginTests.Message("FIDO2InvalidPinError"));
+            }
+            await ui.CallAsync("loginMfaFido2Pin", "1234");
+            await ui.ModelAsync(Ui.Connected);
+            await ui.CallAsync("logout");
+            await ui.ModelAsync(model => (string?)model["view"] == "login");
+            Directory.Delete(Path.Combine(run.Folder, "secure", "onboarding"), true); // the next login is as on a new device
+        }
+        Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication/otp 200"));
+    }
+
+    [Fact]
+    public async Task GatewayFido2RemedyAsksForThePinAndSignsWithTheKey()
+    {
+        await using var run = Running.Desktop(new StandInConfig
+        {
+            IdentityProviders = { new IdentityProviderConfig { OnBoardingKind = OnBoardingKind.Fido2 } }
+        });
+        PlugInKey(run);
+        using var ui = await Ui.ConnectedAsync(run);
+
+        Assert.True(run.Vpnd.SendGatewayRequest(Running.Site, "otp-authentication", new
+        {
+            message = "Use your security key", actionIdentifier = "otp-1", claimSuffix = "mfa", providerId = Guid.NewGuid()
+        }));
+        await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: > 0 } a && (string?)a[0]?["type"] == "mfaFido2");
+        await ui.CallAsync("activateUserAction", "otp-1");
+        await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: > 0 } a && (string?)a[0]?["type"] == "mfaFido2Pin");
+        await ui.CallAsync("respondMfaFido2Pin", "otp-1", "1234");
+        await ui.ModelAsync(model => model["viewData"]?["userActions"] is JsonArray { Count: 0 });
+        Assert.Contains("POST /claims-token/otp 200", run.Controller.Requests);
+    }
+
+    [Fact]
     public async Task GatewayDownMovesTheSiteToTheNextGatewayAndWithoutOneDisconnectsIt()
     {
         var site = new SiteConfig();
@@ -188,6 +238,17 @@ public class DesktopTests
         run.Vpnd.TakeDown(Running.Site, null);
         await ui.ModelAsync(model => (bool?)model["viewData"]?["sites"]?[0]?["connected"] == false);
     }
+
+    /// <summary>The shim's stand-in security key, with the PIN 1234, in the run's folder (the shim reads the native environment).</summary>
+    private static void PlugInKey(Running run)
+    {
+        var key = Path.Combine(run.Folder, "fido2-key");
+        File.WriteAllText(key, "pin 1234\n");
+        Assert.Equal(0, setenv("SHIM_FIDO2_KEY_FILE", key, 1));
+    }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 
     private static StandInConfig OnBoarding(OnBoardingKind kind) => new()
     {
