@@ -375,7 +375,7 @@ public sealed partial class ControllerStandIn
         {
             ["id"] = NameGuid("site:" + site.Name).ToString(),
             ["name"] = site.Name,
-            ["routes"] = new JsonArray("10.99.0.0/16"),
+            ["routes"] = new JsonArray(site.Routes.Select(route => (JsonNode)route).ToArray()),
             ["gateways"] = new JsonArray(site.Gateways.Select(gateway => (JsonNode)new JsonObject
             {
                 ["name"] = gateway.Name,

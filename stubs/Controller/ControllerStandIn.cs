@@ -14,6 +14,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
+using Vpnd;
 
 namespace Stubs.Controller;
 
@@ -83,6 +84,9 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
     /// <summary>Where POST /logs saves the uploads.</summary>
     public string LogsFolder { get; } = Path.Combine(Path.GetTempPath(), "controller-stand-in-logs");
 
+    /// <summary>The gateways' tunnel ends, when the configuration asks for them (GatewayTunnels).</summary>
+    public GatewayTunnelStandIn? Tunnels { get; private set; }
+
     /// <summary>Every request served so far, as "METHOD /path STATUS".</summary>
     public IReadOnlyList<string> Requests => _requests.ToArray();
 
@@ -94,6 +98,17 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
         var address = standIn._app.Services.GetRequiredService<IServer>().Features
             .Get<IServerAddressesFeature>()!.Addresses.First();
         standIn.BaseUrl = new Uri($"https://127.0.0.1:{new Uri(address).Port}");
+        if (standIn.Config.GatewayTunnels)
+        {
+            // The gateways present the server certificate of the CA and take the client certificates it issued.
+            standIn.Tunnels = new GatewayTunnelStandIn(() => standIn._serverCertificate,
+                certificate => CertificateAuthority.Chains(certificate, [standIn._ca.Certificate]), log);
+            foreach (var site in standIn.Config.Sites)
+            {
+                site.Gateways.ForEach(gateway => gateway.Host = standIn.Tunnels.Listen(site.Name, gateway.Name, gateway.Host));
+            }
+        }
+
         return standIn;
     }
 
@@ -138,6 +153,7 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        Tunnels?.Dispose();
         await _app.StopAsync();
         await _app.DisposeAsync();
     }

@@ -2,14 +2,17 @@
 // Usage: dotnet run --project stubs/Controller -- [--port 8443] [--config controller.json]
 // Prints the profile link of each identity provider, then serves until Ctrl+C or SIGTERM. Console commands:
 // `rotate-ca` (with "nextCa": true: the next CA becomes the CA and issues the server certificate), `approve <user>` and
-// `deny <user>` (answer the user's waiting on-boarding push).
+// `deny <user>` (answer the user's waiting on-boarding push); with "gatewayTunnels": true also `send <site> <method> <json>`
+// (a gateway request to the client through the site's tunnel), `down <site>` and `up <site>` (its gateways stop and start).
 using System.Runtime.InteropServices;
+using Vpnd;
 
 namespace Stubs.Controller;
 
 internal static class Program
 {
     private const string Usage = "commands: rotate-ca | approve <user> | deny <user>";
+    private const string TunnelUsage = " | " + GatewayCommand.Usage + " | down <site> | up <site>";
 
     private static int Main(string[] args)
     {
@@ -25,7 +28,7 @@ internal static class Program
         }
 
         Console.WriteLine($"Users: {string.Join(", ", standIn.Config.Users.Select(user => user.Username))}; logs go to {standIn.LogsFolder}");
-        Console.WriteLine(Usage);
+        Console.WriteLine(standIn.Tunnels != null ? Usage + TunnelUsage : Usage);
 
         var stop = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
@@ -59,8 +62,25 @@ internal static class Program
                 case [var answer and ("approve" or "deny"), var user]:
                     Console.WriteLine(standIn.AnswerPush(user, answer == "approve") ? $"push of '{user}': {answer}" : $"no push waits for '{user}'");
                     break;
+                case ["send", ..] when standIn.Tunnels != null:
+                    try
+                    {
+                        var command = GatewayCommand.Parse(line)!;
+                        Console.WriteLine(standIn.Tunnels.Send(command) ? "sent" : $"no tunnel of '{command.Site}' is open");
+                    }
+                    catch (FormatException e)
+                    {
+                        Console.WriteLine(e.Message);
+                    }
+
+                    break;
+                case [var change and ("down" or "up"), _, ..] when standIn.Tunnels != null:
+                    var site = line.Trim()[(change.Length + 1)..].Trim();
+                    Console.WriteLine((change == "down" ? standIn.Tunnels.Down(site) : standIn.Tunnels.Up(site))
+                        ? $"gateways of '{site}': {change}" : $"no site '{site}'");
+                    break;
                 default:
-                    Console.WriteLine(Usage);
+                    Console.WriteLine(standIn.Tunnels != null ? Usage + TunnelUsage : Usage);
                     break;
             }
         }

@@ -19,6 +19,12 @@ public sealed class StandInConfig
     /// <summary>Create a second CA served by GET /certificate/ca/next (else that answers 404); `rotate-ca` makes it the CA.</summary>
     public bool NextCa { get; set; }
 
+    /// <summary>
+    /// Serve the tunnel end of every gateway (for the Lite client) at its host's port on this machine, with a certificate
+    /// of the CA (GatewayTunnelStandIn of stubs/Vpnd). A port 0 becomes the bound port.
+    /// </summary>
+    public bool GatewayTunnels { get; set; }
+
     /// <summary>Folder whose files are the device scripts (name = file name without extension); none if null.</summary>
     public string? DeviceScriptsFolder { get; set; }
 
@@ -130,6 +136,9 @@ public sealed class SiteConfig
     public string Name { get; set; } = "Default Site";
 
     public List<GatewayConfig> Gateways { get; set; } = new() { new GatewayConfig() };
+
+    /// <summary>The networks of the site (address/prefix length) that the entitlement token routes.</summary>
+    public List<string> Routes { get; set; } = new() { "10.99.0.0/16" };
 
     /// <summary>[{"id","name","primarySite","policyNames":[],"appShortcuts":[{"name","groupName","description","colorCode","url"}]}].</summary>
     public JsonArray? Entitlements { get; set; }

@@ -24,10 +24,7 @@ public sealed class Running : IAsyncDisposable
     {
         Controller = ControllerStandIn.Start(0, config);
         Vpnd = VpndStandIn.Start(0, VpndMessages.Enqueue);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        UiPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        (UiPort, ProxyPort, PacPort) = (FreePort(), FreePort(), FreePort());
         if (mode == "--web")
         {
             // The web client's profile link comes from the settings of its host: the UI may not add one.
@@ -37,6 +34,7 @@ public sealed class Running : IAsyncDisposable
         }
         var options = ProgramOptions.Parse([
             ..mode != null ? [mode] : Array.Empty<string>(), "--ui-port", UiPort.ToString(),
+            "--proxy-port", ProxyPort.ToString(), "--pac-port", PacPort.ToString(),
             "--vpnd-address", $"127.0.0.1:{Vpnd.Port}", "--settings-dir", Path.Combine(Folder, "settings"),
             "--secure-dir", Path.Combine(Folder, "secure"), "--log-dir", Path.Combine(Folder, "logs"),
             "--working-dir", Path.Combine(Folder, "run")
@@ -49,11 +47,25 @@ public sealed class Running : IAsyncDisposable
     public VpndStandIn Vpnd { get; }
     public string Folder { get; } = Directory.CreateTempSubdirectory("security-e2e-").FullName;
     public int UiPort { get; }
+
+    /// <summary>The first ports that the Lite client's HTTP proxy and PAC server try.</summary>
+    public int ProxyPort { get; }
+    public int PacPort { get; }
     public CancellationToken Timeout => _timeout.Token;
 
     public static Running Desktop(StandInConfig? config = null) => new(null, config);
     public static Running Headless() => new("--headless", null);
     public static Running Web() => new("--web", null);
+    public static Running Lite(StandInConfig config) => new("--lite", config);
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     /// <summary>Connects anew until the program listens.</summary>
     public async Task<T> RetryAsync<T>(Func<Task<T>> connect)

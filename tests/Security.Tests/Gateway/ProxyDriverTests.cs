@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -9,13 +11,14 @@ using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Spa;
 using Shared.Proxy;
 using Shared.Vpn;
+using Vpnd;
 using Xunit;
 
 namespace Security.Tests.Gateway;
 
 /// <summary>
-/// The Lite client's driver (ProxyVpnDriver) over the proxy device and the shim stand-in's native proxy, with gateways
-/// that open TLS tunnels. The device keeps its proxy settings in static fields, so these tests run one at a time.
+/// The Lite client's driver (ProxyVpnDriver) over the proxy device and the shim stand-in's native proxy, with the gateway
+/// tunnel stand-in. The device keeps its proxy settings in static fields, so these tests run one at a time.
 /// </summary>
 [Collection("EndToEnd")]
 public class ProxyDriverTests
@@ -50,6 +53,45 @@ public class ProxyDriverTests
         }
     }
 
+    /// <summary>
+    /// Gateways' tunnel ends with a CA of their own, which also issued the client certificate: what the controller hands
+    /// out in a real deployment.
+    /// </summary>
+    private sealed class Gateways : IDisposable
+    {
+        public readonly GatewayTunnelStandIn StandIn;
+        public readonly string CaPem, ClientP12;
+
+        public Gateways()
+        {
+            using var key = ECDsa.Create();
+            var request = new CertificateRequest($"CN=Test CA {Guid.NewGuid()}", key, HashAlgorithmName.SHA256);
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            var ca = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            var gateway = Issue(ca, "CN=gateway");
+            (CaPem, ClientP12) = (ca.ExportCertificatePem(), Convert.ToBase64String(Issue(ca, "CN=user,OU=local").Export(X509ContentType.Pkcs12, "")));
+            StandIn = new GatewayTunnelStandIn(() => gateway, certificate =>
+            {
+                using var chain = new X509Chain();
+                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                chain.ChainPolicy.CustomTrustStore.Add(ca);
+                return chain.Build(certificate);
+            });
+        }
+
+        public void Dispose() => StandIn.Dispose();
+
+        private static X509Certificate2 Issue(X509Certificate2 ca, string subject)
+        {
+            using var key = ECDsa.Create();
+            using var certificate = new CertificateRequest(subject, key, HashAlgorithmName.SHA256)
+                .Create(ca, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1), RandomNumberGenerator.GetBytes(8));
+            using var withKey = certificate.CopyWithPrivateKey(key);
+            return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
+        }
+    }
+
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -62,11 +104,13 @@ public class ProxyDriverTests
     private static ProxyVpnDevice Device(IProxyAutoConfig? proxyAutoConfig = null, int? pacPort = null) =>
         new(proxyAutoConfig, "localhost", (ushort)FreePort(), (ushort)(pacPort ?? FreePort()));
 
-    private static Site Site(string name, FakeTunnelGateway gateway, params List<string> routes) =>
-        new(name, "100.64.0.10", null!, [new Shared.Client.Logic.Components.Gateway.Types.Gateway($"gw-{name}", $"127.0.0.1:{gateway.Port}", "tls", 1)],
+    /// <summary>The site, whose gateway the stand-in serves on a free port.</summary>
+    private static Site Site(string name, Gateways gateways, params List<string> routes) =>
+        new(name, "100.64.0.10", null!, [new Shared.Client.Logic.Components.Gateway.Types.Gateway($"gw-{name}",
+                gateways.StandIn.Listen(name, $"gw-{name}", "127.0.0.1:0"), "tls", 1)],
             new List<ConnectionBroker>(), false, routes, [], new SpaConfigWithMode(null!, "none"));
 
-    private static SiteConfig Config(string caPem, params Site[] sites) => new(sites.ToList(), "", caPem, null!, false);
+    private static SiteConfig Config(Gateways gateways, params Site[] sites) => new(sites.ToList(), gateways.ClientP12, gateways.CaPem, null!, false);
 
     private static VpnDriverControlChannelMessageContract Login(string site) => new()
         { Id = "staticid", SiteId = site, Message = JsonDocument.Parse("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"login\",\"params\":{}}") };
@@ -80,10 +124,10 @@ public class ProxyDriverTests
     [Fact]
     public void DeployedSiteComesUpCarriesItsControlChannelAndCloseEndsTheTunnel()
     {
-        using var gateway = new FakeTunnelGateway();
+        using var gateway = new Gateways();
         using var driver = new ProxyVpnDriver(Device());
         var recorder = new Recorder(driver);
-        var config = Config(gateway.CaPem, Site("s1", gateway));
+        var config = Config(gateway, Site("s1", gateway));
 
         driver.Connect();
         driver.SynchronizeSiteConfig(config);
@@ -91,14 +135,14 @@ public class ProxyDriverTests
         Assert.Equal("gw-s1", recorder.Statuses.Last(s => s.Status.Status == "up").Status.GatewayName);
         driver.SendControlChannelMessage(Login("s1"));
         Assert.True(WaitFor(() => recorder.Messages.Count == 1));
-        Assert.True((bool?)recorder.Messages[0]["result"]);
+        Assert.Equal(1, (int?)recorder.Messages[0]["id"]); // the gateway's answer (an error: the login has no tokens)
         driver.SynchronizeSiteConfig(config);
         Assert.True(WaitFor(() => !driver.OutOfSync));
-        Assert.Equal(1, gateway.Opened); // the same configuration is not deployed again
+        Assert.Equal(1, gateway.StandIn.OpenedTunnels("s1")); // the same configuration is not deployed again
 
         driver.Close();
         Assert.Equal([true, false], recorder.Connections);
-        Assert.True(WaitFor(() => gateway.Ended == 1));
+        Assert.True(WaitFor(() => gateway.StandIn.OpenTunnels("s1") == 0));
         Assert.Equal("disconnected", recorder.Statuses[^1].Status.Status);
         Assert.True(recorder.Has("s1", "up")); // the statuses handed on do not change afterwards
         Assert.Contains("s1", recorder.ControlChannelErrors);
@@ -107,14 +151,14 @@ public class ProxyDriverTests
     [Fact]
     public void ControlMessageForASiteWithoutTunnelGivesTheControlChannelError()
     {
-        using var gateway = new FakeTunnelGateway();
+        using var gateway = new Gateways();
         using var driver = new ProxyVpnDriver(Device());
         var recorder = new Recorder(driver);
 
         driver.SendControlChannelMessage(Login("s1")); // nothing deployed yet
         Assert.Equal(["s1"], recorder.ControlChannelErrors);
         driver.Connect();
-        driver.SynchronizeSiteConfig(Config(gateway.CaPem, Site("s1", gateway)));
+        driver.SynchronizeSiteConfig(Config(gateway, Site("s1", gateway)));
         Assert.True(WaitFor(() => recorder.Has("s1", "up")));
         driver.SendControlChannelMessage(Login("s2")); // not in the deployment
         Assert.Equal("s2", recorder.ControlChannelErrors[^1]);
@@ -128,17 +172,18 @@ public class ProxyDriverTests
     [Fact]
     public void SiteWhoseGatewayIsNotTrustedIsReportedOnceAsDriverError()
     {
-        using var gateway = new FakeTunnelGateway();
-        using var untrusted = new FakeTunnelGateway();
+        using var gateway = new Gateways();
+        using var untrusted = new Gateways();
         using var driver = new ProxyVpnDriver(Device());
         var recorder = new Recorder(driver);
 
         driver.Connect();
-        driver.SynchronizeSiteConfig(Config(gateway.CaPem, Site("s1", gateway), Site("s2", untrusted)));
+        driver.SynchronizeSiteConfig(Config(gateway, Site("s1", gateway), Site("s2", untrusted)));
         Assert.True(WaitFor(() => recorder.Has("s1", "up") && recorder.Has("s2", "disconnected", VpnErrorCode.BadServerCertificate)));
         Assert.True(WaitFor(() => !driver.OutOfSync)); // the device reconnects closed tunnels once deployed
-        gateway.CloseTunnels(); // s1 reconnects: more statuses, with s2's error still in them
-        Assert.True(WaitFor(() => gateway.Opened == 2 && recorder.Statuses.Count(s => s.Site == "s1" && s.Status.Status == "up") == 2));
+        gateway.StandIn.Down("s1"); // s1 reconnects: more statuses, with s2's error still in them
+        gateway.StandIn.Up("s1");
+        Assert.True(WaitFor(() => gateway.StandIn.OpenedTunnels("s1") == 2 && recorder.Statuses.Count(s => s.Site == "s1" && s.Status.Status == "up") == 2));
         driver.Close();
 
         Assert.Equal([VpnErrorCode.BadServerCertificate], recorder.Errors.Select(error => error.Code));
@@ -164,7 +209,7 @@ public class ProxyDriverTests
     [Fact]
     public async Task NativeProxyForwardsRequestsForTheRoutedNetworkAndServesThePacScript()
     {
-        using var gateway = new FakeTunnelGateway();
+        using var gateway = new Gateways();
         var proxySettings = new RecordingProxyAutoConfig();
         var pacPort = FreePort();
         using var driver = new ProxyVpnDriver(Device(proxySettings, pacPort));
@@ -175,7 +220,7 @@ public class ProxyDriverTests
         _ = EchoRequestLinesAsync(server);
 
         driver.Connect();
-        driver.SynchronizeSiteConfig(Config(gateway.CaPem, Site("s1", gateway, "127.0.0.1/32")));
+        driver.SynchronizeSiteConfig(Config(gateway, Site("s1", gateway, "127.0.0.1/32")));
         Assert.True(WaitFor(() => recorder.Has("s1", "up") && proxySettings.PacUrl.Contains($":{pacPort}/")));
         using var http = new System.Net.Http.HttpClient();
         var pac = await http.GetStringAsync(proxySettings.PacUrl);

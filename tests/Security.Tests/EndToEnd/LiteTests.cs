@@ -1,0 +1,41 @@
+using System.Net.Http;
+using System.Text.Json.Nodes;
+using Stubs.Controller;
+using Xunit;
+
+namespace Security.Tests.EndToEnd;
+
+/// <summary>The Lite client's job as the UI drives it: the sites' tunnels to the controller stand-in's gateways.</summary>
+[Collection("EndToEnd")]
+public class LiteTests
+{
+    [Fact]
+    public async Task LoginOpensATunnelPerSiteTheProxyServesTheirNetworksAndASiteWhoseGatewayIsDownIsRetried()
+    {
+        var config = new StandInConfig { GatewayTunnels = true, Sites = { Site("Site A", "10.98.0.0/16"), Site("Site B", "10.99.0.0/16") } };
+        await using var run = Running.Lite(config);
+        var tunnels = run.Controller.Tunnels!;
+        tunnels.Down("Site B");
+        using var ui = await Ui.LoginViewAsync(run);
+        await ui.CallAsync("loginCredentials", "user", "password", false, false);
+        await ui.ModelAsync(model => Connected(model, "Site A") == true && Connected(model, "Site B") == false);
+
+        tunnels.Up("Site B"); // the client retries the site every 2 s
+        await ui.ModelAsync(model => Connected(model, "Site A") == true && Connected(model, "Site B") == true);
+
+        using var http = new HttpClient();
+        var pac = await http.GetStringAsync($"http://127.0.0.1:{run.PacPort}/sdp_proxy_pac_{run.ProxyPort}.pac", run.Timeout);
+        Assert.Contains($"isInNet(ip, \"10.98.0.0\", \"255.255.0.0\")) return \"PROXY localhost:{run.ProxyPort}\"", pac);
+        Assert.Contains($"isInNet(ip, \"10.99.0.0\", \"255.255.0.0\")) return \"PROXY localhost:{run.ProxyPort}\"", pac);
+
+        await ui.CallAsync("logout");
+        await ui.ModelAsync(model => (string?)model["view"] == "login");
+        await run.UntilAsync(() => tunnels.OpenTunnels("Site A") + tunnels.OpenTunnels("Site B") == 0);
+    }
+
+    private static SiteConfig Site(string name, string route) =>
+        new() { Name = name, Routes = [route], Gateways = [new GatewayConfig { Name = $"{name} gateway", Host = "127.0.0.1:0" }] };
+
+    private static bool? Connected(JsonNode model, string site) =>
+        (bool?)(model["viewData"]?["sites"] as JsonArray)?.FirstOrDefault(s => (string?)s?["name"] == site)?["connected"];
+}
