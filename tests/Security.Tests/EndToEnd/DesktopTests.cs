@@ -296,7 +296,7 @@ public class DesktopTests
     {
         await using var run = Running.Desktop();
         var package = "update package"u8.ToArray();
-        var port = FreePort();
+        var port = Running.FreePort();
         using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
         server.Start();
         _ = Task.Run(async () =>
@@ -357,15 +357,6 @@ public class DesktopTests
 
     private static JsonNode? UpdateAction(JsonNode model) =>
         (model["viewData"]?["userActions"] as JsonArray)?.FirstOrDefault(action => (string?)action?["type"] == "clientNewUpdate");
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     [Fact]
     public async Task ReasonGivenForTheGatewayReachesItWithTheDeviceClaims()
