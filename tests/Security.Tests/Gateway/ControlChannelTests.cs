@@ -23,6 +23,7 @@ public class ControlChannelTests
     {
         public int? ErrorCode;
         public JsonElement LastRequest;
+        public List<JsonElement> Sent { get; } = new();
         public bool Connected => true;
         public event ConnectionChangedDelegate? OnConnectionChanged { add { } remove { } }
         public event ControlChannelMessageReceivedDelegate? OnControlChannelMessageReceived;
@@ -31,6 +32,7 @@ public class ControlChannelTests
         public void SendControlChannelMessage(VpnDriverControlChannelMessageContract contract)
         {
             LastRequest = contract.Message.RootElement.Clone();
+            Sent.Add(LastRequest);
             var reply = ErrorCode is null ? "\"result\":true" : $"\"error\":{{\"code\":{ErrorCode},\"message\":\"no\"}}";
             Receive(contract.SiteId, $"{{\"jsonrpc\":\"2.0\",\"id\":{LastRequest.GetProperty("id")},{reply}}}");
         }
@@ -79,6 +81,19 @@ public class ControlChannelTests
         {
             Assert.IsType(expected, Record.Exception(() => handler.GetResult()));
         }
+    }
+
+    // The JSON-RPC writer may hand two answers over in one write, as when two renewal notifications come at once.
+    [Fact]
+    public void MessagesWrittenTogetherGoToTheGatewayOneByOne()
+    {
+        var driver = new FakeDriver();
+        using var channel = new VpnDriverControlChannel(driver, "s1");
+
+        channel.SendMessage("{\"jsonrpc\":\"2.0\",\"id\":1,\"result\":null}\n{\"jsonrpc\":\"2.0\",\"id\":2,\"result\":null}\n{\"jsonrpc\"");
+        channel.SendMessage(":\"2.0\",\"id\":3,\"result\":null}\n");
+
+        Assert.Equal([1, 2, 3], driver.Sent.Select(message => message.GetProperty("id").GetInt32()));
     }
 
     [Fact]

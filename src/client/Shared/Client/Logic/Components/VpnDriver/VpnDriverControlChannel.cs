@@ -121,20 +121,19 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
         lock (_writeLock)
         {
             _sendBuffer += message;
-            int nlIndex = _sendBuffer.IndexOf('\n');
-            if (nlIndex == -1) {
-                return;
-            }
-
-            string message2 = _sendBuffer;
-            _sendBuffer = "";
-            var jsonMessage = JsonDocument.Parse(message2);
-            var vpnDriverControlChannelMessageContract = new VpnDriverControlChannelMessageContract
+            int nlIndex;
+            while ((nlIndex = _sendBuffer.IndexOf('\n')) != -1)
             {
-                SiteId = _siteId,
-                Message = jsonMessage
-            };
-            _vpnDriverCommunication.SendControlChannelMessage(vpnDriverControlChannelMessageContract);
+                string message2 = _sendBuffer[..nlIndex];
+                _sendBuffer = _sendBuffer[(nlIndex + 1)..];
+                var jsonMessage = JsonDocument.Parse(message2);
+                var vpnDriverControlChannelMessageContract = new VpnDriverControlChannelMessageContract
+                {
+                    SiteId = _siteId,
+                    Message = jsonMessage
+                };
+                _vpnDriverCommunication.SendControlChannelMessage(vpnDriverControlChannelMessageContract);
+            }
         }
     }
 
