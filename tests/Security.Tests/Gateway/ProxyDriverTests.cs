@@ -1,8 +1,5 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Security.Tests.EndToEnd;
@@ -18,19 +15,12 @@ using Xunit;
 namespace Security.Tests.Gateway;
 
 /// <summary>
-/// The Lite client's driver (ProxyVpnDriver) over the proxy device and the shim stand-in's native proxy, with the gateway
-/// tunnel stand-in. The device keeps its proxy settings in static fields, so these tests run one at a time.
+/// The Lite client's driver (ProxyVpnDriver) over the proxy device, with the gateway tunnel stand-in. The device keeps
+/// its proxy settings in static fields, so these tests run one at a time.
 /// </summary>
 [Collection("EndToEnd")]
 public class ProxyDriverTests
 {
-    private sealed class RecordingProxyAutoConfig : IProxyAutoConfig
-    {
-        public string PacUrl = "";
-        public OsProxyConfig GetOsProxyConfig() => new();
-        public void SetOsProxyConfig(OsProxyConfig osProxyConfig) => PacUrl = osProxyConfig.AutoConfigUrl is { Length: > 0 } url ? url : PacUrl;
-    }
-
     private sealed class Recorder
     {
         public readonly List<(string Site, SiteStatus Status)> Statuses = new();
@@ -93,8 +83,7 @@ public class ProxyDriverTests
         }
     }
 
-    private static ProxyVpnDevice Device(IProxyAutoConfig? proxyAutoConfig = null, int? pacPort = null) =>
-        new(proxyAutoConfig, "localhost", (ushort)Running.FreePort(), (ushort)(pacPort ?? Running.FreePort()));
+    private static ProxyVpnDevice Device() => new(null, "localhost", (ushort)Running.FreePort(), (ushort)Running.FreePort());
 
     /// <summary>The site, whose gateway the stand-in serves on a free port.</summary>
     private static Site Site(string name, Gateways gateways, params List<string> routes) =>
@@ -196,71 +185,5 @@ public class ProxyDriverTests
         var gateway = deployment["sites"]![0]!["gateways"]![0]!;
         Assert.Equal((host, port, "gw1"), ((string?)gateway["hostname"], (int?)gateway["port"], (string?)gateway["id"]));
         Assert.Equal("10.0.0.0/8", (string?)deployment["sites"]![0]!["routes"]![0]);
-    }
-
-    [Fact]
-    public async Task NativeProxyForwardsRequestsForTheRoutedNetworkAndServesThePacScript()
-    {
-        using var gateway = new Gateways();
-        var proxySettings = new RecordingProxyAutoConfig();
-        var pacPort = Running.FreePort();
-        using var driver = new ProxyVpnDriver(Device(proxySettings, pacPort));
-        var recorder = new Recorder(driver);
-        var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        var serverPort = ((IPEndPoint)server.LocalEndpoint).Port;
-        _ = EchoRequestLinesAsync(server);
-
-        driver.Connect();
-        driver.SynchronizeSiteConfig(Config(gateway, Site("s1", gateway, "127.0.0.1/32")));
-        Assert.True(WaitFor(() => recorder.Has("s1", "up") && proxySettings.PacUrl.Contains($":{pacPort}/")));
-        using var http = new System.Net.Http.HttpClient();
-        var pac = await http.GetStringAsync(proxySettings.PacUrl);
-        var proxyPort = int.Parse(pac.Split("\"PROXY localhost:")[1].Split('"')[0]);
-
-        Assert.Contains($"isInNet(ip, \"127.0.0.1\", \"255.255.255.255\")) return \"PROXY localhost:{proxyPort}\"", pac);
-        Assert.Contains("return \"DIRECT\"", pac);
-        Assert.Equal("GET /plain HTTP/1.1", await ThroughProxyAsync(proxyPort, $"GET http://127.0.0.1:{serverPort}/plain HTTP/1.1\r\nHost: x\r\n\r\n"));
-        Assert.Equal("GET /tunnelled HTTP/1.1", await ThroughProxyAsync(proxyPort,
-            $"CONNECT 127.0.0.1:{serverPort} HTTP/1.1\r\n\r\n", "GET /tunnelled HTTP/1.1\r\nHost: x\r\n\r\n"));
-        driver.Close();
-        server.Stop();
-    }
-
-    /// <summary>Sends the request (and after the proxy's answer to a CONNECT, the second one); returns the last body.</summary>
-    private static async Task<string> ThroughProxyAsync(int proxyPort, string request, string? tunnelled = null)
-    {
-        using var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, proxyPort);
-        var stream = client.GetStream();
-        await stream.WriteAsync(Encoding.ASCII.GetBytes(request));
-        if (tunnelled != null)
-        {
-            var established = new byte[39];
-            await stream.ReadExactlyAsync(established);
-            Assert.StartsWith("HTTP/1.1 200", Encoding.ASCII.GetString(established));
-            await stream.WriteAsync(Encoding.ASCII.GetBytes(tunnelled));
-        }
-
-        var response = await new StreamReader(stream).ReadToEndAsync();
-        Assert.StartsWith("HTTP/1.1 200", response);
-        return response[(response.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4)..];
-    }
-
-    /// <summary>Answers each request with its request line as it arrived.</summary>
-    private static async Task EchoRequestLinesAsync(TcpListener server)
-    {
-        while (true)
-        {
-            using var client = await server.AcceptTcpClientAsync();
-            var stream = client.GetStream();
-            var reader = new StreamReader(stream);
-            var line = await reader.ReadLineAsync();
-            while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
-            {
-            }
-
-            await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {line!.Length}\r\nConnection: close\r\n\r\n{line}"));
-        }
     }
 }

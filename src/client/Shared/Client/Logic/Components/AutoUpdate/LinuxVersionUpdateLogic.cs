@@ -1,8 +1,6 @@
-using System;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Resources;
 using Shared.Debug;
@@ -35,34 +33,17 @@ public class LinuxVersionUpdateLogic : VersionUpdateLogic
         _packagePath = filePath;
     }
 
-    /// <summary>Opens the package as BasicShortcutHandler opens a URL: it counts as started unless the opener fails at once.</summary>
+    /// <summary>Hands the package to the desktop as BasicShortcutHandler hands it a URL.</summary>
     public override bool StartUpdating(out ErrorMessage? errorMessage)
     {
         errorMessage = null;
-        if (_packagePath != null && File.Exists(_packagePath))
+        if (_packagePath != null && File.Exists(_packagePath) && new BasicShortcutHandler().HandleUrl(_packagePath))
         {
-            try
-            {
-                using var process = Process.Start(new ProcessStartInfo { FileName = _packagePath, UseShellExecute = true, WorkingDirectory = InstallerDownloadTempPath });
-                process?.WaitForExit(300);
-                if (process is not (null or { HasExited: true, ExitCode: not 0 }))
-                {
-                    Log.Info($"Update package '{_packagePath}' handed to the system's installer.");
-                    return true;
-                }
-
-                Log.Warn($"The system could not open the update package '{_packagePath}'.");
-            }
-            catch (Exception e) when (e is Win32Exception or InvalidOperationException)
-            {
-                Log.Warn($"Cannot hand the update package '{_packagePath}' to the system: {e.Message}");
-            }
-        }
-        else
-        {
-            Log.Warn("No client update package has been downloaded.");
+            Log.Info($"Update package '{_packagePath}' handed to the system's installer.");
+            return true;
         }
 
+        Log.Warn($"The system could not open the update package '{_packagePath}'.");
         errorMessage = new ErrorMessage(DisplayMessages.ClientUpdateStartError);
         return false;
     }
