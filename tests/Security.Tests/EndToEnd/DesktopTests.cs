@@ -378,16 +378,7 @@ public class DesktopTests
     public async Task CertificateInAPasswordProtectedPkcs12AsksForThePasswordAsItsPin()
     {
         var (ca, user) = CaAndUser();
-        var caFile = Path.GetTempFileName();
-        File.WriteAllText(caFile, ca.ExportCertificatePem());
-        await using var run = Running.Desktop(new StandInConfig
-        {
-            IdentityProviders = [new IdentityProviderConfig { Name = "cert", Type = ProviderType.Certificate }], TrustedCaFiles = [caFile]
-        });
-        var store = Directory.CreateDirectory(Path.Combine(run.Folder, "secure", "authcert")).FullName;
-        var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 1000);
-        File.WriteAllText(Path.Combine(store, Base64Url.EncodeToString(Encoding.UTF8.GetBytes(user.Thumbprint))),
-            Convert.ToBase64String(LockedPkcs12(user, user.GetRSAPrivateKey()!.ExportEncryptedPkcs8PrivateKey("1234", pbe))));
+        await using var run = CardRun(ca, (user, "1234"));
         using var ui = await Ui.LoginViewAsync(run);
 
         await ui.CallAsync("loginCertificate", user.Thumbprint);
@@ -397,8 +388,45 @@ public class DesktopTests
         Assert.Equal("The PIN is not valid.", (string?)wrong["viewData"]!["loginView"]!["externalError"]!["message"]);
         await ui.CallAsync("loginCertificatePin", "1234");
         await ui.ModelAsync(Ui.Connected);
-        File.Delete(caFile);
+
+        // The renewal asks for the PIN again; a wrong one is shown in the renewal action, which asks anew.
+        Assert.True(run.Vpnd.SendGatewayRequest(Running.Site, "session-removed", new { reason = "revoked" }));
+        var id = (string?)RenewAction(await ui.ModelAsync(model => RenewAction(model) != null))!["id"];
+        await ui.CallAsync("respondRenewCertificatePin", id, "0000");
+        await ui.ModelAsync(model => (string?)RenewAction(model)?["error"]?["message"] == "The PIN is not valid.");
+        await ui.CallAsync("respondRenewCertificatePin", id, "1234");
+        await ui.ModelAsync(model => Ui.Connected(model) && RenewAction(model) == null);
+        Assert.DoesNotContain("POST /logout 200", run.Controller.Requests);
+        Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication 200"));
     }
+
+    [Fact]
+    public async Task EachCardIsOpenedWithItsOwnCachedPin()
+    {
+        var (ca, first) = CaAndUser();
+        var second = UserOf(ca, 2);
+        await using var run = CardRun(ca, (first, "1234"), (second, "5678"));
+        using var ui = await Ui.LoginViewAsync(run);
+        await ui.CallAsync("setPinCaching", true);
+        await ui.CallAsync("setKeepCredentials", true); // a logout keeps the cached PINs
+
+        foreach (var (card, pin) in new (X509Certificate2, string?)[] { (first, "1234"), (second, "5678"), (first, null), (second, null) })
+        {
+            await ui.CallAsync("loginCertificate", card.Thumbprint);
+            if (pin != null)
+            {
+                await ui.ModelAsync(model => (bool?)model["viewData"]?["loginView"]?["certificateLogin"]?["requirePin"] == true);
+                await ui.CallAsync("loginCertificatePin", pin);
+            }
+            await ui.ModelAsync(Ui.Connected);
+            await ui.CallAsync("logout");
+            await ui.ModelAsync(model => (string?)model["view"] == "login");
+        }
+        Assert.Equal(4, run.Controller.Requests.Count(request => request == "POST /authentication 200"));
+    }
+
+    private static JsonNode? RenewAction(JsonNode model) =>
+        (model["viewData"]?["userActions"] as JsonArray)?.FirstOrDefault(action => (string?)action?["type"] == "renewCertificatePin");
 
     /// <summary>A CA the controller stand-in is told to trust, and its certificate (with key) of the stand-in's user.</summary>
     internal static (X509Certificate2 Ca, X509Certificate2 User) CaAndUser()
@@ -407,10 +435,39 @@ public class DesktopTests
         var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(2));
+        return (ca, UserOf(ca, 1));
+    }
+
+    /// <summary>A certificate (with key) of the stand-in's user issued by the CA.</summary>
+    private static X509Certificate2 UserOf(X509Certificate2 ca, byte serial)
+    {
         using var key = RSA.Create(2048);
         using var user = new CertificateRequest("CN=user", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), [1, 2, 3]);
-        return (ca, user.CopyWithPrivateKey(key));
+            .Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), [serial]);
+        return user.CopyWithPrivateKey(key);
+    }
+
+    /// <summary>
+    /// The desktop client with a Certificate provider whose controller trusts the CA, and each user's certificate as a
+    /// card in the secure storage: a password-protected PKCS#12, the password its PIN.
+    /// </summary>
+    private static Running CardRun(X509Certificate2 ca, params (X509Certificate2 User, string Pin)[] cards)
+    {
+        var caFile = Path.GetTempFileName();
+        File.WriteAllText(caFile, ca.ExportCertificatePem());
+        var run = Running.Desktop(new StandInConfig
+        {
+            IdentityProviders = [new IdentityProviderConfig { Name = "cert", Type = ProviderType.Certificate }], TrustedCaFiles = [caFile]
+        });
+        File.Delete(caFile);
+        var store = Directory.CreateDirectory(Path.Combine(run.Folder, "secure", "authcert")).FullName;
+        var pbe = new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 1000);
+        foreach (var (user, pin) in cards)
+        {
+            File.WriteAllText(Path.Combine(store, Base64Url.EncodeToString(Encoding.UTF8.GetBytes(user.Thumbprint))),
+                Convert.ToBase64String(LockedPkcs12(user, user.GetRSAPrivateKey()!.ExportEncryptedPkcs8PrivateKey(pin, pbe))));
+        }
+        return run;
     }
 
     /// <summary>A PKCS#12 as a card holds it: the certificate readable, the key encrypted with the PIN (no MAC).</summary>

@@ -26,6 +26,11 @@ public class HeadlessTests
         Assert.True((bool?)(await configurator.CallAsync("remove-config"))?["success"]);
         await configurator.StatusAsync("Waiting for configuration", "No profiles configured.");
         await run.UntilAsync(() => run.Vpnd.Sites.Count == 0);
+
+        // The removed credentials are gone from the profile as well: the link alone does not sign in.
+        await configurator.CallAsync("send-config", new { profileLink = run.Controller.ProfileLink });
+        await configurator.StatusAsync("Waiting for configuration", "Authentication failed. Please check your username and password.");
+        Assert.Single(run.Controller.Requests, request => request == "POST /authentication 200");
     }
 
     [Fact]

@@ -83,7 +83,14 @@ public class FileConfiguratorManager : IConfiguratorManager
 
     public void RemoveProfilesControlledByAdminCollectives() => _settingsManager.ProfilesControlledByAdminCollectives = [];
 
-    public void RemoveCredentials() => _secureStorage.RemoveCredentials(ServiceCredentialsId);
+    public void RemoveCredentials()
+    {
+        _secureStorage.RemoveCredentials(ServiceCredentialsId);
+        if (_settingsManager.Profile is { } profile)
+        {
+            _secureStorage.RemoveCredentials(profile);
+        }
+    }
 
     public void RemoveCaCert(string hostname) => _secureStorage.RemoveCaCertificate(hostname);
 

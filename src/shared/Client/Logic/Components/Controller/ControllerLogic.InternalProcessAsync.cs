@@ -151,10 +151,11 @@ namespace Shared.Client.Logic.Components.Controller
             catch (Exception e) when (e is HttpUnauthorizedException or CryptographicException)
             {
                 Shared.Debug.Log.Warn($"Authentication at '{_controllerUrl}' failed while updating the claims token: {e.Message}");
+                _identityProvider.DiscardToken(false); // the renewal PIN that failed: the user is asked again
                 if (_identityProvider.RequireUiAction)
                 {
                     _tokenUpdateStatus = TokenUpdateStatus.TokenRenewalOngoing;
-                    _userActionLifeCycleLogic.TokenRenewalResult(new ErrorMessage(DisplayMessages.CredentialsFailed));
+                    _userActionLifeCycleLogic.TokenRenewalResult(new ErrorMessage(e is CryptographicException ? e.Message : DisplayMessages.CredentialsFailed));
                 }
                 else
                 {

@@ -154,7 +154,8 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
 
         if (action.CleanPin)
         {
-            _certificateProvider.SecureCertificate?.RemoveCertificatePin();
+            action.CleanPin = false;
+            action.Pin = _settingsManager.PinCaching ? _certificateProvider.SecureCertificate.FetchCertificatePin() : null;
         }
         action.UsePinCaching = _settingsManager.PinCaching;
         if (!action.UsePinCaching && action.ShowPinUi)
