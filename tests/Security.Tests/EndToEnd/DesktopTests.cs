@@ -1,4 +1,5 @@
 using System.Buffers.Text;
+using System.Diagnostics;
 using System.Formats.Asn1;
 using System.Net;
 using System.Net.Http;
@@ -349,10 +350,42 @@ public class DesktopTests
 
         using var ui = await Ui.ConnectedAsync(run);
         Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
-        var token = run.VpndLog.Select(line => Regex.Match(line, "\"untrustedClaimsToken\":\"([^\"]+)\"")).Last(match => match.Success).Groups[1].Value;
-        var claims = JsonNode.Parse(Base64Url.DecodeFromChars(token.Split('.')[1]))!;
+        var claims = run.VpndLog.Select(DeviceClaims).Last(claims => claims != null)!;
         Assert.Equal(Environment.IsPrivilegedProcess ? null : "hello world", (string?)claims["greeting"]);
         Assert.Equal(!Environment.IsPrivilegedProcess, run.Controller.Requests.Contains("POST /device-scripts/download 200"));
+    }
+
+    /// <summary>The device claims that a gateway login or update-tokens in the VPN driver stand-in's log carries.</summary>
+    private static JsonNode? DeviceClaims(string line) => Regex.Match(line, "\"untrustedClaimsToken\":\"([^\"]+)\"") is { Success: true } token
+        ? JsonNode.Parse(Base64Url.DecodeFromChars(token.Groups[1].Value.Split('.')[1]))
+        : null;
+
+    // A new address of the device (on a veth pair made for the test) reaches the gateway with the next token update,
+    // not a claims period later.
+    [Fact]
+    public async Task NewIpAddressOfTheDeviceReachesTheGatewayAtOnce()
+    {
+        await using var run = Running.Desktop();
+        using var ui = await Ui.ConnectedAsync(run);
+        Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
+        const string address = "10.213.77.1";
+        Shell($"ip link add sec-test0 type veth peer name sec-test1 && ip link set sec-test1 up && ip addr add {address}/32 dev sec-test0 && ip link set sec-test0 up");
+        try
+        {
+            await run.UntilAsync(() => run.VpndLog.Any(line => line.StartsWith("<-") && line.Contains("update-tokens") &&
+                                                               DeviceClaims(line)?["clientIPs"]?.ToJsonString().Contains(address) == true));
+        }
+        finally
+        {
+            Shell("ip link del sec-test0");
+        }
+
+        static void Shell(string command)
+        {
+            using var shell = Process.Start("sh", ["-c", command]);
+            shell.WaitForExit();
+            Assert.Equal(0, shell.ExitCode);
+        }
     }
 
     private static JsonNode? UpdateAction(JsonNode model) =>

@@ -83,6 +83,7 @@ namespace Shared.Client.Logic.Components.Controller
 
             if (ShouldUpdateDeviceClaims(currentTime))
             {
+                _updateDeviceClaimsRetryTimer.RestartTimer(currentTime);
                 await _controllerApi.StartScheduledDeviceClaimUpdateAsync();
             }
         }

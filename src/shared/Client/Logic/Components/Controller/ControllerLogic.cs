@@ -236,7 +236,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         public void ResetDeviceClaimUpdateTimer()
         {
-            _updateDeviceClaimsRetryTimer.Reset();
+            _updateDeviceClaimsRetryTimer.TimeoutBehavior = RetryTimer.Behavior.Inactive; // due at the next pass
         }
 
         private async Task InitiateTokenRenewalAsync()
