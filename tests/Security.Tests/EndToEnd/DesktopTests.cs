@@ -136,6 +136,37 @@ public class DesktopTests
         Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
     }
 
+    // The controller renames the profile: the user applies it once, and the next login keeps the name without asking.
+    [Fact]
+    public async Task ProfileConfigurationOfTheControllerIsAppliedOnce()
+    {
+        await using var run = Running.Desktop();
+        run.Controller.Config.AuthorizationExtras = new JsonObject
+        {
+            ["profileSettings"] = new JsonObject
+            {
+                ["controlledByAdmin"] = true,
+                ["profiles"] = new JsonArray(new JsonObject { ["name"] = "Renamed", ["url"] = run.Controller.ProfileLink })
+            }
+        };
+        using var ui = await Ui.ConnectedAsync(run);
+        var update = await ui.ModelAsync(model => ProfileUpdate(model) != null);
+        await ui.CallAsync("respondProfileConfigurationUpdate", (string?)ProfileUpdate(update)!["id"]);
+        await ui.ModelAsync(model => (string?)model["appSettings"]?["profiles"]?[0]?["name"] == "Renamed");
+
+        await ui.CallAsync("logout");
+        await ui.ModelAsync(model => (string?)model["view"] == "login");
+        await ui.CallAsync("loginCredentials", "user", "password", false, false);
+        await ui.ModelAsync(Ui.Connected);
+        await run.UntilAsync(() => run.Controller.Requests.Count(request => request == "POST /authorization 200") == 2);
+        await Task.Delay(500, run.Timeout);
+        Assert.Null(ProfileUpdate(ui.Model!));
+        Assert.Equal("Renamed", (string?)ui.Model!["appSettings"]?["profiles"]?[0]?["name"]);
+
+        static JsonNode? ProfileUpdate(JsonNode model) => (model["viewData"]?["userActions"] as JsonArray)?
+            .FirstOrDefault(action => (string?)action?["type"] == "profileConfigurationUpdate");
+    }
+
     [Fact]
     public async Task ControllerCaRotationMovesTheClientToTheNextCa()
     {

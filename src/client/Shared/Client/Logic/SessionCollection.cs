@@ -372,6 +372,7 @@ public class SessionCollection
                 sessionLogic.Profile.Priority = profile.Priority;
                 sessionLogic.Profile.ConfiguringCollective = profile.ConfiguringCollective;
                 sessionLogic.Profile.Grouping = profile.Grouping;
+                sessionLogic.Profile.Name = profile.Name;
             }
         }
     }
