@@ -20,6 +20,14 @@ public sealed class Running : IAsyncDisposable
     private readonly CancellationTokenSource _timeout = new(Limit), _stop = new();
     private readonly Task _program;
 
+    // The program keeps pool threads blocked (App.RunUntilExit waits synchronously, the business-logic loop); with as
+    // few workers as cores, the tests' own timeouts and awaits could wait behind them. Enough workers from the start.
+    static Running()
+    {
+        ThreadPool.GetMinThreads(out var workers, out var completionPorts);
+        ThreadPool.SetMinThreads(Math.Max(workers, 32), completionPorts);
+    }
+
     private Running(string? mode, StandInConfig? config)
     {
         Controller = ControllerStandIn.Start(0, config);
