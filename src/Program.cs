@@ -87,7 +87,8 @@ public static class Program
         // The Lite client's sessions share one proxy device: its native proxy listens as long as the program runs.
         var proxyDevice = options.Lite ? new ProxyVpnDevice(listenPort: options.ProxyPort, listenPacScriptPort: options.PacPort) : null;
         var logicFactory = proxyDevice != null
-            ? LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(proxyDevice), new NullVersionUpdateLogic())
+            ? LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(proxyDevice),
+                new LinuxVersionUpdateLogic(settingsManager, Path.Combine(options.WorkingDirectory, "update")))
             : options.Web
                 ? LogicFactory.Web(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress))
                 : new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.VpnDriverAddress),

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using Stubs.Controller;
@@ -31,6 +32,30 @@ public class LiteTests
         await ui.CallAsync("logout");
         await ui.ModelAsync(model => (string?)model["view"] == "login");
         await run.UntilAsync(() => tunnels.OpenTunnels("Site A") + tunnels.OpenTunnels("Site B") == 0);
+    }
+
+    // The Lite client updates as the desktop client does: the authorization's clientUpdateUrl is downloaded into
+    // <working-dir>/update and offered to the UI.
+    [Fact]
+    public async Task ClientUpdateIsDownloadedAndOffered()
+    {
+        var port = Running.FreePort();
+        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await server.GetContextAsync();
+            await context.Response.OutputStream.WriteAsync("update package"u8.ToArray());
+            context.Response.Close();
+        });
+        var config = new StandInConfig { GatewayTunnels = true, Sites = { Site("Site A", "10.98.0.0/16") },
+            AuthorizationExtras = new JsonObject { ["clientUpdateUrl"] = $"http://127.0.0.1:{port}/client-2.0.deb" } };
+        await using var run = Running.Lite(config);
+        using var ui = await Ui.LoginViewAsync(run);
+        await ui.CallAsync("loginCredentials", "user", "password", false, false);
+        await ui.ModelAsync(model => (model["viewData"]?["userActions"] as JsonArray)?.Any(action =>
+            (string?)action?["type"] == "clientNewUpdate" && (bool?)action["isInformed"] == true) == true);
+        Assert.Equal("update package"u8.ToArray(), File.ReadAllBytes(Path.Combine(run.Folder, "run", "update", "client-2.0.deb")));
     }
 
     private static SiteConfig Site(string name, string route) =>
