@@ -85,7 +85,7 @@ public static class Program
         }
 
         // The Lite client's sessions share one proxy device: its native proxy listens as long as the program runs.
-        var proxyDevice = options.Lite ? new ProxyVpnDevice(listenPort: options.ProxyPort, listenPacScriptPort: options.PacPort) : null;
+        var proxyDevice = options.Lite ? new ProxyVpnDevice(new GnomeProxyAutoConfig(), listenPort: options.ProxyPort, listenPacScriptPort: options.PacPort) : null;
         var logicFactory = proxyDevice != null
             ? LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(proxyDevice),
                 new LinuxVersionUpdateLogic(settingsManager, Path.Combine(options.WorkingDirectory, "update")))

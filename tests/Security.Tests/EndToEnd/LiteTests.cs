@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http;
 using System.Text.Json.Nodes;
+using Shared.Utility;
 using Stubs.Controller;
 using Xunit;
 
@@ -34,6 +35,39 @@ public class LiteTests
         await run.UntilAsync(() => tunnels.OpenTunnels("Site A") + tunnels.OpenTunnels("Site B") == 0);
     }
 
+    // The per-user proxy settings (GNOME's through gsettings, in a keyfile of the test's own): the PAC URL once connected,
+    // and the manual proxy set before the start back after the logout.
+    [Fact]
+    public async Task PerUserProxySettingsPointAtThePacUrlWhileLoggedInAndAreRestoredAtLogout()
+    {
+        var (backend, configHome) = (Environment.GetEnvironmentVariable("GSETTINGS_BACKEND"), Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"));
+        var settings = Directory.CreateTempSubdirectory("gsettings-");
+        Environment.SetEnvironmentVariable("GSETTINGS_BACKEND", "keyfile");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", settings.FullName);
+        try
+        {
+            Gsettings("set org.gnome.system.proxy.http host proxy.example");
+            Gsettings("set org.gnome.system.proxy.http port 8080");
+            Gsettings("set org.gnome.system.proxy mode manual");
+            await using var run = Running.Lite(new StandInConfig { GatewayTunnels = true, Sites = { Site("Site A", "10.98.0.0/16") } });
+            using var ui = await Ui.LoginViewAsync(run);
+            await ui.CallAsync("loginCredentials", "user", "password", false, false);
+            await ui.ModelAsync(model => Connected(model, "Site A") == true);
+            await run.UntilAsync(() => Gsettings("get org.gnome.system.proxy mode") == "'auto'");
+            Assert.Equal($"'http://localhost:{run.PacPort}/sdp_proxy_pac_{run.ProxyPort}.pac'", Gsettings("get org.gnome.system.proxy autoconfig-url"));
+
+            await ui.CallAsync("logout");
+            await run.UntilAsync(() => Gsettings("get org.gnome.system.proxy mode") == "'manual'");
+            Assert.Equal("'proxy.example'", Gsettings("get org.gnome.system.proxy.http host"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GSETTINGS_BACKEND", backend);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+            settings.Delete(true);
+        }
+    }
+
     // The Lite client updates as the desktop client does: the authorization's clientUpdateUrl is downloaded into
     // <working-dir>/update and offered to the UI.
     [Fact]
@@ -63,4 +97,6 @@ public class LiteTests
 
     private static bool? Connected(JsonNode model, string site) =>
         (bool?)(model["viewData"]?["sites"] as JsonArray)?.FirstOrDefault(s => (string?)s?["name"] == site)?["connected"];
+
+    private static string? Gsettings(string args) => ProcessExecution.RunProcessAndGetOutput("gsettings", args, null, 5000, false);
 }
