@@ -1,13 +1,14 @@
 // Stand-in for the VPN driver service ("vpnd") and the gateways' control channel, written from the client's callers.
 // Usage: dotnet run --project stubs/Vpnd -- [--port 29002]
 // Console commands: `send <site> <method> <json>` (a gateway request to the client, see GatewayCommand),
-// `notify <method> [<json>]` (a notification of the driver itself) and `down <site> [<gateway>]` (the gateway goes down:
-// the site moves to its next gateway).
+// `notify <method> [<json>]` (a notification of the driver itself), `down <site> [<gateway>]` (the gateway goes down: it
+// is reported disconnected, then the site moves to its next gateway, or is disconnected without one) and
+// `up <site> [<gateway>]` (the gateway, or every gateway of the site, comes back: a site without one connects again).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Vpnd;
 
-const string usage = "commands: " + GatewayCommand.Usage + " | notify <method> [<json>] | down <site> [<gateway>]";
+const string usage = "commands: " + GatewayCommand.Usage + " | notify <method> [<json>] | down <site> [<gateway>] | up <site> [<gateway>]";
 var portIndex = Array.IndexOf(args, "--port");
 var port = portIndex >= 0 && portIndex + 1 < args.Length ? int.Parse(args[portIndex + 1]) : VpndStandIn.DefaultPort;
 using var vpnd = VpndStandIn.Start(port, Console.WriteLine);
@@ -33,11 +34,12 @@ while (Console.ReadLine() is { } line)
                 Console.WriteLine(vpnd.SendDriverNotification(notification[0], notification.Length > 1 ? JsonNode.Parse(notification[1]) : null)
                     ? "sent" : "no client connected");
                 break;
-            case ["down", var rest]:
+            case [var change and ("down" or "up"), var rest]:
                 // The longest deployed site name that the rest starts with; a gateway name may follow.
                 var site = vpnd.Sites.Where(name => rest == name || rest.StartsWith(name + " ")).MaxBy(name => name.Length);
                 var gateway = site == null || rest.Length == site.Length ? null : rest[(site.Length + 1)..].Trim();
-                Console.WriteLine(site != null && vpnd.TakeDown(site, gateway) is { } state ? $"{site}: {state}" : $"no site '{rest}' deployed");
+                var state = site == null ? null : change == "down" ? vpnd.TakeDown(site, gateway) : vpnd.BringUp(site, gateway);
+                Console.WriteLine(state != null ? $"{site}: {state}" : site == null ? $"no site '{rest}' deployed" : $"no gateway '{gateway}' in '{site}'");
                 break;
             default:
                 Console.WriteLine(usage);

@@ -4,6 +4,8 @@
 // connection replaces the old one; a closed connection drops every deployed site).
 // No tunnel is built: "connecting" a site picks its highest-weight gateway not dropped by a "disconnect" (or TakeDown) and
 // reports the site "pending" there, then "up" once the client's gateway login on it has succeeded, as a real driver does.
+// A dropped gateway is reported "disconnected" with its error before the site moves on; without a gateway left the driver
+// tries each other one once (each "disconnected" with its error), until BringUp lets one in again.
 // The gateways' control channel is played here: the client's requests inside "send-to" (login / update-tokens /
 // unreachable-sites) are answered inside "send-to", and like a gateway it sends token-renewal-notification 5 minutes
 // before the exp of each token it was given.
@@ -22,6 +24,9 @@ public sealed class VpndStandIn : IDisposable
     private const string ConfigId = "staticid";
     private const int ConnectionClosed = 12; // VpnErrorCode.ConnectionClosed: a site with no gateway left
     private static readonly TimeSpan RenewalLead = TimeSpan.FromMinutes(5);
+
+    /// <summary>How long each failed gateway stays reported: the client reads the latest status once per loop.</summary>
+    private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(1);
 
     private readonly TcpListener _listener;
     private readonly Action<string> _log;
@@ -107,23 +112,54 @@ public sealed class VpndStandIn : IDisposable
     }
 
     /// <summary>
-    /// The site's gateway (its current one when null) goes down: the site moves to its next gateway, "pending" there
-    /// until the client's login on it, or "disconnected" when none is left. The new "status gateway", null without such a site.
+    /// The site's gateway (its current one when null) goes down. When the site was on it: "disconnected" there with its
+    /// error, then a moment later "pending" on the next gateway until the client's login on it; without one left, each
+    /// other gateway is tried once and reported "disconnected" with its error (blocks a second per report). The new
+    /// "status gateway"; null without such a site or gateway.
     /// </summary>
     public string? TakeDown(string site, string? gateway)
     {
         lock (_lock)
         {
-            if (!_sites.TryGetValue(site, out var entry))
+            if (Find(site, gateway) == null)
             {
                 return null;
             }
-            gateway ??= entry.Gateway;
         }
 
         Disconnect(site, gateway);
-        lock (_lock) return _sites.TryGetValue(site, out var entry) ? $"{entry.Status} {entry.Gateway}" : null;
+        lock (_lock) return Find(site, null)?.State;
     }
+
+    /// <summary>
+    /// The site's gateway (all of them when null) comes back: a site without a gateway is "pending" on the best one again.
+    /// The new "status gateway"; null without such a site or gateway.
+    /// </summary>
+    public string? BringUp(string site, string? gateway)
+    {
+        string state;
+        bool moved;
+        lock (_lock)
+        {
+            if (Find(site, gateway) is not { } entry)
+            {
+                return null;
+            }
+            entry.Dropped.RemoveWhere(dropped => gateway == null || dropped == gateway);
+            moved = entry.Status == "disconnected" && entry.Connect();
+            state = entry.State;
+        }
+
+        if (moved)
+        {
+            PushStatus();
+        }
+        return state;
+    }
+
+    /// <summary>The deployed site, if it has the gateway when one is named.</summary>
+    private SiteEntry? Find(string site, string? gateway) =>
+        _sites.TryGetValue(site, out var entry) && (gateway == null || entry.Gateways.Any(g => g.Id == gateway)) ? entry : null;
 
     public void Dispose()
     {
@@ -224,7 +260,8 @@ public sealed class VpndStandIn : IDisposable
                 PushStatus();
                 break;
             case "disconnect":
-                Disconnect(GatewayTokenCheck.Text(parameters?["site-id"]), GatewayTokenCheck.Text(parameters?["gw-id"]));
+                var (site, gateway) = (GatewayTokenCheck.Text(parameters?["site-id"]), GatewayTokenCheck.Text(parameters?["gw-id"]));
+                _ = Task.Run(() => Disconnect(site, gateway));
                 break;
             case "send-to":
                 ControlChannel(GatewayTokenCheck.Text(parameters?["site-id"]), parameters?["message"] as JsonObject);
@@ -249,9 +286,10 @@ public sealed class VpndStandIn : IDisposable
             _sites.Clear();
             foreach (var entry in entries)
             {
-                // A site whose gateway is still offered keeps its "tunnel" (and its gateway login).
-                if (old.TryGetValue(entry.Name, out var previous) && previous.Gateway is { } gateway &&
-                    previous.Status != "disconnected" && entry.Gateways.Any(g => g.Id == gateway))
+                // A site whose gateway is still offered keeps its "tunnel" (and its gateway login); dropped gateways stay down.
+                var previous = old.GetValueOrDefault(entry.Name);
+                entry.Dropped = previous?.Dropped ?? entry.Dropped;
+                if (previous?.Gateway is { } gateway && previous.Status != "disconnected" && entry.Gateways.Any(g => g.Id == gateway))
                 {
                     entry.ContinueFrom(previous);
                 }
@@ -267,28 +305,52 @@ public sealed class VpndStandIn : IDisposable
         PushStatus();
     }
 
-    /// <summary>Drops the site's tunnel to that gateway and moves it to the best gateway left, if any.</summary>
+    /// <summary>
+    /// Drops the site's tunnel to that gateway (the current one when null): "disconnected" there with its error, then, as
+    /// the driver tries the next gateway, "pending" on the best gateway left; without one, each other gateway is tried once
+    /// and fails with its error. Each report stands for RetryDelay; a redeploy, BringUp or a new client ends the round.
+    /// </summary>
     private void Disconnect(string? site, string? gateway)
     {
         SiteEntry? entry;
         lock (_lock)
         {
-            if (site == null || !_sites.TryGetValue(site, out entry))
+            if (site == null || !_sites.TryGetValue(site, out entry) || (gateway ?? entry.Gateway) is not { } down)
             {
                 return;
             }
-            if (gateway != null)
+            gateway = down;
+            entry.Dropped.Add(gateway);
+            if (entry.Gateway != gateway || entry.Status == "disconnected")
             {
-                entry.Dropped.Add(gateway);
+                return; // the site is on another gateway, or has none
             }
-            if (entry.Gateway != gateway && entry.Status != "disconnected")
-            {
-                return; // the site is already on another gateway
-            }
-            entry.Connect();
+            entry.Fail(gateway);
         }
-
         PushStatus();
+
+        var others = new Queue<string>(entry.Gateways.Select(g => g.Id).Where(id => id != gateway));
+        bool connecting;
+        do
+        {
+            Thread.Sleep(RetryDelay);
+            lock (_lock)
+            {
+                if (_sites.GetValueOrDefault(site) != entry || entry.Status != "disconnected")
+                {
+                    return; // redeployed, brought up or dropped with the client meanwhile
+                }
+                if (!(connecting = entry.Connect()))
+                {
+                    if (!others.TryDequeue(out var other))
+                    {
+                        return;
+                    }
+                    entry.Fail(other);
+                }
+            }
+            PushStatus();
+        } while (!connecting && others.Count > 0);
     }
 
     /// <summary>Plays the site's gateway: answers the client's control channel requests inside "send-to".</summary>
@@ -492,17 +554,20 @@ public sealed class VpndStandIn : IDisposable
         public string? Ip4 { get; }
         public string? Ip6 { get; }
         public List<(string Id, string? Address, int Weight)> Gateways { get; }
-        public HashSet<string> Dropped { get; private set; } = new();
+        public HashSet<string> Dropped { get; set; } = new();
         public string Status { get; set; } = "disconnected";
         public string? Gateway { get; private set; }
         public string? Host { get; private set; }
         public bool LoggedIn { get; set; }
 
+        /// <summary>"status gateway".</summary>
+        public string State => $"{Status} {Gateway}";
+
         /// <summary>Token kind → id of its latest token on this gateway, whose renewal notification is due or sent.</summary>
         public Dictionary<string, string> Renewals { get; private set; } = new();
 
-        /// <summary>Picks the highest-weight gateway not dropped: "pending" on it, or "disconnected" if none is left.</summary>
-        public void Connect()
+        /// <summary>Picks the highest-weight gateway not dropped: "pending" on it (true), or "disconnected" if none is left.</summary>
+        public bool Connect()
         {
             LoggedIn = false;
             Renewals = new();
@@ -510,9 +575,16 @@ public sealed class VpndStandIn : IDisposable
             if (candidates.Count == 0)
             {
                 Status = "disconnected";
-                return;
+                return false;
             }
             (Gateway, Host, Status) = (candidates[0].Id, candidates[0].Address, "pending");
+            return true;
+        }
+
+        /// <summary>The tunnel to the gateway failed: "disconnected" there (with its error).</summary>
+        public void Fail(string gateway)
+        {
+            (Gateway, Host, Status, LoggedIn, Renewals) = (gateway, Gateways.First(g => g.Id == gateway).Address, "disconnected", false, new());
         }
 
         public void ContinueFrom(SiteEntry previous)

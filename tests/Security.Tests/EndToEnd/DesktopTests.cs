@@ -271,6 +271,39 @@ public class DesktopTests
         await ui.ModelAsync(model => (bool?)model["viewData"]?["sites"]?[0]?["connected"] == false);
     }
 
+    // A site is unreachable once all its gateways failed for 30 s (the client's hysteresis): the site that holds an
+    // entitlement of it is its fallback, whose gateway is told; a gateway back connects the site again.
+    [Fact]
+    public async Task SiteWithEveryGatewayDownIsReportedUnreachableToItsFallbackAndConnectsWhenOneComesBack()
+    {
+        var fallback = new SiteConfig
+        {
+            Name = "Site A", Gateways = [new GatewayConfig { Name = "gw-a1" }],
+            Entitlements = [new JsonObject { ["name"] = "Site B apps", ["primarySite"] = "Site B" }]
+        };
+        var site = new SiteConfig { Name = "Site B", Gateways = [new GatewayConfig { Name = "gw-b1" }, new GatewayConfig { Name = "gw-b2" }] };
+        await using var run = Running.Desktop(new StandInConfig { Sites = { fallback, site } });
+        run.Allow(TimeSpan.FromSeconds(60));
+        using var ui = await Ui.ConnectedAsync(run);
+        Assert.True(await run.Vpnd.WaitForLoginAsync("Site B", LoginWait));
+
+        Assert.Equal("pending gw-b2", run.Vpnd.TakeDown("Site B", null));
+        Assert.True(await run.Vpnd.WaitForLoginAsync("Site B", LoginWait));
+        Assert.Equal("disconnected gw-b1", run.Vpnd.TakeDown("Site B", null)); // gw-b2 failed, then gw-b1 tried again
+        await ui.ModelAsync(model => (bool?)SiteB(model)?["connected"] == false);
+        while (!run.VpndLog.Any(line => line.StartsWith("<-") && line.Contains("\"site-id\":\"Site A\"") &&
+                                        line.Contains("\"method\":\"unreachable-sites\",\"params\":{\"version\":1,\"sites\":[\"Site B\"]")))
+        {
+            await ui.CallAsync("getEntitlements"); // the client drops a UI silent for 15 s
+            await Task.Delay(1000, run.Timeout);
+        }
+        Assert.Equal("pending gw-b1", run.Vpnd.BringUp("Site B", null));
+        await ui.ModelAsync(model => (bool?)SiteB(model)?["connected"] == true);
+
+        static JsonNode? SiteB(JsonNode model) =>
+            (model["viewData"]?["sites"] as JsonArray)?.FirstOrDefault(s => (string?)s?["name"] == "Site B");
+    }
+
     /// <summary>The shim's stand-in security key, with the PIN 1234, in the run's folder (the shim reads the native environment).</summary>
     private static void PlugInKey(Running run)
     {

@@ -54,6 +54,9 @@ public sealed class Running : IAsyncDisposable
     public int PacPort { get; }
     public CancellationToken Timeout => _timeout.Token;
 
+    /// <summary>Bounds the test's waits by <paramref name="limit"/> from now instead (a job that takes longer by design).</summary>
+    public void Allow(TimeSpan limit) => _timeout.CancelAfter(limit);
+
     public static Running Desktop(StandInConfig? config = null) => new(null, config);
     public static Running Headless(StandInConfig? config = null) => new("--headless", config);
     public static Running Web() => new("--web", null);
