@@ -260,8 +260,9 @@ public sealed partial class ControllerStandIn
     private static Reply OidcError(string error, string description) =>
         Reply.Json(new JsonObject { ["error"] = error, ["error_description"] = description }, 400);
 
-    /// <summary>The base of the identity provider's own pages (SAML, OIDC) and its issuer name.</summary>
-    private string IdpUrl(IdentityProviderConfig provider) => $"{Origin}/idp/{Uri.EscapeDataString(provider.Name)}";
+    /// <summary>The base of the identity provider's own pages (SAML, OIDC on its HTTP port) and its issuer name.</summary>
+    private string IdpUrl(IdentityProviderConfig provider) =>
+        $"{(provider.Type == ProviderType.Oidc ? OidcBaseUrl!.ToString().TrimEnd('/') : Origin)}/idp/{Uri.EscapeDataString(provider.Name)}";
 
     private UserConfig VerifyIdToken(IdentityProviderConfig provider, string? idToken)
     {

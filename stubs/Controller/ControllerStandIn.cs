@@ -1,7 +1,9 @@
 // Stand-in for the product's controller, written from the client's callers (ControllerFetcher's endpoint table,
 // TokenParser, UrlFormatter, SslProvider, the identity providers). HTTPS (HTTP/1.1 over TLS) on 127.0.0.1 with a server
 // certificate issued by its CA for 127.0.0.1 and localhost, JSON bodies with Content-Length, in-memory state only. Start it in-process with ControllerStandIn.Start(port, config) or as a
-// program (Program.cs). This file: start/stop, the public API for tests, request dispatch and replies.
+// program (Program.cs). The OIDC identity providers are served on a plain HTTP port of their own, as the client asks
+// an identity provider with the system's trust, which does not know the stand-in's CA.
+// This file: start/stop, the public API for tests, request dispatch and replies.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
@@ -30,7 +32,7 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
     private CertificateAuthority? _nextCa;
     private X509Certificate2 _serverCertificate;
 
-    private ControllerStandIn(int port, StandInConfig config, Action<string>? log)
+    private ControllerStandIn(int port, StandInConfig config, Action<string>? log, int idpPort)
     {
         Config = config.WithDefaults();
         _log = log;
@@ -63,6 +65,10 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
                 });
                 listen.UseHttps(new HttpsConnectionAdapterOptions { ServerCertificateSelector = (_, _) => _serverCertificate });
             });
+            if (Config.IdentityProviders.Any(provider => provider.Type == ProviderType.Oidc))
+            {
+                options.Listen(IPAddress.Loopback, idpPort, listen => listen.Protocols = HttpProtocols.Http1);
+            }
             options.Limits.MaxRequestBodySize = null;
         });
         _app = builder.Build();
@@ -74,6 +80,9 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
 
     /// <summary>https://127.0.0.1:&lt;port&gt; — the controller URL the client derives from the profile link.</summary>
     public Uri BaseUrl { get; private set; } = null!;
+
+    /// <summary>http://127.0.0.1:&lt;port&gt; of the OIDC identity providers; null without one.</summary>
+    public Uri? OidcBaseUrl { get; private set; }
 
     /// <summary>The profile link for the first identity provider of the configuration.</summary>
     public string ProfileLink => GetProfileLink(Config.IdentityProviders[0].Name);
@@ -90,14 +99,18 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
     /// <summary>Every request served so far, as "METHOD /path STATUS".</summary>
     public IReadOnlyList<string> Requests => _requests.ToArray();
 
-    /// <summary>Starts serving on 127.0.0.1:<paramref name="port"/> (0: a free port); <paramref name="log"/> gets one line per request.</summary>
-    public static ControllerStandIn Start(int port = 0, StandInConfig? config = null, Action<string>? log = null)
+    /// <summary>
+    /// Starts serving on 127.0.0.1:<paramref name="port"/> (0: a free port), and the OIDC identity providers, if any,
+    /// over HTTP on 127.0.0.1:<paramref name="idpPort"/> (0: a free port); <paramref name="log"/> gets one line per request.
+    /// </summary>
+    public static ControllerStandIn Start(int port = 0, StandInConfig? config = null, Action<string>? log = null, int idpPort = 0)
     {
-        var standIn = new ControllerStandIn(port, config ?? new StandInConfig(), log);
+        var standIn = new ControllerStandIn(port, config ?? new StandInConfig(), log, idpPort);
         standIn._app.StartAsync().GetAwaiter().GetResult();
-        var address = standIn._app.Services.GetRequiredService<IServer>().Features
-            .Get<IServerAddressesFeature>()!.Addresses.First();
-        standIn.BaseUrl = new Uri($"https://127.0.0.1:{new Uri(address).Port}");
+        var addresses = standIn._app.Services.GetRequiredService<IServer>().Features
+            .Get<IServerAddressesFeature>()!.Addresses.Select(address => new Uri(address)).ToList();
+        standIn.BaseUrl = new Uri($"https://127.0.0.1:{addresses.First(address => address.Scheme == "https").Port}");
+        standIn.OidcBaseUrl = addresses.Find(address => address.Scheme == "http") is { } idp ? new Uri($"http://127.0.0.1:{idp.Port}") : null;
         if (standIn.Config.GatewayTunnels)
         {
             // The gateways present the server certificate of the CA and take the client certificates it issued.
@@ -200,7 +213,8 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
 
     private Task<Reply> RouteAsync(HttpContext context, string method, string path)
     {
-        switch (method, path)
+        var oidcPort = !context.Request.IsHttps; // serves only the OIDC identity providers
+        switch (oidcPort ? default : (method, path))
         {
             case ("GET", "/certificate/ca"): return Done(GetCa());
             case ("GET", "/certificate/ca/next"): return Done(GetNextCa(context));
@@ -225,9 +239,9 @@ public sealed partial class ControllerStandIn : IDisposable, IAsyncDisposable
             var provider = Config.IdentityProviders.Find(p => p.Name.Equals(Uri.UnescapeDataString(name), StringComparison.OrdinalIgnoreCase));
             switch (method, provider?.Type, segments.Length > 2 ? string.Join('/', segments[2..]) : "")
             {
-                case ("GET", ProviderType.Saml, "saml"): return Done(SamlLoginPage(context, provider!));
-                case ("GET", ProviderType.Oidc, "oidc/authorize"): return Done(OidcAuthorize(context, provider!));
-                case ("POST", ProviderType.Oidc, "oidc/token"): return OidcTokenAsync(context, provider!);
+                case ("GET", ProviderType.Saml, "saml") when !oidcPort: return Done(SamlLoginPage(context, provider!));
+                case ("GET", ProviderType.Oidc, "oidc/authorize") when oidcPort: return Done(OidcAuthorize(context, provider!));
+                case ("POST", ProviderType.Oidc, "oidc/token") when oidcPort: return OidcTokenAsync(context, provider!);
             }
         }
 

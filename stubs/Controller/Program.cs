@@ -1,5 +1,6 @@
 // Stand-in for the product's controller, written from the client's callers: the program.
-// Usage: dotnet run --project stubs/Controller -- [--port 8443] [--config controller.json]
+// Usage: dotnet run --project stubs/Controller -- [--port 8443] [--config controller.json] [--idp-port <port>]
+// (--idp-port: the plain HTTP port of the OIDC identity providers, by default a free one).
 // Prints the profile link of each identity provider, then serves until Ctrl+C or SIGTERM. Console commands:
 // `rotate-ca` (with "nextCa": true: the next CA becomes the CA and issues the server certificate), `approve <user>` and
 // `deny <user>` (answer the user's waiting on-boarding push); with "gatewayTunnels": true also `send <site> <method> <json>`
@@ -19,9 +20,14 @@ internal static class Program
         string? Option(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
 
         var port = int.Parse(Option("--port") ?? "8443");
-        using var standIn = ControllerStandIn.Start(port, Option("--config") is { } path ? StandInConfig.Load(path) : null, Console.WriteLine);
+        using var standIn = ControllerStandIn.Start(port, Option("--config") is { } path ? StandInConfig.Load(path) : null,
+            Console.WriteLine, int.Parse(Option("--idp-port") ?? "0"));
 
         Console.WriteLine($"Controller stand-in on {standIn.BaseUrl} — CA fingerprint {standIn.CaFingerprint}");
+        if (standIn.OidcBaseUrl != null)
+        {
+            Console.WriteLine($"OIDC identity providers on {standIn.OidcBaseUrl}");
+        }
         foreach (var provider in standIn.Config.IdentityProviders)
         {
             Console.WriteLine($"Profile link ({provider.Type} '{provider.Name}'): {standIn.GetProfileLink(provider.Name)}");

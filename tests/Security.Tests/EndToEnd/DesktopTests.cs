@@ -176,6 +176,36 @@ public class DesktopTests
         await ui.ModelAsync(Ui.Connected);
     }
 
+    // The client asks the OIDC identity provider (the stand-in's plain HTTP port) for the tokens with the code that the
+    // browser brings to its callback; a code the provider refuses gets 400. The refresh token is kept (keepCredentials),
+    // so the next login needs no browser.
+    [Fact]
+    public async Task OidcLoginThroughTheBrowserConnectsAndTheNextOneRefreshesWithoutIt()
+    {
+        var oidc = new IdentityProviderConfig { Name = "oidc", Type = ProviderType.Oidc };
+        await using var run = Running.Desktop(new StandInConfig { IdentityProviders = { oidc } });
+        using var ui = await Ui.LoginViewAsync(run);
+        await ui.CallAsync("setKeepCredentials", true);
+        await ui.CallAsync("loginSaml");
+        var link = (string?)(await ui.ReceiveAsync(message => (string?)message["method"] == "samlLink"))["params"]?["url"];
+
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var refused = await browser.GetAsync("http://localhost:29001/oidc?code=bad&state=s", run.Timeout);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Equal("login", (string?)(await ui.ModelAsync(_ => true))["view"]);
+        var signedIn = await browser.GetAsync(link + "&username=user&password=password", run.Timeout);
+        Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync(signedIn.Headers.Location, run.Timeout)).StatusCode);
+        await ui.ModelAsync(Ui.Connected);
+        Assert.Single(Directory.GetFiles(Path.Combine(run.Folder, "secure", "oidc")));
+
+        await ui.CallAsync("logout");
+        await ui.ModelAsync(model => (string?)model["view"] == "login");
+        await ui.CallAsync("loginSaml");
+        await ui.ModelAsync(Ui.Connected);
+        Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /idp/oidc/oidc/token 200"));
+        Assert.Single(run.Controller.Requests, request => request == "GET /idp/oidc/oidc/authorize 302");
+    }
+
     [Fact]
     public async Task RadiusOnBoardingAsksAgainAfterAWrongAnswerAndConnects()
     {
