@@ -20,6 +20,10 @@ public sealed class Running : IAsyncDisposable
     private readonly CancellationTokenSource _timeout = new(Limit), _stop = new();
     private readonly Task _program;
 
+    // A program here holds two pool threads for good (its logic loop, Program.RunAsync waiting for it), and the test host
+    // holds its own; with the pool's minimum at the core count, a longer test waits on timers the starved pool runs late.
+    static Running() => ThreadPool.SetMinThreads(Math.Max(16, Environment.ProcessorCount), Math.Max(16, Environment.ProcessorCount));
+
     private Running(string? mode, StandInConfig? config)
     {
         Controller = ControllerStandIn.Start(0, config);
