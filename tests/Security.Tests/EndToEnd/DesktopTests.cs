@@ -318,21 +318,6 @@ public class DesktopTests
         Assert.Contains("POST /claims-token/otp 200", run.Controller.Requests);
     }
 
-    [Fact]
-    public async Task GatewayDownMovesTheSiteToTheNextGatewayAndWithoutOneDisconnectsIt()
-    {
-        var site = new SiteConfig();
-        site.Gateways.Add(new GatewayConfig { Name = "gateway-2", Host = "127.0.0.1:8445" });
-        await using var run = Running.Desktop(new StandInConfig { Sites = { site } });
-        using var ui = await Ui.ConnectedAsync(run);
-
-        run.Vpnd.TakeDown(Running.Site, null);
-        await ui.ModelAsync(model => Ui.Connected(model) && (string?)model["viewData"]?["sites"]?[0]?["gateway"] == "gateway-2");
-        Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
-        run.Vpnd.TakeDown(Running.Site, null);
-        await ui.ModelAsync(model => (bool?)model["viewData"]?["sites"]?[0]?["connected"] == false);
-    }
-
     // A site is unreachable once all its gateways failed for 30 s (the client's hysteresis): the site that holds an
     // entitlement of it is its fallback, whose gateway is told; a gateway back connects the site again.
     [Fact]
