@@ -338,14 +338,20 @@ public class DesktopTests
         Assert.True(await run.Vpnd.WaitForLoginAsync("Site B", LoginWait));
         Assert.Equal("disconnected gw-b1", run.Vpnd.TakeDown("Site B", null)); // gw-b2 failed, then gw-b1 tried again
         await ui.ModelAsync(model => (bool?)SiteB(model)?["connected"] == false);
-        while (!run.VpndLog.Any(line => line.StartsWith("<-") && line.Contains("\"site-id\":\"Site A\"") &&
-                                        line.Contains("\"method\":\"unreachable-sites\",\"params\":{\"version\":1,\"sites\":[\"Site B\"]")))
-        {
-            await ui.CallAsync("getEntitlements"); // the client drops a UI silent for 15 s
-            await Task.Delay(1000, run.Timeout);
-        }
+        await UnreachableSitesToSiteAAsync("[\"Site B\"]");
         Assert.Equal("pending gw-b1", run.Vpnd.BringUp("Site B", null));
         await ui.ModelAsync(model => (bool?)SiteB(model)?["connected"] == true);
+        await UnreachableSitesToSiteAAsync("[]"); // the fallback stops serving it
+
+        async Task UnreachableSitesToSiteAAsync(string sites)
+        {
+            while (!run.VpndLog.Any(line => line.StartsWith("<-") && line.Contains("\"site-id\":\"Site A\"") &&
+                                            line.Contains($"\"method\":\"unreachable-sites\",\"params\":{{\"version\":1,\"sites\":{sites}}}")))
+            {
+                await ui.CallAsync("getEntitlements"); // the client drops a UI silent for 15 s
+                await Task.Delay(1000, run.Timeout);
+            }
+        }
 
         static JsonNode? SiteB(JsonNode model) =>
             (model["viewData"]?["sites"] as JsonArray)?.FirstOrDefault(s => (string?)s?["name"] == "Site B");

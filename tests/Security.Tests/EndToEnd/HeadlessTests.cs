@@ -12,12 +12,17 @@ public class HeadlessTests
     [Fact]
     public async Task SendConfigConnectsTheSiteAndRemoveConfigWaitsForConfigurationAgain()
     {
-        await using var run = Running.Headless();
+        await using var run = Running.Headless(new StandInConfig { IdentityProviders = { new IdentityProviderConfig(), new IdentityProviderConfig { Name = "local2" } } });
         using var configurator = await Configurator.ConnectAsync(run);
         Assert.Equal("Waiting for configuration", (string?)(await configurator.CallAsync("get-status"))?["status"]);
 
-        var sent = await configurator.CallAsync("send-config", new { profileLink = run.Controller.ProfileLink, username = "user", password = "password" });
+        var secondLink = run.Controller.GetProfileLink("local2");
+        var sent = await configurator.CallAsync("send-config", new { profileLink = secondLink, username = "user", password = "password" });
         Assert.True((bool?)sent?["success"]);
+        await configurator.StatusAsync("Connected");
+        // Another link: the configured credentials are handed on to its profile too.
+        await configurator.CallAsync("send-config", new { profileLink = run.Controller.ProfileLink });
+        await run.UntilAsync(() => run.Controller.Requests.Count(request => request == "POST /authentication 200") == 2);
         var status = await configurator.StatusAsync("Connected");
         Assert.Equal(Running.Site, (string?)status["siteDetails"]?[0]?["name"]);
         Assert.True((bool?)status["siteDetails"]?[0]?["connected"]);
@@ -27,10 +32,10 @@ public class HeadlessTests
         await configurator.StatusAsync("Waiting for configuration", "No profiles configured.");
         await run.UntilAsync(() => run.Vpnd.Sites.Count == 0);
 
-        // The removed credentials are gone from the profile as well: the link alone does not sign in.
-        await configurator.CallAsync("send-config", new { profileLink = run.Controller.ProfileLink });
+        // The removed credentials are gone from every profile they were handed on to: a link alone does not sign in.
+        await configurator.CallAsync("send-config", new { profileLink = secondLink });
         await configurator.StatusAsync("Waiting for configuration", "Authentication failed. Please check your username and password.");
-        Assert.Single(run.Controller.Requests, request => request == "POST /authentication 200");
+        Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication 200"));
     }
 
     [Fact]

@@ -36,7 +36,7 @@ public class LiteTests
     }
 
     // The per-user proxy settings (GNOME's through gsettings, in a keyfile of the test's own): the PAC URL once connected,
-    // and the manual proxy set before the start back after the logout.
+    // and the manual proxy set before the start back after the logout, also when a start without a login left the PAC URL.
     [Fact]
     public async Task PerUserProxySettingsPointAtThePacUrlWhileLoggedInAndAreRestoredAtLogout()
     {
@@ -49,7 +49,12 @@ public class LiteTests
             Gsettings("set org.gnome.system.proxy.http host proxy.example");
             Gsettings("set org.gnome.system.proxy.http port 8080");
             Gsettings("set org.gnome.system.proxy mode manual");
-            await using var run = Running.Lite(new StandInConfig { GatewayTunnels = true, Sites = { Site("Site A", "10.98.0.0/16") } });
+            StandInConfig Config() => new() { GatewayTunnels = true, Sites = { Site("Site A", "10.98.0.0/16") } };
+            await using (var first = Running.Lite(Config()))
+            {
+                await first.UntilAsync(() => Gsettings("get org.gnome.system.proxy mode") == "'auto'");
+            }
+            await using var run = Running.Lite(Config());
             using var ui = await Ui.LoginViewAsync(run);
             await ui.CallAsync("loginCredentials", "user", "password", false, false);
             await ui.ModelAsync(model => Connected(model, "Site A") == true);

@@ -33,7 +33,8 @@ public class GnomeProxyAutoConfig : IProxyAutoConfig
             .ToDictionary(parts => $"{parts[0]} {parts[1]}", parts => parts[2]);
         string Value(string schema, string key) => values.GetValueOrDefault($"{schema} {key}", "");
         var mode = Strings(Value(Schema, "mode")).FirstOrDefault();
-        var manual = mode == "manual"
+        // In mode auto the manual hosts still set stay enabled beside the auto config URL, as other systems keep them.
+        var manual = mode is "manual" or "auto"
             ? ManualSchemes.Select(scheme => (Scheme: scheme, Host: Strings(Value($"{Schema}.{scheme}", "host")).FirstOrDefault() ?? "",
                     Port: int.TryParse(Value($"{Schema}.{scheme}", "port"), out var port) ? port : 0))
                 .Where(proxy => proxy.Host != "").ToList()

@@ -83,14 +83,11 @@ public class FileConfiguratorManager : IConfiguratorManager
 
     public void RemoveProfilesControlledByAdminCollectives() => _settingsManager.ProfilesControlledByAdminCollectives = [];
 
-    public void RemoveCredentials()
-    {
-        _secureStorage.RemoveCredentials(ServiceCredentialsId);
-        if (_settingsManager.Profile is { } profile)
-        {
-            _secureStorage.RemoveCredentials(profile);
-        }
-    }
+    /// <summary>
+    /// Each reload hands the credentials on to the profile selected then, also to profiles removed since, whose id comes
+    /// back with their link; the service stores no others, so all go.
+    /// </summary>
+    public void RemoveCredentials() => _secureStorage.RemoveAllCredentials();
 
     public void RemoveCaCert(string hostname) => _secureStorage.RemoveCaCertificate(hostname);
 

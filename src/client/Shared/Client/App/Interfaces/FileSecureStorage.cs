@@ -51,6 +51,14 @@ public class FileSecureStorage : ISecureStorage
 
     public void RemoveCredentials(string profileId) => Delete(CredentialsKind, profileId);
 
+    public void RemoveAllCredentials()
+    {
+        foreach (var profileId in Keys(CredentialsKind))
+        {
+            Delete(CredentialsKind, profileId);
+        }
+    }
+
     public string? FetchOidcRefreshToken(string id) => Read(OidcKind, id);
 
     public void StoreOidcRefreshToken(string id, string data) => Write(OidcKind, id, data);

@@ -25,7 +25,7 @@ public class SessionDetailsHandler
 
     public event System.Action? OnSessionDetailsUpdated;
 
-    /// <summary>Raised with the fallback sites and the unreachable sites when they change.</summary>
+    /// <summary>Raised with the fallback sites, now or before, and the unreachable sites when they change.</summary>
     public event System.Action<List<string>, List<string>>? OnSitesUnreachableUpdated;
 
     public event System.Action? OnWebStatusUpdated;
@@ -92,9 +92,11 @@ public class SessionDetailsHandler
 
         if (!unreachableSites.SequenceEqual(_unreachableSites) || !fallbackSites.SequenceEqual(_fallbackSites))
         {
+            // The sites that were fallbacks are told as well, so that they stop serving a site that is back.
+            var toldSites = _fallbackSites.Union(fallbackSites).ToList();
             _unreachableSites = unreachableSites;
             _fallbackSites = fallbackSites;
-            OnSitesUnreachableUpdated?.Invoke(fallbackSites, unreachableSites);
+            OnSitesUnreachableUpdated?.Invoke(toldSites, unreachableSites);
         }
 
         if (sitesChanged)
