@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json.Nodes;
+using Shared.Proxy;
 using Shared.Utility;
 using Stubs.Controller;
 using Xunit;
@@ -49,6 +51,8 @@ public class LiteTests
             Gsettings("set org.gnome.system.proxy.http host proxy.example");
             Gsettings("set org.gnome.system.proxy.http port 8080");
             Gsettings("set org.gnome.system.proxy mode manual");
+            // A new process starts with the PAC URL updates on; a program of an earlier test, stopped amid a connect, left them off.
+            typeof(ProxyVpnDevice).GetField("_proxyPacUpdateDisabled", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
             StandInConfig Config() => new() { GatewayTunnels = true, Sites = { Site("Site A", "10.98.0.0/16") } };
             await using (var first = Running.Lite(Config()))
             {
