@@ -155,7 +155,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
         if (action.CleanPin)
         {
             action.CleanPin = false;
-            action.Pin = _settingsManager.PinCaching ? _certificateProvider.SecureCertificate.FetchCertificatePin() : null;
+            action.Pin = _settingsManager.PinCaching ? _provider.SecureCertificate.FetchCertificatePin() : null;
         }
         action.UsePinCaching = _settingsManager.PinCaching;
         if (!action.UsePinCaching && action.ShowPinUi)
