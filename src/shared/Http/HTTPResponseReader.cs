@@ -217,9 +217,9 @@ public class HttpResponseReader {
         var str = headerString;
 
         var i = str.IndexOf('\n');
-        var firstLine = str.Substring(0, i);
+        var firstLine = i == -1 ? str : str.Substring(0, i);
         firstLine = firstLine.Trim();
-        var headers = str.Substring(i + 1);
+        var headers = i == -1 ? "" : str.Substring(i + 1);
 
         var headersDict = ParseDictionary(headers);
         var lineInfo = ParseFirstLine(firstLine);
@@ -237,9 +237,8 @@ public class HttpResponseReader {
 
     private HttpResponse CheckHeader() {
         var data = _bufferStream.ToArray();
-        var str = Encoding.UTF8.GetString(data, 0, data.Length);
 
-        var i = str.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+        var i = data.AsSpan().IndexOf("\r\n\r\n"u8);
 
         if (i != -1) {
             _memoryStream = new MemoryStream();
@@ -255,8 +254,8 @@ public class HttpResponseReader {
 
             _lastResponse = VerifyHeader(headerOctets);
 
-            if (_lastResponse.Version != "HTTP/1.1") {
-                return null;
+            if (_lastResponse.Version != "HTTP/1.1" && _lastResponse.Version != "HTTP/1.0") {
+                throw new IOException($"Unsupported HTTP version '{_lastResponse.Version}'.");
             }
 
             _payloadIsChunked = false;

@@ -55,6 +55,17 @@ public class RestFetcherTests
     }
 
     [Theory]
+    [InlineData("HTTP/1.1 204 No Content\r\n\r\n", null)] // the status line alone
+    [InlineData("HTTP/1.0 200 OK\r\nContent-Length: 14\r\n\r\n{\"name\":\"abc\"}", "abc")]
+    [InlineData("HTTP/1.1 200 OK\r\nX-Site: Zürich\r\nContent-Length: 14\r\n\r\n{\"name\":\"abc\"}", "abc")]
+    public void ReplyIsRead(string reply, string? name)
+    {
+        using var fetcher = FetcherOf([reply]);
+
+        Assert.Equal(name, fetcher.Fetch<Reply, object?>("get:/status", null, null)?.Name);
+    }
+
+    [Theory]
     [InlineData(412, typeof(HttpPreconditionFailedException))]
     [InlineData(418, typeof(HttpResponseException))]
     public void ErrorStatusBecomesTypedExceptionWithTheBody(int code, Type expected)
