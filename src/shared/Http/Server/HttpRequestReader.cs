@@ -93,7 +93,7 @@ public class HttpRequestReader {
     }
 
     private static HttpHeaderDictionary ParseDictionary(string headers) {
-        var strParts = headers.Split('\n');
+        var strParts = headers.Split('\n', StringSplitOptions.RemoveEmptyEntries);
 
         var dict = new HttpHeaderDictionary();
 
@@ -112,9 +112,9 @@ public class HttpRequestReader {
         var str = headerString.Trim();
 
         var i = str.IndexOf('\n');
-        var firstLine = str.Substring(0, i);
+        var firstLine = i == -1 ? str : str.Substring(0, i);
         firstLine = firstLine.Trim();
-        var headers = str.Substring(i + 1);
+        var headers = i == -1 ? "" : str.Substring(i + 1);
 
         var headersDict = ParseDictionary(headers);
         var lineInfo = ParseFirstLine(firstLine);
@@ -133,10 +133,8 @@ public class HttpRequestReader {
     private HttpRequest CheckHeader() {
         var data = new byte[_bufferPosition];
         Array.Copy(_buffer, data, _bufferPosition);
-        
-        var str = Encoding.UTF8.GetString(data, 0, data.Length);
 
-        var i = str.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+        var i = data.AsSpan().IndexOf("\r\n\r\n"u8);
 
         if (i != -1) {
             // found the end of the header.

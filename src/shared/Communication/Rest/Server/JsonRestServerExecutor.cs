@@ -27,9 +27,10 @@ public class JsonRestServerExecutor : ServerExecutor, IHttpExecutor
             charset = contentTypeParameters[1].Trim();
         }
 
-        var type = contentTypeParameters[0];
+        var type = contentTypeParameters[0].Trim();
 
-        var invalid = type != "application/json" || charset != "charset=utf-8";
+        var invalid = !type.Equals("application/json", StringComparison.OrdinalIgnoreCase) ||
+                      !charset.Equals("charset=utf-8", StringComparison.OrdinalIgnoreCase);
         return invalid;
     }
 }
