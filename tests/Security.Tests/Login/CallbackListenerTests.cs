@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Service;
@@ -28,13 +29,15 @@ public class CallbackListenerTests : IDisposable
     [InlineData("POST", "/saml", "RelayState=x", 400, null)]
     [InlineData("GET", "/saml", null, 404, null)]
     [InlineData("POST", "/other", "SAMLResponse=x", 404, null)]
-    public async Task SamlResponsePostedByTheBrowserIsDelivered(string method, string path, string? form, int status, string? delivered)
+    [InlineData("POST", "/saml", "SAMLResponse=PHNhbWw%2B", 200, "PHNhbWw+", "application/x-www-form-urlencoded; charset=UTF-8")]
+    public async Task SamlResponsePostedByTheBrowserIsDelivered(string method, string path, string? form, int status, string? delivered,
+        string contentType = "application/x-www-form-urlencoded")
     {
         var service = new SamlService(false);
         string? received = null;
         service.OnSamlTokenReceived += token => received = token.SAMLResponse;
 
-        var response = await SendAsync(service, method, path, form);
+        var response = await SendAsync(service, method, path, form, contentType);
 
         Assert.Equal((status, delivered), ((int)response.StatusCode, received));
         if (status == 200) Assert.Equal("text/html", response.Content.Headers.ContentType?.MediaType);
@@ -63,12 +66,13 @@ public class CallbackListenerTests : IDisposable
         if (text != null) Assert.Equal(text, await response.Content.ReadAsStringAsync());
     }
 
-    private async Task<HttpResponseMessage> SendAsync(IRestServerService service, string method, string path, string? form)
+    private async Task<HttpResponseMessage> SendAsync(IRestServerService service, string method, string path, string? form,
+        string contentType = "application/x-www-form-urlencoded")
     {
         _listener.Start();
         var accept = _listener.AcceptSocketAsync();
         var request = new HttpRequestMessage(new HttpMethod(method), $"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}{path}");
-        if (form != null) request.Content = new StringContent(form) { Headers = { ContentType = new("application/x-www-form-urlencoded") } };
+        if (form != null) request.Content = new StringContent(form) { Headers = { ContentType = MediaTypeHeaderValue.Parse(contentType) } };
         var response = _browser.SendAsync(request);
         var connection = new HttpServerConnection(new SocketCommunication(await accept, 5, "browser"), new WwwFormRestServerExecutor(service));
         new Thread(() => connection.Process().Wait()) { IsBackground = true }.Start();

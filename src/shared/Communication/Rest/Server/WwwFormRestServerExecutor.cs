@@ -20,7 +20,7 @@ public class WwwFormRestServerExecutor : ServerExecutor, IHttpExecutor
     protected override bool IsInvalidContentType(string contentType)
     {
         var wwwFormRestTypeContentType = "application/x-www-form-urlencoded";
-        if (contentType != wwwFormRestTypeContentType)
+        if (!contentType.Split(';')[0].Trim().Equals(wwwFormRestTypeContentType, StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
