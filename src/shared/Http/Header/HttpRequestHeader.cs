@@ -18,7 +18,7 @@ namespace Shared.Http.Header
             httpRequestBuilder +=
                 string.Format("{0} {1} {2}\r\n", (object)MethodConverter.MethodToString(method), (object)uri.Uri,
                     (object)"HTTP/1.1");
-            httpRequestBuilder += string.Format(HttpHeaderDictionarySerializer.Serialize(headers), Array.Empty<object>());
+            httpRequestBuilder += HttpHeaderDictionarySerializer.Serialize(headers);
             httpRequestBuilder += "\r\n";
             httpRequestBuilder += "\r\n";
 

@@ -26,8 +26,10 @@ public class HttpServer : IDisposable {
     public void Dispose() {
         _server?.Dispose();
 
-        foreach (var connection in _connections) {
-            connection.Dispose();
+        lock (_connections) {
+            foreach (var connection in _connections) {
+                connection.Dispose();
+            }
         }
     }
 
@@ -36,8 +38,13 @@ public class HttpServer : IDisposable {
             using var httpConnection = new HttpServerConnection(connection, _executor);
 
             Log.Info("A new HTTP connection has been made to the client.");
-            _connections.Add(httpConnection);
+            lock (_connections) {
+                _connections.Add(httpConnection);
+            }
             await httpConnection.Process();
+            lock (_connections) {
+                _connections.Remove(httpConnection);
+            }
         });
     }
 }

@@ -57,6 +57,7 @@ public abstract class SocketListener : ICommunicationServer
                 {
                     if (!_running) continue;
                     Log.Warn(_name.CreateCallerLog($"Listener stopped working unexpectedly: '{e.Message}'."));
+                    _listenerSocket.Dispose();
                     StartNewListener();
                 }
             }
