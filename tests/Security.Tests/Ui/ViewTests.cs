@@ -28,4 +28,20 @@ public class ViewTests
 
         Assert.Equal(view, statusProvider.GetView());
     }
+
+    // The web status follows the current session's details, also for a UI that subscribes after the session was set.
+    [Fact]
+    public void WebStatusReachesASubscriberThatCameAfterTheSession()
+    {
+        using var env = new TempSetup(approved: true);
+        var statusProvider = env.NewStatusProvider();
+        var session = FakeSession.Create(s => s.Profile = TempSetup.Profile("Office"));
+        env.Sessions.CurrentSessionLogic = session;
+        var updates = 0;
+        statusProvider.OnWebStatusUpdated += () => updates++;
+
+        session.SessionDetailsHandler.CleanUp();
+
+        Assert.Equal(1, updates);
+    }
 }

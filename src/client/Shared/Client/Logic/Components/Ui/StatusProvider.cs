@@ -185,7 +185,7 @@ namespace Shared.Client.Logic.Components.Ui
 
             if (SessionDetailsHandler != null)
             {
-                SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+                SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
             }
             
             if (sessionLogic == null)
@@ -194,7 +194,7 @@ namespace Shared.Client.Logic.Components.Ui
                 return;
             }
             
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
             OnWebStatusUpdated?.Invoke();
             
             Log.Debug("Session has been updated");
@@ -457,6 +457,8 @@ namespace Shared.Client.Logic.Components.Ui
                 OnSendSamlLink?.Invoke(url, instance);
             }
         }
+
+        private void NotifyOnWebStatusUpdated() => OnWebStatusUpdated?.Invoke();
 
         private void NotifyOnSendWeblink(string url)
         {
