@@ -21,6 +21,7 @@ namespace Shared.FIDO2
         private volatile string _result;
         private bool _unsupportedPlatform;
         private CancellationTokenSource _cancellationTokenSource;
+        private readonly object _lock = new();
 
         public event Action OnStateChange;
 
@@ -68,7 +69,10 @@ namespace Shared.FIDO2
 
         public void Cancel()
         {
-            _cancellationTokenSource?.Cancel();
+            lock (_lock)
+            {
+                _cancellationTokenSource?.Cancel();
+            }
         }
 
         public void Cleanup()
@@ -126,26 +130,37 @@ namespace Shared.FIDO2
             Reset();
             _cancellationTokenSource = new CancellationTokenSource();
 
-            _fido2Task = Task.Run(async () =>
+            lock (_lock)
             {
-                try
+                _fido2Task = Task.Run(async () =>
                 {
-                    var result = await Fido2LoopAsync(fido2Request, _cancellationTokenSource.Token);
-                    _result = result;
-                }
-                catch (ErrorMessageException e)
+                    try
+                    {
+                        var result = await Fido2LoopAsync(fido2Request, _cancellationTokenSource.Token);
+                        _result = result;
+                    }
+                    catch (ErrorMessageException e)
+                    {
+                        _error = e.Message;
+                    }
+                    catch (Exception e) when (e is not OperationCanceledException)
+                    {
+                        Log.Error($"Error while using FIDO2 device: {e.Message}");
+                        _error = DisplayMessages.InternalError;
+                    }
+                }, CancellationToken.None).ContinueWith(_ =>
                 {
-                    _error = e.Message;
-                }
-            }, CancellationToken.None).ContinueWith(_ =>
-            {
-                Log.Info($"FIDO2 finished {(_error == null ? "successfully" : $"with error: {Error}")}");
-                _fido2Task = null;
-                _pinRequired = false;
-                _cancellationTokenSource.Dispose();
-                _cancellationTokenSource = null;
-                OnStateChange?.Invoke();
-            }, TaskScheduler.Default);
+                    Log.Info($"FIDO2 finished {(_error == null ? "successfully" : $"with error: {Error}")}");
+                    lock (_lock)
+                    {
+                        _fido2Task = null;
+                        _pinRequired = false;
+                        _cancellationTokenSource.Dispose();
+                        _cancellationTokenSource = null;
+                    }
+                    OnStateChange?.Invoke();
+                }, TaskScheduler.Default);
+            }
         }
 
         private async Task<string> Fido2LoopAsync(FIDO2Otp fido2Request, CancellationToken cancellationToken)

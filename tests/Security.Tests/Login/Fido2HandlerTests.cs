@@ -52,6 +52,17 @@ public class Fido2HandlerTests
         handler.Cleanup();
     }
 
+    // A key whose communication fails (an exception, not an error code) ends in the internal error, not as a success.
+    [Fact]
+    public async Task KeyFailureEndsInTheInternalError()
+    {
+        var handler = new Fido2Handler(new Key(_ => throw new IOException("the key is gone")));
+
+        await RunUntil(handler, () => handler.Status == Fido2Status.Error);
+
+        Assert.Equal(Security.Tests.Controller.ControllerLoginTests.Message("InternalError"), handler.Error.Item1);
+    }
+
     private static async Task RunUntil(Fido2Handler handler, Func<bool> done, bool start = true)
     {
         var reached = new TaskCompletionSource();
