@@ -63,18 +63,23 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
             _action = action;
             _fido2Handler.Initiate(otp);
+            _fido2Handler.OnStateChange -= HandleFido2StateChange;
             _fido2Handler.OnStateChange += HandleFido2StateChange;
         }
 
         private void HandleFido2StateChange()
         {
-            _action.FIDO2PinRequired = false;
+            var action = _action;
+            if (action == null)
+                return;
+
+            action.FIDO2PinRequired = false;
 
             switch (_fido2Handler.Status)
             {
                 case Fido2Status.PinRequired:
-                    _action.FIDO2PinRequired = true;
-                    _action.ErrorMessage = null;
+                    action.FIDO2PinRequired = true;
+                    action.ErrorMessage = null;
                     break;
                 case Fido2Status.Error:
                     _backToLoginError = new ErrorMessage(_fido2Handler.Error.Item1);
@@ -86,14 +91,14 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     // To avoid 'Please answer FIDO2 challenge' message when user receives authenticator prompt.
                     if (!string.IsNullOrEmpty(_fido2Handler.Error.Item1))
                     {
-                        _action.ErrorMessage = new ErrorMessage(_fido2Handler.Error.Item1);
+                        action.ErrorMessage = new ErrorMessage(_fido2Handler.Error.Item1);
                     }
                     break;
                 case Fido2Status.Inactive:
                     break;
             }
 
-            RequestNewInput(_action);
+            RequestNewInput(action);
         }
 
         private async Task LoginWithOtpAsync()
