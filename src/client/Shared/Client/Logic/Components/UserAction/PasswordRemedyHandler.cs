@@ -60,8 +60,8 @@ public class PasswordRemedyHandler(UserActionLifeCycleLogic logic) : UserActionL
             var oidcProvider = _providerHandler?.Provider as OidcProvider;
             var samlProvider = _providerHandler?.Provider as SamlProvider;
 
-            if ((samlProvider == null || samlProvider.Token == null)
-                && oidcProvider?.HasTokens == false)
+            if ((samlProvider != null && samlProvider.Token == null)
+                || oidcProvider?.HasTokens == false)
             {
                 CleanUpProviderHandler();
                 action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
