@@ -13,7 +13,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 public class ProfileConfigurationUpdateHandler(UserActionLifeCycleLogic logic) : UserActionLifeCycleHandler(logic)
 {
     private ProfileConfigurationUpdateConsumable _profileConfigurationUpdate;
-    private Task _applyConfigurationTask;
+    private Task<ProfileConfigurationUpdateConsumable> _applyConfigurationTask;
 
     public override Task ConsumeAsync(IConsumable consumable, ConsumableProperties props)
     {
@@ -44,12 +44,19 @@ public class ProfileConfigurationUpdateHandler(UserActionLifeCycleLogic logic) :
         _applyConfigurationTask ??= Task.Run(async () =>
         {
             Log.Info("Trigger profile configuration update");
-            await _profileConfigurationUpdate.ApplyProfileConfigurationAsync();
+            var profileConfigurationUpdate = _profileConfigurationUpdate;
+            await profileConfigurationUpdate.ApplyProfileConfigurationAsync();
             profileConfigurationUpdateAction.ErrorMessage = null;
+            return profileConfigurationUpdate;
         });
 
 
-        if (_applyConfigurationTask.IsCompletedSuccessfully)
+        if (_applyConfigurationTask.IsCompletedSuccessfully && _applyConfigurationTask.Result != _profileConfigurationUpdate)
+        {
+            _applyConfigurationTask = null;
+            Logic.EnqueueAction(profileConfigurationUpdateAction);
+        }
+        else if (_applyConfigurationTask.IsCompletedSuccessfully)
         {
             Log.Info("Profile configuration update successfully applied");
             _profileConfigurationUpdate = null;
