@@ -238,6 +238,9 @@ namespace Shared.Client.Logic.Components.Session
             _sitesLogic?.Dispose();
             _siteStatusProvider?.Dispose();
             _vpnDriverLogic?.Dispose();
+            _deviceNetworkLogic?.Dispose();
+            _clientAppLogic?.Dispose();
+            _userActionLifeCycleLogic?.Dispose();
             _controllerLoginApi.Dispose();
             Log.Debug("Dispose finished");
         }
