@@ -130,37 +130,34 @@ namespace Shared.FIDO2
             Reset();
             _cancellationTokenSource = new CancellationTokenSource();
 
-            lock (_lock)
+            lock (_lock) _fido2Task = Task.Run(async () =>
             {
-                _fido2Task = Task.Run(async () =>
+                try
                 {
-                    try
-                    {
-                        var result = await Fido2LoopAsync(fido2Request, _cancellationTokenSource.Token);
-                        _result = result;
-                    }
-                    catch (ErrorMessageException e)
-                    {
-                        _error = e.Message;
-                    }
-                    catch (Exception e) when (e is not OperationCanceledException)
-                    {
-                        Log.Error($"Error while using FIDO2 device: {e.Message}");
-                        _error = DisplayMessages.InternalError;
-                    }
-                }, CancellationToken.None).ContinueWith(_ =>
+                    var result = await Fido2LoopAsync(fido2Request, _cancellationTokenSource.Token);
+                    _result = result;
+                }
+                catch (ErrorMessageException e)
                 {
-                    Log.Info($"FIDO2 finished {(_error == null ? "successfully" : $"with error: {Error}")}");
-                    lock (_lock)
-                    {
-                        _fido2Task = null;
-                        _pinRequired = false;
-                        _cancellationTokenSource.Dispose();
-                        _cancellationTokenSource = null;
-                    }
-                    OnStateChange?.Invoke();
-                }, TaskScheduler.Default);
-            }
+                    _error = e.Message;
+                }
+                catch (Exception e) when (e is not OperationCanceledException)
+                {
+                    Log.Error($"Error while using FIDO2 device: {e.Message}");
+                    _error = DisplayMessages.InternalError;
+                }
+            }, CancellationToken.None).ContinueWith(_ =>
+            {
+                Log.Info($"FIDO2 finished {(_error == null ? "successfully" : $"with error: {Error}")}");
+                lock (_lock)
+                {
+                    _fido2Task = null;
+                    _pinRequired = false;
+                    _cancellationTokenSource.Dispose();
+                    _cancellationTokenSource = null;
+                }
+                OnStateChange?.Invoke();
+            }, TaskScheduler.Default);
         }
 
         private async Task<string> Fido2LoopAsync(FIDO2Otp fido2Request, CancellationToken cancellationToken)
