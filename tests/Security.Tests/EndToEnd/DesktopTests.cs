@@ -419,6 +419,51 @@ public class DesktopTests
         }
     }
 
+    // A package already downloaded stays when the next login's check of its ETag fails on the network (the connection is
+    // closed unanswered), so the login after that, which finds the same ETag, offers a package that is there.
+    [Fact]
+    public async Task DownloadedClientUpdateStaysWhenTheNextCheckFails()
+    {
+        await using var run = Running.Desktop();
+        run.Allow(TimeSpan.FromSeconds(45)); // three logins
+        var failHead = false;
+        var headFailed = new TaskCompletionSource();
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var connection = await server.AcceptTcpClientAsync(run.Timeout);
+                var request = new byte[4096];
+                var method = Encoding.ASCII.GetString(request, 0, await connection.GetStream().ReadAsync(request, run.Timeout)).Split(' ')[0];
+                if (failHead && method == "HEAD")
+                {
+                    headFailed.TrySetResult();
+                    continue;
+                }
+                await connection.GetStream().WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nETag: \"v2\"\r\nContent-Length: 14\r\n" +
+                    $"Connection: close\r\n\r\n{(method == "GET" ? "update package" : "")}"), run.Timeout);
+            }
+        });
+        run.Controller.Config.AuthorizationExtras = new JsonObject
+            { ["clientUpdateUrl"] = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/client-2.0.deb" };
+        using var ui = await Ui.ConnectedAsync(run);
+        await ui.ModelAsync(model => (bool?)UpdateAction(model)?["isInformed"] == true);
+
+        foreach (var fail in new[] { true, false })
+        {
+            failHead = fail;
+            await ui.CallAsync("logout");
+            await ui.ModelAsync(model => (string?)model["view"] == "login");
+            await ui.CallAsync("loginCredentials", "user", "password", false, false);
+            await ui.ModelAsync(Ui.Connected);
+            await (fail ? headFailed.Task.WaitAsync(run.Timeout) : ui.ModelAsync(model => (bool?)UpdateAction(model)?["isInformed"] == true));
+        }
+        Assert.Equal("update package"u8.ToArray(), File.ReadAllBytes(Path.Combine(run.Folder, "run", "update", "client-2.0.deb")));
+        server.Stop();
+    }
+
     // A runScript claim: the controller's script is downloaded and run with the claim's arguments, and its output is the
     // claim's value sent on. A client running as root refuses device scripts (it is elevated), so there is no value.
     [Fact]

@@ -59,6 +59,7 @@ public class FileDownloader
         }
 
         string? previousFilePath = null;
+        var replacingFile = false;
         try
         {
             if (_lastETag != null)
@@ -74,6 +75,7 @@ public class FileDownloader
                 }
             }
 
+            replacingFile = true;
             if (File.Exists(filePath))
             {
                 Log.Info("Same update file exists. Backing it up in case the new download fails.");
@@ -126,12 +128,15 @@ public class FileDownloader
             Log.Error($"Error during file download. {e}");
             try
             {
-                File.Delete(filePath);
+                if (replacingFile)
+                {
+                    File.Delete(filePath);
+                }
                 if (previousFilePath != null)
                 {
                     File.Move(previousFilePath, filePath);
                 }
-                else if (UsesTemporaryDirs)
+                else if (UsesTemporaryDirs && replacingFile)
                 {
                     Directory.Delete(_downloadDestinationPath, false);
                 }
