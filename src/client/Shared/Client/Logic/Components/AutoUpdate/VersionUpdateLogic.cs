@@ -63,6 +63,7 @@ public abstract class VersionUpdateLogic : IVersionUpdateLogic
             {
                 // The temporary directory no longer exists, we can safely ignore this
             }
+            UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
             return;
         }
 
@@ -72,8 +73,10 @@ public abstract class VersionUpdateLogic : IVersionUpdateLogic
         {
             OnDownloadComplete(completeFilePath);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Log.Error($"Failed to complete the package download. {e}");
+            UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
             return;
         }
 
