@@ -1,6 +1,9 @@
 using Security.Tests.Session;
 using Shared.Client.App.Connection.LiveApps.Empower.Types;
+using Shared.Client.App.Connection.LiveApps.Empower.View.Data;
+using Shared.Client.Logic;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Tokens;
 using Xunit;
 
 namespace Security.Tests.Ui;
@@ -27,5 +30,25 @@ public class ViewTests
         }
 
         Assert.Equal(view, statusProvider.GetView());
+    }
+
+    // An app shortcut offered on several sites, none of them connected, is shown once: the entry of its primary site.
+    [Fact]
+    public void AppShortcutOfSeveralSitesShowsThePrimarySitesEntry()
+    {
+        using var env = new TempSetup(true);
+        var entitlement = new Entitlement { Name = "Apps", PrimarySite = "Site A" };
+        var statusProvider = env.NewStatusProvider();
+        statusProvider.SessionCollectionLogic = new SessionCollectionLogic(null!, env.Sessions, null!);
+        var model = new ModelData(statusProvider)
+        {
+            AppShortcuts = [Shortcut("Site B"), Shortcut("Site A")],
+            SiteEntitlements = [new SiteEntitlements("Site B", [entitlement]), new SiteEntitlements("Site A", [entitlement])]
+        };
+
+        var shortcut = Assert.Single(new ConnectedView(env.Setup).GetContract(model).AppShortcuts);
+        Assert.Equal(("Site A", null), (shortcut.SiteName, shortcut.PrimarySiteName));
+
+        static AppShortcut Shortcut(string site) => new() { Id = "Apps-Wiki", Name = "Wiki", EntitlementName = "Apps", SiteName = site };
     }
 }

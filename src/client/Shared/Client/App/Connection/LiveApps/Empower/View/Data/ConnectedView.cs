@@ -161,7 +161,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
         {
             var shortcutContract = GetIfSingle(appShortcuts.Select(x => x)) ?? 
                                    GetIfSingle(appShortcuts.Where(x => !x.IsConnecting)) ?? 
-                                   GetIfSingle(appShortcuts.Where(x => x.SiteName == x.PrimarySiteName)) ?? 
+                                   GetIfSingle(appShortcuts.Where(x => appShortcuts.Any(other => other.PrimarySiteName == x.SiteName))) ?? 
                                    appShortcuts.First();
             return shortcutContract;
         }
