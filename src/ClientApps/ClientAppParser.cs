@@ -39,12 +39,14 @@ public static class ClientAppParser
                     appDatas.Add(appContract.AppData);
                 }
 
+                var appApps = new List<ClientApp>();
                 appDatas.ForEach(appDataContract =>
                 {
                     var id = ParseAppId(appDataContract.Name, entitlementId);
                     var appName = ParseAppName(appDataContract.Name, appContract.DisplayName);
-                    apps.Add(new ClientApp(id, entitlementId, siteName, appName, status, ParseAppDataContract(appDataContract), remedies));
+                    appApps.Add(new ClientApp(id, entitlementId, siteName, appName, status, ParseAppDataContract(appDataContract), remedies));
                 });
+                apps.AddRange(appApps);
                 apps = apps.GroupBy(app => app.Id).Select(group => group.First()).ToList();
             }
             catch (InvalidDataException e)

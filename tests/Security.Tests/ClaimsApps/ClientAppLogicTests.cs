@@ -29,7 +29,8 @@ public class ClientAppLogicTests
         public void TryRemoveExisting() { }
     }
 
-    // A gateway's app-update becomes an App Shortcut; triggering it opens its URL unless the gateway blocks the app.
+    // A gateway's app-update becomes an App Shortcut; triggering it opens its URL unless the gateway blocks the app. An app
+    // with an entry whose URL is not valid is skipped whole.
     [Theory]
     [InlineData("Available", true)]
     [InlineData("Blocked", false)]
@@ -38,7 +39,8 @@ public class ClientAppLogicTests
         var apps = """
             {"Web":{"displayName":"Web","status":"STATUS","appData":{"name":"","description":"Intranet",
              "groupName":"Tools","url":"https://intra.example","colorCode":5}},
-             "Bad":{"displayName":"Bad","status":"Available","appData":{"name":"","url":"no url"}}}
+             "Bad":{"displayName":"Bad","status":"Available","appData":{"name":"","url":"no url"}},
+             "Mixed":{"displayName":"Mixed","status":"Available","appDatas":[{"name":"ok","url":"https://ok.example"},{"name":"bad","url":"no url"}]}}
             """.Replace("STATUS", status).ToObject<Dictionary<string, AppContract>>();
         var source = new ClientAppSource("site1") { IsOnline = true };
         source.ClientApps = ClientAppParser.ParseSiteApps("site1", new AppsContract { Apps = apps });
