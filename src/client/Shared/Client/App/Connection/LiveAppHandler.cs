@@ -69,10 +69,10 @@ namespace Shared.Client.App.Connection
                 }
                 _delayTimer?.Dispose();
                 _delayTimer = null;
+                EmpowerLiveApp connection = _empowerLiveAppFactory.Create(communication);
+                StartLiveAppConnection(connection);
+                return connection;
             }
-            EmpowerLiveApp connection = _empowerLiveAppFactory.Create(communication);
-            StartLiveAppConnection(connection);
-            return connection;
         }
 
         private void StartLiveAppConnection(EmpowerLiveApp liveApp)
@@ -88,12 +88,12 @@ namespace Shared.Client.App.Connection
 
         private void StartConnectionWorker(EmpowerLiveApp liveApp)
         {
-            liveApp.Start();
             liveApp.OnDisconnect += () =>
             {
                 Log.Info("UI connection has disconnected.");
                 TearDownLiveApp(liveApp);
             };
+            liveApp.Start();
         }
 
         private void TearDownLiveApp(EmpowerLiveApp liveApp)
