@@ -39,7 +39,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             try
             {
                 using var tokenSource = CommunicationHelper.GetTimeoutTokenSource();
-                _jsonRpc.NotifyWithParameterObjectAsync(method, contract).WithCancellation(tokenSource.Token);
+                _jsonRpc.NotifyWithParameterObjectAsync(method, contract).WithCancellation(tokenSource.Token).Wait();
             }
             catch (Exception exception) when (
                 exception is System.IO.IOException
