@@ -40,7 +40,7 @@ public class BasicShortcutHandler : IShortcutHandler
     {
         try
         {
-            var process = Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true, WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) });
+            using var process = Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true, WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) });
             if (process == null)
             {
                 return false;
@@ -67,7 +67,7 @@ public class AlwaysAcceptShortcutHandler : IShortcutHandler
     {
         try
         {
-            Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true, WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) });
+            Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true, WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) })?.Dispose();
             return true;
         }
         catch (Exception ex)

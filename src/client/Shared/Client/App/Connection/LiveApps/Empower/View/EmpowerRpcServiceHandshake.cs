@@ -32,6 +32,7 @@ public class EmpowerRpcServiceHandshake
         }
 
         // ephemeral ECDH P-256 pair – start fresh to avoid reusing a stale object
+        _ecdh?.Dispose();
         _ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
 
         ECParameters cpar = new ECParameters
