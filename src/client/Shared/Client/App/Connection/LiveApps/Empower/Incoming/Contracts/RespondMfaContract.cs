@@ -8,5 +8,5 @@ public class RespondMfaContract : UserActionContract
     /// User response to the required MFA challenge.
     /// </summary>
     [JsonPropertyName("pin")]
-    public string? Pin;
+    public string? Pin { get; set; }
 }
