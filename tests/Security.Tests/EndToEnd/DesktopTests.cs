@@ -181,6 +181,28 @@ public class DesktopTests
         Assert.Equal(2, run.Controller.Requests.Count(request => request == "POST /authentication 200"));
     }
 
+    // The client still holds the controller's connection from the first attempt, so the second one meets the new CA.
+    [Fact]
+    public async Task WrongPasswordAfterACaRotationIsShownInTheLoginView()
+    {
+        await using var run = Running.Desktop(new StandInConfig { NextCa = true });
+        using var ui = await Ui.ConnectedAsync(run);
+        await run.UntilAsync(() => run.Controller.Requests.Contains("GET /certificate/ca/next 200"));
+        await ui.CallAsync("logout");
+        await ui.ModelAsync(model => (string?)model["view"] == "login");
+        await ui.CallAsync("loginCredentials", "user", "wrong", false, false);
+        await ui.ModelAsync(model => model["viewData"]?["loginView"]?["externalError"] is JsonObject);
+
+        run.Controller.RotateCa();
+        await ui.CallAsync("loginCredentials", "user", "wrong", false, false);
+        await run.UntilAsync(() => run.Controller.Requests.Count(request => request == "POST /authentication 401") == 2);
+        var login = await ui.ModelAsync(model => model["viewData"]?["loginView"] is { } view
+            && (bool?)view["externalProcessing"] == false && view["externalError"] is JsonObject);
+        Assert.Contains("username and password", (string?)login["viewData"]!["loginView"]!["externalError"]!["message"]);
+        await ui.CallAsync("loginCredentials", "user", "password", false, false);
+        await ui.ModelAsync(Ui.Connected);
+    }
+
     [Fact]
     public async Task GatewayAsksForRenewalFiveMinutesBeforeTheTokensExpire()
     {

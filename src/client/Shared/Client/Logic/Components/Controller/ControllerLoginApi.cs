@@ -276,10 +276,7 @@ public class ControllerLoginApi(
                 throw;
             }
 
-            var response =
-                await controllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider)
-                    .ConfigureAwait(false);
-            AddPasswordWarningUserActionIfNeeded(loginData, response.PasswordWarning);
+            await LoginControllerAsync(loginData, authenticationDisplayMessage).ConfigureAwait(false);
         }
         catch (HttpSeeOtherException)
         {
@@ -428,7 +425,7 @@ public class ControllerLoginApi(
                 throw new IOErrorMessageException(e.Message);
             }
 
-            return controllerApi.FetchIdentityProviderByName(providerName);
+            return GetProviderDetails(providerName);
         }
         catch (IOException e)
         {
