@@ -92,6 +92,22 @@ public class DesktopTests
     }
 
     [Fact]
+    public async Task CancellingTheAutoLoginRightAfterALoginStartsTheLoginAnew()
+    {
+        await using var run = Running.Desktop();
+        using var ui = await Ui.LoginViewAsync(run);
+
+        await ui.CallAsync("loginCredentials", "user", "password", false, false);
+        await ui.CallAsync("cancelAutoLogin");
+        // Turned away until the new login's view takes the credentials (or the first login was done already).
+        while (!Ui.Connected(ui.Model!) && (await ui.CallAsync("loginCredentials", "user", "password", false, false))["error"] != null)
+        {
+            await Task.Delay(100, run.Timeout);
+        }
+        await ui.ModelAsync(Ui.Connected);
+    }
+
+    [Fact]
     public async Task GatewayMessageIsShownUntilTheUserDismissesIt()
     {
         await using var run = Running.Desktop();

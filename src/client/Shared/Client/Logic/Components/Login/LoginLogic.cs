@@ -82,12 +82,24 @@ public class LoginLogic : IDisposable
                 _loginTask = null;
                 return false;
             }
+            catch
+            {
+                _loginTask = null;
+                _loginResult = null;
+                throw;
+            }
 
             if (_loginResult == null)
             {
                 return false;
             }
             return _loginResult.LoginState == LoginState.LoggingIn;
+        }
+
+        if (_loginResult?.LoginState == LoginState.NeedsProcessing && _handler == null)
+        {
+            // The user cancelled the auto-login, which dropped the handler: the login starts anew.
+            _loginResult = null;
         }
 
         if (_loginResult?.LoginState == LoginState.NeedsProcessing)
