@@ -116,7 +116,11 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
         {
             action.Refresh = false;
             _certificatePriorities = GetCertificatePriorities();
-            _certificates = GetCertificates(out _);
+            _certificates = GetCertificates(out var error);
+            if (error != null)
+            {
+                action.ErrorMessage = error;
+            }
             if (!_certificates.Exists(cert => action.SelectedCertificate?.Id == cert.Id))
             {
                 action.SelectedCertificate = FindDefaultCertificate(_certificates);
@@ -211,6 +215,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
             Log.Debug(e.ToString());
             CleanSettings();
             action.ErrorMessage = new ErrorMessage(e.Message);
+            action.Pin?.Dispose();
             action.Pin = null;
             RequestNewInput(action);
             return;
@@ -268,6 +273,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
         }
         
         _certificateProvider.SignedData = null;
+        action.Pin?.Dispose();
         action.Pin = null;
         action.ErrorMessage = errorMessage;
         RequestNewInput(action);
