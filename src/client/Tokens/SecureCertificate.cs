@@ -65,25 +65,35 @@ namespace Shared.Client.Tokens
 
         public SecureString? FetchCertificatePin()
         {
-            return Id != null && CachedPins.TryGetValue(Id, out var pin) ? pin.Copy() : null;
+            // Under the lock that disposes a replaced or removed PIN, so that none is copied while it is disposed.
+            lock (CachedPins)
+            {
+                return Id != null && CachedPins.TryGetValue(Id, out var pin) ? pin.Copy() : null;
+            }
         }
 
         public void StoreCertificatePin(SecureString pin)
         {
             var copy = pin.Copy();
             copy.MakeReadOnly();
-            CachedPins.AddOrUpdate(Id, copy, (_, old) =>
+            lock (CachedPins)
             {
-                old.Dispose();
-                return copy;
-            });
+                CachedPins.AddOrUpdate(Id, copy, (_, old) =>
+                {
+                    old.Dispose();
+                    return copy;
+                });
+            }
         }
 
         public void RemoveCertificatePin()
         {
-            if (Id != null && CachedPins.TryRemove(Id, out var pin))
+            lock (CachedPins)
             {
-                pin.Dispose();
+                if (Id != null && CachedPins.TryRemove(Id, out var pin))
+                {
+                    pin.Dispose();
+                }
             }
         }
     }
