@@ -128,7 +128,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
         public override string ToString()
         {
-            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password}";
+            return $"RemedyProperties: {RemedyProperties}, Message: {Message}";
         }
 
         public override string Type => "enterPasswordCredentials";
