@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using Shared.Base.Types;
 using Shared.Debug;
 using Shared.Extensions;
@@ -24,6 +25,29 @@ public class UtilityTests
 
         Assert.Equal("keep", File.ReadAllText(victim));
         Assert.Contains("a line", File.ReadAllText(Path.Combine(folder, "log.log")));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void FileLogArchivesYesterdaysLogBesideAnEarlierArchiveOfThatDay()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var yesterday = DateTime.Today.AddDays(-1);
+        var archive = Path.Combine(folder, $"log-{yesterday:yyyy-MM-dd}.zip");
+        ZipFile.Open(archive, ZipArchiveMode.Create).Dispose();
+        File.WriteAllText(Path.Combine(folder, "log.log"), "yesterday's line\n");
+        File.SetLastWriteTime(Path.Combine(folder, "log.log"), yesterday);
+
+        using (var log = new FileLog(folder))
+        {
+            log.Log(DateTime.Now, LogLevel.Info, "a line");
+        }
+
+        using (var zip = ZipFile.OpenRead(archive))
+        {
+            Assert.Equal("yesterday's line\n", new StreamReader(zip.Entries.Single().Open()).ReadToEnd());
+        }
+        Assert.True(File.Exists(archive + ".bak"));
         Directory.Delete(folder, true);
     }
 

@@ -61,16 +61,17 @@ public class FileLog : ILogTarget, IDisposable
     private void CleanUpOldLogFiles()
     {
         if (!LogFileExists || IsEditedToday) return;
+        Mutex? sharedLock = null;
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            var sharedLock = new Mutex(true, "Evsatix-log-" + _basename, out var isNew);
-            using (sharedLock)
-            {               
-                if (!isNew)
+            sharedLock = new Mutex(true, "Evsatix-log-" + _basename, out var isNew);
+            if (!isNew)
+            {
+                using (sharedLock)
                 {
-                    sharedLock.WaitOne(5000);
-                    return;
+                    if (sharedLock.WaitOne(5000)) sharedLock.ReleaseMutex();
                 }
+                return;
             }
         }
 
@@ -85,13 +86,18 @@ public class FileLog : ILogTarget, IDisposable
             }
             if(!Filesystem.IsLink(_logFilePath))
             {
-                File.Create(_logFilePath).Close();
+                File.Open(_logFilePath, FileMode.OpenOrCreate).Close();
                 File.SetCreationTime(_logFilePath, DateTime.Now);
             }
         }
         catch (Exception e)
         {
             System.Console.Error.WriteLine("Error during cleanup of old files " + e.Message);
+        }
+        finally
+        {
+            sharedLock?.ReleaseMutex();
+            sharedLock?.Dispose();
         }
     }
 
@@ -102,10 +108,10 @@ public class FileLog : ILogTarget, IDisposable
         var oldFilePath = Path.Combine(_logFolder, _basename + "-" + date);
         try
         {
-            if (File.Exists(oldFilePath))
+            if (File.Exists(oldFilePath + ".zip"))
             {
-                File.Delete(oldFilePath + ".bak"); // just in case, remove it so we can make the next move.
-                File.Move(oldFilePath, oldFilePath + ".bak");
+                File.Delete(oldFilePath + ".zip.bak"); // just in case, remove it so we can make the next move.
+                File.Move(oldFilePath + ".zip", oldFilePath + ".zip.bak");
             }
             CompressFile(_logFilePath, oldFilePath);
             File.Delete(_logFilePath);
@@ -214,6 +220,7 @@ public class FileLog : ILogTarget, IDisposable
         catch (Exception e)
         {
             System.Console.Error.WriteLine("Failed to compress old logfile: " + e.Message);
+            throw;
         }
     }
 }
