@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using Shared.Base.Types;
+using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Implementations;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Utility;
@@ -77,5 +79,40 @@ public class UtilityTests
     public void ClaimListsCompareIgnoringOrder(string first, string second, bool expected)
     {
         Assert.Equal(expected, new ComparableList(first.Split(',')).Equals(new ComparableList(second.Split(','))));
+    }
+
+    [Fact]
+    public void EnvironmentClaimOfAServiceNamedLikeACustomOrSystemClaimLeavesTheSystemClaims()
+    {
+        Environment.SetEnvironmentVariable("EVSATIX_CLAIM_CUSTOM", "from environment");
+        Environment.SetEnvironmentVariable("EVSATIX_CLAIM_OS", "from environment");
+        try
+        {
+            var claims = new NullSystemInformationProvider().GetSystemClaims(ClientType.DaemonService);
+            Assert.Equal("from environment", claims["custom"]);
+            Assert.IsType<Os>(claims["os"]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("EVSATIX_CLAIM_CUSTOM", null);
+            Environment.SetEnvironmentVariable("EVSATIX_CLAIM_OS", null);
+        }
+    }
+
+    private class TimeJumpingAnHourACall : ITimeProvider
+    {
+        private int _calls;
+        public DateTime UtcNow => DateTime.UnixEpoch.AddHours(Interlocked.Increment(ref _calls));
+    }
+
+    [Fact]
+    public void TimingMonitorStartsAgainAfterItsThreadEndedOnASleep()
+    {
+        using var monitor = new TimingMonitor(10, 0, new TimeJumpingAnHourACall());
+        monitor.Start();
+        Assert.True(SpinWait.SpinUntil(monitor.SleepDetected, 5000));
+        Thread.Sleep(200); // the thread ends right after it notes the sleep
+        monitor.Stop();
+        monitor.Start();
     }
 }

@@ -47,43 +47,43 @@ public static class DeviceClaimCollector
             var environmentVariables = GetEnvironmentVariableClaims();
             foreach (var (key, value) in environmentVariables)
             {
-                claims.Add(key, value);
+                claims[key] = value;
             }
         }
 
         bool isAdmin = systemInformationProvider.IsAdmin();
-        claims.Add(NameAdminClaim, isAdmin);
+        claims[NameAdminClaim] = isAdmin;
         string version = systemInformationProvider.GetClientVersion();
-        claims.Add(NameClientVersion, version);
+        claims[NameClientVersion] = version;
         Os os = systemInformationProvider.OsInformation;
-        claims.Add(NameOs, os);
+        claims[NameOs] = os;
         string locale = systemInformationProvider.GetLocale();
-        claims.Add(NameLocale, locale);
+        claims[NameLocale] = locale;
         bool isFirewallEnabled = systemInformationProvider.IsFirewallEnabled();
-        claims.Add(NameFirewallEnabled, isFirewallEnabled);
+        claims[NameFirewallEnabled] = isFirewallEnabled;
         var macAddress = systemInformationProvider.GetFilteredMacAddresses();
-        claims.Add(NameMacAddresses, macAddress);
+        claims[NameMacAddresses] = macAddress;
         try
         {
             var dnsSuffix = new ComparableList(systemInformationProvider.GetFilteredDnsSuffixes());
-            claims.Add(NameDnsSuffixes, dnsSuffix);
+            claims[NameDnsSuffixes] = dnsSuffix;
         }
         catch (Exception e)
         {
             Log.Warn("Failed to collect DNS suffixes: " + e.Message );
         }
 
-        claims.Add(NameMultiUser, systemInformationProvider.IsMultiUser());
-        claims.Add(NameIsAlwaysOn, systemInformationProvider.IsAlwaysOn());
+        claims[NameMultiUser] = systemInformationProvider.IsMultiUser();
+        claims[NameIsAlwaysOn] = systemInformationProvider.IsAlwaysOn();
         var clientIps = clientType is ClientType.WindowsLauncher or ClientType.LinuxLauncher
             ? new ComparableList() : GetClientIps();
-        claims.Add(NameClientIps, clientIps);
-        claims.Add(NameClientType, clientType.ToString().ToLower());
+        claims[NameClientIps] = clientIps;
+        claims[NameClientType] = clientType.ToString().ToLower();
 
         string? currentUser = systemInformationProvider.GetCurrentUser();
         if (!string.IsNullOrEmpty(currentUser))
         {
-            claims.Add(CurrentUser, currentUser);
+            claims[CurrentUser] = currentUser;
         }
 
         return new ComparableDictionary(claims);

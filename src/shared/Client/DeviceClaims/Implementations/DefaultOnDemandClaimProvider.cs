@@ -64,6 +64,11 @@ public class DefaultOnDemandClaimProvider : IOnDemandClaimProvider
 
     public string FileVersion(string filePath)
     {
+        if (!FileExists(filePath))
+        {
+            return null;
+        }
+
         var info = FileVersionInfo.GetVersionInfo(ResolvePath(filePath));
         var version = new Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart, info.FilePrivatePart);
         return version.ToString();

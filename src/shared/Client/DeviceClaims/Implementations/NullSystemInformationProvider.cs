@@ -9,6 +9,8 @@ namespace Shared.Client.DeviceClaims.Implementations;
 
 public class NullSystemInformationProvider : ISystemInformationProvider
 {
+    private readonly string _deviceId = Guid.NewGuid().ToString();
+
     public Os OsInformation
     {
         get
@@ -26,7 +28,7 @@ public class NullSystemInformationProvider : ISystemInformationProvider
 
     public DeviceInfo DeviceInfo => new()
     {
-        DeviceId = Guid.NewGuid().ToString(),
+        DeviceId = _deviceId,
         MachineName = null,
         Platform = "all"
     };

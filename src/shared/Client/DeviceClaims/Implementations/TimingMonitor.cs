@@ -90,6 +90,7 @@ namespace Shared.Client.DeviceClaims.Implementations
         {
             if (_monitoringThread == null || !_monitoringThread.IsAlive)
             {
+                _monitoringThread = null;
                 return;
             }
 
