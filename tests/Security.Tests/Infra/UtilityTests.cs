@@ -82,6 +82,13 @@ public class UtilityTests
     }
 
     [Fact]
+    public void ClaimListsAndMapsWithEqualContentFindEachOtherInASet()
+    {
+        Assert.Contains(new ComparableList(["b", "a"]), new HashSet<ComparableList> { new(["a", "b"]) });
+        Assert.Contains(new ComparableDictionary(new() { ["a"] = 1 }), new HashSet<ComparableDictionary> { new(new() { ["a"] = 1 }) });
+    }
+
+    [Fact]
     public void EnvironmentClaimOfAServiceNamedLikeACustomOrSystemClaimLeavesTheSystemClaims()
     {
         Environment.SetEnvironmentVariable("EVSATIX_CLAIM_CUSTOM", "from environment");
@@ -114,5 +121,13 @@ public class UtilityTests
         Thread.Sleep(200); // the thread ends right after it notes the sleep
         monitor.Stop();
         monitor.Start();
+    }
+
+    [Fact]
+    public void TimeAfterHoursOfRunningKeepsItsMilliseconds()
+    {
+        Time earlier = 36000.25;
+        Time later = 36000.251;
+        Assert.False(earlier >= later);
     }
 }

@@ -35,6 +35,6 @@ public class ComparableDictionary : Dictionary<string, object>
 
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return Count;
     }
 }

@@ -39,6 +39,6 @@ public class ComparableList : List<string>
 
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return Count;
     }
 }

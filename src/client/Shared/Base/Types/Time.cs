@@ -34,7 +34,7 @@ public struct Time
 
     public static implicit operator Time(double seconds)
     {
-        return new Time((float)seconds);
+        return new Time(seconds);
     }
 
     public static TimePassed operator +(Time lhs, Time rhs)
