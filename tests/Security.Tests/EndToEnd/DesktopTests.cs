@@ -446,17 +446,22 @@ public class DesktopTests
         : null;
 
     // A new address of the device (on a veth pair made for the test) reaches the gateway with the next token update,
-    // not a claims period later.
+    // not a claims period later. A tunnel address (2001::/32) alone is no change.
     [Fact]
     public async Task NewIpAddressOfTheDeviceReachesTheGatewayAtOnce()
     {
         await using var run = Running.Desktop();
+        run.Allow(TimeSpan.FromSeconds(30));
         using var ui = await Ui.ConnectedAsync(run);
         Assert.True(await run.Vpnd.WaitForLoginAsync(Running.Site, LoginWait));
         const string address = "10.213.77.1";
-        Shell($"ip link add sec-test0 type veth peer name sec-test1 && ip link set sec-test1 up && ip addr add {address}/32 dev sec-test0 && ip link set sec-test0 up");
+        // The link-local IPv4 address, left aside too, makes the client look at the addresses at once.
+        Shell("ip link add sec-test0 type veth peer name sec-test1 && ip link set sec-test1 up && ip addr add 2001:0:5ef5:79fd::1/128 dev sec-test0 nodad && ip addr add 169.254.77.1/32 dev sec-test0 && ip link set sec-test0 up");
         try
         {
+            await Task.Delay(5000, run.Timeout);
+            Assert.DoesNotContain(run.VpndLog, line => line.StartsWith("<-") && line.Contains("update-tokens"));
+            Shell($"ip addr add {address}/32 dev sec-test0");
             await run.UntilAsync(() => run.VpndLog.Any(line => line.StartsWith("<-") && line.Contains("update-tokens") &&
                                                                DeviceClaims(line)?["clientIPs"]?.ToJsonString().Contains(address) == true));
         }

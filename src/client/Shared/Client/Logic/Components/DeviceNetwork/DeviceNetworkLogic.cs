@@ -83,7 +83,7 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
                             if (addressBytes.All(x => x == 0)
                                 || addressAsString == "::1"
                                 || ((addressBytes[0] == 0xfe) && ((addressBytes[1] & 0xc0) == 0x80))
-                                || addressAsString.StartsWith("2001::"))
+                                || ((addressBytes[0] == 0x20) && (addressBytes[1] == 0x01) && (addressBytes[2] == 0) && (addressBytes[3] == 0)))
                             {
                                 continue;
                             }
