@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using Shared.Base.Types;
+using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Implementations;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Utility;
@@ -24,6 +27,29 @@ public class UtilityTests
 
         Assert.Equal("keep", File.ReadAllText(victim));
         Assert.Contains("a line", File.ReadAllText(Path.Combine(folder, "log.log")));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void FileLogArchivesYesterdaysLogBesideAnEarlierArchiveOfThatDay()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var yesterday = DateTime.Today.AddDays(-1);
+        var archive = Path.Combine(folder, $"log-{yesterday:yyyy-MM-dd}.zip");
+        ZipFile.Open(archive, ZipArchiveMode.Create).Dispose();
+        File.WriteAllText(Path.Combine(folder, "log.log"), "yesterday's line\n");
+        File.SetLastWriteTime(Path.Combine(folder, "log.log"), yesterday);
+
+        using (var log = new FileLog(folder))
+        {
+            log.Log(DateTime.Now, LogLevel.Info, "a line");
+        }
+
+        using (var zip = ZipFile.OpenRead(archive))
+        {
+            Assert.Equal("yesterday's line\n", new StreamReader(zip.Entries.Single().Open()).ReadToEnd());
+        }
+        Assert.True(File.Exists(archive + ".bak"));
         Directory.Delete(folder, true);
     }
 
@@ -53,5 +79,55 @@ public class UtilityTests
     public void ClaimListsCompareIgnoringOrder(string first, string second, bool expected)
     {
         Assert.Equal(expected, new ComparableList(first.Split(',')).Equals(new ComparableList(second.Split(','))));
+    }
+
+    [Fact]
+    public void ClaimListsAndMapsWithEqualContentFindEachOtherInASet()
+    {
+        Assert.Contains(new ComparableList(["b", "a"]), new HashSet<ComparableList> { new(["a", "b"]) });
+        Assert.Contains(new ComparableDictionary(new() { ["a"] = 1 }), new HashSet<ComparableDictionary> { new(new() { ["a"] = 1 }) });
+    }
+
+    [Fact]
+    public void EnvironmentClaimOfAServiceNamedLikeACustomOrSystemClaimLeavesTheSystemClaims()
+    {
+        Environment.SetEnvironmentVariable("EVSATIX_CLAIM_CUSTOM", "from environment");
+        Environment.SetEnvironmentVariable("EVSATIX_CLAIM_OS", "from environment");
+        try
+        {
+            var claims = new NullSystemInformationProvider().GetSystemClaims(ClientType.DaemonService);
+            Assert.Equal("from environment", claims["custom"]);
+            Assert.IsType<Os>(claims["os"]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("EVSATIX_CLAIM_CUSTOM", null);
+            Environment.SetEnvironmentVariable("EVSATIX_CLAIM_OS", null);
+        }
+    }
+
+    private class TimeJumpingAnHourACall : ITimeProvider
+    {
+        private int _calls;
+        public DateTime UtcNow => DateTime.UnixEpoch.AddHours(Interlocked.Increment(ref _calls));
+    }
+
+    [Fact]
+    public void TimingMonitorStartsAgainAfterItsThreadEndedOnASleep()
+    {
+        using var monitor = new TimingMonitor(10, 0, new TimeJumpingAnHourACall());
+        monitor.Start();
+        Assert.True(SpinWait.SpinUntil(monitor.SleepDetected, 5000));
+        Thread.Sleep(200); // the thread ends right after it notes the sleep
+        monitor.Stop();
+        monitor.Start();
+    }
+
+    [Fact]
+    public void TimeAfterHoursOfRunningKeepsItsMilliseconds()
+    {
+        Time earlier = 36000.25;
+        Time later = 36000.251;
+        Assert.False(earlier >= later);
     }
 }
