@@ -33,6 +33,7 @@ namespace Shared.Proxy
         private VpnDeployment _vpnDeployment;
         private string _enforcePacScript = string.Empty;
         private bool _redeploying;
+        private readonly GCHandle _handle;
         private readonly IntPtr _proxyPtr;
         private readonly Thread _sdpProxyThread;
         private static IProxyAutoConfig _proxyAutoConfig;
@@ -50,7 +51,7 @@ namespace Shared.Proxy
         public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost",
             ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
         {
-            var handle = GCHandle.Alloc(this);
+            _handle = GCHandle.Alloc(this);
 
             _proxyPtr = SdpProxyWrapper.sdp_proxy_new();
             SdpProxyWrapper.sdp_proxy_set_listen_host(_proxyPtr, listenHost);
@@ -58,7 +59,7 @@ namespace Shared.Proxy
             SdpProxyWrapper.sdp_proxy_set_listen_port_range(_proxyPtr, listenPort, maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_pac_listen_port_range(_proxyPtr, listenPacScriptPort, maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_logcallback(_proxyPtr, proxyLogCallback, (int) Log.Level);
-            SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(handle));
+            SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(_handle));
             SdpProxyWrapper.sdp_proxy_set_paccallback(_proxyPtr, proxyPacCallback);
             _proxyRunning = false;
 
@@ -306,7 +307,7 @@ namespace Shared.Proxy
                     "\"$1\":\"*\"");
             var success = false;
             // Get a lock on sites to prepare to send message to correct site
-            lock (_vpnDeployment?.Sites ?? new List<VpnSite>())
+            lock (_vpnProxySites)
             {
                 if (_vpnProxySites.TryGetValue(contract.SiteId, out var vpnProxySite))
                 {
@@ -373,7 +374,7 @@ namespace Shared.Proxy
                 _ip6 = null;
 
                 _keepConnecting = false;
-                lock (prev?.Sites)
+                lock (_vpnProxySites)
                 {
                     Log.Debug("Sites Logout");
                     foreach (var site in prev?.Sites ?? new List<VpnSite>())
@@ -397,6 +398,7 @@ namespace Shared.Proxy
 
                 MarkAllSitesDown();
 
+                lock (_vpnProxySites)
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
@@ -463,12 +465,15 @@ namespace Shared.Proxy
             var ip6 = (string) null;
 
             _keepConnecting = true;
-            if (_vpnProxySites.Count > 0)
+            lock (_vpnProxySites)
             {
-                // Remove old connections if there are any, otherwise old connections can be reused causing an exception
-                // becuase the SSL data is dropped after the first connection
-                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                if (_vpnProxySites.Count > 0)
+                {
+                    // Remove old connections if there are any, otherwise old connections can be reused causing an exception
+                    // becuase the SSL data is dropped after the first connection
+                    SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    _vpnProxySites.Clear();
+                }
             }
 
             foreach (var site in _vpnDeployment.Sites)
@@ -670,11 +675,11 @@ namespace Shared.Proxy
                 if (error == VpnErrorCode.None)
                 {
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
-                    var proxySiteHandle = GCHandle.Alloc(site);
-                    var handle = GCHandle.Alloc(this);
+                    if (!site.Handle.IsAllocated)
+                        site.Handle = GCHandle.Alloc(site);
                     site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr, site.Name ?? "",
                         site.Ip4 ?? "", site.Ip6 ?? "", site.Tunnel,
-                        vpnCtrlCallback, GCHandle.ToIntPtr(proxySiteHandle), vpnCloseCallback, GCHandle.ToIntPtr(handle));
+                        vpnCtrlCallback, GCHandle.ToIntPtr(site.Handle), vpnCloseCallback, GCHandle.ToIntPtr(_handle));
                     Log.Info("Site '" + site.Name + "' registered in SdpProxy");
 
                     lock (_vpnProxySites) _vpnProxySites[site.Name] = site;

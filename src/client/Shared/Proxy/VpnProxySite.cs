@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json.Serialization;
 
@@ -121,6 +122,10 @@ public class VpnProxySite
     public long ProxySiteId { get; set; }
 
     public uint Tunnel => _tunnel;
+
+    /// <summary>This site for the proxy's control packet callback, allocated at its first connection.</summary>
+    [JsonIgnore]
+    public GCHandle Handle { get; set; }
 
     private string Lookup(string host)
     {
