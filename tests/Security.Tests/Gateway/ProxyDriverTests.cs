@@ -1,5 +1,8 @@
+using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Security.Tests.EndToEnd;
@@ -83,7 +86,40 @@ public class ProxyDriverTests
         }
     }
 
-    private static ProxyVpnDevice Device() => new(null, "localhost", (ushort)Running.FreePort(), (ushort)Running.FreePort());
+    private static ProxyVpnDevice Device() => Device(Running.FreePort(), Running.FreePort());
+
+    private static ProxyVpnDevice Device(int proxyPort, int pacPort) => new(null, "localhost", (ushort)proxyPort, (ushort)pacPort);
+
+    /// <summary>The device's PAC script, once its PAC server listens.</summary>
+    private static string Pac(int proxyPort, int pacPort)
+    {
+        using var http = new HttpClient();
+        var pac = "";
+        Assert.True(WaitFor(() =>
+        {
+            try
+            {
+                pac = http.GetStringAsync($"http://localhost:{pacPort}/sdp_proxy_pac_{proxyPort}.pac").Result;
+                return true;
+            }
+            catch (AggregateException)
+            {
+                return false;
+            }
+        }));
+        return pac;
+    }
+
+    /// <summary>How often the PAC script names the network's address.</summary>
+    private static int Rules(string pac, string network) => pac.Split($"\"{network.Split('/')[0]}\"").Length - 1;
+
+    /// <summary>A gateway's control packet with its IPv4 routes (subtype 5) or excluded routes (10), uncompressed.</summary>
+    private static byte[] RoutesPacket(byte subtype, params string[] routes)
+    {
+        var data = routes.SelectMany(route => new[] { (byte)4, byte.Parse(route.Split('/')[1]) }
+            .Concat(IPAddress.Parse(route.Split('/')[0]).GetAddressBytes())).ToArray();
+        return [250, subtype, 0, (byte)(1 + data.Length), 0, .. data];
+    }
 
     /// <summary>The site, whose gateway the stand-in serves on a free port.</summary>
     private static Site Site(string name, Gateways gateways, params List<string> routes) =>
@@ -185,5 +221,117 @@ public class ProxyDriverTests
         var gateway = deployment["sites"]![0]!["gateways"]![0]!;
         Assert.Equal((host, port, "gw1"), ((string?)gateway["hostname"], (int?)gateway["port"], (string?)gateway["id"]));
         Assert.Equal("10.0.0.0/8", (string?)deployment["sites"]![0]!["routes"]![0]);
+    }
+
+    [Fact]
+    public void DeploymentWhoseOnlySiteIsNotTrustedEnds()
+    {
+        using var gateway = new Gateways();
+        using var untrusted = new Gateways();
+        using var driver = new ProxyVpnDriver(Device());
+        var recorder = new Recorder(driver);
+
+        driver.Connect();
+        driver.SynchronizeSiteConfig(Config(gateway, Site("s1", untrusted)));
+
+        Assert.True(WaitFor(() => recorder.Has("s1", "disconnected", VpnErrorCode.BadServerCertificate)));
+        Assert.True(WaitFor(() => !driver.OutOfSync));
+        driver.Close();
+    }
+
+    // New tokens give a new site configuration with the same deployment: it is not deployed again, and the first
+    // deployment is still connecting.
+    [Fact]
+    public void DeploymentStaysOutOfSyncUntilItsSiteConnectsWhenTheSameDeploymentComesAgain()
+    {
+        using var gateway = new Gateways();
+        using var driver = new ProxyVpnDriver(Device());
+        var recorder = new Recorder(driver);
+        var site = Site("s1", gateway);
+        gateway.StandIn.Down("s1");
+
+        driver.Connect();
+        driver.SynchronizeSiteConfig(Config(gateway, site));
+        Assert.True(WaitFor(() => recorder.Has("s1", "disconnected", VpnErrorCode.ConnectionFailed)));
+        driver.SynchronizeSiteConfig(Config(gateway, site));
+        Thread.Sleep(1000);
+        Assert.True(driver.OutOfSync);
+
+        gateway.StandIn.Up("s1");
+        Assert.True(WaitFor(() => recorder.Has("s1", "up") && !driver.OutOfSync));
+        driver.Close();
+    }
+
+    [Fact]
+    public void JsonRpcMessageInFragmentsIsHandedOnWhole()
+    {
+        var device = Device();
+        var messages = new List<JsonNode>();
+        device.OnControlChannelMessageReceived += (_, message) => messages.Add((JsonNode)message);
+        var site = new VpnProxySite(new VpnSite { Name = "s1" }, device);
+        var json = Encoding.UTF8.GetBytes("{\"jsonrpc\":\"2.0\",\"method\":\"display-message\",\"params\":{\"message\":\"Hello from the gateway\"}}");
+
+        static byte[] Fragment(byte[] payload, int start, int length)
+        {
+            var remaining = payload.Length - start - length;
+            return [250, 8, 0, (byte)(6 + length), 7, 0, (byte)(remaining >> 24), (byte)(remaining >> 16), (byte)(remaining >> 8), (byte)remaining,
+                .. payload.AsSpan(start, length)];
+        }
+
+        foreach (var fragment in new[] { Fragment(json, 0, json.Length - 3), Fragment(json, json.Length - 3, 3) })
+        {
+            site.HandleControlPacket(fragment, fragment.Length, true);
+        }
+
+        Assert.Equal("Hello from the gateway", (string?)Assert.Single(messages)["params"]!["message"]);
+    }
+
+    [Fact]
+    public void DynamicRoutesThatAreAlsoConfiguredLeaveTheConfiguredOnesAsTheyAre()
+    {
+        var (proxyPort, pacPort) = (Running.FreePort(), Running.FreePort());
+        var device = Device(proxyPort, pacPort);
+        var site = new VpnProxySite(new VpnSite
+        {
+            Name = "s1", Ip4 = "100.64.0.10", Routes = ["10.1.0.0/16"], ExcludedRoutes = ["10.1.5.0/24"], EntitlementBasedRouting = true
+        }, device);
+        device.AddSiteRoute(site.ProxySiteId, "10.1.0.0/16"); // as the site's connection registers them
+        device.AddSiteExcludedRoute(site.ProxySiteId, "10.1.5.0/24");
+        void Receive(byte[] packet) => site.HandleControlPacket(packet, packet.Length, true);
+
+        Receive(RoutesPacket(5, "10.1.0.0/16", "10.2.0.0/16"));
+        Receive(RoutesPacket(10, "10.1.5.0/24"));
+        var pac = Pac(proxyPort, pacPort);
+        Assert.Equal((1, 1, 1), (Rules(pac, "10.1.0.0/16"), Rules(pac, "10.2.0.0/16"), Rules(pac, "10.1.5.0/24")));
+
+        Receive(RoutesPacket(5));
+        Receive(RoutesPacket(10));
+        pac = Pac(proxyPort, pacPort);
+        Assert.Equal((1, 0, 1), (Rules(pac, "10.1.0.0/16"), Rules(pac, "10.2.0.0/16"), Rules(pac, "10.1.5.0/24")));
+    }
+
+    [Fact]
+    public void DynamicExcludedRoutesStayAfterTheSiteReconnects()
+    {
+        using var gateway = new Gateways();
+        var (proxyPort, pacPort) = (Running.FreePort(), Running.FreePort());
+        var device = Device(proxyPort, pacPort);
+        using var driver = new ProxyVpnDriver(device);
+        var recorder = new Recorder(driver);
+        var site = new Site("s1", "100.64.0.10", null!, [new Shared.Client.Logic.Components.Gateway.Types.Gateway("gw-s1",
+                gateway.StandIn.Listen("s1", "gw-s1", "127.0.0.1:0"), "tls", 1)],
+            new List<ConnectionBroker>(), true, ["10.1.0.0/16"], [], new SpaConfigWithMode(null!, "none"));
+
+        driver.Connect();
+        driver.SynchronizeSiteConfig(Config(gateway, site));
+        Assert.True(WaitFor(() => recorder.Has("s1", "up") && !driver.OutOfSync));
+        var packet = RoutesPacket(10, "10.1.5.0/24");
+        device.GetProxySiteByVpnId(1).HandleControlPacket(packet, packet.Length, true); // the first gateway of a new device
+        Assert.Equal(1, Rules(Pac(proxyPort, pacPort), "10.1.5.0/24"));
+        gateway.StandIn.Down("s1");
+        gateway.StandIn.Up("s1");
+
+        Assert.True(WaitFor(() => gateway.StandIn.OpenedTunnels("s1") == 2 && Rules(Pac(proxyPort, pacPort), "10.1.5.0/24") == 1));
+        driver.Close();
     }
 }

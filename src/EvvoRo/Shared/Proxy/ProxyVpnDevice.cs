@@ -33,6 +33,7 @@ namespace Shared.Proxy
         private VpnDeployment _vpnDeployment;
         private string _enforcePacScript = string.Empty;
         private bool _redeploying;
+        private int _abortedSites;
         private readonly GCHandle _handle;
         private readonly IntPtr _proxyPtr;
         private readonly Thread _sdpProxyThread;
@@ -474,6 +475,8 @@ namespace Shared.Proxy
                     SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
                     _vpnProxySites.Clear();
                 }
+
+                _abortedSites = 0;
             }
 
             foreach (var site in _vpnDeployment.Sites)
@@ -507,7 +510,7 @@ namespace Shared.Proxy
             {
                 lock (_vpnProxySites)
                 {
-                    isEmpty = _vpnProxySites.Count == 0;
+                    isEmpty = _vpnProxySites.Count == 0 && _abortedSites < _vpnDeployment.Sites.Count;
                 }
 
                 Thread.Sleep(500);
@@ -700,7 +703,7 @@ namespace Shared.Proxy
 
                     // Add excluded routes
                     // Exclude Routes are added AFTER the routes to override any excluded matches
-                    foreach (var excludedRoute in site.ExcludedRoutes)
+                    foreach (var excludedRoute in site.ExcludedRoutes.Concat(site.DynamicExcludedRoutes))
                     {
                         var splittedRoute = excludedRoute.Split('/');
                         if ((splittedRoute[0].IndexOf(':') == -1 && site.Ip4 != null) ||
@@ -737,6 +740,7 @@ namespace Shared.Proxy
                 else
                 {
                     Log.Warn("Unrecoverable SSL Error while connecting with site. Aborting site connection");
+                    lock (_vpnProxySites) _abortedSites++;
                     break;
                 }
             }

@@ -22,6 +22,7 @@ public class ProxyVpnDriver : IVpnDriver
     private readonly Dictionary<string, VpnErrorCode> _siteErrors = new();
     private SiteConfig? _deployedSiteConfig;
     private bool _connected;
+    private int _deployments;
 
     public ProxyVpnDriver(ProxyVpnDevice device)
     {
@@ -45,7 +46,7 @@ public class ProxyVpnDriver : IVpnDriver
     }
 
     /// <summary>True while a deployment is being connected.</summary>
-    public bool OutOfSync { get; private set; }
+    public bool OutOfSync => _deployments > 0;
 
     public string DriverName => "VPN Proxy Driver";
 
@@ -104,7 +105,7 @@ public class ProxyVpnDriver : IVpnDriver
             return;
         }
 
-        OutOfSync = true;
+        Interlocked.Increment(ref _deployments);
         new Thread(() =>
         {
             try
@@ -119,7 +120,7 @@ public class ProxyVpnDriver : IVpnDriver
             }
             finally
             {
-                OutOfSync = false;
+                Interlocked.Decrement(ref _deployments);
             }
         }) { IsBackground = true, Name = "Proxy deploy" }.Start();
     }

@@ -548,7 +548,7 @@ public class VpnProxySite
                 }
 
             case VpnSubTypeFragment:
-                if (ctrlDataLen <= (CTRL_FRAGMENT_HDR_SIZE + 5))
+                if (ctrlDataLen <= CTRL_FRAGMENT_HDR_SIZE)
                 {
                     Log.Debug(_debugName.CreateCallerLog("Too short fragment"));
                     fragmentPacketPos = 0;
@@ -558,7 +558,7 @@ public class VpnProxySite
 
                 // VPN_PDU VPN_TYPE CTRL_SUBTYPE(Fragment) CTRL_COMPRESSION_FORMAT\CTRL_FRAGMENT_BYTES_REMAINING/NEXT_CTRL_SUBTYPE NEXT_CTRL_COMPRESSION_FORMAT\CTRL_FRAGMENT_PAYLOAD
                 uint bytesRemaining = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                uint fragmentLen = (uint)(ctrlDataLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                uint fragmentLen = (uint)(ctrlDataLen - CTRL_FRAGMENT_HDR_SIZE);
                 if (fragmentPacketPos == 0)
                 {
                     ulong totalLength = (ulong)bytesRemaining + fragmentLen;
@@ -676,9 +676,10 @@ public class VpnProxySite
     void UpdateDynamicRoutes(List<string> routes, bool excluded)
     {
         List<string> old = excluded ? _dynamicExcludedRoutes : _dynamicRoutes;
+        List<string> configured = excluded ? ExcludedRoutes : Routes;
         foreach (string route in old)
         {
-            if (!routes.Exists(x => x.Equals(route)))
+            if (!routes.Exists(x => x.Equals(route)) && !configured.Exists(x => x.Equals(route)))
             {
                 Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was removed, removing from SdpProxy"));
                 if (excluded)
@@ -694,7 +695,7 @@ public class VpnProxySite
 
         foreach (string route in routes)
         {
-            if (!old.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
+            if (!old.Exists(x => x.Equals(route)) && !configured.Exists(x => x.Equals(route)))
             {
                 Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was added, updating in SdpProxy"));
                 if (excluded)
