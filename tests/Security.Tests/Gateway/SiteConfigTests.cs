@@ -9,8 +9,8 @@ namespace Security.Tests.Gateway;
 
 public class SiteConfigTests
 {
-    internal static EntitlementToken Token(string site, string? spaKey = null) => new($"raw-{site}",
-        new EntitlementTokenInfo { TokenId = $"token-{site}", AllocatedIpv4 = "10.0.0.2" },
+    internal static EntitlementToken Token(string site, string? spaKey = null, DateTime expires = default) => new($"raw-{site}",
+        new EntitlementTokenInfo { TokenId = $"token-{site}", AllocatedIpv4 = "10.0.0.2", ExpirationTime = expires },
         new EntitlementSiteInfo
         {
             Id = $"id-{site}", Name = site, SpaKey = spaKey, ApiVersion = 1,

@@ -108,7 +108,7 @@ public class ControlChannelClient : IControlChannelClient
         }
         else
         {
-            exception = null;
+            exception = new OperationFailedException(_debugName.CreateCallerLog($"Request failed. {e.Message}."), e);
         }
 
         return exception;

@@ -281,6 +281,7 @@ public class GatewayLogic : IGatewayLogic
         if (_controlChannelClient?.Connection == Connection.Disconnected)
         {
             Log.Warn(_debugName.CreateCallerLog("Gateway connection is lost. Will reconnect."));
+            IsConnected = false;
             DisposeControlChannel();
         }
 
@@ -339,6 +340,10 @@ public class GatewayLogic : IGatewayLogic
                 }
 
                 Log.Info(_debugName.CreateCallerLog("Successfully logged in."));
+            }
+            else
+            {
+                return loginResult;
             }
 
             if (!_hasIncomingTokenDuringRequest)
@@ -421,7 +426,7 @@ public class GatewayLogic : IGatewayLogic
         _loginRequestHandler ??= CreateLoginRequest(controlChannelClient);
         if (_loginRequestHandler == null)
         {
-            return ProcessResult.Success;
+            return ProcessResult.Aborted;
         }
 
         if (!_loginRequestHandler.ResultCollected())

@@ -153,7 +153,7 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
             _cancellationTokenSource.Cancel();
             _incomingMessages.Writer.Complete();
         }
-        catch (ThreadAbortException)
+        catch (InvalidOperationException)
         {
             // Might have already been stopped.
         }
