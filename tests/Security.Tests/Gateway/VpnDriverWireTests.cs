@@ -5,7 +5,9 @@ using Shared.Base.Stream;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Provider;
+using Shared.Communication.Rpc;
 using Shared.Client.Tokens;
+using Shared.Debug;
 using Shared.Ssl;
 using Shared.Vpn;
 using Xunit;
@@ -69,6 +71,20 @@ public class VpnDriverWireTests
         Assert.Equal(("udp-tcp", "id-s1", "secret"),
             (spa.GetProperty("mode").GetString(), spa.GetProperty("name").GetString(), spa.GetProperty("key").GetString()));
         Assert.Equal("none", config.GetProperty("sites")[1].GetProperty("spa").GetProperty("mode").GetString());
+    }
+
+    [Fact]
+    public async Task LogLevelTheDriverRejectsIsNotTakenAsSet()
+    {
+        var (communication, vpnd) = Connect();
+
+        var setLogLevel = Task.Run(() => communication.SetLogLevel(LogLevel.Debug));
+        var request = JsonDocument.Parse(vpnd.ReadMessage()).RootElement;
+        vpnd.SendMessage($"{{\"jsonrpc\":\"2.0\",\"id\":{request.GetProperty("id")},\"error\":{{\"code\":1,\"message\":\"invalid level\"}}}}\n");
+
+        await Assert.ThrowsAsync<RpcException>(() => setLogLevel.WaitAsync(TimeSpan.FromSeconds(2)));
+        communication.Close();
+        Assert.Equal("setloglevel", request.GetProperty("method").GetString());
     }
 
     [Fact]

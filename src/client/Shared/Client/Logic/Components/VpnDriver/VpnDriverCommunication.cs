@@ -201,7 +201,11 @@ namespace Shared.Client.Logic.Components.VpnDriver
             catch (AggregateException ex) when (ex.InnerException is RemoteInvocationException invocationException)
             {
                 HandleError((VpnErrorCode)invocationException.ErrorCode, invocationException.Message);
-                return default;
+                throw new RpcException(new RpcError
+                {
+                    Code = invocationException.ErrorCode,
+                    Message = invocationException.Message
+                });
             }
             catch (Exception ex) when (ex is IOException or TaskCanceledException or AggregateException)
             {

@@ -62,6 +62,7 @@ public class VpnDriverLogic
         _vpnDriver.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
 
         _siteStatusProvider.OnSiteConfigUpdated -= HandleOnSiteConfigUpdated;
+        Log.OnLogLevelChanged -= HandleLogLevelChanged;
 
         Log.Info(_debugName.CreateCallerLog("Closing connection."));
         _vpnDriver.Close();
