@@ -33,6 +33,8 @@ namespace Shared.Proxy
         private VpnDeployment _vpnDeployment;
         private string _enforcePacScript = string.Empty;
         private bool _redeploying;
+        private int _abortedSites;
+        private readonly GCHandle _handle;
         private readonly IntPtr _proxyPtr;
         private readonly Thread _sdpProxyThread;
         private static IProxyAutoConfig _proxyAutoConfig;
@@ -50,7 +52,7 @@ namespace Shared.Proxy
         public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost",
             ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
         {
-            var handle = GCHandle.Alloc(this);
+            _handle = GCHandle.Alloc(this);
 
             _proxyPtr = SdpProxyWrapper.sdp_proxy_new();
             SdpProxyWrapper.sdp_proxy_set_listen_host(_proxyPtr, listenHost);
@@ -58,7 +60,7 @@ namespace Shared.Proxy
             SdpProxyWrapper.sdp_proxy_set_listen_port_range(_proxyPtr, listenPort, maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_pac_listen_port_range(_proxyPtr, listenPacScriptPort, maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_logcallback(_proxyPtr, proxyLogCallback, (int) Log.Level);
-            SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(handle));
+            SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(_handle));
             SdpProxyWrapper.sdp_proxy_set_paccallback(_proxyPtr, proxyPacCallback);
             _proxyRunning = false;
 
@@ -306,7 +308,7 @@ namespace Shared.Proxy
                     "\"$1\":\"*\"");
             var success = false;
             // Get a lock on sites to prepare to send message to correct site
-            lock (_vpnDeployment?.Sites ?? new List<VpnSite>())
+            lock (_vpnProxySites)
             {
                 if (_vpnProxySites.TryGetValue(contract.SiteId, out var vpnProxySite))
                 {
@@ -373,7 +375,7 @@ namespace Shared.Proxy
                 _ip6 = null;
 
                 _keepConnecting = false;
-                lock (prev?.Sites)
+                lock (_vpnProxySites)
                 {
                     Log.Debug("Sites Logout");
                     foreach (var site in prev?.Sites ?? new List<VpnSite>())
@@ -397,6 +399,7 @@ namespace Shared.Proxy
 
                 MarkAllSitesDown();
 
+                lock (_vpnProxySites)
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
@@ -463,12 +466,17 @@ namespace Shared.Proxy
             var ip6 = (string) null;
 
             _keepConnecting = true;
-            if (_vpnProxySites.Count > 0)
+            lock (_vpnProxySites)
             {
-                // Remove old connections if there are any, otherwise old connections can be reused causing an exception
-                // becuase the SSL data is dropped after the first connection
-                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                if (_vpnProxySites.Count > 0)
+                {
+                    // Remove old connections if there are any, otherwise old connections can be reused causing an exception
+                    // becuase the SSL data is dropped after the first connection
+                    SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    _vpnProxySites.Clear();
+                }
+
+                _abortedSites = 0;
             }
 
             foreach (var site in _vpnDeployment.Sites)
@@ -502,7 +510,7 @@ namespace Shared.Proxy
             {
                 lock (_vpnProxySites)
                 {
-                    isEmpty = _vpnProxySites.Count == 0;
+                    isEmpty = _vpnProxySites.Count == 0 && _abortedSites < _vpnDeployment.Sites.Count;
                 }
 
                 Thread.Sleep(500);
@@ -670,11 +678,11 @@ namespace Shared.Proxy
                 if (error == VpnErrorCode.None)
                 {
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
-                    var proxySiteHandle = GCHandle.Alloc(site);
-                    var handle = GCHandle.Alloc(this);
+                    if (!site.Handle.IsAllocated)
+                        site.Handle = GCHandle.Alloc(site);
                     site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr, site.Name ?? "",
                         site.Ip4 ?? "", site.Ip6 ?? "", site.Tunnel,
-                        vpnCtrlCallback, GCHandle.ToIntPtr(proxySiteHandle), vpnCloseCallback, GCHandle.ToIntPtr(handle));
+                        vpnCtrlCallback, GCHandle.ToIntPtr(site.Handle), vpnCloseCallback, GCHandle.ToIntPtr(_handle));
                     Log.Info("Site '" + site.Name + "' registered in SdpProxy");
 
                     lock (_vpnProxySites) _vpnProxySites[site.Name] = site;
@@ -695,7 +703,7 @@ namespace Shared.Proxy
 
                     // Add excluded routes
                     // Exclude Routes are added AFTER the routes to override any excluded matches
-                    foreach (var excludedRoute in site.ExcludedRoutes)
+                    foreach (var excludedRoute in site.ExcludedRoutes.Concat(site.DynamicExcludedRoutes))
                     {
                         var splittedRoute = excludedRoute.Split('/');
                         if ((splittedRoute[0].IndexOf(':') == -1 && site.Ip4 != null) ||
@@ -732,6 +740,7 @@ namespace Shared.Proxy
                 else
                 {
                     Log.Warn("Unrecoverable SSL Error while connecting with site. Aborting site connection");
+                    lock (_vpnProxySites) _abortedSites++;
                     break;
                 }
             }
