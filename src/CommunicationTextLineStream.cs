@@ -102,6 +102,12 @@ public class CommunicationTextLineStream : System.IO.Stream, IDisposableObservab
         }
 
         byte[] bytes = encoding.GetBytes(message);
+        // split between characters, as the rest is decoded again at the next read
+        while ((bytes[count] & 0xC0) == 0x80)
+        {
+            count--;
+        }
+
         System.Buffer.BlockCopy(bytes, 0, buffer, offset, count);
         int remainingSize = bytes.Length - count;
         byte[] remainingBuffer = new byte[remainingSize];

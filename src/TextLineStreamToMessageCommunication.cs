@@ -10,6 +10,7 @@ public class TextLineStreamToMessageCommunication : ITextMessageCommunication
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private readonly ICommunication communication;
     private string _textBuffer;
+    private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
 
     public TextLineStreamToMessageCommunication(ICommunication communication)
     {
@@ -34,7 +35,8 @@ public class TextLineStreamToMessageCommunication : ITextMessageCommunication
         while (_textBuffer.IndexOf('\n') == -1)
         {
             var dataAsBuffer = communication.Read();
-            _textBuffer += Encoding.UTF8.GetString(dataAsBuffer, 0, dataAsBuffer.Length);
+            var chars = new char[_decoder.GetCharCount(dataAsBuffer, 0, dataAsBuffer.Length)];
+            _textBuffer += new string(chars, 0, _decoder.GetChars(dataAsBuffer, 0, dataAsBuffer.Length, chars, 0));
         }
 
         return CommandFromBuffer();
@@ -45,7 +47,8 @@ public class TextLineStreamToMessageCommunication : ITextMessageCommunication
         while (_textBuffer.IndexOf('\n') == -1)
         {
             var dataAsBuffer = await communication.ReadAsync();
-            _textBuffer += Encoding.UTF8.GetString(dataAsBuffer, 0, dataAsBuffer.Length);
+            var chars = new char[_decoder.GetCharCount(dataAsBuffer, 0, dataAsBuffer.Length)];
+            _textBuffer += new string(chars, 0, _decoder.GetChars(dataAsBuffer, 0, dataAsBuffer.Length, chars, 0));
         }
 
         return CommandFromBuffer();

@@ -26,6 +26,38 @@ public class LineFramingTests
         Assert.Equal("{\"b\":2}", reader.ReadMessage());
     }
 
+    [Fact]
+    public async Task ACharacterSplitBetweenTwoReadsComesOutWhole()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var sender = new SocketCommunication(client, 5, "sender");
+        using var reader = new TextLineStreamToMessageCommunication(new SocketCommunication(listener.AcceptSocket(), 5, "reader"));
+        var line = Encoding.UTF8.GetBytes("{\"site\":\"Zürich\"}\n");
+
+        var read = Task.Run(reader.ReadMessage);
+        sender.Send(line[..11]);
+        await Task.Delay(200);
+        sender.Send(line[11..]);
+        Assert.Equal("{\"site\":\"Zürich\"}", await read.WaitAsync(TimeSpan.FromSeconds(5)));
+
+        var readAsync = reader.ReadMessageAsync();
+        sender.Send(line[..11]);
+        await Task.Delay(200);
+        sender.Send(line[11..]);
+        Assert.Equal("{\"site\":\"Zürich\"}", await readAsync.WaitAsync(TimeSpan.FromSeconds(5)));
+
+        // a stream read that ends inside the character leaves the rest whole for the next one
+        sender.Send(line);
+        using var stream = new CommunicationTextLineStream(reader);
+        var buffer = new byte[64];
+        var first = stream.Read(buffer, 0, 11);
+        var all = first + stream.Read(buffer, first, buffer.Length - first);
+        Assert.Equal("{\"site\":\"Zürich\"}\n", Encoding.UTF8.GetString(buffer, 0, all));
+    }
+
     public class Calculator
     {
         public int Add(int a, int b) => a + b;
