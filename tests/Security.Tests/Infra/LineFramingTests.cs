@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -56,6 +57,24 @@ public class LineFramingTests
         var first = stream.Read(buffer, 0, 11);
         var all = first + stream.Read(buffer, first, buffer.Length - first);
         Assert.Equal("{\"site\":\"Zürich\"}\n", Encoding.UTF8.GetString(buffer, 0, all));
+    }
+
+    [Fact]
+    public void ConnectGivesUpAtItsTimeout()
+    {
+        // a listener whose queue is full answers no new connection until it accepts one
+        using var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        listener.Listen(0);
+        var port = ((IPEndPoint)listener.LocalEndPoint!).Port;
+        var waiting = Enumerable.Range(0, 3).Select(_ => new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)).ToList();
+        waiting.ForEach(socket => socket.BeginConnect(IPAddress.Loopback, port, null, null));
+        _ = Task.Delay(4000).ContinueWith(_ => waiting.ForEach(_ => listener.Accept()));
+
+        var watch = Stopwatch.StartNew();
+        using var communication = new SocketCommunication(new Uri($"http://127.0.0.1:{port}/"), 1, "late");
+        Assert.Throws<IOException>(() => communication.Connect());
+        Assert.True(watch.ElapsedMilliseconds < 3000);
     }
 
     public class Calculator

@@ -63,6 +63,11 @@ public class SocketCommunication(Socket socket, string debugName) : ICommunicati
         }
 
         var success = result.AsyncWaitHandle.WaitOne(_timeout);
+        if (!success)
+        {
+            // ends the attempt, so that EndConnect does not wait for it
+            _socket.Close();
+        }
 
         try
         {
