@@ -80,6 +80,12 @@ public class LineFramingTests
     public class Calculator
     {
         public int Add(int a, int b) => a + b;
+
+        public async Task<int> AddLaterAsync(int a, int b, CancellationToken cancellationToken)
+        {
+            await Task.Delay(10, cancellationToken);
+            return a + b;
+        }
     }
 
     [Fact]
@@ -97,5 +103,6 @@ public class LineFramingTests
         caller.StartListening();
 
         Assert.Equal(5, await caller.InvokeAsync<int>("Add", 2, 3).WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(5, await caller.InvokeAsync<int>("AddLaterAsync", 2, 3).WaitAsync(TimeSpan.FromSeconds(5)));
     }
 }

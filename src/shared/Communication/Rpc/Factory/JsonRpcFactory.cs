@@ -37,14 +37,6 @@ public class CancellationStrategy : ICancellationStrategy
 {
     public void IncomingRequestStarted(RequestId requestId, CancellationTokenSource? cancellationTokenSource)
     {
-        try
-        {
-            cancellationTokenSource?.Cancel();
-        }
-        catch (ObjectDisposedException)
-        {
-            // no reason to cancel it anyway
-        }
     }
 
     public void CancelOutboundRequest(RequestId requestId)
