@@ -1,8 +1,10 @@
 using System.Diagnostics;
+using System.Text.Json;
 using Shared.Base.Types;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Utility;
+using Shared.Utility.Json;
 using Xunit;
 
 namespace Security.Tests.Infra;
@@ -53,5 +55,30 @@ public class UtilityTests
     public void ClaimListsCompareIgnoringOrder(string first, string second, bool expected)
     {
         Assert.Equal(expected, new ComparableList(first.Split(',')).Equals(new ComparableList(second.Split(','))));
+    }
+
+    [Theory]
+    [InlineData(DateTimeKind.Utc)]
+    [InlineData(DateTimeKind.Unspecified)]
+    [InlineData(DateTimeKind.Local)]
+    public void DateWrittenWithoutSubMillisecondsReadsBack(DateTimeKind kind)
+    {
+        var options = new JsonSerializerOptions { Converters = { new NoFractionDateTimeConverter() } };
+        var date = new DateTime(2024, 5, 6, 7, 8, 9, 123, kind);
+
+        var read = JsonSerializer.Deserialize<DateTime>(JsonSerializer.Serialize(date, options), options);
+
+        Assert.Equal((date, kind), (read, read.Kind));
+    }
+
+    public class Person
+    {
+        public string? FirstName { get; set; }
+    }
+
+    [Fact]
+    public void ListWrittenWithCamelCaseNamesReadsBack()
+    {
+        Assert.Equal("Ada", new List<Person> { new() { FirstName = "Ada" } }.ToJson().ToArray<Person>()![0].FirstName);
     }
 }

@@ -21,7 +21,7 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
             throw new FormatException();
         }
 
-        if (Utf8Parser.TryParse(reader.ValueSpan, out DateTime result, out var consumed, 'O'))
+        if (reader.TryGetDateTime(out DateTime result))
         {
             return result;
         }
@@ -35,7 +35,7 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
         JsonSerializerOptions options)
     {
         // ISO 8601 format
-        var buffer = new byte[28];
+        var buffer = new byte[33];
         var success =
             Utf8Formatter.TryFormat(value, buffer, out var bytesWritten, new StandardFormat('O'));
         if (!success)
@@ -44,9 +44,9 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
         }
 
         // Truncate fraction from the string
-        var truncated = new byte[24];
+        var truncated = new byte[bytesWritten - 4];
         Buffer.BlockCopy(buffer, 0, truncated, 0, 23);
-        Buffer.BlockCopy(buffer, buffer.Length - 1, truncated, truncated.Length - 1, 1);
+        Buffer.BlockCopy(buffer, 27, truncated, 23, bytesWritten - 27);
         writer.WriteStringValue(truncated);
     }
 }

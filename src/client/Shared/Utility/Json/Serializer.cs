@@ -37,7 +37,7 @@ public static class Serializer
 
     public static object? ToObjectFromType(string jsonString, System.Type type)
     {
-        return JsonSerializer.Deserialize(jsonString, type);
+        return JsonSerializer.Deserialize(jsonString, type, DefaultSettings);
     }
 
     public static T? ToTypeFromObject<T>(JsonNode container)
@@ -47,6 +47,6 @@ public static class Serializer
 
     public static List<T>? ToArray<T>(this string jsonString)
     {
-        return JsonSerializer.Deserialize<List<T>>(jsonString);
+        return JsonSerializer.Deserialize<List<T>>(jsonString, DefaultSettings);
     }
 }
