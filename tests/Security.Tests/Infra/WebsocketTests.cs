@@ -39,6 +39,10 @@ public class WebsocketTests
 
         ui.SendMessage("{\"hello\":1}");
         Assert.Equal("{\"hello\":1}", await Task.Run(service.ReadMessage).WaitAsync(Wait));
+        ui.SendMessage("");
+        Assert.Equal("", await Task.Run(service.ReadMessage).WaitAsync(Wait));
+        await ui.SendMessageAsync("");
+        Assert.Equal("", await Task.Run(service.ReadMessage).WaitAsync(Wait));
 
         // the service writes JSON-RPC through the stream pipe, which cuts large messages into several text messages
         using var rpc = JsonRpcFactory.CreateJsonRpc(service, "Empower");

@@ -65,7 +65,7 @@ public static class WebsocketConnectionTransmit
     int length = octets.Length;
     int offset = 0;
 
-    while (length > 0)
+    do
     {
       int size = Math.Min(length, 65536); // 64 * 1024
       length -= size;
@@ -80,7 +80,7 @@ public static class WebsocketConnectionTransmit
 
       byte[] serializedFrame = WebsocketFrameSerializer.SerializeFrame(frame);
       await stream.SendAsync(serializedFrame);
-    }
+    } while (length > 0);
   }
 
   public static void SendWebsocketData(ICommunication stream, bool isBinary, byte[] octets, bool masked)
@@ -89,7 +89,7 @@ public static class WebsocketConnectionTransmit
     int length = octets.Length;
     int offset = 0;
 
-    while (length > 0)
+    do
     {
       int size = Math.Min(length, 65536); // 64 * 1024
       length -= size;
@@ -103,7 +103,7 @@ public static class WebsocketConnectionTransmit
       opcode = WebsocketOpcode.Continuation;
 
       SendWebsocketFrame(stream, frame);
-    }
+    } while (length > 0);
   }
 
   private static void SendWebsocketFrame(ICommunication stream, WebsocketFrame frame)
