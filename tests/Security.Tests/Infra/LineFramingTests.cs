@@ -11,8 +11,9 @@ namespace Security.Tests.Infra;
 
 public class LineFramingTests
 {
+    // A character split between two reads comes out whole too.
     [Fact]
-    public void MessagesSplitAndJoinedOverTcpComeOutOnePerLine()
+    public async Task MessagesSplitAndJoinedOverTcpComeOutOnePerLine()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -25,30 +26,17 @@ public class LineFramingTests
         Assert.Equal("{\"a\":1}", reader.ReadMessage());
         sender.Send(Encoding.UTF8.GetBytes(":2}\n"));
         Assert.Equal("{\"b\":2}", reader.ReadMessage());
-    }
 
-    [Fact]
-    public async Task ACharacterSplitBetweenTwoReadsComesOutWhole()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        using var sender = new SocketCommunication(client, 5, "sender");
-        using var reader = new TextLineStreamToMessageCommunication(new SocketCommunication(listener.AcceptSocket(), 5, "reader"));
         var line = Encoding.UTF8.GetBytes("{\"site\":\"Zürich\"}\n");
 
-        var read = Task.Run(reader.ReadMessage);
-        sender.Send(line[..11]);
-        await Task.Delay(200);
-        sender.Send(line[11..]);
-        Assert.Equal("{\"site\":\"Zürich\"}", await read.WaitAsync(TimeSpan.FromSeconds(5)));
-
-        var readAsync = reader.ReadMessageAsync();
-        sender.Send(line[..11]);
-        await Task.Delay(200);
-        sender.Send(line[11..]);
-        Assert.Equal("{\"site\":\"Zürich\"}", await readAsync.WaitAsync(TimeSpan.FromSeconds(5)));
+        foreach (var read in new Func<Task<string>>[] { () => Task.Run(reader.ReadMessage), reader.ReadMessageAsync })
+        {
+            var message = read();
+            sender.Send(line[..11]);
+            await Task.Delay(200);
+            sender.Send(line[11..]);
+            Assert.Equal("{\"site\":\"Zürich\"}", await message.WaitAsync(TimeSpan.FromSeconds(5)));
+        }
 
         // a stream read that ends inside the character leaves the rest whole for the next one
         sender.Send(line);
