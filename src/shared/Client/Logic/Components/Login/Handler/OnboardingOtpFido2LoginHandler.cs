@@ -62,9 +62,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 return;
 
             _action = action;
-            _fido2Handler.Initiate(otp);
             _fido2Handler.OnStateChange -= HandleFido2StateChange;
             _fido2Handler.OnStateChange += HandleFido2StateChange;
+            _fido2Handler.Initiate(otp);
         }
 
         private void HandleFido2StateChange()
