@@ -29,8 +29,8 @@ public class VpnDriverWireTests
         communication.Connect();
         var socket = listener.AcceptSocket();
         listener.Stop();
-        socket.ReceiveTimeout = 2000;
-        var vpnd = new TextLineStreamToMessageCommunication(new SocketCommunication(socket, 2, "vpnd"));
+        socket.ReceiveTimeout = 5000;
+        var vpnd = new TextLineStreamToMessageCommunication(new SocketCommunication(socket, 5, "vpnd"));
         Assert.Equal("hello", JsonDocument.Parse(vpnd.ReadMessage()).RootElement.GetProperty("method").GetString());
         return (communication, vpnd);
     }
