@@ -92,7 +92,7 @@ public class ControllerLoginTests : IDisposable
 
         Assert.Equal("CN=alice,OU=local", _tokens.ClaimsToken.Info.DistinguishedName);
         Assert.Equal("HQ", Assert.Single(_tokens.AuthorizationData.Tokens).SiteInfo.Name);
-        var stored = ((Fake)(object)_storage).Stored;
+        var stored = ((Fake)_storage).Stored;
         using var vpnCertificate = X509CertificateLoader.LoadPkcs12(
             Convert.FromBase64String((string)stored[$"ClientCertificate:127.0.0.1/CN=alice,OU=local"]!), null);
         Assert.True(vpnCertificate.HasPrivateKey);
@@ -120,7 +120,7 @@ public class ControllerLoginTests : IDisposable
         var login = new OnboardingOtpPushLoginHandler(actions, null!, test._login, test._loginData).StartAsync();
         Assert.True(pushed.Wait(TimeSpan.FromSeconds(5)));
 
-        var action = (OnBoardingOtpAction)((Fake)(object)actions).Calls.Last(call => call.Name == "RequestNewInput").Args[0]!;
+        var action = (OnBoardingOtpAction)((Fake)actions).Calls.Last(call => call.Name == "RequestNewInput").Args[0]!;
         await Task.Run(action.Cancel).WaitAsync(TimeSpan.FromSeconds(3));
 
         Assert.Equal(LoginState.Login, (await login).LoginState);

@@ -20,7 +20,7 @@ public class FakeSession : DispatchProxy
     public static ISessionLogic Create(Action<FakeSession> set)
     {
         var session = DispatchProxy.Create<ISessionLogic, FakeSession>();
-        set((FakeSession)(object)session);
+        set((FakeSession)session);
         return session;
     }
 

@@ -24,16 +24,16 @@ public class UserIdleTests
             await Task.Delay(2500);
             await idleLogic.ProcessAsync(0, [session]);
             await idleLogic.ProcessAsync(10, [session]);
-            Assert.InRange(Assert.Single(((FakeSession)(object)session).IdleSeconds), 2, 60);
+            Assert.InRange(Assert.Single(((FakeSession)session).IdleSeconds), 2, 60);
 
             Process.Start(new ProcessStartInfo("xdotool", "mousemove 5 5") { Environment = { ["DISPLAY"] = display } })!.WaitForExit();
             await idleLogic.ProcessAsync(20, [session]);
-            Assert.Equal(0, ((FakeSession)(object)session).IdleSeconds[1]);
+            Assert.Equal(0, ((FakeSession)session).IdleSeconds[1]);
 
             Environment.SetEnvironmentVariable("DISPLAY", null);
             await Task.Delay(1100);
             await idleLogic.ProcessAsync(30, [session]);
-            Assert.Equal(0, ((FakeSession)(object)session).IdleSeconds[2]);
+            Assert.Equal(0, ((FakeSession)session).IdleSeconds[2]);
         }
         finally
         {
