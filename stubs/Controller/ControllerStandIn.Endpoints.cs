@@ -1,5 +1,5 @@
 // Stand-in for the product's controller, written from the client's callers: the REST endpoints that
-// ControllerFetcher calls (controller.md §8.3), the claims and entitlement tokens (§8.4) and the sessions.
+// ControllerFetcher calls, the claims and entitlement tokens and the sessions.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;

@@ -1,5 +1,5 @@
 // Stand-in for the gateways' tunnel end that the Lite client (ProxyVpnDevice, VpnProxySite) connects to, written from the
-// client's callers (VpnProxySite, ControlChannelClient, ControlChannelClientRpcService) and gateway.md §8(b), §8(c): per
+// client's callers (VpnProxySite, ControlChannelClient, ControlChannelClientRpcService): per
 // gateway a TLS listener that requires a client certificate its host trusts. On each tunnel it sends READY [250,0,0,0],
 // answers a PING (subtype 2) with a PONG (3) and the client's JSON-RPC control packets [250,7,lenHi,lenLo, compression 0 or
 // 2 (zlib), JSON]: "login" and "update-tokens" checked as GatewayTokenCheck does, "unreachable-sites". It sends gateway

@@ -1,6 +1,6 @@
 // Stand-in for the VPN driver service ("vpnd") and the gateways' control channel, written from the client's callers
-// (VpnDriverCommunication, VpnRpc, VpnDriverRpcService, VpnDriverControlChannel, ControlChannelClient) and
-// gateway.md §8(a), §8(b), §8(d): newline-delimited JSON-RPC 2.0 on a loopback TCP port, one client at a time (a new
+// (VpnDriverCommunication, VpnRpc, VpnDriverRpcService, VpnDriverControlChannel, ControlChannelClient):
+// newline-delimited JSON-RPC 2.0 on a loopback TCP port, one client at a time (a new
 // connection replaces the old one; a closed connection drops every deployed site).
 // No tunnel is built: "connecting" a site picks its highest-weight gateway not dropped by a "disconnect" (or TakeDown) and
 // reports the site "pending" there, then "up" once the client's gateway login on it has succeeded, as a real driver does.

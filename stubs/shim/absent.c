@@ -1,7 +1,7 @@
 /*
  * absent.c - stand-in for the product's native library "shim" (libshim.so): the parts that
  * cannot be had here, written from their C# callers (SslWrapper.cs, VpnDriverCommunication.cs,
- * AppSettings.cs) and the project spec (gateway.md 8(c)); not the vendor's code.
+ * AppSettings.cs); not the vendor's code.
  *
  * Each answers "not available" and never fakes success:
  *  - multi-user mode (MUM): shim_mum_* answer -2 (NO_DLL), which the callers take as "off".

@@ -1,7 +1,7 @@
 /*
  * fido2.c - stand-in for the product's native library "shim" (libshim.so): the FIDO2 security key, as a
  * software authenticator. Written from its C# callers (Fido2Wrapper.cs, Fido2ShimCommunication.cs,
- * Fido2Handler.cs, ApplicationContext.cs) and the project spec (login.md 8.4); not the vendor's code.
+ * Fido2Handler.cs, ApplicationContext.cs); not the vendor's code.
  *
  * The key is a text file: $SHIM_FIDO2_KEY_FILE, by default ~/.fido2-stand-in-key. Its first line "pin <PIN>" is
  * written by the user, which plugs the key in and sets its PIN; without the file there is no device. Then one

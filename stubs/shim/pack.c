@@ -1,7 +1,6 @@
 /*
  * pack.c - stand-in for the product's native library "shim" (libshim.so): compression of
- * tunnel control payloads, written from its C# caller (VpnProxySite.cs) and the project spec
- * (gateway.md 8(c)); not the vendor's code.
+ * tunnel control payloads, written from its C# caller (VpnProxySite.cs); not the vendor's code.
  *
  * Algorithm 2 = zlib (RFC 1950 stream, as zlib's compress2/uncompress make and read it),
  * algorithm 0 = stored as is. Anything else, or data that does not fit, answers -1.

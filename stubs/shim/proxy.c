@@ -1,7 +1,7 @@
 /*
  * proxy.c - stand-in for the local HTTP proxy of the product's native library "shim" (libshim.so),
  * the sdp_proxy_* exports, written from their C# callers (SdpProxyWrapper.cs, ProxyVpnDevice.cs,
- * VpnProxySite.cs) and the project spec (gateway.md 8(c)); not the vendor's code.
+ * VpnProxySite.cs); not the vendor's code.
  *
  *  - sdp_proxy_add_gateway reads the gateway's tunnel (a shim_connect handle), splits the control packets
  *    [250, subtype, lenHi, lenLo, payload] and hands each to the control callback; at the end of the stream

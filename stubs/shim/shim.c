@@ -3,7 +3,7 @@
  * OpenSSL version and TLS client connections (shim_connect/read/write/disconnect/get_last_error).
  *
  * Written from its C# callers (SslWrapper.cs, SslSocket.cs, VpnProxySite.cs,
- * ApplicationContext.cs) and the project spec (gateway.md 3.1 and 8(c)); not the vendor's code.
+ * ApplicationContext.cs); not the vendor's code.
  *
  * A connection is a TCP socket to ip:port wrapped in an OpenSSL client. The server is verified
  * against `ca` (base64 DER or PEM) when one is given, any server is accepted otherwise. No SPA

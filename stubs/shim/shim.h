@@ -2,8 +2,8 @@
  * shim.h - stand-in for the product's native library "shim" (libshim.so).
  *
  * Written from its C# callers (src/client/Shared/Ssl/SslWrapper.cs, SslSocket.cs,
- * Shared/Proxy/VpnProxySite.cs, EvvoRo/Shared/Proxy/ProxyVpnDevice.cs, ApplicationContext.cs, Fido2Wrapper.cs)
- * and the project spec (gateway.md 8(c), login.md 8.4). Not the vendor's code.
+ * Shared/Proxy/VpnProxySite.cs, EvvoRo/Shared/Proxy/ProxyVpnDevice.cs, ApplicationContext.cs, Fido2Wrapper.cs).
+ * Not the vendor's code.
  *
  * Marshalling rules the C# side relies on: cdecl, strings are UTF-8 char*, C# bool fields
  * in structs are 4-byte ints, functions that return a string return malloc'ed memory
@@ -16,7 +16,7 @@
 
 #define SHIM_EXPORT __attribute__((visibility("default")))
 
-/* Shared.Vpn.VpnErrorCode (values proposed in gateway.md 3.1). */
+/* Shared.Vpn.VpnErrorCode */
 enum {
     VPN_ERR_NONE = 0,
     VPN_ERR_UNKNOWN = 1,
