@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
 using Shared.Client.App.Connection.LiveApps.Empower.View;
 using Shared.Client.Logic.Components.Ui;
 using StreamJsonRpc;
@@ -446,6 +447,6 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
         if (!_isWeb) return;
         Log.Warn("Web Client attempted an API that is not allowed.");
 
-        throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
+        throw new LocalRpcException("Not allowed") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
     }
 }

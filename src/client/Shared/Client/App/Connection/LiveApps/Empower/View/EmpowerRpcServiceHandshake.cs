@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Security.Cryptography;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Debug;
 using StreamJsonRpc;
@@ -28,7 +29,7 @@ public class EmpowerRpcServiceHandshake
         if (cpub.Length != 65 || cpub[0] != 0x04)
         {
             Log.Error("Invalid client ECDH public key");
-            throw new LocalRpcException("Invalid client ECDH public key") { ErrorCode = -10 };
+            throw new LocalRpcException("Invalid client ECDH public key") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
         }
 
         // ephemeral ECDH P-256 pair – start fresh to avoid reusing a stale object
@@ -66,12 +67,12 @@ public class EmpowerRpcServiceHandshake
     {
         if (_dhWrappingKey == null || _ecdh == null)
         {
-            throw new LocalRpcException("DH not initiated") { ErrorCode = -10 };
+            throw new LocalRpcException("DH not initiated") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
         }
 
         byte[] buf = Convert.FromBase64String(encrypted);
         if (buf.Length < 28) // nonce + tag
-            throw new LocalRpcException("Invalid payload") { ErrorCode = -10 };
+            throw new LocalRpcException("Invalid payload") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
 
         // | nonce 12 | cipher     | tag 16
         byte[] nonce      = buf[..12];
@@ -87,7 +88,7 @@ public class EmpowerRpcServiceHandshake
         }
         catch (CryptographicException)
         {
-            throw new LocalRpcException("DH finalize failed") { ErrorCode = -10 };
+            throw new LocalRpcException("DH finalize failed") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
         }
 
         StatusProvider.AppSettings.CryptoKey = Convert.ToBase64String(secret);
