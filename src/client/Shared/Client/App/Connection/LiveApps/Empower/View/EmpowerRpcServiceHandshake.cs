@@ -25,8 +25,8 @@ public class EmpowerRpcServiceHandshake
 
     public string startKeyExchange(string publicKey)
     {
-        byte[] cpub = Convert.FromBase64String(publicKey);
-        if (cpub.Length != 65 || cpub[0] != 0x04)
+        byte[] clientPublicKey = Convert.FromBase64String(publicKey);
+        if (clientPublicKey.Length != 65 || clientPublicKey[0] != 0x04)
         {
             Log.Error("Invalid client ECDH public key");
             throw new LocalRpcException("Invalid client ECDH public key") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
@@ -36,31 +36,31 @@ public class EmpowerRpcServiceHandshake
         _ecdh?.Dispose();
         _ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
 
-        ECParameters cpar = new ECParameters
+        ECParameters clientParameters = new ECParameters
         {
             Curve = ECCurve.NamedCurves.nistP256,
             Q =
                 new ECPoint
                     {
-                        X = cpub[1..33],
-                        Y = cpub[33..65]
+                        X = clientPublicKey[1..33],
+                        Y = clientPublicKey[33..65]
                     }
         };
 
-        using ECDiffieHellman client = ECDiffieHellman.Create(cpar);
+        using ECDiffieHellman client = ECDiffieHellman.Create(clientParameters);
 
         // generate shared wrapping key
         _dhWrappingKey = _ecdh.DeriveKeyFromHash(client.PublicKey, HashAlgorithmName.SHA256);
 
         // export public key and send it to client
-        ECParameters peer = _ecdh.ExportParameters(false);
-        byte[]       spub = new byte[65]; // 65-byte uncompressed public key
+        ECParameters serverParameters = _ecdh.ExportParameters(false);
+        byte[]       serverPublicKey = new byte[65]; // 65-byte uncompressed public key
 
-        spub[0] = 0x04;
-        Buffer.BlockCopy(peer.Q.X, 0, spub, 1, 32);
-        Buffer.BlockCopy(peer.Q.Y, 0, spub, 33, 32);
+        serverPublicKey[0] = 0x04;
+        Buffer.BlockCopy(serverParameters.Q.X, 0, serverPublicKey, 1, 32);
+        Buffer.BlockCopy(serverParameters.Q.Y, 0, serverPublicKey, 33, 32);
 
-        return Convert.ToBase64String(spub);
+        return Convert.ToBase64String(serverPublicKey);
     }
 
     public void finalizeKeyExchange(string encrypted)
