@@ -21,13 +21,13 @@ public class RespondProfileConfigurationUpdateContractLogic : EmpowerContractLog
         IActionCenterSession actionCenter)
     {
         var userAction = actionCenter.GetUserActionFromId(contract.Id);
-        if (userAction is not ProfileConfigurationUpdateAction updateKeyLoginAction)
+        if (userAction is not ProfileConfigurationUpdateAction profileConfigurationUpdateAction)
         {
             throw new Exception($"Could not find Profile Configuration Update with id '{contract.Id}'");
         }
 
-        updateKeyLoginAction.Processing = true;
-        updateKeyLoginAction.Submit();
+        profileConfigurationUpdateAction.Processing = true;
+        profileConfigurationUpdateAction.Submit();
         return EmpowerJsonRpcReturnCodes.GeneralSuccess;
     }
 }
