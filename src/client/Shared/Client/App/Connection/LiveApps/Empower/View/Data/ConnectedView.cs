@@ -172,9 +172,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
             return selection.Count == 1 ? selection.First() : null;
         }
 
-        private static ErrorContract GetExternalError(IUserAction loginAction)
+        private static ErrorContract GetExternalError(IUserAction userAction)
         {
-            return loginAction.ErrorMessage == null ? null : new ErrorContract{ Code = loginAction.ErrorMessage.Code, Message = loginAction.ErrorMessage.Message };
+            return userAction.ErrorMessage == null ? null : new ErrorContract{ Code = userAction.ErrorMessage.Code, Message = userAction.ErrorMessage.Message };
         }
     }
 }
