@@ -13,7 +13,7 @@ public class App : ApplicationContext
     private const bool _isDebug = false;
     private readonly IServiceListenerFactory _serviceListenerFactory;
 
-    public App(LogicFactory logicConfig, IServiceListenerFactory serviceListenerFactory) : base(logicConfig)
+    public App(LogicFactory logicFactory, IServiceListenerFactory serviceListenerFactory) : base(logicFactory)
     {
         _serviceListenerFactory = serviceListenerFactory;
     }
