@@ -50,9 +50,9 @@ namespace Shared.Client.App.Connection
         {
             lock (_lock)
             {
-                foreach (EmpowerLiveApp e in _connections)
+                foreach (EmpowerLiveApp connection in _connections)
                 {
-                    e.Dispose();
+                    connection.Dispose();
                 }
                 _connections.Clear();
             }
