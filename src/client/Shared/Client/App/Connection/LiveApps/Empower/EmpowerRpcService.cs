@@ -408,8 +408,7 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
     public string saveLogs(string _ = null)
     {
         Log.Debug("saveLogs");
-        var savedLogs = StatusProvider.SaveLogs();
-        return savedLogs;
+        return StatusProvider.SaveLogs();
     }
 
     public object getEntitlements(string _ = null)

@@ -147,7 +147,7 @@ public class EmpowerOutgoingContractLogic : IDisposable
 
         var controllerSettings = UiControllerSettingsContract.FromControllerSettings(model.ClientSettings);
 
-        var setModelContract = new SetModelContract
+        return new SetModelContract
         {
             View = Enum.GetName(typeof(ModelViewType), model.View)?.ToLower()!,
             AppSettings = appSettings,
@@ -167,8 +167,6 @@ public class EmpowerOutgoingContractLogic : IDisposable
             },
             ViewData = _viewContractParser.GetViewData(loginAction, model)
         };
-
-        return setModelContract;
     }
 
     public static SetupContract CreateSetupContract(Setup setup, ModelData modelData)

@@ -122,7 +122,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
             var userActions = GetUserActionContracts(model.UserActions);
             var appShortcuts = model.AppShortcuts?.Select(shortcut =>
                 {
-                    var contract = new AppShortcutContract
+                    return new AppShortcutContract
                     {
                         Id = shortcut.Id,
                         Name = shortcut.Name,
@@ -142,7 +142,6 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
                             Active = remedy.Active, GroupId = remedy.GroupId
                         }).ToList()
                     };
-                    return contract;
                 })
                 .GroupBy(x => x.Id)
                 .Select(RemoveDuplicates)

@@ -116,14 +116,13 @@ public class LoginView(Setup setup)
     {
         if (loginAction is CertificateLoginAction certLoginAction)
         {
-            var certificateLogin = new CertificateLoginContract
+            return new CertificateLoginContract
             {
                 Certificates = certLoginAction.Certificates?.Select(ConvertCertToContract).ToList(),
                 SelectedCertificate = certLoginAction.SelectedCertificate != null ? ConvertCertToContract(certLoginAction.SelectedCertificate) : null,
                 RequirePin = certLoginAction.ShowPinUi,
                 Pin = certLoginAction.Pin?.ToSystemString()
             };
-            return certificateLogin;
         }
 
         return null;
@@ -162,12 +161,11 @@ public class LoginView(Setup setup)
             notSupported = onBoardingOtpAction.NotSupported;
         }
 
-        var mfaContract = new MfaContract
+        return new MfaContract
         {
             OtpBarcode = mfaBarcode, OtpMessage = mfaMessage, OtpSecret = mfaSecret, OtpAuthUrl = mfaAuthUrl, InputType = inputType,
             NotSupported = notSupported
         };
-        return mfaContract;
     }
 
     public LoginDataContract GetContract(Types.ModelData model, ILoginAction loginAction)
