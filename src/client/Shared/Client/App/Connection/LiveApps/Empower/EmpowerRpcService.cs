@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
 using Shared.Client.App.Connection.LiveApps.Empower.View;
 using Shared.Client.Logic.Components.Ui;
 using StreamJsonRpc;
@@ -407,8 +408,7 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
     public string saveLogs(string _ = null)
     {
         Log.Debug("saveLogs");
-        var savedLogs = StatusProvider.SaveLogs();
-        return savedLogs;
+        return StatusProvider.SaveLogs();
     }
 
     public object getEntitlements(string _ = null)
@@ -446,6 +446,6 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
         if (!_isWeb) return;
         Log.Warn("Web Client attempted an API that is not allowed.");
 
-        throw new LocalRpcException("Not allowed") { ErrorCode = -10 };
+        throw new LocalRpcException("Not allowed") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
     }
 }

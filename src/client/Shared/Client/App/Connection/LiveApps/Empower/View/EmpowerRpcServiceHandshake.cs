@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Security.Cryptography;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Debug;
 using StreamJsonRpc;
@@ -24,54 +25,54 @@ public class EmpowerRpcServiceHandshake
 
     public string startKeyExchange(string publicKey)
     {
-        byte[] cpub = Convert.FromBase64String(publicKey);
-        if (cpub.Length != 65 || cpub[0] != 0x04)
+        byte[] clientPublicKey = Convert.FromBase64String(publicKey);
+        if (clientPublicKey.Length != 65 || clientPublicKey[0] != 0x04)
         {
             Log.Error("Invalid client ECDH public key");
-            throw new LocalRpcException("Invalid client ECDH public key") { ErrorCode = -10 };
+            throw new LocalRpcException("Invalid client ECDH public key") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
         }
 
         // ephemeral ECDH P-256 pair – start fresh to avoid reusing a stale object
         _ecdh?.Dispose();
         _ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
 
-        ECParameters cpar = new ECParameters
+        ECParameters clientParameters = new ECParameters
         {
             Curve = ECCurve.NamedCurves.nistP256,
             Q =
                 new ECPoint
                     {
-                        X = cpub[1..33],
-                        Y = cpub[33..65]
+                        X = clientPublicKey[1..33],
+                        Y = clientPublicKey[33..65]
                     }
         };
 
-        using ECDiffieHellman client = ECDiffieHellman.Create(cpar);
+        using ECDiffieHellman client = ECDiffieHellman.Create(clientParameters);
 
         // generate shared wrapping key
         _dhWrappingKey = _ecdh.DeriveKeyFromHash(client.PublicKey, HashAlgorithmName.SHA256);
 
         // export public key and send it to client
-        ECParameters peer = _ecdh.ExportParameters(false);
-        byte[]       spub = new byte[65]; // 65-byte uncompressed public key
+        ECParameters serverParameters = _ecdh.ExportParameters(false);
+        byte[]       serverPublicKey = new byte[65]; // 65-byte uncompressed public key
 
-        spub[0] = 0x04;
-        Buffer.BlockCopy(peer.Q.X, 0, spub, 1, 32);
-        Buffer.BlockCopy(peer.Q.Y, 0, spub, 33, 32);
+        serverPublicKey[0] = 0x04;
+        Buffer.BlockCopy(serverParameters.Q.X, 0, serverPublicKey, 1, 32);
+        Buffer.BlockCopy(serverParameters.Q.Y, 0, serverPublicKey, 33, 32);
 
-        return Convert.ToBase64String(spub);
+        return Convert.ToBase64String(serverPublicKey);
     }
 
     public void finalizeKeyExchange(string encrypted)
     {
         if (_dhWrappingKey == null || _ecdh == null)
         {
-            throw new LocalRpcException("DH not initiated") { ErrorCode = -10 };
+            throw new LocalRpcException("DH not initiated") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
         }
 
         byte[] buf = Convert.FromBase64String(encrypted);
         if (buf.Length < 28) // nonce + tag
-            throw new LocalRpcException("Invalid payload") { ErrorCode = -10 };
+            throw new LocalRpcException("Invalid payload") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
 
         // | nonce 12 | cipher     | tag 16
         byte[] nonce      = buf[..12];
@@ -87,7 +88,7 @@ public class EmpowerRpcServiceHandshake
         }
         catch (CryptographicException)
         {
-            throw new LocalRpcException("DH finalize failed") { ErrorCode = -10 };
+            throw new LocalRpcException("DH finalize failed") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
         }
 
         StatusProvider.AppSettings.CryptoKey = Convert.ToBase64String(secret);
