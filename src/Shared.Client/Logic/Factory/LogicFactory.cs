@@ -122,7 +122,7 @@ namespace Shared.Client.Logic.Factory
 
         public BusinessLogic CreateBusinessLogic(bool waitForReady = true)
         {
-            return BusinessLogic.CreateAsync(_setupLogic, StatusProvider, _sessionCollectionLogic,
+            return BusinessLogic.Create(_setupLogic, StatusProvider, _sessionCollectionLogic,
                 _appConfig.SettingsManager.TimeoutSettings.LogicTimeout, waitForReady);
         }
     }
