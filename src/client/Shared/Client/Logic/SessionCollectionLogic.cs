@@ -56,7 +56,7 @@ namespace Shared.Client.Logic
             return CurrentSessionLogic?.Profile?.Grouping?.Weight == 0;
         }
 
-        public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+        public DateTimeOffset GetFirstUnavailableAtInGroup()
         {
             Profile? profile = CurrentSessionLogic.Profile;
             return sessionCollection.TryGetSessionLogics(profile, out List<ISessionLogic> sessionLogics) ? sessionLogics.Min(s => s.UnavailableAt) : DateTimeOffset.MinValue;
