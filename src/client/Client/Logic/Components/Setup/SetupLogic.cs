@@ -31,7 +31,7 @@ public class SetupLogic
     public delegate void SetupUpdated();
 
     public bool WillMigrate { get; private set; }
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
     private readonly ConcurrentQueue<Task> _taskProcessingQueue = new ConcurrentQueue<Task>();
     private readonly Setup _currentSetup;
     private readonly ISettingsManager _settingsManager;
@@ -44,7 +44,7 @@ public class SetupLogic
         _settingsManager = settingsManager;
         _controllerLoginApiFactory = controllerLoginApiFactory;
 
-        _headlessRetryRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
+        _headlessRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
 
         RetrieveSetupAsync();
     }
@@ -55,7 +55,7 @@ public class SetupLogic
         {
             if (_settingsManager.IsService || _settingsManager.IsWeb)
             {
-                _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+                _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
             }
 
             ApplyProfileConfigurationsFromDisk();
@@ -222,7 +222,7 @@ public class SetupLogic
                 identityProvider);
 
             _currentSetup.StoreProfile(profile, controllerCertificatePem);
-            _headlessRetryRetryTimer.Reset();
+            _headlessRetryTimer.Reset();
 
             return profile;
         }
@@ -483,7 +483,7 @@ public class SetupLogic
         }
         else if (_settingsManager.IsService || _settingsManager.IsWeb)
         {
-            if (!_headlessRetryRetryTimer.HasTimedOut(currentTime)) return false;
+            if (!_headlessRetryTimer.HasTimedOut(currentTime)) return false;
             RetrieveSetupAsync();
         }
 
