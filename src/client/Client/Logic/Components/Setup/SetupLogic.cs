@@ -206,10 +206,10 @@ public class SetupLogic
                 .Distinct()
                 .ToList();
 
-            var conversions = UrlFormatter.ValidateControllerUrl(
+            var validatedUrl = UrlFormatter.ValidateControllerUrl(
                 url, configuringCollectives, out var urlConfig);
 
-            var controllerUrl = new ControllerUrl(conversions, urlConfig.Spa);
+            var controllerUrl = new ControllerUrl(validatedUrl, urlConfig.Spa);
 
             using var controllerLoginApi = _controllerLoginApiFactory();
 
@@ -217,7 +217,7 @@ public class SetupLogic
                 urlConfig.IdentityProviderName, urlConfig.NextCaFingerprint,
                 out var identityProvider, out var controllerCertificatePem, out var nextCaFingerprint);
 
-            var profileName = urlConfig.ProfileName ?? $"{conversions.Host}-{identityProvider.Name}";
+            var profileName = urlConfig.ProfileName ?? $"{validatedUrl.Host}-{identityProvider.Name}";
             var profile = new Profile(profileName, controllerUrl, nextCaFingerprint ?? urlConfig.CaFingerprint,
                 identityProvider);
 
