@@ -405,14 +405,14 @@ public class SetupLogic
         _currentSetup.GetAndDeleteProfileConfigurations();
     }
 
-    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveIdentifier)
+    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollective)
     {
         string? nextFingerprint = null;
         using var controllerLoginApi = _controllerLoginApiFactory();
         controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint,
             profile.IdentityProviderName, nextFingerprint,
             out var identityProvider, out var controllerCertificatePem, out _);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier),
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollective),
             controllerCertificatePem);
     }
 
