@@ -197,10 +197,10 @@ public class SitesLogic : IClientAppSourcesProvider
         var tasks = new List<Task>();
         foreach (var (_, siteLogic) in _siteLogics)
         {
-            var removeThis = siteLogic.SiteInfo.SiteId;
-            if (!siteStatuses.TryGetValue(removeThis, out var siteStatus))
+            var siteId = siteLogic.SiteInfo.SiteId;
+            if (!siteStatuses.TryGetValue(siteId, out var siteStatus))
             {
-                Log.Debug($"Site {removeThis} is not found in the statuses. Skipping it.");
+                Log.Debug($"Site {siteId} is not found in the statuses. Skipping it.");
                 continue;
             }
 
