@@ -469,15 +469,15 @@ namespace Shared.Client.Logic.Components.Session
             AddConsumableAsync(updateConsumable).GetAwaiter().GetResult();
         }
 
-        private async Task AddConsumableAsync(IConsumable updateConsumable)
+        private async Task AddConsumableAsync(IConsumable consumable)
         {
             if (_userActionLifeCycleLogic == null)
             {
-                _loginData.Consumables.Add(updateConsumable);
+                _loginData.Consumables.Add(consumable);
             }
             else
             {
-                await _userActionLifeCycleLogic.ConsumeAsync(updateConsumable);
+                await _userActionLifeCycleLogic.ConsumeAsync(consumable);
             }
         }
 
