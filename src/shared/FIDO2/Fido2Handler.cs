@@ -194,8 +194,8 @@ namespace Shared.FIDO2
 
                 if (!string.IsNullOrEmpty(Pin))
                 {
-                    var taskPinRtoken = Task.Delay(500, cancellationToken);
-                    await taskPinRtoken.ContinueWith(_ =>
+                    var pinEnteredDelay = Task.Delay(500, cancellationToken);
+                    await pinEnteredDelay.ContinueWith(_ =>
                     {
                         _pinRequired = false;
                         _error = null;
