@@ -134,8 +134,7 @@ namespace Shared.FIDO2
             {
                 try
                 {
-                    var result = await Fido2LoopAsync(fido2Request, _cancellationTokenSource.Token);
-                    _result = result;
+                    _result = await Fido2LoopAsync(fido2Request, _cancellationTokenSource.Token);
                 }
                 catch (ErrorMessageException e)
                 {

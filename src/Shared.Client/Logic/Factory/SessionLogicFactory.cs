@@ -71,12 +71,10 @@ namespace Shared.Client.Logic.Factory
                 deviceClaimsHandler, actionCenter, _appConfig, _createVpnDriver(), _providerHandlerFactory,
                 sessionDetailsHandler, _logPackageHandler, _overrideSrcIpProvider);
 
-            var sessionLogic = await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider,
+            return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider,
                 deviceClaimsHandler, loginLogicFactory, connectedLogicFactory, _appConfig, _versionUpdateLogic,
                 _statusProvider, sessionDetailsHandler, certificateProvider, _clientType, controllerApi,
                 controllerLoginApi);
-
-            return sessionLogic;
         }
     }
 }

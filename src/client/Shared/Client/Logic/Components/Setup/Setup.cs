@@ -105,7 +105,7 @@ public class Setup {
     public List<ISessionLogic> GetSessionsForCurrentProfile() {
         var profile = _sessionCollection.SelectedProfile;
 
-        var sessions = _sessionCollection.SessionLogics
+        return _sessionCollection.SessionLogics
             .Where(s =>
                 s.Profile.Grouping is not null
                 && profile.Grouping is not null
@@ -113,8 +113,6 @@ public class Setup {
                 || s.Profile.ExtractedId == profile.ExtractedId
             )
             .ToList();
-
-        return sessions;
     }
 
     /// <summary>
