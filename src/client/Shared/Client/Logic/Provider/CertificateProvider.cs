@@ -142,7 +142,7 @@ namespace Shared.Client.Logic.Provider
 
             if (
                 !string.IsNullOrEmpty(storedCertificate)
-                && CertificationForceUpdate != (CertificationForceUpdate.VpnCert)
+                && CertificationForceUpdate != CertificationForceUpdate.VpnCert
             )
             {
                 VpnCertificate = storedCertificate;

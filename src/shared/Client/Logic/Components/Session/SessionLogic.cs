@@ -384,7 +384,7 @@ namespace Shared.Client.Logic.Components.Session
                 return false;
             }
 
-            return cancellationToken.IsCancellationRequested ? false : true;
+            return !cancellationToken.IsCancellationRequested;
         }
 
         #endregion
