@@ -134,8 +134,7 @@ namespace Shared.FIDO2
             {
                 try
                 {
-                    var result = await Fido2LoopAsync(fido2Request, _cancellationTokenSource.Token);
-                    _result = result;
+                    _result = await Fido2LoopAsync(fido2Request, _cancellationTokenSource.Token);
                 }
                 catch (ErrorMessageException e)
                 {
@@ -194,8 +193,8 @@ namespace Shared.FIDO2
 
                 if (!string.IsNullOrEmpty(Pin))
                 {
-                    var taskPinRtoken = Task.Delay(500, cancellationToken);
-                    await taskPinRtoken.ContinueWith(_ =>
+                    var pinEnteredDelay = Task.Delay(500, cancellationToken);
+                    await pinEnteredDelay.ContinueWith(_ =>
                     {
                         _pinRequired = false;
                         _error = null;

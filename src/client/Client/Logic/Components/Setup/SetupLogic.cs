@@ -31,7 +31,7 @@ public class SetupLogic
     public delegate void SetupUpdated();
 
     public bool WillMigrate { get; private set; }
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
     private readonly ConcurrentQueue<Task> _taskProcessingQueue = new ConcurrentQueue<Task>();
     private readonly Setup _currentSetup;
     private readonly ISettingsManager _settingsManager;
@@ -44,7 +44,7 @@ public class SetupLogic
         _settingsManager = settingsManager;
         _controllerLoginApiFactory = controllerLoginApiFactory;
 
-        _headlessRetryRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
+        _headlessRetryTimer = new RetryTimerIncreasing(1, 30, RetryTimer.Behavior.Inactive);
 
         RetrieveSetupAsync();
     }
@@ -55,7 +55,7 @@ public class SetupLogic
         {
             if (_settingsManager.IsService || _settingsManager.IsWeb)
             {
-                _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+                _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
             }
 
             ApplyProfileConfigurationsFromDisk();
@@ -206,10 +206,10 @@ public class SetupLogic
                 .Distinct()
                 .ToList();
 
-            var conversions = UrlFormatter.ValidateControllerUrl(
+            var validatedUrl = UrlFormatter.ValidateControllerUrl(
                 url, configuringCollectives, out var urlConfig);
 
-            var controllerUrl = new ControllerUrl(conversions, urlConfig.Spa);
+            var controllerUrl = new ControllerUrl(validatedUrl, urlConfig.Spa);
 
             using var controllerLoginApi = _controllerLoginApiFactory();
 
@@ -217,12 +217,12 @@ public class SetupLogic
                 urlConfig.IdentityProviderName, urlConfig.NextCaFingerprint,
                 out var identityProvider, out var controllerCertificatePem, out var nextCaFingerprint);
 
-            var profileName = urlConfig.ProfileName ?? $"{conversions.Host}-{identityProvider.Name}";
+            var profileName = urlConfig.ProfileName ?? $"{validatedUrl.Host}-{identityProvider.Name}";
             var profile = new Profile(profileName, controllerUrl, nextCaFingerprint ?? urlConfig.CaFingerprint,
                 identityProvider);
 
             _currentSetup.StoreProfile(profile, controllerCertificatePem);
-            _headlessRetryRetryTimer.Reset();
+            _headlessRetryTimer.Reset();
 
             return profile;
         }
@@ -405,14 +405,14 @@ public class SetupLogic
         _currentSetup.GetAndDeleteProfileConfigurations();
     }
 
-    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollectiveIdentifier)
+    private void InitializeAndStoreProfile(ProfileConfiguration profile, string configuringCollective)
     {
         string? nextFingerprint = null;
         using var controllerLoginApi = _controllerLoginApiFactory();
         controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint,
             profile.IdentityProviderName, nextFingerprint,
             out var identityProvider, out var controllerCertificatePem, out _);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier),
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollective),
             controllerCertificatePem);
     }
 
@@ -483,7 +483,7 @@ public class SetupLogic
         }
         else if (_settingsManager.IsService || _settingsManager.IsWeb)
         {
-            if (!_headlessRetryRetryTimer.HasTimedOut(currentTime)) return false;
+            if (!_headlessRetryTimer.HasTimedOut(currentTime)) return false;
             RetrieveSetupAsync();
         }
 

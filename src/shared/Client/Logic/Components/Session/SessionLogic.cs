@@ -384,7 +384,7 @@ namespace Shared.Client.Logic.Components.Session
                 return false;
             }
 
-            return cancellationToken.IsCancellationRequested ? false : true;
+            return !cancellationToken.IsCancellationRequested;
         }
 
         #endregion
@@ -469,15 +469,15 @@ namespace Shared.Client.Logic.Components.Session
             AddConsumableAsync(updateConsumable).GetAwaiter().GetResult();
         }
 
-        private async Task AddConsumableAsync(IConsumable updateConsumable)
+        private async Task AddConsumableAsync(IConsumable consumable)
         {
             if (_userActionLifeCycleLogic == null)
             {
-                _loginData.Consumables.Add(updateConsumable);
+                _loginData.Consumables.Add(consumable);
             }
             else
             {
-                await _userActionLifeCycleLogic.ConsumeAsync(updateConsumable);
+                await _userActionLifeCycleLogic.ConsumeAsync(consumable);
             }
         }
 
@@ -584,7 +584,7 @@ namespace Shared.Client.Logic.Components.Session
 
             Log.Info("Collective failover triggered.");
 
-            var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup();
+            var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtInGroup();
 
             var minutesSinceFirstUnavailableProfile = (DateTimeOffset.Now - firstUnavailableAt).TotalMinutes;
 
