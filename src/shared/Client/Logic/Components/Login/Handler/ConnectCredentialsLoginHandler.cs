@@ -74,10 +74,10 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
         }
 
         // If we are using saved credentials, populate the credentials from secure storage.
-        var password2 = action.UseStoredCredentials
+        var loginPassword = action.UseStoredCredentials
             ? _secureStorage.FetchCredentials(_settingsManager.Profile)?.SecurePassword
             : password;
-        var credentials = new Credentials(username, password2?.Clone() ?? new SecureBytes(Array.Empty<byte>()));
+        var credentials = new Credentials(username, loginPassword?.Clone() ?? new SecureBytes(Array.Empty<byte>()));
         _provider.Credentials = credentials;
 
         try
