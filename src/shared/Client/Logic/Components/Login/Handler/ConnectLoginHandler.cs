@@ -59,8 +59,8 @@ public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, 
     protected ProviderNameObject FetchProviderDetails()
     {
         Initialize(LoginData);
-        var username = LoginData.IdentityProvider.Name;
-        return LoginApi.GetProviderDetails(username);
+        var providerName = LoginData.IdentityProvider.Name;
+        return LoginApi.GetProviderDetails(providerName);
     }
 
     private void Initialize(LoginData loginData)
