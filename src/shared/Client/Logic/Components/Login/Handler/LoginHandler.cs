@@ -59,8 +59,8 @@ namespace Shared.Client.Logic.Components.Login.Handler {
 
         public Task<LoginHandlerResult> StartAsync() {
             DefaultActionData(_consumerLoginAction);
-            _consumerLoginAction.OnUserInput += HandleInputLoginLoginAction;
-            _consumerLoginAction.OnCancel += HandleCancelLoginLoginAction;
+            _consumerLoginAction.OnUserInput += HandleLoginActionInput;
+            _consumerLoginAction.OnCancel += HandleLoginActionCancel;
 
             RequestNewInput(_consumerLoginAction);
             _consumerLoginAction.LogoutErrorMessage = null;
@@ -84,7 +84,7 @@ namespace Shared.Client.Logic.Components.Login.Handler {
             return await _taskSource.Task;
         }
 
-        private void HandleInputLoginLoginAction() {
+        private void HandleLoginActionInput() {
             if (_consumerLoginAction.GoToLogin) {
                 Finish(LoginState.Login);
 
@@ -101,7 +101,7 @@ namespace Shared.Client.Logic.Components.Login.Handler {
             _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
         }
 
-        private void HandleCancelLoginLoginAction() {
+        private void HandleLoginActionCancel() {
             Log.Debug("Process cancel for action");
             RequestNewInput(_consumerLoginAction, true);
             HandleCancel(_consumerLoginAction);
@@ -121,8 +121,8 @@ namespace Shared.Client.Logic.Components.Login.Handler {
             // must do this on dispose because we don't remove the last action,
             // we let the ui component (actioncenter) do the cleanup (stream dispose) and next in chain will request
             // new input
-            _consumerLoginAction.OnUserInput -= HandleInputLoginLoginAction;
-            _consumerLoginAction.OnCancel -= HandleCancelLoginLoginAction;
+            _consumerLoginAction.OnUserInput -= HandleLoginActionInput;
+            _consumerLoginAction.OnCancel -= HandleLoginActionCancel;
 
             CleanUp(_consumerLoginAction);
             // remove it so streams can close
