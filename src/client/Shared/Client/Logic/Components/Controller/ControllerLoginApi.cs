@@ -52,7 +52,7 @@ public class ControllerLoginApi(
         certificateProvider.CleanLoginTokens();
     }
 
-    private void IsOperationValid(bool checkAll = false)
+    private void ValidateOperation(bool checkAll = false)
     {
         if (_controllerUrl == null)
         {
@@ -208,7 +208,7 @@ public class ControllerLoginApi(
 
     public async Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages)
     {
-        IsOperationValid();
+        ValidateOperation();
         _identityProvider = loginData.IdentityProvider;
         Log.Info($"Logging in using '{_identityProvider.Name}'.");
 
@@ -353,7 +353,7 @@ public class ControllerLoginApi(
 
     public async Task LoginWithOnBoardingOtpAsync(LoginData loginData, string otp, Func<bool> isCanceled)
     {
-        IsOperationValid(true);
+        ValidateOperation(true);
         try
         {
             var response = await controllerApi
@@ -444,7 +444,7 @@ public class ControllerLoginApi(
 
     private void RetrieveEntitlementToken(LoginData loginData)
     {
-        IsOperationValid(true);
+        ValidateOperation(true);
         try
         {
             Log.Info("Getting entitlement tokens for the first time.");
@@ -505,7 +505,7 @@ public class ControllerLoginApi(
 
     private void UpdateVpnToken()
     {
-        IsOperationValid(true);
+        ValidateOperation(true);
         try
         {
             Log.Info("Updating vpn certificate.");
