@@ -79,8 +79,8 @@ public class MfaRenewalHandler : OtpRemedyHandler
   {
     try
     {
-      var consumable = await Logic.ValidateOnBoardingOtpAsync(_renewalOtpSeed, _cachedOtp, () => false).ConfigureAwait(continueOnCapturedContext: false);
-      _renewalDone.Invoke(consumable);
+      var authResponse = await Logic.ValidateOnBoardingOtpAsync(_renewalOtpSeed, _cachedOtp, () => false).ConfigureAwait(continueOnCapturedContext: false);
+      _renewalDone.Invoke(authResponse);
       return true;
     }
     catch (Exception ex)
@@ -95,13 +95,13 @@ public class MfaRenewalHandler : OtpRemedyHandler
     try
     {
       _cachedOtp = otpInfo.Otp;
-      var consumable = await Logic.ValidateOnBoardingOtpAsync(_renewalOtpSeed, otpInfo.Otp, isCanceled).ConfigureAwait(continueOnCapturedContext: false);
+      var authResponse = await Logic.ValidateOnBoardingOtpAsync(_renewalOtpSeed, otpInfo.Otp, isCanceled).ConfigureAwait(continueOnCapturedContext: false);
       if (isCanceled())
       {
         return;
       }
 
-      _renewalDone?.Invoke(consumable);
+      _renewalDone?.Invoke(authResponse);
       CleanUp();
     }
     catch (OnBoardingLoginException)
