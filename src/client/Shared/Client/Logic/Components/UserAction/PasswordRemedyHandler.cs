@@ -20,9 +20,9 @@ public class PasswordRemedyHandler(UserActionLifeCycleLogic logic) : UserActionL
     {
         if (action is RemedyEnterPassword remedyEnterPassword)
         {
-            var createdProvider = Logic.CreateProviderHandler(remedyEnterPassword.RemedyProperties.ProviderId);
-            if (createdProvider == null) return Task.CompletedTask;
-            var enterPassword = createdProvider.CreateEnterPasswordAction(remedyEnterPassword.ActionIdentifier,
+            var providerHandler = Logic.CreateProviderHandler(remedyEnterPassword.RemedyProperties.ProviderId);
+            if (providerHandler == null) return Task.CompletedTask;
+            var enterPassword = providerHandler.CreateEnterPasswordAction(remedyEnterPassword.ActionIdentifier,
                 remedyEnterPassword.Message, remedyEnterPassword.RemedyProperties, remedyEnterPassword.GroupId);
             RequestAction(enterPassword, props);
             enterPassword.OnCancel += CleanUpProviderHandler;
