@@ -76,7 +76,7 @@ public class OtpRemedyHandler : UserActionLifeCycleHandler {
 
     private async Task LoginWithOtpAsync(OtpAction action) {
         try {
-            var otpInfo = new OtpRequestInformation(provider: action.RemedyProperties, otpCode: Fido2Handler.Result, radiusState: null, timeout: action.Timeout, usePush: false, useFido: true, sendPassword: action.SendPassword);
+            var otpInfo = new OtpRequestInformation(remedyProperties: action.RemedyProperties, otpCode: Fido2Handler.Result, radiusState: null, timeout: action.Timeout, usePush: false, useFido: true, sendPassword: action.SendPassword);
             await ValidateOtpAsync(otpInfo, action, Fido2Handler.IsCanceled);
             ShowSuccessfulFeedback(action);
         }

@@ -76,10 +76,10 @@ namespace Shared.Client.Logic.Components.UserAction.Types.Otp
 {
     public struct OtpRequestInformation
     {
-        public OtpRequestInformation(RemedyProperties provider, string otpCode, string radiusState, int timeout,
+        public OtpRequestInformation(RemedyProperties remedyProperties, string otpCode, string radiusState, int timeout,
             bool usePush, bool useFido, bool sendPassword = false)
         {
-            RemedyProperties = provider;
+            RemedyProperties = remedyProperties;
             Otp = otpCode;
             State = radiusState;
             Timeout = timeout;
