@@ -3,6 +3,7 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Login.Tasks;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
@@ -54,7 +55,7 @@ public class OnboardingOtpPushLoginHandler : ConnectLoginHandler<OnBoardingOtpAc
 
     protected override void DefaultActionData(OnBoardingOtpAction action)
     {
-        action.Message = LoginData.OnBoardingOtpMessage?.Replace("%RADIUS_MESSAGE%", string.Empty)
+        action.Message = LoginData.OnBoardingOtpMessage?.Replace(RadiusChallenge.RadiusMessagePlaceholder, string.Empty)
              ?? DisplayMessages.DefaultOnBoardingOtpPushMessage;
         action.Push = true;
         action.WaitingPush = true;
