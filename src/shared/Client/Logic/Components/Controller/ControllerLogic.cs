@@ -58,7 +58,7 @@ namespace Shared.Client.Logic.Components.Controller
             _tokenProvider.EntitlementTokensValidity = Provider.Interfaces.TokenValidity.Valid;
 
             _controllerRetryTimer = new RetryTimerIncreasing((TimePassed)1.0, (TimePassed)60.0, RetryTimer.Behavior.Inactive);
-            _updateDeviceClaimsRetryTimer = new RetryTimer((TimePassed)(double)updateDeviceClaimsFrequencySeconds, RetryTimer.Behavior.Normal);
+            _updateDeviceClaimsRetryTimer = new RetryTimer((TimePassed)updateDeviceClaimsFrequencySeconds, RetryTimer.Behavior.Normal);
 
             _certificateProvider = certificateProvider;
         }
