@@ -37,9 +37,9 @@ public class MOTDHandler : UserActionLifeCycleHandler
     {
       ShowFullscreen = motdConsumable.ShowFullscreen
     };
-    if (base.Logic.GetActionWithLock(motdAction.Id, out var existingAction))
+    if (Logic.GetActionWithLock(motdAction.Id, out var existingAction))
     {
-      base.Logic.RemoveRequest(existingAction);
+      Logic.RemoveRequest(existingAction);
     }
 
     _lastMessage = motdConsumable.Message;
