@@ -217,7 +217,7 @@ public class ControllerLoginApi(
             await LoginControllerAsync(loginData, displayMessages);
 
             RetrieveEntitlementToken(loginData);
-            UpdateVpnToken();
+            UpdateVpnCertificate();
             Log.Debug($"Successfully retrieved all tokens during login.");
         }
         catch (NoEntitlementException)
@@ -361,7 +361,7 @@ public class ControllerLoginApi(
                 .ConfigureAwait(false);
             AddPasswordWarningUserActionIfNeeded(loginData, response?.PasswordWarning);
             RetrieveEntitlementToken(loginData);
-            UpdateVpnToken();
+            UpdateVpnCertificate();
             Log.Debug("Successfully retrieved all tokens during login.");
         }
         catch (NoEntitlementException)
@@ -503,7 +503,7 @@ public class ControllerLoginApi(
         loginData.ForceKeepMeSignedIn = authorizationData.ClientSettings?.KeepMeSignedIn;
     }
 
-    private void UpdateVpnToken()
+    private void UpdateVpnCertificate()
     {
         ValidateOperation(true);
         try
