@@ -25,6 +25,6 @@ namespace Shared.Client.Logic.Components.Controller.Interfaces
 
         void CleanUp();
 
-        ProviderNameObject GetProviderDetails(string certificateProviderName);
+        ProviderNameObject GetProviderDetails(string providerName);
     }
 }
