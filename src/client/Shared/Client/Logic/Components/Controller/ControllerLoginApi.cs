@@ -52,7 +52,7 @@ public class ControllerLoginApi(
         certificateProvider.CleanLoginTokens();
     }
 
-    private void IsOperationValid(bool checkAll = false)
+    private void ValidateOperation(bool checkAll = false)
     {
         if (_controllerUrl == null)
         {
@@ -208,7 +208,7 @@ public class ControllerLoginApi(
 
     public async Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages)
     {
-        IsOperationValid();
+        ValidateOperation();
         _identityProvider = loginData.IdentityProvider;
         Log.Info($"Logging in using '{_identityProvider.Name}'.");
 
@@ -217,7 +217,7 @@ public class ControllerLoginApi(
             await LoginControllerAsync(loginData, displayMessages);
 
             RetrieveEntitlementToken(loginData);
-            UpdateVpnToken();
+            UpdateVpnCertificate();
             Log.Debug($"Successfully retrieved all tokens during login.");
         }
         catch (NoEntitlementException)
@@ -353,7 +353,7 @@ public class ControllerLoginApi(
 
     public async Task LoginWithOnBoardingOtpAsync(LoginData loginData, string otp, Func<bool> isCanceled)
     {
-        IsOperationValid(true);
+        ValidateOperation(true);
         try
         {
             var response = await controllerApi
@@ -361,7 +361,7 @@ public class ControllerLoginApi(
                 .ConfigureAwait(false);
             AddPasswordWarningUserActionIfNeeded(loginData, response?.PasswordWarning);
             RetrieveEntitlementToken(loginData);
-            UpdateVpnToken();
+            UpdateVpnCertificate();
             Log.Debug("Successfully retrieved all tokens during login.");
         }
         catch (NoEntitlementException)
@@ -444,7 +444,7 @@ public class ControllerLoginApi(
 
     private void RetrieveEntitlementToken(LoginData loginData)
     {
-        IsOperationValid(true);
+        ValidateOperation(true);
         try
         {
             Log.Info("Getting entitlement tokens for the first time.");
@@ -503,9 +503,9 @@ public class ControllerLoginApi(
         loginData.ForceKeepMeSignedIn = authorizationData.ClientSettings?.KeepMeSignedIn;
     }
 
-    private void UpdateVpnToken()
+    private void UpdateVpnCertificate()
     {
-        IsOperationValid(true);
+        ValidateOperation(true);
         try
         {
             Log.Info("Updating vpn certificate.");
