@@ -16,7 +16,7 @@ public class WebsocketConnection : ITextMessageCommunication
   private WebsocketConnectionLogicUpdater? _updater;
   private bool _running;
   protected readonly ICommunication Stream;
-  private DateTime _timeSinceLastPacketReceive;
+  private DateTime _lastPacketReceiveTime;
   private const float WebsocketReceiveTimeout = 15;
 
   public WebsocketConnection(ICommunication stream, bool useMasking, string name)
@@ -26,11 +26,11 @@ public class WebsocketConnection : ITextMessageCommunication
     _memoryStream = new MemoryStream();
     _running = true;
     Stream = stream;
-    _timeSinceLastPacketReceive = DateTime.UtcNow;
+    _lastPacketReceiveTime = DateTime.UtcNow;
     Status = WebsocketStatus.Closed;
   }
 
-  private double TimeSinceLastPacketReceive => (DateTime.UtcNow - _timeSinceLastPacketReceive).TotalSeconds;
+  private double TimeSinceLastPacketReceive => (DateTime.UtcNow - _lastPacketReceiveTime).TotalSeconds;
 
   protected WebsocketStatus Status { get; set; }
   
@@ -141,7 +141,7 @@ public class WebsocketConnection : ITextMessageCommunication
         return null;
       }
 
-      _timeSinceLastPacketReceive = DateTime.UtcNow;
+      _lastPacketReceiveTime = DateTime.UtcNow;
       var payloadData = ReadPayload(frame!);
       frame!.Payload = new WebsocketPayload(payloadData);
 
@@ -281,7 +281,7 @@ public class WebsocketConnection : ITextMessageCommunication
 
   protected void StartLogic()
   {
-    _timeSinceLastPacketReceive = DateTime.UtcNow;
+    _lastPacketReceiveTime = DateTime.UtcNow;
     Status = WebsocketStatus.Open;
     var logic = new WebsocketConnectionLogic(Stream, useMasking);
     _updater = new WebsocketConnectionLogicUpdater(logic);
