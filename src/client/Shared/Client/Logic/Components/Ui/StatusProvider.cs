@@ -87,7 +87,7 @@ namespace Shared.Client.Logic.Components.Ui
 
         public SessionDetailsHandler SessionDetailsHandler => CurrentSessionLogic?.SessionDetailsHandler ?? _sessionDetailsHandlerDefault;
 
-        public ConnectionStatus ConnectionStatus => (ConnectionStatus)(CurrentSessionLogic?.ConnectionStatus ?? default);
+        public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? default;
 
         public bool Suspended => (CurrentSessionLogic?.IsSuspended ?? false);
 
