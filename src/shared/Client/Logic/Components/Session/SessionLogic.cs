@@ -584,7 +584,7 @@ namespace Shared.Client.Logic.Components.Session
 
             Log.Info("Collective failover triggered.");
 
-            var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup();
+            var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtInGroup();
 
             var minutesSinceFirstUnavailableProfile = (DateTimeOffset.Now - firstUnavailableAt).TotalMinutes;
 

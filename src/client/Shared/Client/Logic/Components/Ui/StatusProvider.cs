@@ -65,7 +65,7 @@ namespace Shared.Client.Logic.Components.Ui
 
         public bool IsSessionFallback() => _sessionCollectionLogic.IsFallbackSession();
 
-        public DateTimeOffset GetFirstUnavailableAtAtInGroup() => _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
+        public DateTimeOffset GetFirstUnavailableAtInGroup() => _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
 
         private ISessionLogic CurrentSessionLogic => _sessionCollection.CurrentSessionLogic;
 
