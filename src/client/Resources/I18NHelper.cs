@@ -14,10 +14,10 @@ namespace Shared.Client.Resources
         static I18NHelper()
         {
             _bundle = new Dictionary<string, Dictionary<string, string>>();
-            var localeAssemblies =
+            var localeResources =
                 Assembly.GetExecutingAssembly()
                     .GetManifestResourceNames().Where(r => r.Contains("locale-"));
-            foreach (var locale in localeAssemblies)
+            foreach (var locale in localeResources)
             {
                 var lang = locale.Split("-")[1]?.Split(".")[0];
                 if (_bundle.ContainsKey(lang))
@@ -27,8 +27,8 @@ namespace Shared.Client.Resources
                 using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(locale);
                 using var reader = new StreamReader(stream);
                 var translations = reader.ReadToEnd();
-                var obj = Serializer.ToObject<Dictionary<string, string>>(translations);
-                _bundle.Add(lang, obj);
+                var languageBundle = Serializer.ToObject<Dictionary<string, string>>(translations);
+                _bundle.Add(lang, languageBundle);
             }
 
             //we must at least have load in the 'en' bundle otherwise we break all translation calls
