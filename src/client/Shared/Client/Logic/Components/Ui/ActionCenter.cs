@@ -223,13 +223,13 @@ public class ActionCenter : IActionCenter, IActionCenterSession, IActionCenterCo
             return _actions.Contains(action);
         }
 
-        var existingActions = _actions.Find(a => a.Equals(action));
-        if (existingActions == null)
+        var existingAction = _actions.Find(a => a.Equals(action));
+        if (existingAction == null)
         {
             return false;
         }
 
-        return action.GroupIds.Equals(existingActions.GroupIds);
+        return action.GroupIds.Equals(existingAction.GroupIds);
     }
 
     public void SendCurrentState()
