@@ -29,16 +29,16 @@ public class ClientAppStore
     {
         lock (_storeLock)
         {
-            foreach (var (_, storedClientApp) in _storedSourceClientApps)
+            foreach (var (_, sourceClientApps) in _storedSourceClientApps)
             {
-                foreach (var clientApp in storedClientApp)
+                foreach (var storedClientApp in sourceClientApps)
                 {
-                    if (clientApp.ClientApp.Id != entitlementId)
+                    if (storedClientApp.ClientApp.Id != entitlementId)
                     {
                         continue;
                     }
 
-                    foundStoredClientApp = clientApp;
+                    foundStoredClientApp = storedClientApp;
                     return true;
                 }
             }
