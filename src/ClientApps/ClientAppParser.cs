@@ -39,14 +39,14 @@ public static class ClientAppParser
                     appDatas.Add(appContract.AppData);
                 }
 
-                var appApps = new List<ClientApp>();
+                var contractApps = new List<ClientApp>();
                 appDatas.ForEach(appDataContract =>
                 {
                     var id = ParseAppId(appDataContract.Name, entitlementId);
                     var appName = ParseAppName(appDataContract.Name, appContract.DisplayName);
-                    appApps.Add(new ClientApp(id, entitlementId, siteName, appName, status, ParseAppDataContract(appDataContract), remedies));
+                    contractApps.Add(new ClientApp(id, entitlementId, siteName, appName, status, ParseAppDataContract(appDataContract), remedies));
                 });
-                apps.AddRange(appApps);
+                apps.AddRange(contractApps);
                 apps = apps.GroupBy(app => app.Id).Select(group => group.First()).ToList();
             }
             catch (InvalidDataException e)
