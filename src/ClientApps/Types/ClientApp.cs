@@ -44,9 +44,7 @@ public readonly struct ClientApp
 
         if (Status == ClientAppStatus.Remedy)
         {
-            var activeMessageRemedies = Remedies!.Any(remedy => RemedyType.GetRemedyType(remedy).IsDisplayMessage() && remedy.Active && !remedy.IsOneOf());
-
-            return activeMessageRemedies;
+            return Remedies!.Any(remedy => RemedyType.GetRemedyType(remedy).IsDisplayMessage() && remedy.Active && !remedy.IsOneOf());
         }
 
         return false;

@@ -127,8 +127,7 @@ public class WebsocketConnection : ITextMessageCommunication
   private static string OctetsToText(WebsocketFrame frame)
   {
     var combinedOctets = UnmaskTextIfNeeded(frame);
-    var text = Encoding.UTF8.GetString(combinedOctets, 0, combinedOctets.Length);
-    return text;
+    return Encoding.UTF8.GetString(combinedOctets, 0, combinedOctets.Length);
   }
 
 

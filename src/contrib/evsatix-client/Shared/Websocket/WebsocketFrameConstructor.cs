@@ -4,13 +4,12 @@ public static class WebsocketFrameConstructor
 {
   public static WebsocketFrame ConstructFrame(WebsocketOpcode opcode, byte[] octets, bool isFinalSegment, bool masked)
   {
-    var frame = new WebsocketFrame() {
+    return new WebsocketFrame() {
       Opcode = opcode,
       IsFin = isFinalSegment,
       Payload = new WebsocketPayload(octets),
       IsMasked = masked,
       MaskingKey = WebsocketHelper.CreateMaskingKey()
     };
-    return frame;
   }
 }

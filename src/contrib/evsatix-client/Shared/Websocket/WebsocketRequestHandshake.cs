@@ -25,7 +25,6 @@ public static class WebsocketRequestHandshake
     }
 
     var uri = new HttpUri(url.PathAndQuery);
-    var handshake = HttpRequestHeader.Write(HttpMethod.Get, uri, headers);
-    return handshake;
+    return HttpRequestHeader.Write(HttpMethod.Get, uri, headers);
   }
 }
