@@ -18,7 +18,7 @@ public static class RemedyCreation
         if (remedyType.Equals(RemedyType.Reason))
             return CreateReason(appRemedyParams, clientAppRemedy.GroupId);
         if (remedyType.Equals(RemedyType.Password))
-            return PasswordAuthentication(appRemedyParams, clientAppRemedy.GroupId);
+            return CreatePasswordAuthentication(appRemedyParams, clientAppRemedy.GroupId);
 
         throw new InvalidDataException($"Could not parse remedy type '{clientAppRemedy.Type}'");
     }
@@ -40,7 +40,7 @@ public static class RemedyCreation
             groupId);
     }
 
-    private static RemedyEnterPassword PasswordAuthentication(ClientAppRemedyParams appRemedyParams, string groupId)
+    private static RemedyEnterPassword CreatePasswordAuthentication(ClientAppRemedyParams appRemedyParams, string groupId)
     {
         return new RemedyEnterPassword(appRemedyParams.Message, appRemedyParams.Properties,
             appRemedyParams.ActionIdentifier, groupId);
