@@ -16,8 +16,8 @@ namespace Shared.Http.Header
         {
             var httpRequestBuilder = string.Empty;
             httpRequestBuilder +=
-                string.Format("{0} {1} {2}\r\n", (object)MethodConverter.MethodToString(method), (object)uri.Uri,
-                    (object)"HTTP/1.1");
+                string.Format("{0} {1} {2}\r\n", MethodConverter.MethodToString(method), uri.Uri,
+                    "HTTP/1.1");
             httpRequestBuilder += HttpHeaderDictionarySerializer.Serialize(headers);
             httpRequestBuilder += "\r\n";
             httpRequestBuilder += "\r\n";
