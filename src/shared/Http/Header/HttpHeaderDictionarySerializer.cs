@@ -5,13 +5,13 @@ namespace Shared.Http.Header
         public static string Serialize(HttpHeaderDictionary dictionary)
         {
             var build = string.Empty;
-            var flag = true;
+            var isFirst = true;
             foreach (var pair in dictionary.Headers)
             {
-                if (!flag)
+                if (!isFirst)
                     build += "\r\n";
                 build = build + pair.Key + ": " + pair.Value;
-                flag = false;
+                isFirst = false;
             }
 
             return build;
