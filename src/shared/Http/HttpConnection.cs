@@ -36,18 +36,18 @@ public class HttpConnection : IDisposable {
                 Log.Debug($"[Request: method {method}, uri {uri}, mimeType {mimeType}]");
             }
 
-            var d = GetHeaderData(method, uri, mimeType, data, dictionary);
+            var headerData = GetHeaderData(method, uri, mimeType, data, dictionary);
 
             try {
-                WriteBinary(data, d);
+                WriteBinary(data, headerData);
                 return ReadResponse(extraTimeout);
             }
             catch (SslConnectException) {
-                Log.Debug($"Request failed. Header was {d.Length / 1000} kB, payload was {data.Length / 1000} kB.");
+                Log.Debug($"Request failed. Header was {headerData.Length / 1000} kB, payload was {data.Length / 1000} kB.");
                 throw;
             }
             catch (HttpException exception) when (exception.StatusCode == 400) {
-                Log.Info($"Request rejected. Header was {d.Length / 1000} kB.");
+                Log.Info($"Request rejected. Header was {headerData.Length / 1000} kB.");
                 throw;
             }
         }
