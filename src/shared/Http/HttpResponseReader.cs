@@ -277,8 +277,8 @@ public class HttpResponseReader {
                     var hasContentLength = _lastResponse.Headers.Exists("Content-Length");
 
                     if (hasContentLength) {
-                        var payloadLength = _lastResponse.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor);
-                        if (!payloadLength) {
+                        var contentLengthRead = _lastResponse.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor);
+                        if (!contentLengthRead) {
                             throw new IOException("Invalid content length.");
                         }
                     }
