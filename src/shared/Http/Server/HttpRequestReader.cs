@@ -120,9 +120,9 @@ public class HttpRequestReader {
         var lineInfo = ParseFirstLine(firstLine);
 
         var requestUri = new HttpUri(lineInfo.Path);
-        var response = new HttpRequest(lineInfo.Method, headersDict, requestUri, null);
+        var request = new HttpRequest(lineInfo.Method, headersDict, requestUri, null);
 
-        return response;
+        return request;
     }
 
     private void SkipBuffer(int octetLength) {
