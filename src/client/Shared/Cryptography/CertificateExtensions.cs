@@ -26,8 +26,8 @@ public static class CertificateExtensions
     }
     public static string GetSha256ThumbprintLower(this string base64EncodedDer)
     {
-        byte[] hex = Convert.FromBase64String(base64EncodedDer);
-        return new X509Certificate2(hex).GetSha256Thumbprint().Replace("-", "").ToLower();
+        byte[] der = Convert.FromBase64String(base64EncodedDer);
+        return new X509Certificate2(der).GetSha256Thumbprint().Replace("-", "").ToLower();
     }
 
     public static string GetSimpleName(this X509Certificate2 cert)
