@@ -132,8 +132,8 @@ public class SslSocket(Uri url, string? validationCertificate, SpaConfig? spa,
             return printableBuffer;
         }
 
-        var hexBuffer = Convert.ToBase64String(receivedBuffer);
-        return hexBuffer;
+        var base64Buffer = Convert.ToBase64String(receivedBuffer);
+        return base64Buffer;
     }
 
     /// <summary>
