@@ -20,11 +20,11 @@ public static class JsonRpcFactory
     /// <param name="service">service object of an instance the controls JSON RPC methods.  Optional</param>
     public static JsonRpc CreateJsonRpc(ITextMessageCommunication communication, string name, object? service = null)
     {
-        Stream pair = communication.AsStream(name);
+        Stream stream = communication.AsStream(name);
         Log.Debug(name.CreateCallerLog("Flushing the pipe"));
-        pair.Flush();
+        stream.Flush();
 
-        var messageHandler = new NewLineDelimitedMessageHandlerWrapper(pair, pair, new SystemTextJsonFormatter());
+        var messageHandler = new NewLineDelimitedMessageHandlerWrapper(stream, stream, new SystemTextJsonFormatter());
         return new JsonRpc(messageHandler, service)
         {
             TraceSource = LogTraceSourceCreator.CreateDefaultTraceSource(name),
