@@ -41,8 +41,8 @@ public class ServiceListener : IDisposable
     {
         var messageCommunication = new TextLineStreamToMessageCommunication(communication);
         
-        var messageHandler = JsonRpcFactory.CreateJsonRpc(messageCommunication, "HeadlessRpc", _connectionFactory.CreateService());
-        messageHandler.Disconnected += (sender, e) => messageHandler.Dispose();
-        messageHandler.StartListening();
+        var jsonRpc = JsonRpcFactory.CreateJsonRpc(messageCommunication, "HeadlessRpc", _connectionFactory.CreateService());
+        jsonRpc.Disconnected += (sender, e) => jsonRpc.Dispose();
+        jsonRpc.StartListening();
     }
 }
