@@ -72,9 +72,9 @@ public class JsonRestConnectionFactory(Uri uri, int? connectionTimeout = null)
 
     public void NextIp() => _ipPos++;
 
-    public RestBase CreateRest(string p12, SpaConfig spa, string overrideSrcIp)
+    public RestBase CreateRest(string caCertificate, SpaConfig spa, string overrideSrcIp)
     {
         var requestIp = _lookUpIPs?[_ipPos].ToString();
-        return JsonRestFactory.CreateJsonRest(_uri, p12, spa, overrideSrcIp, _connectionTimeout, requestIp);
+        return JsonRestFactory.CreateJsonRest(_uri, caCertificate, spa, overrideSrcIp, _connectionTimeout, requestIp);
     }
 }

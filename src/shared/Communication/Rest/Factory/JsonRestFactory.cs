@@ -12,14 +12,14 @@ public static class JsonRestFactory
     /// Connects to the URL (https through the native SSL socket, http over plain TCP) at the given IP
     /// and returns a JSON REST client on that connection. Connect failures surface as IOException.
     /// </summary>
-    /// <param name="p12">The CA certificate that validates the server.</param>
+    /// <param name="caCertificate">The CA certificate that validates the server.</param>
     /// <param name="connectionTimeout">Seconds.</param>
-    public static RestBase CreateJsonRest(Uri uri, string p12, SpaConfig spa, string overrideSrcIp,
+    public static RestBase CreateJsonRest(Uri uri, string caCertificate, SpaConfig spa, string overrideSrcIp,
         int? connectionTimeout, string? requestIp)
     {
         ICommunication communication = uri.Scheme == Uri.UriSchemeHttp
             ? new SocketCommunication(uri, connectionTimeout, "JsonRest")
-            : new SslSocket(uri, p12, spa, overrideSrcIp, connectionTimeout, "JsonRest");
+            : new SslSocket(uri, caCertificate, spa, overrideSrcIp, connectionTimeout, "JsonRest");
 
         try
         {

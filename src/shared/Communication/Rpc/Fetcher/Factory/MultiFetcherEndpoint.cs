@@ -13,10 +13,10 @@ public class MultiFetcherEndpoint(int? connectionTimeout = null)
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private int? _connectionTimeout = connectionTimeout;
 
-    public RestFetcher GetFetcher(ControllerUrl controllerUrl, string overrideSrcIp, string p12, HttpAcceptHeader? acceptHeader = null)
+    public RestFetcher GetFetcher(ControllerUrl controllerUrl, string overrideSrcIp, string caCertificate, HttpAcceptHeader? acceptHeader = null)
         => controllerUrl.Url.Scheme switch
         {
-            "https" or "http" => new RestFetcher(new JsonRestConnectionFactory(controllerUrl.Url, _connectionTimeout), p12, controllerUrl.Spa ?? SpaConfig.BuiltIn(), overrideSrcIp, acceptHeader),
+            "https" or "http" => new RestFetcher(new JsonRestConnectionFactory(controllerUrl.Url, _connectionTimeout), caCertificate, controllerUrl.Spa ?? SpaConfig.BuiltIn(), overrideSrcIp, acceptHeader),
             _ => throw new FormatException($"Illegal scheme: '{controllerUrl.Url.Scheme}'")
         };
 }

@@ -13,14 +13,14 @@ using Shared.Ssl.Exceptions;
 
 namespace Shared.Communication.Rpc.Fetcher.Factory;
 
-public partial class RestFetcher(JsonRestConnectionFactory rest, string p12, SpaConfig spa, string overrideSrcIp, HttpAcceptHeader? acceptHeader = null)
+public partial class RestFetcher(JsonRestConnectionFactory rest, string caCertificate, SpaConfig spa, string overrideSrcIp, HttpAcceptHeader? acceptHeader = null)
     : IRestFetcher
 {
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private readonly JsonRestConnectionFactory _jsonRest = rest;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private readonly string _pathToP12 = p12;
+    private readonly string _caCertificate = caCertificate;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private readonly SpaConfig _spa = spa;
@@ -43,7 +43,7 @@ public partial class RestFetcher(JsonRestConnectionFactory rest, string p12, Spa
         {
             try
             {
-                _restConnection = _jsonRest.CreateRest(_pathToP12, _spa, _overrideSrcIp);
+                _restConnection = _jsonRest.CreateRest(_caCertificate, _spa, _overrideSrcIp);
             }
             catch (Exception e) when (e is IOException)
             {
