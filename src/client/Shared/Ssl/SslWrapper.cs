@@ -86,21 +86,21 @@ public static class SslWrapper
     }
 
     [DllImport(DLLNAME, EntryPoint = "shim_disconnect")]
-    public static extern void shim_disconnect(uint b);
+    public static extern void shim_disconnect(uint handle);
 
     [DllImport(DLLNAME, EntryPoint = "shim_get_last_error")]
-    public static extern void shim_get_last_error(uint b, out VpnDriverError error);
+    public static extern void shim_get_last_error(uint handle, out VpnDriverError error);
 
     [DllImport(DLLNAME, EntryPoint = "shim_fd_read")]
     public static extern int
         shim_fd_read(int fd, byte[] buf, int len, int timeout);
 
     [DllImport(DLLNAME, EntryPoint = "shim_read")]
-    public static extern int shim_read(uint b, byte[] buf, int len, int timeout);
+    public static extern int shim_read(uint handle, byte[] buf, int len, int timeout);
 
     [DllImport(DLLNAME, EntryPoint = "shim_write")]
     public static extern int
-        shim_write(uint b, byte[] buf, int len, int timeout);
+        shim_write(uint handle, byte[] buf, int len, int timeout);
 
     [DllImport(DLLNAME, EntryPoint = "shim_set_log_callback")]
     public static extern void shim_set_log_callback(
@@ -112,7 +112,7 @@ public static class SslWrapper
     public static extern string shim_get_ssl_version();
 
     [DllImport(DLLNAME, EntryPoint = "shim_read_packet")]
-    public static extern int shim_read_packet(uint b, byte[] buf, int len, int timeout);
+    public static extern int shim_read_packet(uint handle, byte[] buf, int len, int timeout);
 
     [DllImport(DLLNAME, EntryPoint = "shim_unpack")]
     public static extern int shim_unpack(
