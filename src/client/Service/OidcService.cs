@@ -51,8 +51,7 @@ namespace Shared.Client.Service
                 return new HttpResponse(GetContentTypeHeaders("text/plain"), new HttpResponseCode(400), "Bad Request", "Missing authorization code");
             }
 
-            var response = await PostCodeAsync(code);
-            return response;
+            return await PostCodeAsync(code);
         }
 
         private async Task<HttpResponse> PostCodeAsync(string code)

@@ -60,8 +60,7 @@ public class HttpConnection : IDisposable {
         headersToSend.Add("Content-Type", mimeType.Mime);
         headersToSend.Add("Connection", "keep-alive");
 
-        var headerData = HeaderToOctets(method, uri, headersToSend);
-        return headerData;
+        return HeaderToOctets(method, uri, headersToSend);
     }
 
     private byte[] HeaderToOctets(HttpMethod method, HttpUri uri, HttpHeaderDictionary dictionary) {
@@ -69,8 +68,7 @@ public class HttpConnection : IDisposable {
         headersToSend.Add("Host", Hostname.HostName);
 
         var headersText = HttpRequestHeader.Write(method, uri, headersToSend);
-        var headerData = Encoding.UTF8.GetBytes(headersText);
-        return headerData;
+        return Encoding.UTF8.GetBytes(headersText);
     }
 
     private void WriteBinary(byte[] payloadData, byte[] headerData) {

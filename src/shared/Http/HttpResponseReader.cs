@@ -224,8 +224,7 @@ public class HttpResponseReader {
         var headersDict = ParseDictionary(headers);
         var lineInfo = ParseFirstLine(firstLine);
 
-        var response = new HttpResponse(headersDict, lineInfo.Code, lineInfo.ResponseText, null, lineInfo.Version);
-        return response;
+        return new HttpResponse(headersDict, lineInfo.Code, lineInfo.ResponseText, null, lineInfo.Version);
     }
 
     private void SkipBuffer(int octetLength) {

@@ -14,8 +14,7 @@ public static class SafeJson
         try
         {
             using var jsonDocument = JsonDocument.Parse(json);
-            var normalized = JsonSerializer.Serialize(jsonDocument.RootElement);
-            return normalized;
+            return JsonSerializer.Serialize(jsonDocument.RootElement);
         }
         catch (JsonException)
         {

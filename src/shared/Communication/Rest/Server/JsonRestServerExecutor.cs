@@ -29,8 +29,7 @@ public class JsonRestServerExecutor : ServerExecutor, IHttpExecutor
 
         var type = contentTypeParameters[0].Trim();
 
-        var invalid = !type.Equals("application/json", StringComparison.OrdinalIgnoreCase) ||
-                      !charset.Equals("charset=utf-8", StringComparison.OrdinalIgnoreCase);
-        return invalid;
+        return !type.Equals("application/json", StringComparison.OrdinalIgnoreCase) ||
+               !charset.Equals("charset=utf-8", StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -8,9 +8,7 @@ namespace Shared.Http.Server.Factory
         public static HttpServer CreateServer(int port, IHttpExecutor executor, string name = "HttpServer")
         {
             var listener = new TcpSocketListener(port, name, false);
-            var httpServer = new HttpServer(listener, executor);
-
-            return httpServer;
+            return new HttpServer(listener, executor);
         }
     }
 }
