@@ -247,11 +247,11 @@ public class HttpResponseReader {
             var dataBuf = new byte[i];
             Array.Copy(data, dataBuf, i);
 
-            var headerOctets = Encoding.UTF8.GetString(dataBuf, 0, dataBuf.Length);
+            var headerText = Encoding.UTF8.GetString(dataBuf, 0, dataBuf.Length);
 
             SkipBuffer(i + 4);
 
-            _lastResponse = VerifyHeader(headerOctets);
+            _lastResponse = VerifyHeader(headerText);
 
             if (_lastResponse.Version != "HTTP/1.1" && _lastResponse.Version != "HTTP/1.0") {
                 throw new IOException($"Unsupported HTTP version '{_lastResponse.Version}'.");

@@ -142,11 +142,11 @@ public class HttpRequestReader {
             var dataBuf = new byte[i];
             Array.Copy(data, dataBuf, i);
 
-            var headerOctets = Encoding.UTF8.GetString(dataBuf, 0, dataBuf.Length);
+            var headerText = Encoding.UTF8.GetString(dataBuf, 0, dataBuf.Length);
 
             SkipBuffer(i + 4);
 
-            _lastRequest = VerifyHeader(headerOctets);
+            _lastRequest = VerifyHeader(headerText);
 
             var hasContentLength = _lastRequest.Headers.Exists("Content-Length");
 
