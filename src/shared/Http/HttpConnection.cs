@@ -36,18 +36,18 @@ public class HttpConnection : IDisposable {
                 Log.Debug($"[Request: method {method}, uri {uri}, mimeType {mimeType}]");
             }
 
-            var d = GetHeaderData(method, uri, mimeType, data, dictionary);
+            var headerData = GetHeaderData(method, uri, mimeType, data, dictionary);
 
             try {
-                WriteBinary(data, d);
+                WriteBinary(data, headerData);
                 return ReadResponse(extraTimeout);
             }
             catch (SslConnectException) {
-                Log.Debug($"Request failed. Header was {d.Length / 1000} kB, payload was {data.Length / 1000} kB.");
+                Log.Debug($"Request failed. Header was {headerData.Length / 1000} kB, payload was {data.Length / 1000} kB.");
                 throw;
             }
             catch (HttpException exception) when (exception.StatusCode == 400) {
-                Log.Info($"Request rejected. Header was {d.Length / 1000} kB.");
+                Log.Info($"Request rejected. Header was {headerData.Length / 1000} kB.");
                 throw;
             }
         }
@@ -60,8 +60,7 @@ public class HttpConnection : IDisposable {
         headersToSend.Add("Content-Type", mimeType.Mime);
         headersToSend.Add("Connection", "keep-alive");
 
-        var headerData = HeaderToOctets(method, uri, headersToSend);
-        return headerData;
+        return HeaderToOctets(method, uri, headersToSend);
     }
 
     private byte[] HeaderToOctets(HttpMethod method, HttpUri uri, HttpHeaderDictionary dictionary) {
@@ -69,8 +68,7 @@ public class HttpConnection : IDisposable {
         headersToSend.Add("Host", Hostname.HostName);
 
         var headersText = HttpRequestHeader.Write(method, uri, headersToSend);
-        var headerData = Encoding.UTF8.GetBytes(headersText);
-        return headerData;
+        return Encoding.UTF8.GetBytes(headersText);
     }
 
     private void WriteBinary(byte[] payloadData, byte[] headerData) {

@@ -120,9 +120,9 @@ public class HttpRequestReader {
         var lineInfo = ParseFirstLine(firstLine);
 
         var requestUri = new HttpUri(lineInfo.Path);
-        var response = new HttpRequest(lineInfo.Method, headersDict, requestUri, null);
+        var request = new HttpRequest(lineInfo.Method, headersDict, requestUri, null);
 
-        return response;
+        return request;
     }
 
     private void SkipBuffer(int octetLength) {
@@ -142,11 +142,11 @@ public class HttpRequestReader {
             var dataBuf = new byte[i];
             Array.Copy(data, dataBuf, i);
 
-            var headerOctets = Encoding.UTF8.GetString(dataBuf, 0, dataBuf.Length);
+            var headerText = Encoding.UTF8.GetString(dataBuf, 0, dataBuf.Length);
 
             SkipBuffer(i + 4);
 
-            _lastRequest = VerifyHeader(headerOctets);
+            _lastRequest = VerifyHeader(headerText);
 
             var hasContentLength = _lastRequest.Headers.Exists("Content-Length");
 

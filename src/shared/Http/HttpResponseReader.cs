@@ -224,8 +224,7 @@ public class HttpResponseReader {
         var headersDict = ParseDictionary(headers);
         var lineInfo = ParseFirstLine(firstLine);
 
-        var response = new HttpResponse(headersDict, lineInfo.Code, lineInfo.ResponseText, null, lineInfo.Version);
-        return response;
+        return new HttpResponse(headersDict, lineInfo.Code, lineInfo.ResponseText, null, lineInfo.Version);
     }
 
     private void SkipBuffer(int octetLength) {
@@ -248,11 +247,11 @@ public class HttpResponseReader {
             var dataBuf = new byte[i];
             Array.Copy(data, dataBuf, i);
 
-            var headerOctets = Encoding.UTF8.GetString(dataBuf, 0, dataBuf.Length);
+            var headerText = Encoding.UTF8.GetString(dataBuf, 0, dataBuf.Length);
 
             SkipBuffer(i + 4);
 
-            _lastResponse = VerifyHeader(headerOctets);
+            _lastResponse = VerifyHeader(headerText);
 
             if (_lastResponse.Version != "HTTP/1.1" && _lastResponse.Version != "HTTP/1.0") {
                 throw new IOException($"Unsupported HTTP version '{_lastResponse.Version}'.");
@@ -277,8 +276,8 @@ public class HttpResponseReader {
                     var hasContentLength = _lastResponse.Headers.Exists("Content-Length");
 
                     if (hasContentLength) {
-                        var payloadLength = _lastResponse.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor);
-                        if (!payloadLength) {
+                        var contentLengthRead = _lastResponse.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor);
+                        if (!contentLengthRead) {
                             throw new IOException("Invalid content length.");
                         }
                     }
