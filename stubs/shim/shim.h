@@ -2,7 +2,7 @@
  * shim.h - stand-in for the product's native library "shim" (libshim.so).
  *
  * Written from its C# callers (src/client/Shared/Ssl/SslWrapper.cs, SslSocket.cs,
- * Shared/Proxy/VpnProxySite.cs, EvvoRo/Shared/Proxy/ProxyVpnDevice.cs, ApplicationContext.cs, Fido2Wrapper.cs)
+ * Shared/Proxy/VpnProxySite.cs, Shared/Proxy/ProxyVpnDevice.cs, ApplicationContext.cs, Fido2Wrapper.cs)
  * and the project spec (gateway.md 8(c), login.md 8.4). Not the vendor's code.
  *
  * Marshalling rules the C# side relies on: cdecl, strings are UTF-8 char*, C# bool fields
