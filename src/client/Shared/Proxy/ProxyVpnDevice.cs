@@ -717,14 +717,14 @@ namespace Shared.Proxy
                     // Add routes received from entitlement based routing
                     // Dynamic Routes from Entitlement based vpn routing
                     // Dynamic Routes are added AFTER the excluded routes and routes to override any excluded matches or existing routes
-                    foreach (var dynamcRoute in site.DynamicRoutes)
+                    foreach (var dynamicRoute in site.DynamicRoutes)
                     {
-                        var splittedRoute = dynamcRoute.Split('/');
+                        var splittedRoute = dynamicRoute.Split('/');
                         if ((splittedRoute[0].IndexOf(':') == -1 && site.Ip4 != null) ||
                             (splittedRoute[0].IndexOf(':') != -1 && site.Ip6 != null))
                         {
-                            AddSiteRoute(site.ProxySiteId, dynamcRoute);
-                            Log.Debug("Site '" + site.Name + "' Dynamic route: " + dynamcRoute);
+                            AddSiteRoute(site.ProxySiteId, dynamicRoute);
+                            Log.Debug("Site '" + site.Name + "' Dynamic route: " + dynamicRoute);
                         }
                     }
 
