@@ -746,45 +746,45 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splittedRoute = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var splittedRoute = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, splittedRoute[0], splittedRoute[1],
                     siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splittedRoute = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var splittedRoute = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, splittedRoute[0], splittedRoute[1],
                     siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splittedRoute = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var splittedRoute = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, splittedRoute[0], splittedRoute[1],
                     siteId);
             }
         }
 
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splittedRoute = routeIp4.Split('/');
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                var splittedRoute = route.Split('/');
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, splittedRoute[0], splittedRoute[1],
                     siteId);
             }
