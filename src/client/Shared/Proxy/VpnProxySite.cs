@@ -20,7 +20,7 @@ namespace Shared.Proxy;
 public class VpnProxySite
 {
     [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    private readonly ProxyVpnDevice oe;
+    private readonly ProxyVpnDevice _device;
     private const string _debugName = "VPN Proxy Site";
 
     private const int CTRL_MSG_HDR_SIZE = 4;
@@ -71,7 +71,7 @@ public class VpnProxySite
 
     public VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
     {
-        oe = vpn;
+        _device = vpn;
         _tunnel = 0;
         _tunnelRulesReady = false;
         fragmentPacketPos = 0;
@@ -265,7 +265,7 @@ public class VpnProxySite
         {
             _currentVpnGateway.DeadAt = DateTime.Now;
 
-            oe.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, error.VpnErrorCode);
+            _device.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, error.VpnErrorCode);
             Log.Info(_debugName.CreateCallerLog($"Connection to {_currentHost} ({_currentIP}) failed: {error.ToLogString()}"));
 
             if (_tunnel != 0)
@@ -277,7 +277,7 @@ public class VpnProxySite
         }
         else
         {
-            oe.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
+            _device.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
             Log.Info(_debugName.CreateCallerLog($"Connection opened with {_currentHost} ({_currentIP})"));
         }
 
@@ -299,7 +299,7 @@ public class VpnProxySite
     {
         if (sendStatus)
         {
-            oe.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
+            _device.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
         }
 
         _tunnelRulesReady = false;
@@ -375,7 +375,7 @@ public class VpnProxySite
         {
             case VpnSubTypeReady:
                 Log.Debug(_debugName.CreateCallerLog("READY"));
-                oe.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
+                _device.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
                 break;
 
             case VpnSubTypeStatistics:
@@ -443,7 +443,7 @@ public class VpnProxySite
                             return;
                     }
 
-                    oe.SendTo(Name, Encoding.UTF8.GetString(data, offset, ctrlDataLen));
+                    _device.SendTo(Name, Encoding.UTF8.GetString(data, offset, ctrlDataLen));
 
                     break;
                 }
@@ -625,7 +625,7 @@ public class VpnProxySite
                         Log.Info(_debugName.CreateCallerLog($"[{_currentVpnGateway.Id}] Got AppHealth {_currentVpnGateway.AppsUnhealthy}/{_currentVpnGateway.AppsTotal}"));
                         if (!CheckAppHealth())
                         {
-                            oe.ReconnectSite(this);
+                            _device.ReconnectSite(this);
                         }
                     }
                     else
@@ -684,11 +684,11 @@ public class VpnProxySite
                 Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was removed, removing from SdpProxy"));
                 if (excluded)
                 {
-                    oe.RemoveSiteExcludedRoute(ProxySiteId, route);
+                    _device.RemoveSiteExcludedRoute(ProxySiteId, route);
                 }
                 else
                 {
-                    oe.RemoveSiteRoute(ProxySiteId, route);
+                    _device.RemoveSiteRoute(ProxySiteId, route);
                 }
             }
         }
@@ -700,11 +700,11 @@ public class VpnProxySite
                 Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was added, updating in SdpProxy"));
                 if (excluded)
                 {
-                    oe.AddSiteExcludedRoute(ProxySiteId, route);
+                    _device.AddSiteExcludedRoute(ProxySiteId, route);
                 }
                 else
                 {
-                    oe.AddSiteRoute(ProxySiteId, route);
+                    _device.AddSiteRoute(ProxySiteId, route);
                 }
             }
         }
