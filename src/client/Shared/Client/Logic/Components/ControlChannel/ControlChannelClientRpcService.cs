@@ -18,7 +18,7 @@ namespace Shared.Client.Logic.Components.ControlChannel;
 [SuppressMessage("Design", "CA1030:Use events where appropriate")]
 public class ControlChannelClientRpcService
 {
-    public ControlChannelClientRpcService(IControlChannelRemedyEvents receiver) => us = receiver;
+    public ControlChannelClientRpcService(IControlChannelRemedyEvents receiver) => _receiver = receiver;
 
     [JsonRpcMethod("remedy-actions-one-of", UseSingleObjectParameterDeserialization = true)]
     public async Task RemedyActionsOneOfAsync(JsonNode node)
@@ -32,27 +32,27 @@ public class ControlChannelClientRpcService
             {
                 case "display-message":
                 {
-                    await us.HandleDisplayMessageAsync(new RemedyDisplayMessage(action.Message, action.ActionIdentifier, remedy.GroupId)).ConfigureAwait(false);
+                    await _receiver.HandleDisplayMessageAsync(new RemedyDisplayMessage(action.Message, action.ActionIdentifier, remedy.GroupId)).ConfigureAwait(false);
                     break;
                 }
 
                 case "otp-authentication":
                 {
-                    await us.HandleOtpAsync(new RemedyOtp(action.Message, new RemedyProperties(action.ClaimSuffix, Guid.Parse(action.ProviderId), remedy.DisplayName), action.ActionIdentifier, remedy.GroupId))
+                    await _receiver.HandleOtpAsync(new RemedyOtp(action.Message, new RemedyProperties(action.ClaimSuffix, Guid.Parse(action.ProviderId), remedy.DisplayName), action.ActionIdentifier, remedy.GroupId))
                         .ConfigureAwait(false);
                     break;
                 }
 
                 case "password-authentication":
                 {
-                    await us.HandleEnterPasswordAsync(new RemedyEnterPassword(action.Message, new RemedyProperties(action.ClaimSuffix, action.ProviderId, remedy.DisplayName), action.ActionIdentifier, remedy.GroupId))
+                    await _receiver.HandleEnterPasswordAsync(new RemedyEnterPassword(action.Message, new RemedyProperties(action.ClaimSuffix, action.ProviderId, remedy.DisplayName), action.ActionIdentifier, remedy.GroupId))
                         .ConfigureAwait(false);
                     break;
                 }
 
                 case "reason":
                 {
-                    await us.HandleReasonAsync(new RemedyReason(action.Message, new RemedyProperties(action.ClaimSuffix, Guid.Empty, remedy.DisplayName), action.ActionIdentifier, remedy.GroupId))
+                    await _receiver.HandleReasonAsync(new RemedyReason(action.Message, new RemedyProperties(action.ClaimSuffix, Guid.Empty, remedy.DisplayName), action.ActionIdentifier, remedy.GroupId))
                         .ConfigureAwait(false);
                     break;
                 }
@@ -69,7 +69,7 @@ public class ControlChannelClientRpcService
     {
         var displayMessage = ConvertToContract<DisplayMessageContract>(node);
         Log.Debug($"Display Message '{displayMessage.Message}'");
-        await us.HandleDisplayMessageAsync(new RemedyDisplayMessage(displayMessage.Message, displayMessage.ActionIdentifier, null)).ConfigureAwait(false);
+        await _receiver.HandleDisplayMessageAsync(new RemedyDisplayMessage(displayMessage.Message, displayMessage.ActionIdentifier, null)).ConfigureAwait(false);
     }
 
     [JsonRpcMethod("otp-authentication", UseSingleObjectParameterDeserialization = true)]
@@ -77,7 +77,7 @@ public class ControlChannelClientRpcService
     {
         var remedy = ConvertToContract<RemedyContract>(node);
         Log.Debug($"On Otp '{remedy.ProviderId}'");
-        await us.HandleOtpAsync(new RemedyOtp(remedy.Message, new RemedyProperties(remedy.ClaimSuffix, new Guid(remedy.ProviderId), ParseRemedyName(remedy)), remedy.ActionIdentifier, null)).ConfigureAwait(false);
+        await _receiver.HandleOtpAsync(new RemedyOtp(remedy.Message, new RemedyProperties(remedy.ClaimSuffix, new Guid(remedy.ProviderId), ParseRemedyName(remedy)), remedy.ActionIdentifier, null)).ConfigureAwait(false);
     }
 
     [JsonRpcMethod("password-authentication", UseSingleObjectParameterDeserialization = true)]
@@ -85,7 +85,7 @@ public class ControlChannelClientRpcService
     {
         var remedy = ConvertToContract<RemedyContract>(node);
         Log.Debug($"On EnterPassword '{remedy.Message}'");
-        await us.HandleEnterPasswordAsync(new RemedyEnterPassword(remedy.Message, new RemedyProperties(remedy.ClaimSuffix, remedy.ProviderId, ParseRemedyName(remedy)), remedy.ActionIdentifier, null)).ConfigureAwait(false);
+        await _receiver.HandleEnterPasswordAsync(new RemedyEnterPassword(remedy.Message, new RemedyProperties(remedy.ClaimSuffix, remedy.ProviderId, ParseRemedyName(remedy)), remedy.ActionIdentifier, null)).ConfigureAwait(false);
     }
 
     [JsonRpcMethod("reason", UseSingleObjectParameterDeserialization = true)]
@@ -93,7 +93,7 @@ public class ControlChannelClientRpcService
     {
         var remedy = ConvertToContract<RemedyContract>(node);
         Log.Debug($"On Reason '{remedy.Message}'");
-        await us.HandleReasonAsync(new RemedyReason(remedy.Message, new RemedyProperties(remedy.ClaimSuffix, Guid.Empty, ParseRemedyName(remedy)), remedy.ActionIdentifier, null)).ConfigureAwait(false);
+        await _receiver.HandleReasonAsync(new RemedyReason(remedy.Message, new RemedyProperties(remedy.ClaimSuffix, Guid.Empty, ParseRemedyName(remedy)), remedy.ActionIdentifier, null)).ConfigureAwait(false);
     }
 
     [JsonRpcMethod("gateway-config-relay", UseSingleObjectParameterDeserialization = true)]
@@ -101,7 +101,7 @@ public class ControlChannelClientRpcService
     {
         var gatewayConfigRelay = ConvertToContract<GatewayConfigRelayContract>(node);
         Log.Debug($"Received gateway config relay with '{gatewayConfigRelay.Gateways.Count}' gateways");
-        us.HandleGatewayConfigRelay(new GatewayConfigRelay(gatewayConfigRelay.Gateways));
+        _receiver.HandleGatewayConfigRelay(new GatewayConfigRelay(gatewayConfigRelay.Gateways));
     }
 
     [JsonRpcMethod("token-renewal-notification", UseSingleObjectParameterDeserialization = true)]
@@ -109,7 +109,7 @@ public class ControlChannelClientRpcService
     {
         var contract = ConvertToContract<TokenRenewalNotificationContract>(node);
         Log.Debug($"On Token renewal notification '{contract.Id}'");
-        us.HandleTokenRenewal(new TokenRenewal(contract.Id, contract.TimeLeft));
+        _receiver.HandleTokenRenewal(new TokenRenewal(contract.Id, contract.TimeLeft));
     }
 
     [JsonRpcMethod("token-revocation", UseSingleObjectParameterDeserialization = true)]
@@ -117,7 +117,7 @@ public class ControlChannelClientRpcService
     {
         var contract = ConvertToContract<TokenRevocationContract>(node);
         Log.Debug($"On Token revocation notification '{contract.Id}'");
-        us.HandleTokenRevocation(new TokenRevocation(contract.Id, contract.Reason, contract.TimeLeft));
+        _receiver.HandleTokenRevocation(new TokenRevocation(contract.Id, contract.Reason, contract.TimeLeft));
     }
 
     [JsonRpcMethod("session-removed", UseSingleObjectParameterDeserialization = true)]
@@ -125,14 +125,14 @@ public class ControlChannelClientRpcService
     {
         var contract = ConvertToContract<SessionRemovedContract>(node);
         Log.Debug($"On Session removed notification '{contract.Reason}'");
-        us.HandleSessionRemoved(new SessionRemoved(contract.Reason));
+        _receiver.HandleSessionRemoved(new SessionRemoved(contract.Reason));
     }
 
     [JsonRpcMethod("app-update")]
     public void AppUpdate(Dictionary<string, AppContract>? apps)
     {
         if (Log.IsDebugEnabled) Log.Debug($"On Apps Update notification '{Serializer.ToJson(apps)}'");
-        us.HandleAppUpdate(new AppsContract { Apps = apps });
+        _receiver.HandleAppUpdate(new AppsContract { Apps = apps });
     }
 
     [JsonRpcMethod("send-logs", UseSingleObjectParameterDeserialization = true)]
@@ -142,7 +142,7 @@ public class ControlChannelClientRpcService
         var contract = ConvertToContract<SendLogsContract>(node);
         try
         {
-            us.HandleSendLogs(contract.Id, contract.Hostname);
+            _receiver.HandleSendLogs(contract.Id, contract.Hostname);
         }
         catch (NotImplementedException)
         {
@@ -172,5 +172,5 @@ public class ControlChannelClientRpcService
     }
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private readonly IControlChannelRemedyEvents us;
+    private readonly IControlChannelRemedyEvents _receiver;
 }
