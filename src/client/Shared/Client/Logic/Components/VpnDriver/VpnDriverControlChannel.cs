@@ -124,9 +124,9 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
             int nlIndex;
             while ((nlIndex = _sendBuffer.IndexOf('\n')) != -1)
             {
-                string message2 = _sendBuffer[..nlIndex];
+                string line = _sendBuffer[..nlIndex];
                 _sendBuffer = _sendBuffer[(nlIndex + 1)..];
-                var jsonMessage = JsonDocument.Parse(message2);
+                var jsonMessage = JsonDocument.Parse(line);
                 var vpnDriverControlChannelMessageContract = new VpnDriverControlChannelMessageContract
                 {
                     SiteId = _siteId,
