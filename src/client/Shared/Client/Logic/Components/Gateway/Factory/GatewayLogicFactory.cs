@@ -52,12 +52,12 @@ public class GatewayLogicFactory : IGatewayLogicFactory
             logPackageHandler
         );
 
-        RetryTimerIncreasing wakeUpMessage = new(
+        RetryTimerIncreasing reconnectRetryTimer = new(
             1, // Initial timeout
             30, // Max timeout
             RetryTimer.Behavior.Inactive // Start
         );
-        RetryTimerIncreasing pingMessage = new(
+        RetryTimerIncreasing unreachableSiteTimer = new(
             3, // Initial timeout
             10, // Max timeout
             RetryTimer.Behavior.Inactive // Start
@@ -72,8 +72,8 @@ public class GatewayLogicFactory : IGatewayLogicFactory
             factory,
             tokenProvider,
             deviceTokenConsumer,
-            wakeUpMessage,
-            pingMessage
+            reconnectRetryTimer,
+            unreachableSiteTimer
         );
     }
 
