@@ -34,10 +34,10 @@ public class FileDownloader
         }
         Client.MaxResponseContentBufferSize = 450 * 1000 * 1000;
         Client.Timeout = _timeout;
-        var nonAsciiAppVersion = ApplicationVersion.Current() == null
+        var asciiAppVersion = ApplicationVersion.Current() == null
             ? ""
             : Regex.Replace(ApplicationVersion.Current()?.Version, @"[^\u0000-\u007F]+", string.Empty);
-        var productValue = new ProductHeaderValue("EvsatixClient", nonAsciiAppVersion);
+        var productValue = new ProductHeaderValue("EvsatixClient", asciiAppVersion);
         Client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(productValue));
     }
 
