@@ -68,10 +68,10 @@ public class ControlChannelClient : IControlChannelClient
     {
         data.Version = _apiVersion;
         ControlChannelRequestHandler handler = new(_debugName);
-        var cancellationToken = CommunicationHelper.GetTimeoutTokenSource();
-        _rpc.InvokeWithParameterObjectAsync<T>(method, data, cancellationToken.Token).ContinueWith(task =>
+        var timeoutTokenSource = CommunicationHelper.GetTimeoutTokenSource();
+        _rpc.InvokeWithParameterObjectAsync<T>(method, data, timeoutTokenSource.Token).ContinueWith(task =>
             {
-                cancellationToken.Dispose();
+                timeoutTokenSource.Dispose();
                 Log.Debug(_debugName.CreateCallerLog($"Request '{method}' completed."));
                 if (task.IsFaulted)
                 {
