@@ -18,7 +18,7 @@ namespace Shared.Client.Logic.Components.DeviceNetwork
         ISystemInformationProvider systemInformationProvider) : IDeviceNetworkLogic
     {
         // By default, check every 30s
-        private readonly RetryTimer _checkDeviceNetworkRetryTimer = new(30, RetryTimer.Behavior.Inactive);
+        private readonly RetryTimer _checkDeviceNetworkRetryTimer = new(NetworkCheckFrequency, RetryTimer.Behavior.Inactive);
         private bool _suspended;
         private HashSet<(string AdapterName, string IpAddress)> _adapterIps;
 
