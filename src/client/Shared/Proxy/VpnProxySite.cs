@@ -353,14 +353,14 @@ public class VpnProxySite
 
     public void HandleControlPacket(byte[] packet, int len, bool checkHeader = false)
     {
-        if (len < 4)
+        if (len < CTRL_MSG_HDR_SIZE)
             return;
 
         int ctrlDataLen;
         if (checkHeader)
         {
             ctrlDataLen = packet[2] * 256 + packet[3];
-            if (4 + ctrlDataLen != len)
+            if (CTRL_MSG_HDR_SIZE + ctrlDataLen != len)
             {
                 Log.Info(_debugName.CreateCallerLog("Invalid control packet."));
                 return;
@@ -368,7 +368,7 @@ public class VpnProxySite
         }
         else
         {
-            ctrlDataLen = len - 4;
+            ctrlDataLen = len - CTRL_MSG_HDR_SIZE;
         }
 
         switch (packet[1])
@@ -742,9 +742,9 @@ public class VpnProxySite
         // Add compression field
         payloadLength += 1;
 
-        if (payloadLength + 4 > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
+        if (payloadLength + CTRL_MSG_HDR_SIZE > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
         {
-            Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {payloadLength + 4}"));
+            Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {payloadLength + CTRL_MSG_HDR_SIZE}"));
             return false;
         }
 
@@ -768,8 +768,8 @@ public class VpnProxySite
                     fragmentSize = MAX_FRAGMENT_DATA_LEN;
                 }
 
-                fragmentPacket[2] = (byte)((fragmentSize + 6) / 256);
-                fragmentPacket[3] = (byte)((fragmentSize + 6) % 256);
+                fragmentPacket[2] = (byte)((fragmentSize + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                fragmentPacket[3] = (byte)((fragmentSize + CTRL_FRAGMENT_HDR_SIZE) % 256);
                 fragmentPacket[4] = VpnSubTypeJsonRpc;
                 fragmentPacket[5] = tunnelPacket[4];
                 int bytesRemaining = payloadLength - pos - fragmentSize;
@@ -794,8 +794,8 @@ public class VpnProxySite
             // VPN_TYPE CTRL_SUBTYPE CTRL_MSG_HDR_SIZE(2) CTRL_COMPRESSION_FORMAT TLS_PDU
             tunnelPacket[2] = (byte)(payloadLength / 256);
             tunnelPacket[3] = (byte)(payloadLength % 256);
-            int n = SslWrapper.shim_write(_tunnel, tunnelPacket, 4 + payloadLength, 0);
-            retval = (n == 4 + payloadLength);
+            int n = SslWrapper.shim_write(_tunnel, tunnelPacket, CTRL_MSG_HDR_SIZE + payloadLength, 0);
+            retval = (n == CTRL_MSG_HDR_SIZE + payloadLength);
         }
 
         return retval;
