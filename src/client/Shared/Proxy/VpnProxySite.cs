@@ -663,12 +663,12 @@ public class VpnProxySite
         return true;
     }
 
-    private uint GetUInt32(byte[] x, int pos)
+    private uint GetUInt32(byte[] packet, int pos)
     {
-        uint y = (uint)x[pos] << 24 |
-                 (uint)x[pos + 1] << 16 |
-                 (uint)x[pos + 2] << 8 |
-                 (uint)x[pos + 3];
+        uint y = (uint)packet[pos] << 24 |
+                 (uint)packet[pos + 1] << 16 |
+                 (uint)packet[pos + 2] << 8 |
+                 (uint)packet[pos + 3];
 
         return y;
     }
