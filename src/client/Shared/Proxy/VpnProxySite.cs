@@ -665,12 +665,10 @@ public class VpnProxySite
 
     private uint GetUInt32(byte[] packet, int pos)
     {
-        uint y = (uint)packet[pos] << 24 |
-                 (uint)packet[pos + 1] << 16 |
-                 (uint)packet[pos + 2] << 8 |
-                 (uint)packet[pos + 3];
-
-        return y;
+        return (uint)packet[pos] << 24 |
+               (uint)packet[pos + 1] << 16 |
+               (uint)packet[pos + 2] << 8 |
+               (uint)packet[pos + 3];
     }
 
     void UpdateDynamicRoutes(List<string> routes, bool excluded)

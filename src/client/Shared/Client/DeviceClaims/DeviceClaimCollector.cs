@@ -175,8 +175,7 @@ public static class DeviceClaimCollector
             Log.Warn($"Unable to get client IPs for device claims: {e.GetMessage()}");
         }
 
-        var comparableList = new ComparableList(clientIps.Distinct().ToList());
-        return comparableList;
+        return new ComparableList(clientIps.Distinct().ToList());
     }
     
     public static ComparableList GetMacAddresses(Func<IEnumerable<NetworkInterface>>? getNetworkFilters = null)

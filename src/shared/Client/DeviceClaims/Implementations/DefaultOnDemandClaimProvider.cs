@@ -12,8 +12,7 @@ public class DefaultOnDemandClaimProvider : IOnDemandClaimProvider
     private static string ResolveEnvironmentVariable(Match match)
     {
         // Get the full string, with env variables expanded.
-        var result = Environment.ExpandEnvironmentVariables(match.Value);
-        return result;
+        return Environment.ExpandEnvironmentVariables(match.Value);
     }
 
     private string ResolvePath(string path)
