@@ -23,8 +23,7 @@ public class ControlChannelClientRpcService
     [JsonRpcMethod("remedy-actions-one-of", UseSingleObjectParameterDeserialization = true)]
     public async Task RemedyActionsOneOfAsync(JsonNode node)
     {
-        OneOfContract remedy;
-        remedy = ConvertToContract<OneOfContract>(node);
+        var remedy = ConvertToContract<OneOfContract>(node);
         Log.Debug($"Received one-of with groupId: '{remedy.GroupId}', actionCount: {remedy.Actions.Count}");
 
         foreach (var action in remedy.Actions)
