@@ -9,7 +9,6 @@ using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Extensions;
 using Shared.Vpn;
 using Shared.Communication.Rpc;
-using log = Shared.Debug.Log;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.VpnDriver
@@ -136,7 +135,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             }
 
             _synchronizedSiteConfig = siteConfig;
-            log.Trace(_debugName.CreateCallerLog($"SiteConfig '{siteConfig}'."));
+            Log.Trace(_debugName.CreateCallerLog($"SiteConfig '{siteConfig}'."));
 
             OutOfSync = true;
 
@@ -158,7 +157,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             }
             catch (OperationCanceledException canceledException)
             {
-                log.Warn(_debugName.CreateCallerLog($"Synchronizing VPN failed. Reason '{canceledException.Message}'."));
+                Log.Warn(_debugName.CreateCallerLog($"Synchronizing VPN failed. Reason '{canceledException.Message}'."));
                 _synchronizedSiteConfig = null;
             }
 
@@ -175,7 +174,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 }
                 catch (OperationCanceledException canceledException)
                 {
-                    log.Warn(_debugName.CreateCallerLog($"Disconnecting VPN failed. Reason '{canceledException.Message}'."));
+                    Log.Warn(_debugName.CreateCallerLog($"Disconnecting VPN failed. Reason '{canceledException.Message}'."));
                     // That's all the handling done here.
                     // The reason is that if the OperationCancelledException indicates a communication issue resulting in an cancelled OperationCancelationToken in the
                     // VpnDriverCommunication, the reconnect communication worker of the ClientService will notice this and restart the vpnd process, consequently
@@ -229,7 +228,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
         private void NotifyOnSiteStatusChanged(Sites.Types.Sites sites, string ip4, string ip6)
         {
-            log.Debug(sites.Statuses?.ToArrayString());
+            Log.Debug(sites.Statuses?.ToArrayString());
             
             OnSiteStatusChanged?.Invoke(sites, ip4, ip6);
             

@@ -14,7 +14,6 @@ using Shared.Ssl;
 using Json = Shared.Utility.Json;
 using Shared.Vpn;
 using StreamJsonRpc;
-using log = Shared.Debug.Log;
 
 namespace Shared.Client.Logic.Components.VpnDriver
 {
@@ -221,7 +220,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
          */
         public void HandleOnLogDelegate(string logMessage)
         {
-            log.Debug($"Log:{logMessage}");
+            Log.Debug($"Log:{logMessage}");
         }
 
         /// <summary>
@@ -237,9 +236,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         /// </summary>
         public void HandleOnStatusDelegate(Dictionary<string, SiteStatus> sites, string? ip4, string? ip6)
         {
-            if (log.IsDebugEnabled)
+            if (Log.IsDebugEnabled)
             {
-                log.Debug($"OnStatus: '{Json.Serializer.ToJson(sites)}'");
+                Log.Debug($"OnStatus: '{Json.Serializer.ToJson(sites)}'");
             }
 
             NotifyOnSiteStatusesChanged(new Sites.Types.Sites(sites), ip4, ip6);
@@ -251,8 +250,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
         /// </summary>
         public void SendToMessage(VpnDriverControlChannelMessageContract contract)
         {
-            if (log.IsTraceEnabled) {
-                log.Trace($"'{Json.Serializer.ToJson(contract)}'");
+            if (Log.IsTraceEnabled) {
+                Log.Trace($"'{Json.Serializer.ToJson(contract)}'");
             }
 
             contract.Id = "staticid"; // No need for random ID at this point.
@@ -264,9 +263,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         /// </summary>
         public void HandleOnSendToMessage(string id, string siteId, object? message)
         {
-            if (log.IsDebugEnabled)
+            if (Log.IsDebugEnabled)
             {
-                log.Debug($"'{id}', '{siteId}', '{Json.Serializer.ToJson(message)}'");
+                Log.Debug($"'{id}', '{siteId}', '{Json.Serializer.ToJson(message)}'");
             }
 
             OnSendToMessageReceived?.Invoke(siteId, message);
@@ -277,7 +276,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
         /// </summary>
         public void HandleOnSendToError(string id, string siteId)
         {
-            log.Debug($"'{id}', '{siteId}'");
+            Log.Debug($"'{id}', '{siteId}'");
             OnSendToErrorReceived?.Invoke(siteId);
         }
 
@@ -292,7 +291,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             }
             catch (IOException ex)
             {
-                log.Warn($"Unable to send notification '{ex.Message}'");
+                Log.Warn($"Unable to send notification '{ex.Message}'");
             }
         }
 
