@@ -87,7 +87,7 @@ public class GatewayLogic : IGatewayLogic
         {
             // we have already sent unreachable sites and set the timer to normal (so we will wait a bit before sending)
             // add some buffer so new sites will be picked up before sending
-            _unreachableSiteTimer.AddTimeoutBuffer((TimePassed)3d);
+            _unreachableSiteTimer.AddTimeoutBuffer(3d);
         }
     }
 
