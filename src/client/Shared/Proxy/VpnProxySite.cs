@@ -131,7 +131,7 @@ public class VpnProxySite
     {
         string ip;
 
-        if (IPAddress.TryParse(host, out IPAddress ipv4))
+        if (IPAddress.TryParse(host, out _))
         {
             // Host is numerical, assume it's already an IP address and skip lookup
             ip = host;
