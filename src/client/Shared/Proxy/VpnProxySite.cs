@@ -20,7 +20,7 @@ namespace Shared.Proxy;
 public class VpnProxySite
 {
     [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    private readonly ProxyVpnDevice oe;
+    private readonly ProxyVpnDevice _device;
     private const string _debugName = "VPN Proxy Site";
 
     private const int CTRL_MSG_HDR_SIZE = 4;
@@ -71,7 +71,7 @@ public class VpnProxySite
 
     public VpnProxySite(VpnSite site, ProxyVpnDevice vpn)
     {
-        oe = vpn;
+        _device = vpn;
         _tunnel = 0;
         _tunnelRulesReady = false;
         fragmentPacketPos = 0;
@@ -131,7 +131,7 @@ public class VpnProxySite
     {
         string ip;
 
-        if (IPAddress.TryParse(host, out IPAddress ipv4))
+        if (IPAddress.TryParse(host, out _))
         {
             // Host is numerical, assume it's already an IP address and skip lookup
             ip = host;
@@ -265,7 +265,7 @@ public class VpnProxySite
         {
             _currentVpnGateway.DeadAt = DateTime.Now;
 
-            oe.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, error.VpnErrorCode);
+            _device.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, error.VpnErrorCode);
             Log.Info(_debugName.CreateCallerLog($"Connection to {_currentHost} ({_currentIP}) failed: {error.ToLogString()}"));
 
             if (_tunnel != 0)
@@ -277,7 +277,7 @@ public class VpnProxySite
         }
         else
         {
-            oe.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
+            _device.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Connected, VpnErrorCode.None);
             Log.Info(_debugName.CreateCallerLog($"Connection opened with {_currentHost} ({_currentIP})"));
         }
 
@@ -299,7 +299,7 @@ public class VpnProxySite
     {
         if (sendStatus)
         {
-            oe.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
+            _device.SetSiteStatus(Name, null, null, null, VpnSiteStatus.Down, VpnErrorCode.None);
         }
 
         _tunnelRulesReady = false;
@@ -353,14 +353,14 @@ public class VpnProxySite
 
     public void HandleControlPacket(byte[] packet, int len, bool checkHeader = false)
     {
-        if (len < 4)
+        if (len < CTRL_MSG_HDR_SIZE)
             return;
 
         int ctrlDataLen;
         if (checkHeader)
         {
             ctrlDataLen = packet[2] * 256 + packet[3];
-            if (4 + ctrlDataLen != len)
+            if (CTRL_MSG_HDR_SIZE + ctrlDataLen != len)
             {
                 Log.Info(_debugName.CreateCallerLog("Invalid control packet."));
                 return;
@@ -368,14 +368,14 @@ public class VpnProxySite
         }
         else
         {
-            ctrlDataLen = len - 4;
+            ctrlDataLen = len - CTRL_MSG_HDR_SIZE;
         }
 
         switch (packet[1])
         {
             case VpnSubTypeReady:
                 Log.Debug(_debugName.CreateCallerLog("READY"));
-                oe.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
+                _device.SetSiteStatus(Name, _currentVpnGateway.Id, _currentHost, _currentIP, VpnSiteStatus.Up, VpnErrorCode.None);
                 break;
 
             case VpnSubTypeStatistics:
@@ -443,7 +443,7 @@ public class VpnProxySite
                             return;
                     }
 
-                    oe.SendTo(Name, Encoding.UTF8.GetString(data, offset, ctrlDataLen));
+                    _device.SendTo(Name, Encoding.UTF8.GetString(data, offset, ctrlDataLen));
 
                     break;
                 }
@@ -625,7 +625,7 @@ public class VpnProxySite
                         Log.Info(_debugName.CreateCallerLog($"[{_currentVpnGateway.Id}] Got AppHealth {_currentVpnGateway.AppsUnhealthy}/{_currentVpnGateway.AppsTotal}"));
                         if (!CheckAppHealth())
                         {
-                            oe.ReconnectSite(this);
+                            _device.ReconnectSite(this);
                         }
                     }
                     else
@@ -663,14 +663,12 @@ public class VpnProxySite
         return true;
     }
 
-    private uint GetUInt32(byte[] x, int pos)
+    private uint GetUInt32(byte[] packet, int pos)
     {
-        uint y = (uint)x[pos] << 24 |
-                 (uint)x[pos + 1] << 16 |
-                 (uint)x[pos + 2] << 8 |
-                 (uint)x[pos + 3];
-
-        return y;
+        return (uint)packet[pos] << 24 |
+               (uint)packet[pos + 1] << 16 |
+               (uint)packet[pos + 2] << 8 |
+               (uint)packet[pos + 3];
     }
 
     void UpdateDynamicRoutes(List<string> routes, bool excluded)
@@ -684,11 +682,11 @@ public class VpnProxySite
                 Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was removed, removing from SdpProxy"));
                 if (excluded)
                 {
-                    oe.RemoveSiteExcludedRoute(ProxySiteId, route);
+                    _device.RemoveSiteExcludedRoute(ProxySiteId, route);
                 }
                 else
                 {
-                    oe.RemoveSiteRoute(ProxySiteId, route);
+                    _device.RemoveSiteRoute(ProxySiteId, route);
                 }
             }
         }
@@ -700,11 +698,11 @@ public class VpnProxySite
                 Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was added, updating in SdpProxy"));
                 if (excluded)
                 {
-                    oe.AddSiteExcludedRoute(ProxySiteId, route);
+                    _device.AddSiteExcludedRoute(ProxySiteId, route);
                 }
                 else
                 {
-                    oe.AddSiteRoute(ProxySiteId, route);
+                    _device.AddSiteRoute(ProxySiteId, route);
                 }
             }
         }
@@ -742,9 +740,9 @@ public class VpnProxySite
         // Add compression field
         payloadLength += 1;
 
-        if (payloadLength + 4 > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
+        if (payloadLength + CTRL_MSG_HDR_SIZE > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
         {
-            Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {payloadLength + 4}"));
+            Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {payloadLength + CTRL_MSG_HDR_SIZE}"));
             return false;
         }
 
@@ -768,8 +766,8 @@ public class VpnProxySite
                     fragmentSize = MAX_FRAGMENT_DATA_LEN;
                 }
 
-                fragmentPacket[2] = (byte)((fragmentSize + 6) / 256);
-                fragmentPacket[3] = (byte)((fragmentSize + 6) % 256);
+                fragmentPacket[2] = (byte)((fragmentSize + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                fragmentPacket[3] = (byte)((fragmentSize + CTRL_FRAGMENT_HDR_SIZE) % 256);
                 fragmentPacket[4] = VpnSubTypeJsonRpc;
                 fragmentPacket[5] = tunnelPacket[4];
                 int bytesRemaining = payloadLength - pos - fragmentSize;
@@ -794,8 +792,8 @@ public class VpnProxySite
             // VPN_TYPE CTRL_SUBTYPE CTRL_MSG_HDR_SIZE(2) CTRL_COMPRESSION_FORMAT TLS_PDU
             tunnelPacket[2] = (byte)(payloadLength / 256);
             tunnelPacket[3] = (byte)(payloadLength % 256);
-            int n = SslWrapper.shim_write(_tunnel, tunnelPacket, 4 + payloadLength, 0);
-            retval = (n == 4 + payloadLength);
+            int n = SslWrapper.shim_write(_tunnel, tunnelPacket, CTRL_MSG_HDR_SIZE + payloadLength, 0);
+            retval = (n == CTRL_MSG_HDR_SIZE + payloadLength);
         }
 
         return retval;

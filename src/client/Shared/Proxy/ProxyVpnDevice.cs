@@ -717,14 +717,14 @@ namespace Shared.Proxy
                     // Add routes received from entitlement based routing
                     // Dynamic Routes from Entitlement based vpn routing
                     // Dynamic Routes are added AFTER the excluded routes and routes to override any excluded matches or existing routes
-                    foreach (var dynamcRoute in site.DynamicRoutes)
+                    foreach (var dynamicRoute in site.DynamicRoutes)
                     {
-                        var splittedRoute = dynamcRoute.Split('/');
+                        var splittedRoute = dynamicRoute.Split('/');
                         if ((splittedRoute[0].IndexOf(':') == -1 && site.Ip4 != null) ||
                             (splittedRoute[0].IndexOf(':') != -1 && site.Ip6 != null))
                         {
-                            AddSiteRoute(site.ProxySiteId, dynamcRoute);
-                            Log.Debug("Site '" + site.Name + "' Dynamic route: " + dynamcRoute);
+                            AddSiteRoute(site.ProxySiteId, dynamicRoute);
+                            Log.Debug("Site '" + site.Name + "' Dynamic route: " + dynamicRoute);
                         }
                     }
 
@@ -746,45 +746,45 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splittedRoute = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var splittedRoute = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, splittedRoute[0], splittedRoute[1],
                     siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splittedRoute = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var splittedRoute = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, splittedRoute[0], splittedRoute[1],
                     siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splittedRoute = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var splittedRoute = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, splittedRoute[0], splittedRoute[1],
                     siteId);
             }
         }
 
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splittedRoute = routeIp4.Split('/');
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                var splittedRoute = route.Split('/');
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, splittedRoute[0], splittedRoute[1],
                     siteId);
             }
