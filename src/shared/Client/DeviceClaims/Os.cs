@@ -61,12 +61,12 @@ public class Os
     {
         unchecked
         {
-            int num = ((Name != null) ? Name.GetHashCode() : 0);
-            num = (num * 397) ^ ((Family != null) ? Family.GetHashCode() : 0);
-            num = (num * 397) ^ ((Version != null) ? Version.GetHashCode() : 0);
-            num = (num * 397) ^ ((Type != null) ? Type.GetHashCode() : 0);
-            num = (num * 397) ^ ((Platform != null) ? Platform.GetHashCode() : 0);
-            return (num * 397) ^ ((Hostname != null) ? Hostname.GetHashCode() : 0);
+            int hashCode = ((Name != null) ? Name.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ ((Family != null) ? Family.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ ((Version != null) ? Version.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ ((Type != null) ? Type.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ ((Platform != null) ? Platform.GetHashCode() : 0);
+            return (hashCode * 397) ^ ((Hostname != null) ? Hostname.GetHashCode() : 0);
         }
     }
 }
