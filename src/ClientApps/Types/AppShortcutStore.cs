@@ -22,9 +22,7 @@ public class AppShortcutStore
             shortcuts.AddRange(value);
         }
 
-        IEnumerable<AppShortcut> alphabeticalShortcuts = shortcuts.OrderBy(shortcut => shortcut.Name);
-
-        return alphabeticalShortcuts;
+        return shortcuts.OrderBy(shortcut => shortcut.Name);
     }
 
     public void Add(string id, List<AppShortcut> shortcuts)

@@ -158,11 +158,10 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
 
         private static AppShortcutContract RemoveDuplicates(IGrouping<string, AppShortcutContract> appShortcuts)
         {
-            var shortcutContract = GetIfSingle(appShortcuts.Select(x => x)) ?? 
-                                   GetIfSingle(appShortcuts.Where(x => !x.IsConnecting)) ?? 
-                                   GetIfSingle(appShortcuts.Where(x => appShortcuts.Any(other => other.PrimarySiteName == x.SiteName))) ?? 
-                                   appShortcuts.First();
-            return shortcutContract;
+            return GetIfSingle(appShortcuts.Select(x => x)) ?? 
+                   GetIfSingle(appShortcuts.Where(x => !x.IsConnecting)) ?? 
+                   GetIfSingle(appShortcuts.Where(x => appShortcuts.Any(other => other.PrimarySiteName == x.SiteName))) ?? 
+                   appShortcuts.First();
         }
 
         private static AppShortcutContract GetIfSingle(IEnumerable<AppShortcutContract> appShortcuts)
