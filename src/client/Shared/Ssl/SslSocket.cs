@@ -132,8 +132,7 @@ public class SslSocket(Uri url, string? validationCertificate, SpaConfig? spa,
             return printableBuffer;
         }
 
-        var base64Buffer = Convert.ToBase64String(receivedBuffer);
-        return base64Buffer;
+        return Convert.ToBase64String(receivedBuffer);
     }
 
     /// <summary>

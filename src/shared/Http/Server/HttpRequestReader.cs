@@ -120,9 +120,7 @@ public class HttpRequestReader {
         var lineInfo = ParseFirstLine(firstLine);
 
         var requestUri = new HttpUri(lineInfo.Path);
-        var request = new HttpRequest(lineInfo.Method, headersDict, requestUri, null);
-
-        return request;
+        return new HttpRequest(lineInfo.Method, headersDict, requestUri, null);
     }
 
     private void SkipBuffer(int octetLength) {
