@@ -7,9 +7,9 @@ namespace Shared.Client.Logic.Components.UserAction;
 
 public class PasswordWarningRemedyHandler(UserActionLifeCycleLogic logic) : UserActionLifeCycleHandler(logic)
 {
-    public override Task ConsumeAsync(IConsumable blueprint, ConsumableProperties props)
+    public override Task ConsumeAsync(IConsumable consumable, ConsumableProperties props)
     {
-        if (blueprint is not PasswordWarningConsumable warningConsumable)
+        if (consumable is not PasswordWarningConsumable warningConsumable)
             return Task.CompletedTask;
 
         var userAction = new PasswordExpirationAction(warningConsumable.Message, warningConsumable.Expires);

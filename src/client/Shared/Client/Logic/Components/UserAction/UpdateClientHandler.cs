@@ -18,10 +18,10 @@ public class UpdateClientHandler : UserActionLifeCycleHandler
 
     public override Task ConsumeAsync(IConsumable action, ConsumableProperties props)
     {
-        if (action is not UpdateClientConsumable consume)
+        if (action is not UpdateClientConsumable updateClientConsumable)
             return Task.CompletedTask;
 
-        var updateResult = consume.UpdateResult;
+        var updateResult = updateClientConsumable.UpdateResult;
 
         switch (updateResult.State)
         {

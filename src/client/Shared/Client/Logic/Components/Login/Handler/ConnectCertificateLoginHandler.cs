@@ -250,9 +250,9 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
                 Finish(LoginState.OnBoardingOtp);
                 return;
             }
-            catch (ErrorMessageException onBoardingOtpException)
+            catch (ErrorMessageException errorMessageException)
             {
-                errorMessage = onBoardingOtpException.ErrorMessage;
+                errorMessage = errorMessageException.ErrorMessage;
             }
         }
         catch (IOErrorMessageException e)
