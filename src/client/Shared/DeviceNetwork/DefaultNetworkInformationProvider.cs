@@ -19,10 +19,10 @@ public class DefaultNetworkInformationProvider : INetworkInformationProvider
     {
         var networkAdapters = NetworkInterface.GetAllNetworkInterfaces().Where(NotOwnAdapter).ToList();
         Debug.Log.Debug($"Found {networkAdapters.Count} adapters.");
-        foreach (var adapt in networkAdapters.Where(adapt => adapt.OperationalStatus is OperationalStatus.Up or OperationalStatus.Unknown && adapt.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+        foreach (var adapter in networkAdapters.Where(adapter => adapter.OperationalStatus is OperationalStatus.Up or OperationalStatus.Unknown && adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback))
         {
-            var ipProperties = adapt.GetIPProperties();
-            Debug.Log.Debug(adapt.Name + ": " + ipProperties.DnsSuffix);
+            var ipProperties = adapter.GetIPProperties();
+            Debug.Log.Debug(adapter.Name + ": " + ipProperties.DnsSuffix);
             yield return ipProperties.DnsSuffix;
         }
     }

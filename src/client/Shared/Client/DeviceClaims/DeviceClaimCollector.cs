@@ -178,11 +178,11 @@ public static class DeviceClaimCollector
         return new ComparableList(clientIps.Distinct().ToList());
     }
     
-    public static ComparableList GetMacAddresses(Func<IEnumerable<NetworkInterface>>? getNetworkFilters = null)
+    public static ComparableList GetMacAddresses(Func<IEnumerable<NetworkInterface>>? getNetworkInterfaces = null)
     {
         try
         {
-            var networkInterfaces = getNetworkFilters?.Invoke() ?? NetworkInterface.GetAllNetworkInterfaces();
+            var networkInterfaces = getNetworkInterfaces?.Invoke() ?? NetworkInterface.GetAllNetworkInterfaces();
             var macAddresses = networkInterfaces
                 .Where(nic => !string.IsNullOrEmpty(nic.GetPhysicalAddress().ToString()) &&
                               nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)

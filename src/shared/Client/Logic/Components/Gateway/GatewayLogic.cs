@@ -442,7 +442,7 @@ public class GatewayLogic : IGatewayLogic
     private IControlChannelRequestHandler CreateLoginRequest(IControlChannelClient controlChannelClient)
     {
         var claimsToken = _tokenProvider.ClaimsToken;
-        var claimsExt = _deviceTokenConsumer.DeviceClaimsToken;
+        var deviceClaimsToken = _deviceTokenConsumer.DeviceClaimsToken;
         var entitlementToken = _tokenProvider.GetEntitlementToken(_siteId);
         if (claimsToken == null)
         {
@@ -453,7 +453,7 @@ public class GatewayLogic : IGatewayLogic
         Log.Info(_debugName.CreateCallerLog("Logging in."));
         _hasIncomingTokenDuringRequest = false;
 
-        return controlChannelClient.BeginLogin(claimsToken, claimsExt, entitlementToken);
+        return controlChannelClient.BeginLogin(claimsToken, deviceClaimsToken, entitlementToken);
     }
 
     private ProcessResult HandleUpdateTokensRequest(IControlChannelClient controlChannelClient)
@@ -479,13 +479,13 @@ public class GatewayLogic : IGatewayLogic
         ClaimsToken claimsToken = _tokenProvider.ClaimsTokenValidity == TokenValidity.Expired
             ? null
             : _tokenProvider.ClaimsToken;
-        var claimsExt = _deviceTokenConsumer.DeviceClaimsToken;
+        var deviceClaimsToken = _deviceTokenConsumer.DeviceClaimsToken;
         var entitlementToken =
             _tokenProvider.EntitlementTokensValidity == TokenValidity.Expired
                 ? null
                 : _tokenProvider.GetEntitlementToken(_siteId);
 
-        if (claimsToken == null && claimsExt == null && entitlementToken == null)
+        if (claimsToken == null && deviceClaimsToken == null && entitlementToken == null)
         {
             _updateTokensRequestHandler = null;
             return null;
@@ -494,6 +494,6 @@ public class GatewayLogic : IGatewayLogic
         Log.Info(_debugName.CreateCallerLog("Updating tokens."));
 
         _hasIncomingTokenDuringRequest = false;
-        return controlChannelClient.BeginUpdateTokens(claimsToken, claimsExt, entitlementToken);
+        return controlChannelClient.BeginUpdateTokens(claimsToken, deviceClaimsToken, entitlementToken);
     }
 }

@@ -178,8 +178,8 @@ public class FileDownloader
         }
 
         var downloadUri = new Uri(url);
-        var filePickup = downloadUri.LocalPath;
-        var filename = Path.GetFileName(filePickup);
+        var localPath = downloadUri.LocalPath;
+        var filename = Path.GetFileName(localPath);
         if (string.IsNullOrWhiteSpace(filename)) {
             // If the filename is empty, we cannot proceed with the download.
             // Release the download flag so that a later request can try again.
